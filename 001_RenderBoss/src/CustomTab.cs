@@ -1,0 +1,9 @@
+using System.Windows.Forms;
+
+class CustomTab : TabControl
+{
+    public CustomTab ()
+    {
+
+    }
+}

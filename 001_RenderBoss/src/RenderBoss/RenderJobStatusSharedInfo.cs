@@ -1,0 +1,6 @@
+namespace RenderBoss {
+    public class RenderJobStatusSharedInfo {
+        public RenderJobStatus status;
+        public bool appliesToOtherMachines = false;
+    }
+}

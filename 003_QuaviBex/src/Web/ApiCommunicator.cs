@@ -1,0 +1,106 @@
+namespace QuaviBex.Web
+{
+    using Newtonsoft.Json;
+    using System;
+    using System.IO;
+    using System.Net;
+    using System.Text;
+
+    public class ApiCommunicator
+    {
+        private object main;
+        private HttpWebRequest request;
+        public string user = "";
+        public string key = "";
+        public string rootUrl = "";
+        public int globalTimeout = 5000;
+
+        public ApiCommunicator(string url, string userName, string userKey)
+        {
+            this.rootUrl = url;
+            this.user = userName;
+            this.key = userKey;
+        }
+
+        public dynamic PatchEntry(string subUrl, dynamic json, bool throwErrors = false, string contentType = "application/json; charset=utf-8")
+        {
+            return this.SendRequest(subUrl, json, "PATCH", throwErrors: throwErrors, contentType: contentType);
+        }
+
+        public dynamic PostEntry(string subUrl, dynamic json, bool throwErrors = false, string contentType = "application/json; charset=utf-8")
+        {
+            return this.SendRequest(subUrl, json, "POST", throwErrors: throwErrors, contentType: contentType);
+        }
+
+        public dynamic DeleteEntry(string subUrl, bool throwErrors = false)
+        {
+            return this.SendRequest(subUrl, null, "DELETE", 30000, throwErrors, "application/json; charset=utf-8");
+        }
+
+        public dynamic GetEntry(string subUrl, bool throwErrors)
+        {
+            return this.SendRequest(subUrl, null, "GET", 30000, throwErrors, "application/json; charset=utf-8");
+        }
+
+        public dynamic SendRequest(string subUrl, dynamic json = null, string operation = "GET", int timeout = 30000, bool throwErrors = false, string contentType = "application/json; charset=utf-8")
+        {
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+            operation = operation.ToUpper();
+            string str = "";
+            string str2 = this.rootUrl + subUrl;
+            try
+            {
+                this.request = WebRequest.Create(str2 as string) as HttpWebRequest;
+                if (this.user.Trim().Length > 0 || this.key.Trim().Length > 0)
+                {
+                    string str3 = "Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes(this.user + ":" + this.key));
+                    Console.WriteLine("User: " + this.user + " url: " + str2);
+                    this.request.Credentials = new NetworkCredential(this.user as string, this.key as string);
+                    this.request.Headers.Add("Authorization", str3);
+                }
+                this.request.KeepAlive = true;
+                this.request.Method = operation as string;
+                this.request.Timeout = timeout;
+                this.request.ContentType = contentType as string;
+                this.request.ProtocolVersion = HttpVersion.Version11;
+                this.request.UserAgent = "runscope/0.1";
+                if (json != null)
+                {
+                    json = json.ToString();
+                    byte[] bytes = Encoding.UTF8.GetBytes(json as string);
+                    this.request.ContentLength = bytes.Length;
+                    Stream requestStream = this.request.GetRequestStream();
+                    requestStream.Write(bytes, 0, bytes.Length);
+                }
+                StreamReader reader2 = new StreamReader(this.request.GetResponse().GetResponseStream());
+                json = reader2.ReadToEnd();
+                return json;
+            }
+            catch (WebException exception)
+            {
+                if (throwErrors)
+                {
+                    throw exception;
+                }
+                str = "WebException in sendRequest " + operation + ": (" + str2 + "): " + exception.Message + "\nStack Trace:\n" + exception.StackTrace;
+            }
+            catch (JsonReaderException exception2)
+            {
+                if (throwErrors)
+                {
+                    throw exception2;
+                }
+                str = string.Format("JSON Reader Error in SendRequest {0}: ({1}): {2}\nLine:{3} Position:{4} Data:{5}\nStack Trace:\n{6}", new object[] { operation, subUrl, exception2.Message, exception2.LineNumber, exception2.LinePosition, exception2.Data, exception2.StackTrace });
+            }
+            catch (Exception exception3)
+            {
+                if (throwErrors)
+                {
+                    throw exception3;
+                }
+                str = "Exception in sendRequest " + operation + " : (" + subUrl + "): " + exception3.Message + "\n" + exception3.StackTrace;
+            }
+            return str;
+        }
+    }
+}
