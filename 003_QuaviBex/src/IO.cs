@@ -6,7 +6,7 @@ using System.Linq;
 using System.Threading;
 
 namespace QuaviBex {
-    public class IO {
+    public static partial class IO {
         public static Func<string, string> Log;
 
 
@@ -385,6 +385,7 @@ namespace QuaviBex {
         }
 
         public static string NormalizeDirSeparators(string file, char dividerChar) {
+            dividerChar = ResolveSeparator(file, dividerChar);
             file = file.Trim();
             file = file.Replace('/', dividerChar);
             file = file.Replace('\\', dividerChar);
@@ -407,6 +408,7 @@ namespace QuaviBex {
         }
 
         public static string NormalizeDir(string dir, char dividerChar) {
+            dividerChar = ResolveSeparator(dir, dividerChar);
             dir = NormalizeDirSeparators(dir, dividerChar);
             if (dir.Length > 0)
                 if (!dir.EndsWith(dividerChar.ToString()))

@@ -9,6 +9,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json;
 using QuaviBex;
+using RenderBoss;
 using RestSharp;
 using System.IO.Compression;
 
@@ -176,7 +177,8 @@ namespace Render_Boss_Installer
             if (!updateFolder.Exists)
                 return null;
             
-            if (ignoreVersions || Versioning.CompareVersions(thisPack.Info.Version, "") == 1)
+            var installedVersion = new AppInfo(IO.GetFileInUserFolder("Render Boss\\bin\\")).Version;
+            if (ignoreVersions || Versioning.CompareVersions(thisPack.Info.Version, installedVersion) == 1)
             {
                 var dir = updateFolder.FullName;
 
@@ -216,7 +218,7 @@ namespace Render_Boss_Installer
                 return process;
             }
             
-            log?.Invoke("Version in Update folder is not newer than the installed one. (Installed:  In Folder:" + thisPack.Info.Version+")");
+            log?.Invoke("Version in Update folder is not newer than the installed one. (Installed: " + installedVersion + "  In Folder:" + thisPack.Info.Version+")");
             
             // Clean installer files here
             IO.DeleteAllFilesAndDirs(updateFolder.FullName);
@@ -326,6 +328,7 @@ namespace Render_Boss_Installer
 
                  }
                  Info.location = IO.NormalizeDir(downloadPath.Parent.FullName);
+                 AppFile.ChangeFolder(Info.files, downloadPath.FullName);
             } // End of Downloading Files
 
 
@@ -554,7 +557,7 @@ namespace Render_Boss_Installer
             for (int i = 0; i < Info.files.Length; i++)
             {
                 AppFile thisFile = Info.files[i];
-                FileInfo fileInfo = new FileInfo(getFileInAppFolder("bin\\" + thisFile));
+                FileInfo fileInfo = new FileInfo(getFileInAppFolder("bin\\" + thisFile.Name));
                 if (!IsInsideFolder(getFileInAppFolder("bin\\"), fileInfo.FullName))
                 {
                     continue;
@@ -605,7 +608,7 @@ namespace Render_Boss_Installer
         {
             if (url == null)
             {
-                url = @"http://downloads.example/software/downloads/renderboss/bin/app.info";
+                url = WebTools.WebAddress(@"http://downloads.example/software/downloads/renderboss/bin/app.info");
             }
 
             try
@@ -657,7 +660,7 @@ namespace Render_Boss_Installer
 
             webPack =
                 new InstallationPackage(
-                    "http://downloads.example/software/downloads/renderboss/bin/app.info", Log);
+                    WebTools.WebAddress("http://downloads.example/software/downloads/renderboss/bin/app.info"), Log);
 
             newestPack = LatestPackage(new[] { installedPack, localPack, webPack });
             Console.WriteLine("Newest Location: " + newestPack.Info.location);
@@ -771,7 +774,7 @@ namespace Render_Boss_Installer
         internal UpdateResult checkLatestVersionAzure(string releaseTrack = null)
         {
             var azureFunctionURL =
-                "https://updatehandler.example/api/UpdateChecker?code=YOUR_FUNCTION_KEY";
+                WebTools.WebAddress("https://updatehandler.example/api/UpdateChecker?code=YOUR_FUNCTION_KEY");
 
             if (releaseTrack == null)
             {
@@ -885,7 +888,7 @@ namespace Render_Boss_Installer
 
         private void checkInstallation()
         {
-            var p = IO.GetFileInUserFolder("Render Boss\\bin\\app.info");
+            var p = IO.GetFileInUserFolder("Render Boss\\bin\\");
             installedPack =
                 new InstallationPackage(p, Log);
 

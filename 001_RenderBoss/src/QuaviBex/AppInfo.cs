@@ -158,7 +158,7 @@ namespace QuaviBex
         {
             if (url == null)
             {
-                url = "https://update-handler.example/api/UpdateChecker?code=YOUR_UPDATE_FUNCTION_KEY";
+                url = WebTools.WebAddress("https://update-handler.example/api/UpdateChecker?code=YOUR_UPDATE_FUNCTION_KEY");
                 if (!Tools.IsOSWindows())
                     url += "&mac=true";
             }
@@ -171,7 +171,7 @@ namespace QuaviBex
             }
             catch (Exception e)
             {
-                RenderBoss.Logger.LogError(e, "Checking for latest version in server", true, false);
+                Logger.LogError(e, "Checking for latest version in server", true, false);
             }
         }
 
@@ -179,7 +179,7 @@ namespace QuaviBex
         public void LoadFromWeb(string url)
         {
             if (url == null)
-                url = "http://downloads.example/software/downloads/renderboss/bin/app.info";
+                url = WebTools.WebAddress("http://downloads.example/software/downloads/renderboss/bin/app.info");
 
             if (!url.ToLower().EndsWith("app.info"))
                 url = QuaviBex.IO.NormalizeDir(url, '/') + "app.info";
@@ -195,6 +195,11 @@ namespace QuaviBex
                     i--;
                 }
             LoadFromLines(resultLines.ToArray());
+
+            // A web package also needs its file list and a folder to download into
+            if (Version == null) return;
+            files = AppFile.ConvertArrayFromString(WebTools.Get(location + "app.files").Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries), location);
+            InstallationDir = QuaviBex.IO.GetFilepathInAppFolder(Name + "\\");
         }
 
 

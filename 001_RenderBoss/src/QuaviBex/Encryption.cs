@@ -74,7 +74,7 @@ namespace QuaviBex
             catch (Exception e)
             {
                 if (logErrors)
-                    RenderBoss.Logger.Add(e, "DecodeBase64 " + e.GetType().Name + ": " + e.Message, logErrors, false);
+                    Logger.Add(e, "DecodeBase64 " + e.GetType().Name + ": " + e.Message, logErrors, false);
                 return null;
             }
         }
@@ -130,7 +130,7 @@ namespace QuaviBex
                 IDateTimeProvider provider = new UtcDateTimeProvider();
                 IJwtValidator validator = new JwtValidator(serializer, provider);
                 IBase64UrlEncoder urlEncoder = new JwtBase64UrlEncoder();
-                IJwtDecoder decoder = new JwtDecoder(serializer, validator, urlEncoder);
+                IJwtDecoder decoder = new JwtDecoder(serializer, validator, urlEncoder, new JWT.Algorithms.HMACSHAAlgorithmFactory());
 
                 var json = decoder.Decode(token, secret, verify: true);
                 string payloadJson = JsonConvert.DeserializeObject<dynamic>(json).payload;

@@ -39,7 +39,7 @@ namespace QuaviBex
             switch (encodingType)
             {
                 case (int) EncodingType.Default:
-                    bytes = Encoding.Default.GetBytes(text);
+                    bytes = Encoding.GetEncoding(28591).GetBytes(text); // Latin-1: every cipher byte survives the string (Encoding.Default is UTF-8 under Mono)
                     break;
                 case (int) EncodingType.ASCII:
                     bytes = Encoding.ASCII.GetBytes(text);
@@ -60,7 +60,7 @@ namespace QuaviBex
             switch (encodingType)
             {
                 case (int) EncodingType.Default:
-                    return Encoding.Default.GetString(memoryStream.ToArray());
+                    return Encoding.GetEncoding(28591).GetString(memoryStream.ToArray());
 
                 case (int) EncodingType.ASCII:
                     return Encoding.ASCII.GetString(memoryStream.ToArray());

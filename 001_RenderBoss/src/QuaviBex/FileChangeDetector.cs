@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
-using static RenderBoss.Constants;
 
 namespace QuaviBex
 {

@@ -112,7 +112,7 @@ namespace QuaviBex
                 mac += bytes[i].ToString("X2");
                 if (i != bytes.Length - 1)
                 {
-                    Console.Write("-");
+                    mac += "-";
                 }
             }
             return mac;

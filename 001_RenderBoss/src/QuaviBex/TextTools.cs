@@ -14,7 +14,7 @@ namespace QuaviBex
         /// <summary>
         /// Removes all non-alphanumeric characters, leaving nothing in their place
         /// </summary>
-        public static string RemoveNonAlphanumericAndSymbols(string original)
+        public static string RemoveNonAlphanumericAndSymbols(this string original)
         {
             return ReplaceNonAlphanumericAndSymbols(original);
         }
@@ -22,7 +22,7 @@ namespace QuaviBex
         /// <summary>
         /// Replaces all non-alphanumeric characters with the given replacement, or removes them all if left empty
         /// </summary>
-        public static string ReplaceNonAlphanumericAndSymbols(string original, string toReplaceWith = "", bool removeSpaces = false)
+        public static string ReplaceNonAlphanumericAndSymbols(this string original, string toReplaceWith = "", bool removeSpaces = false)
         {
             string regex = @"[^ -zA-Z0-9]"; //default supports all symbols, and also keeps spaces.
             if (removeSpaces) regex = @"[^a-zA-Z0-9]"; //we remove all symbols and spaces.
@@ -136,7 +136,7 @@ namespace QuaviBex
         /// <summary>
         /// Makes the first letter of the string capitalized, use after ToLower() to make sure nothing is messed up!
         /// </summary>
-        public static string Capitalize(string str)
+        public static string Capitalize(this string str)
         {
             return Capitalize(str, false);
         }
@@ -144,7 +144,7 @@ namespace QuaviBex
         /// Makes the first letter of the string capitalized
         /// Use after ToLower(), unless you set lowerCaseOthers to behave how you want
         /// </summary>
-        public static string Capitalize(string txt, bool lowerCaseOthers)
+        public static string Capitalize(this string txt, bool lowerCaseOthers)
         {
             if (txt == null) return null;
 

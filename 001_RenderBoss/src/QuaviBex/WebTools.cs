@@ -15,6 +15,21 @@ namespace QuaviBex
 {
     public class WebTools
     {
+        // The running program's info and exit flag (RenderBoss.Info, RenderBoss.Exiting), which the program sets
+        public static AppInfo Info;
+        public static bool Exiting;
+
+        /// <summary>
+        /// The one setting for every web address the program calls: the environment variable RENDERBOSS_WEB_SERVER
+        /// (e.g. http://127.0.0.1:7071) takes the place of the scheme, host and port of the address; unset, the address stays.
+        /// </summary>
+        public static string WebAddress(string url)
+        {
+            var server = Environment.GetEnvironmentVariable("RENDERBOSS_WEB_SERVER");
+            if (string.IsNullOrEmpty(server) || url == null) return url;
+            var uri = new Uri(url);
+            return server.TrimEnd('/') + uri.PathAndQuery;
+        }
         public static string GetUrlFriendlyEmail(string email)
         {
             var text = email.ToUpper();
@@ -50,24 +65,24 @@ namespace QuaviBex
                     {
                         title = Title,
                         info = Info,
-                        version = RenderBoss.RenderBoss.Info.Version
+                        version = WebTools.Info?.Version
                     };
 
                     var json = JsonConvert.SerializeObject(obj);
 
-                    RenderBoss.Logger.Add("Error " + Title);
+                    Logger.Add("Error " + Title);
 
                     var result = WebTools.Post("https://support-api.example/api/AutoReportedIssue?code=FUNCTION_KEY", json, throws: true);
 
                     // log the failure
                     if (result.StartsWith(":::"))
                     {
-                        RenderBoss.Logger.Add("Error: " + result);
+                        Logger.Add("Error: " + result);
                     }
                 }
                 catch (Exception ex)
                 {
-                    RenderBoss.Logger.Add("Logging Issue");
+                    Logger.Add("Logging Issue");
                 }
             });
             thread.Start();
@@ -135,12 +150,12 @@ namespace QuaviBex
 
                 var start = DateTime.Now;
 
-                if (RenderBoss.RenderBoss.Exiting)
+                if (Exiting)
                     return 0;
 
                 await request.GetResponseAsync();
 
-                if (RenderBoss.RenderBoss.Exiting)
+                if (Exiting)
                     return 0;
 
                 var seconds = (DateTime.Now - start).TotalMilliseconds;
@@ -271,7 +286,7 @@ namespace QuaviBex
             }
             catch (WebException ex)
             {
-                RenderBoss.Logger.LogError(ex, "GET", true, false);
+                Logger.LogError(ex, "GET", true, false);
 
                 return ":::" + ex.Message;
             }
@@ -308,7 +323,7 @@ namespace QuaviBex
                 if (throws)
                     throw ex;
 
-                RenderBoss.Logger.LogError(ex, "POST", true, false);
+                Logger.LogError(ex, "POST", true, false);
 
                 return ":::" + ex.Message;
             }

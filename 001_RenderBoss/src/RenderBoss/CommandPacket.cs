@@ -98,7 +98,7 @@ namespace RenderBoss
                 remoteTargets = new RemoteMachine[targetMachines.Length];
                 for (int i = 0; i < targetMachines.Length; i++)
                 {
-                    remoteTargets[i] = new RemoteMachine(targetMachines[i]);
+                    remoteTargets[i] = new RemoteMachine(targetMachines[i].Name, targetMachines[i].UUID);
                 }
             }
 

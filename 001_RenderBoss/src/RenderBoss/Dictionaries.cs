@@ -30,11 +30,6 @@ namespace RenderBoss
     {
         Auto, TcpClient, TcpServer, Web, IO, None
     };
-    internal struct Url
-    {
-        public String name;
-        public String url;
-    }
 
 
 
@@ -148,6 +143,14 @@ namespace RenderBoss
     {
         public List<UpdatedListViewItem> items;
         public string checksum;
+    }
+
+    /// <summary>
+    /// A single key/value pair, serialised as {"key": value}
+    /// </summary>
+    public class j<K, V> : Dictionary<K, V>
+    {
+        public j(K key, V value) { Add(key, value); }
     }
 
     public enum ResponseCode

@@ -19,7 +19,7 @@ namespace RenderBoss
 
         internal static BossCommClient CommServerClient = new BossCommClient("Web Communications Server");
 
-        internal static AppInfo Info = new AppInfo("Render Boss", "1.x.x.x", Environment.CurrentDirectory);
+        internal static AppInfo Info = WebTools.Info = new AppInfo("Render Boss", "1.x.x.x", Environment.CurrentDirectory);
         internal static AppInfo AppLatestVersion = null;
 
         internal static FolderDictionary FolderDictionary = new FolderDictionary();
@@ -40,7 +40,7 @@ namespace RenderBoss
         internal static string MachineInfoFile = IO.GetFilepathInAppFolder("machines.in");
         internal static string FileToExecuteAfterFX = IO.GetFilepathInAppFolder("AfterFX.cmd");
 
-        public static bool Exiting = false;
+        public static bool Exiting { get => WebTools.Exiting; set => WebTools.Exiting = value; }
 
         public static FileInfo FileAeLog = new FileInfo(IO.GetFilepathInAppFolder("ae.log"));
 
@@ -326,7 +326,8 @@ namespace RenderBoss
         /// Stops the AE render
         /// </summary>
         /// <param name="askConfirmation">show y/n message</param>
-        public void stopRender(bool askConfirmation, bool cancelQueue, bool aeSelfStop, bool affectAllMachines, [System.Runtime.CompilerServices.CallerMemberName] string caller = "", [System.Runtime.CompilerServices.CallerLineNumber] int callerLine = 0)
+        public void stopRender(bool askConfirmation = false, bool cancelQueue = false, bool aeSelfStop = false, bool affectAllMachines = false, [System.Runtime.CompilerServices.CallerMemberName] string caller = "", [System.Runtime.CompilerServices.CallerLineNumber] int callerLine = 0)
+
         {
             stopRender(askConfirmation, cancelQueue, aeSelfStop, affectAllMachines, true, caller, callerLine);
         }
@@ -353,11 +354,11 @@ namespace RenderBoss
                 if (affectAllMachines && currentJob != null)
                 {
                     string name = currentJob.getName();
-                    stop = RenderBossUI.MsgBox("'" + name.ToUpper() + "' will stop on all the machines where it's rendering.\n\nAre you sure you want to continue?", Info.Name, MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1, callerLine: 924, module: "stopRender") == DialogResult.Yes;
+                    stop = RenderBossUI.MsgBox("'" + name.ToUpper() + "' will stop on all the machines where it's rendering.\n\nAre you sure you want to continue?", Info.Name, MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1, callerLine: 924, caller: "stopRender") == DialogResult.Yes;
                 }
                 else
                 {
-                    stop = RenderBossUI.MsgBox("Are you sure you want to stop rendering?", Info.Name, MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1, callerLine: 930, module: "stopRender") == DialogResult.Yes;
+                    stop = RenderBossUI.MsgBox("Are you sure you want to stop rendering?", Info.Name, MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1, callerLine: 930, caller: "stopRender") == DialogResult.Yes;
                 }
             }
             else
@@ -866,7 +867,8 @@ namespace RenderBoss
                 item.populateOutputDictionary(false);
             }
 
-            renderJobQueue.refreshAllFileLocations(resetOutputAndCommandFiles: true);
+            renderJobQueue.refreshAllFileLocations(includeAll: true);
+
             FolderDictionary.save();
 
             return null;

@@ -1,9 +1,7 @@
 using Newtonsoft.Json;
 using System.Windows.Forms;
-using RaldeDor;
 using System.Security.Cryptography;
 using QuaviBex;
-using LordeRia;
 using System.IO.Compression;
 
 namespace RenderBoss
@@ -22,7 +20,7 @@ namespace RenderBoss
         public bool fromArchive = false;
     }
 
-    class UpdateResult
+    public class UpdateResult
     {
         public VersionData version;
         public bool allowed = false;

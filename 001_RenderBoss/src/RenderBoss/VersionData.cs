@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace RenderBoss
 {
-    class VersionData
+    public class VersionData
     {
         public string version;
         public string changelog;
@@ -31,5 +31,11 @@ namespace RenderBoss
                     return url.url;
             return null;
         }
+    }
+
+    public struct Url
+    {
+        public String name;
+        public String url;
     }
 }
