@@ -841,6 +841,17 @@ namespace RenderBoss
 
         public static string[] AEReadErrorFlags = new string[] { "(3  ::  6)", "(39  ::  0)", "(51  ::  19)", "is missing frame" };
 
+        /// <summary>
+        /// The quoted file of an After Effects read error line; Item2 is true when it is a bare file name (relative to the temp frames folder). Null if none.
+        /// </summary>
+        public static Tuple<string, bool> ExtractFilepathFromReadError(string line)
+        {
+            Match m = Regex.Match(line ?? "", "[\"“']([^\"”']+)[\"”']");
+            if (!m.Success) return null;
+            string path = m.Groups[1].Value.Trim();
+            return new Tuple<string, bool>(path, path.IndexOfAny(new[] { '/', '\\' }) == -1);
+        }
+
         public static string[] GetAEEffectsList(string version)
         {
             string filename = "effects_" + version + ".aefx";

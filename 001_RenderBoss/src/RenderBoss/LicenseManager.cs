@@ -202,9 +202,9 @@ namespace RenderBoss {
             processingOnlineAction = true;
             Log($"Validating Online: {action} | {caller}():{callerLine}{(useLocalHost ? " | (Local)" : "")}");
             List<RenderMachine> machines = boss.machineList.getActiveMachinesOnly(true, false);
-            string url = "https://licensing.example/api/LicenseAction?code=YOUR_FUNCTION_KEY";
+            string url = WebTools.WebAddress("https://licensing.example/api/LicenseAction?code=YOUR_FUNCTION_KEY");
 
-            if (useLocalHost) url = "http://localhost:7071/api/LicenseAction";
+            if (useLocalHost) url = WebTools.WebAddress("http://localhost:7071/api/LicenseAction");
 
             LicenseServer.ConnectionResult rvalue = null; 
             LicenseServer.ConnectionInput input = new LicenseServer.ConnectionInput();
@@ -366,10 +366,11 @@ namespace RenderBoss {
 
         }
 
-        internal ValidationResult revalidateAll(License userInput = null, Func<License, string, string> onValidation = null, bool onlineValidation = true) {
+        internal ValidationResult revalidateAll(License userInput = null, Func<License, string, string> onValidation = null, bool onlineValidation = true, bool requestNewDemoLicenseOnNoLicensesFound = false) {
             if (isValidating) return null;
 
             isValidating = true;
+            try {
 
             bool userinputhasvalidkey = false;
             if (userInput != null) if (userInput.validateKey(onValidation)) {
@@ -396,7 +397,7 @@ namespace RenderBoss {
             }
             if (hasMachines) updatedCombinedLicense();
             if (savedLicense != null) saveSharedLicense(true);
-            if (unifiedLicense == null) {
+            if (unifiedLicense == null || (savedLicense != null && !savedLicenseHasValidKey)) {
                 isValidating = false;
                 return new ValidationResult() {
                     validLicense = false,
@@ -437,7 +438,7 @@ namespace RenderBoss {
             onValidation?.Invoke(unifiedLicense, getUIText());
             isValidating = false;
             return results;
-
+            } finally { isValidating = false; }
         }
 
         public string getUIText() {

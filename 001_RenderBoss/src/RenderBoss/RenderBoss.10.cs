@@ -250,8 +250,8 @@ namespace RenderBoss
                 friendlyEta += " (" + outputStr + ")";
             }
 
-            string prettyStatusEta = RemoveNonAlphanumericAndSymbols(str);
-            string friendlyStatusEta = RemoveNonAlphanumericAndSymbols(friendlyEta);
+            string prettyStatusEta = TextTools.RemoveNonAlphanumericAndSymbols(str);
+            string friendlyStatusEta = TextTools.RemoveNonAlphanumericAndSymbols(friendlyEta);
 
             string estRemaining = DateTimeTools.SecondsToHumanReadable(secondsInQueue);
 
@@ -503,7 +503,7 @@ namespace RenderBoss
             }
             else if (newLine.Contains("Missing Footage:"))
             {
-                currentJob.missingFootage = RemoveNonAlphanumericAndSymbols(newLine).Replace("PROGRESS:", "")
+                currentJob.missingFootage = TextTools.RemoveNonAlphanumericAndSymbols(newLine).Replace("PROGRESS:", "")
                     .Replace("After Effects warning:", "").Trim();
                 printToFailedArea = true;
                 stopRender = currentJob.bossInfoLocal.stopOnMissingFootage;
@@ -522,7 +522,7 @@ namespace RenderBoss
                     printToFailedArea = true;
             }
 
-            string cleanedLine = RemoveNonAlphanumericAndSymbols(newLine).Replace("PROGRESS:", "")
+            string cleanedLine = TextTools.RemoveNonAlphanumericAndSymbols(newLine).Replace("PROGRESS:", "")
                 .Replace("After Effects warning:", "After Effects:").Trim();
             Logger.Add(cleanedLine, Logger.print_renderErrors);
 

@@ -138,9 +138,9 @@ namespace RenderBoss
                     if ((threadManager.getMainRenderThread() == null) && (currentJob != null))
                         setUIStatusLabel("Stopping...");
                     PrintToAEConsole("------ Stop requested by " + source + " ------");
-                    // This passes softstop: true, whereas 'stop render now' calls stopRender with
+                    // This passes aeSelfStop: true, whereas 'stop render now' calls stopRender with
                     // its default arguments.
-                    stopRender(softstop: true, source:"executeAction");
+                    stopRender(aeSelfStop: true, caller:"executeAction");
                 }
                 else
                 {
@@ -195,9 +195,9 @@ namespace RenderBoss
                                 currentJob.remoteStopRequestedBy = source;
                             }
                         }
-                        // andRemainingRendersInJob stops the rest of the job's renders as well,
+                        // cancelQueue stops the rest of the job's renders as well,
                         // not just the current one.
-                        stopRender(andRemainingRendersInJob: true);
+                        stopRender(cancelQueue: true);
                     }
                     else if (action == "stop queue")
                     {
@@ -211,8 +211,8 @@ namespace RenderBoss
                                 currentJob.remoteStopRequestedBy = source;
                             }
                         }
-                        // Same as 'stop queue now', but with softstop set.
-                        stopRender(andRemainingRendersInJob:true,softstop:true);
+                        // Same as 'stop queue now', but with aeSelfStop set.
+                        stopRender(cancelQueue:true,aeSelfStop:true);
                     }
                     else if (action.StartsWith("renegotiate video renders"))
                     {
@@ -242,8 +242,9 @@ namespace RenderBoss
                             }
                         }).Start();
                     }
-                    else if (action == "turn on") toggleAutoStart(true, source: "Remote Action from " + source);
-                    else if (action == "turn off") toggleAutoStart(false, source: "Remote Action from " + source);
+                    else if (action == "turn on") toggleAutoStart(true, reason: "Remote Action from " + source);
+                    else if (action == "turn off") toggleAutoStart(false, reason: "Remote Action from " + source);
+
                     else if (action == "toggle") toggleAutoStart("Toggled via Remote Action from " + source);
 
                     else if (action == "update file queue")
@@ -295,8 +296,9 @@ namespace RenderBoss
                         // watchWorkFolder on checks for updates without installing the script.
                         if (settings.acceptUpdates)
                         {
-                            if ((action == "update app now") || !settings.watchWorkFolder) checkUpdates(showErrors: false, userPressedButton: true, forceProjectUpdate: false, installScriptUpdate: true);
-                            else checkUpdates(showErrors: false, userPressedButton: true, forceProjectUpdate: false, installScriptUpdate: false);
+                            if ((action == "update app now") || !settings.watchWorkFolder) checkUpdates(requestedByUser: false, forceCheck: true, customVersion: false, restart: true);
+                            else checkUpdates(requestedByUser: false, forceCheck: true, customVersion: false, restart: false);
+
                         }
                     }
                     else if (action == "copy log") copyLogToWorkFolder();
@@ -504,14 +506,16 @@ namespace RenderBoss
                         Log(string.Format("{0} was stopped (Forced: {1} Source: {2})", jobName,forced,source));
                         PrintToAEConsole("----------- " + (forced ? "Force-" : "") + "Stop Requested by " + source + " -----------");
                         // Only the current render is stopped. forced chooses a hard stop by
-                        // passing softstop as false.
-                        stopRender(andNextRendersInJob: false, andRemainingRendersInJob: false, softstop: !forced);
+                        // passing aeSelfStop as false.
+                        stopRender(cancelQueue: false, aeSelfStop: !forced);
+
                     }
                 if (!stopFound)
                 {//We are not rendering that job, so let's just add it to skip whenever it is received
                     // When another job, or no job, is rendering, the name is added to the skip
                     // list so that job is skipped when it is received.
-                    setSkipRenders(new string[] { jobName });
+                    setSkipRenders(new string[] { jobName }, false);
+
                     Log(jobName + " was set to skip (Source:" + source + ")");
                     stopFound = true;
                 }

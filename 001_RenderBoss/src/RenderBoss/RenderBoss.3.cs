@@ -10,7 +10,6 @@ using JWT;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using RenderBoss;
-using RenderBossCommon;
 using System.Threading;
 using System.Media;
 using JWT.Algorithms;
@@ -126,7 +125,8 @@ namespace RenderBoss
                             return;
                         }
 
-                exit("Exiting due to unhandled error.");
+                exit("Exiting due to unhandled error.", false);
+
 
                 if ( EE != null && !criticalErrorShown) throw EE;
 
@@ -268,7 +268,7 @@ namespace RenderBoss
             };
            
 
-            var vResult = license.revalidateAll(refreshUi: refreshLicenseUI);
+            var vResult = license.revalidateAll(onValidation: refreshLicenseUI);
 
             bool turnOff = vResult == null;
             if (vResult != null) turnOff = !vResult.canRender || !vResult.validLicense;
@@ -367,7 +367,8 @@ namespace RenderBoss
                 try
                 {
                     AppLatestVersion = new AppInfo();
-                    AppLatestVersion.LoadFromWeb();
+                    AppLatestVersion.LoadFromWeb(null);
+
                     
                 } 
                 catch (Exception ) { }
@@ -449,7 +450,7 @@ namespace RenderBoss
                 clearLicense(null, false);
 
             
-            ValidationResult vr = license.revalidateAll(refreshUi:refreshUI);
+            ValidationResult vr = license.revalidateAll(onValidation:refreshUI);
 
             new System.Threading.Thread(() =>
             {
@@ -466,7 +467,7 @@ namespace RenderBoss
 
             Log($"Validating License entered by user ({name}, {email})");
             
-            ValidationResult vr = license.revalidateAll(candidateLicense, refreshUi:refreshUI);
+            ValidationResult vr = license.revalidateAll(candidateLicense, onValidation:refreshUI);
 
             new System.Threading.Thread(() =>
             {
@@ -584,7 +585,8 @@ namespace RenderBoss
                 return false;
             }
 
-            currentJob.isOnlyMachineRendering = isRenderingInOtherMachines();
+            currentJob.isOnlyMachineRendering = isRenderingInOtherMachines(true);
+
             
             if (!precheck_isThisMachineNeeded())
             {
@@ -666,7 +668,8 @@ namespace RenderBoss
             UI.ClearAEConsole();
             UI.allowAutomaticThreadChanges((settings.threadManagementPolicy > 0));
             UI.showAutoThreadChangesCheck((settings.threadManagementPolicy > 0));
-            UI.allowAutomaticThreadChanges();
+            UI.allowAutomaticThreadChanges((settings.threadManagementPolicy > 0));
+
             UI.showThreadCrashNotice("");
             if(currentJob?.bossInfoLocal != null)
                 UI.showProgressBarDivider(currentJob.bossInfoLocal.multimachinifyOnRender && currentJob.FramesMM > 0);
@@ -855,7 +858,8 @@ namespace RenderBoss
                 
                 if (!currentJob.checkedMissingEffects)
                 {
-                    updateAEEffects(skipDownload: true);
+                    updateAEEffects(announceResult: false);
+
                     return true;
                 }
             }

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
 using static QuaviBex.IO;
-using static QuaviBex.StackTraceUtility;
 using System.Linq;
 using System.IO;
 using System.Windows.Forms;

@@ -1,6 +1,4 @@
 using Newtonsoft.Json;
-using RenderBoss.Comm;
-using RenderBoss.Licensing;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -13,8 +11,8 @@ using System.Threading;
 using System.Windows.Forms;
 
 using QuaviBex;
+using Render_Boss_Installer;
 using Newtonsoft.Json.Linq;
-using RenderBoss.UserInterface;
 using System.Reflection;
 using System.Management;
 using System.Security.Principal;
@@ -371,7 +369,8 @@ namespace RenderBoss
         public void stopShutdown()
         {
 
-            QuaviBex.Os.StopShutdown();
+            Os.StopShutdown();
+
 
             this.autoSetMachineStatus(false, false, false);
         }
@@ -562,9 +561,9 @@ namespace RenderBoss
 
                         Log("Validating Folder...");
                         UI.setStatusLabel("Validating update files (" + r.version + ")...");
-                        var package = new InstallationPackage(dir.FullName, Log);
+                        var package = new InstallationPackage(dir.FullName, s => Log(s));
 
-                        UpdateProcess = package.GetUpdateProcessIfReady();
+                        UpdateProcess = package.GetUpdateProcessIfReady(false);
 
                         if (UpdateProcess != null)
                         {

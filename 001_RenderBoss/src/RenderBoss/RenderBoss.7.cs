@@ -16,10 +16,6 @@ using System.Linq;
 using ICSharpCode.SharpZipLib.Core;
 using ICSharpCode.SharpZipLib.Zip;
 using Microsoft.CSharp.RuntimeBinder;
-using RenderBoss.Forms.Settings;
-using RenderBossV2.BossResultObjs;
-using RenderBossV2.Collab_Classes;
-using RenderBossV2.Forms.New_Forms;
 using Cursor = System.Windows.Forms.Cursor;
 using Cursors = System.Windows.Forms.Cursors;
 using DialogResult = System.Windows.Forms.DialogResult;
@@ -102,7 +98,7 @@ namespace RenderBoss {
                     changeJobStatusInMachines(job, new[] {machine}, includeLocalNetwork, status, reason,
                         deleteTempFramesOnRestart);
                     Thread.Sleep(delay / 2);
-                    var actionStatus = sendActionToAllMachines("remove cleanup:" + job.getName());
+                    sendActionToAllMachines("remove cleanup:" + job.getName());
                     Thread.Sleep(delay / 2);
                 }
             }).Start();
@@ -117,7 +113,7 @@ namespace RenderBoss {
                 Thread.Sleep(delay);
                 changeJobStatusInMachines(job, machineNames, includeLocalNetwork, status, reason,
                     deleteTempFramesOnRestart);
-                var actionStatus = sendActionToAllMachines("remove cleanup:" + job.getName());
+                sendActionToAllMachines("remove cleanup:" + job.getName());
             }).Start();
         }
 
@@ -171,7 +167,7 @@ namespace RenderBoss {
                 foreach (RenderJob job in renderList) {
                     changeJobStatusInMachines(job, targets, false, status, reason, deleteTempFramesOnRestart);
                     Thread.Sleep(300);
-                    var actionStatus = sendActionToAllMachines("remove cleanup:" + job.getName());
+                    sendActionToAllMachines("remove cleanup:" + job.getName());
                 }
             });
             sendStatusToOtherMachines.Start();
@@ -213,7 +209,8 @@ namespace RenderBoss {
 
                     checkpoint++;
 
-                    bool minuteInterval = masterLoopCycles % secondsInMinuteInterval == 0;
+                    bool minuteInterval = masterLoopCycles % (1000 / MasterLoopPeriod) == 0; // once per second
+
 
                     if (minuteInterval) {
                         if (thisMachineIsRendering() && thisMachine.Status != RenderMachine.STATUS_RENDERING) {
@@ -231,7 +228,8 @@ namespace RenderBoss {
 
                     if (machineList.refreshMachineFiles) {
                         log.add("Refreshing MachineList from files", Logger.print_debug_masterLoop);
-                        updateMachineListFromFiles();
+                        updateMachineListFromFiles(true);
+
                         machineList.refreshMachineFiles = false;
                     }
 
@@ -698,7 +696,8 @@ namespace RenderBoss {
             trayMessage(msg, Info.Name, icon);
         }
 
-        public void trayMessage(string msg, string title, ToolTipIcon icon, int timeout = 15000) {
+        public void trayMessage(string msg, string title, ToolTipIcon icon = ToolTipIcon.Info, int timeout = 15000) {
+
             UI.trayMessage(msg, title, icon, timeout);
         }
 

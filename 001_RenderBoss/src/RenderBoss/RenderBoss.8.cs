@@ -5,13 +5,10 @@ using System.Diagnostics;
 using System.Diagnostics.PerformanceData;
 using System.IO;
 using System.Linq;
-using System.Management.Automation;
 using System.Runtime.Remoting.Lifetime;
 using System.Runtime.Remoting.Messaging;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
-using static QuaviBex.AEProcessUI;
-using static QuaviBex.FileSizeFluctuationMonitor;
 using Form = System.Windows.Forms.Form;
 
 namespace RenderBoss

@@ -7,22 +7,17 @@ using System.Diagnostics;
 using System.Linq;
 using System.Security.Policy;
 using System.Xml.Serialization;
-using Common;
-using RenderBossCommon;
 using System.Data;
 using static RenderBoss.BossCommClient;
 using System.Data.SqlTypes;
 using System.IO.Compression;
 using System.Management;
-using JWT.Exceptions;
 using RenderBoss;
-using System.Management.Automation;
 using static RenderBoss.RenderBoss;
 using System.Windows.Forms.DataVisualization.Charting;
 using System.Windows.Forms.VisualStyles;
 using System.Runtime.InteropServices.ComTypes;
 using ICSharpCode.SharpZipLib.Zip;
-using static QuaviBex.ae.AE;
 
 namespace RenderBoss
 {
@@ -185,7 +180,7 @@ namespace RenderBoss
             BroadcastLists broadcastLists = groupByBroadcastList(targets);
             if (broadcastLists.together.Count > 0)
             {
-                CommandToSend c = createCommandToSend(broadcastLists.together, CommandType.Legacy, extraData: extraData);
+                CommandToSend c = createCommandToSend(broadcastLists.together, CommandType.Legacy, lines: extraData);
                 c.packet.body = action;
                 c.packet.type = CommandType.Action;
                 c.method = sendMethod;
@@ -193,7 +188,7 @@ namespace RenderBoss
             }
             foreach (RenderMachine machine in broadcastLists.individual)
             {
-                CommandToSend c = createCommandToSend(machine, CommandType.Legacy, extraData: extraData);
+                CommandToSend c = createCommandToSend(machine, CommandType.Legacy, lines: extraData);
                 c.packet.body = action;
                 c.packet.type = CommandType.Action;
                 c.method = sendMethod;
@@ -225,9 +220,10 @@ namespace RenderBoss
             bool includeReports = false, bool includeOptions = false, bool internalData = false, bool includeThreadOptions = false, bool includeUiSettings = false,
             bool includeCleanupSettings = false, string newWorkFolder = null)
         {
-            List<string> settingsList = settings.getSettingsList(newWorkFolder: newWorkFolder, includeLicense: includeLicense, includeWorkFolder: includeWorkFolder, 
-                includeReports: includeReports, includeReportsFolder: includeReports, includeOptions: includeOptions, internalData: internalData, includeThreadOptions: includeThreadOptions,
-                includeUiSettings: includeUiSettings, includeCleanupSettings: includeCleanupSettings, alwaysIncludeReportsOverride: true);
+            List<string> settingsList = settings.getSettingsList(newWf: newWorkFolder, includeLicense: includeLicense, includeWorkFolder: includeWorkFolder, 
+                includeReports: includeReports, includeFtpInfo: includeReports, includeOptions: includeOptions, privateSettings: internalData, includeThreadOptions: includeThreadOptions,
+                includeUiSettings: includeUiSettings, includeCleanupSettings: includeCleanupSettings, includeAutoReports: true);
+
             string settingsStr = Settings.Encode(settingsList);
 
             // settings will be sent via legacy for backwards compatibility
@@ -255,7 +251,7 @@ namespace RenderBoss
             {
                 if (rm == null) continue;
 
-                CommandToSend c = createCommandToSend(rm, CommandType.Legacy, extraData: extraData);
+                CommandToSend c = createCommandToSend(rm, CommandType.Legacy, lines: extraData);
                 c.packet.type = CommandType.Settings;
                 c.packet.body = settingsStr;
                 addCommandToQueueAndSend(c);
@@ -269,7 +265,7 @@ namespace RenderBoss
             foreach (RenderMachine rm in machines)
             {
                 if (rm == null) continue;
-                CommandToSend fullDictionary = createCommandToSend(rm, CommandType.FolderDictionaryMerge, s, extraData: null);
+                CommandToSend fullDictionary = createCommandToSend(rm, CommandType.FolderDictionaryMerge, s, lines: null);
                 if (replaceAll)
                     fullDictionary.packet.type = CommandType.FolderDictionaryReplace;
                 addCommandToQueueAndSend(fullDictionary);
@@ -415,7 +411,7 @@ namespace RenderBoss
             BroadcastLists broadcastLists = groupByBroadcastList(targets);
             if (broadcastLists.together.Count > 0)
             {
-                CommandToSend c = createCommandToSend(broadcastLists.together, CommandType.JobInfo, json, sendMethod: SendMethods.Web);
+                CommandToSend c = createCommandToSend(broadcastLists.together, CommandType.JobInfo, json, method: SendMethods.Web);
                 addCommandToQueueAndSend(c);
             }
             foreach (RenderMachine machine in broadcastLists.individual)

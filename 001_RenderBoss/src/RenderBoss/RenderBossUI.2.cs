@@ -228,6 +228,7 @@ namespace RenderBoss
 			//Its possible to get here BEFORE the form is finished starting; so pass; it will get updated on next loop
 
 			if (!IsHandleCreated) return;
+			if (performanceChart.Series.Count == 0) return; // no series (Mono's chart can't add them)
 
 			Invoke(new MethodInvoker(delegate {
 
@@ -476,7 +477,8 @@ namespace RenderBoss
 			showBottomPanel(!control_Bottom.Visible);
 		}
 
-		internal void sendToTray(string msg)
+		internal void sendToTray(string msg = null)
+
 		{
 			Visible = false;
 			if (msg != null)

@@ -1,11 +1,7 @@
-using OBLENIA_IPC_Wrapper;
 using QuaviBex;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using QuickType;
-using RenderBoss.Forms;
-using RenderBoss.Utils;
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -17,35 +13,13 @@ using System.Security.Policy;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using static BootStrapper;
+using static RenderBoss.RenderBoss;
 
 namespace RenderBoss
+
 {
     public partial class RenderBossUI : Form
     {
-        private static SendSettingsForm sendSettingsForm;
-        private readonly RenderBoss boss;
-        private dynamic flashing;
-        internal Logger log;
-
-        private CheckBox workFolderCheck;
-        private CheckBox autoScrollToBottomCheck;
-        private ListView machineListview;
-        private TextBox testText1;
-        private TextBox testText2;
-        private TextBox testText3;
-        private TextBox testText6;
-        private TextBox testText5;
-        private TextBox testText4;
-        private TextBox testText7;
-        private CheckBox includeThisPcCheck;
-        private TextBox testText10;
-        private TextBox testText9;
-        private TextBox testText8;
-        private CheckBox forceStopCheck;
-        private Button stopShutdownButton;
-        private readonly MenuItem trayActive;
-
         public void flash(dynamic obj, Color flashColor, int frames, int fps, int times, int waitTime)
         {
             if (!(bool)(flashing != null))
@@ -158,7 +132,7 @@ namespace RenderBoss
         private void tray_DoubleClick(object sender, EventArgs e)
         {
             MouseEventArgs mouse = e as MouseEventArgs;
-            if (mouse.Button == MouseButtons.Left)
+            if (mouse == null || mouse.Button == MouseButtons.Left) // Mono raises it with EventArgs.Empty
                 showMainWindow();
         }
 
@@ -440,7 +414,7 @@ namespace RenderBoss
             {
                 string machine = testText3.Text;
                 var machineObj = boss.machineList.getMachineByName(machine);
-                RemoteMachine[] targets = { new RemoteMachine(machineObj) };
+                RemoteMachine[] targets = { new RemoteMachine(machineObj.Name, machineObj.UUID) };
                 var packet = new CommandPacket
                 {
                     body = testText10.Text,
@@ -462,7 +436,7 @@ namespace RenderBoss
             {
                 string machine = testText3.Text;
                 var machineObj = boss.machineList.getMachineByName(machine);
-                RemoteMachine[] targets = { new RemoteMachine(machineObj) };
+                RemoteMachine[] targets = { new RemoteMachine(machineObj.Name, machineObj.UUID) };
                 var packet = new CommandPacket
                 {
                     body = testText4.Text,

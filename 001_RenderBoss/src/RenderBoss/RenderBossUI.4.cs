@@ -10,9 +10,9 @@ using System.Linq.Expressions;
 using System.Threading;
 using System.Net.Sockets;
 using Newtonsoft.Json;
-using AE_Render_Engine;
 using QuaviBex;
-using Abuse_Detection;
+using static RenderBoss.RenderBoss;
+
 using System.Runtime.CompilerServices;
 using System.Diagnostics.Eventing.Reader;
 
@@ -228,9 +228,6 @@ namespace RenderBoss
             }
         }
 
-        string[] reportToOpenWithMenu;
-        string[] selectedRenders;
-
         private void fileQueueList_MouseUp(object sender, MouseEventArgs e)
         {
             // right-click event, bring up menu of options.
@@ -377,7 +374,7 @@ namespace RenderBoss
         }
 
         private void skipOnAllMachinesToolStripMenuItem_Click(object sender, EventArgs e)
-        { boss.setSkipRenders(selectedRenders); }
+        { boss.setSkipRenders(selectedRenders, true); }
 
         private void skipOnMachine_Click(object sender, EventArgs e)
         { boss.changeMultipleJobsStatusInMachine(selectedRenders, (sender as ToolStripMenuItem).Text, false, "Skipped"); }
@@ -386,10 +383,10 @@ namespace RenderBoss
         { boss.changeMultipleJobsStatusInMachine(selectedRenders, (sender as ToolStripMenuItem).Text, true, "Skipped"); }
 
         private void resumeJobOnAllMachinesMenuItem_Click(object sender, EventArgs e)
-        { boss.setRendersAsPending(selectedRenders); }
+        { boss.setRendersAsPending(selectedRenders, true); }
 
         private void resumeJobOnThisMachineMenuItem_Click(object sender, EventArgs e)
-        { boss.setRendersAsPending(selectedRenders,localMachines:false); }
+        { boss.setRendersAsPending(selectedRenders,allMachines:false); }
 
         private void resumeJobOnMachine_Click(object sender, EventArgs e)
         { boss.changeMultipleJobsStatusInMachine(selectedRenders, (sender as ToolStripMenuItem).Text, false, "Pending"); }
@@ -526,7 +523,7 @@ namespace RenderBoss
                 return;
             }
             foreach (RenderMachine machine in machines) forceMachineToLocalConnections(machine, forceLocal);
-            boss.sendActionToAllMachines("request machine info",returnReplyImmediately:true);// This way we update our machine info with each other client forced state
+            boss.sendActionToAllMachines("request machine info");// This way we update our machine info with each other client forced state
         }
 
         private void reconnectSelectedMachines()
@@ -595,8 +592,6 @@ namespace RenderBoss
             
         }
 
-        bool warnAboutForceStop = true;
-
         private void forceStopCheck_CheckedChanged(object sender, EventArgs e)
         {
             CheckBox checkButton = (CheckBox)sender;
@@ -627,7 +622,8 @@ namespace RenderBoss
         {
             // IF WE DON'T USE A SUBMENU
             if (restartRenderMenuItem.DropDownItems.Count == 0)
-                boss.setRendersAsPending(selectedRenders, localMachines: false);
+                boss.setRendersAsPending(selectedRenders, allMachines: false);
+
         }
         private void restartRenderMenuItem_Click(object sender, EventArgs e)
         {
@@ -710,7 +706,6 @@ namespace RenderBoss
             }
             catch (Exception) { }
         }
-        bool busyUpdatingMachineListView = false;
         private void SaveMachineSelection()
         {
             if (busyUpdatingMachineListView) return;

@@ -15,7 +15,6 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO.Ports;
 using System.Linq;
-using System.Management.Automation;
 using System.Runtime.Remoting;
 using System.Threading;
 using System.Windows.Forms;
@@ -198,9 +197,9 @@ namespace RenderBoss
 
         private void SetMultiMachineRendersToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            // A new assistant window is made only while no instance is held in
+            // A new assistant window is made only while no open instance is held in
             // multiMachineAssistantForm.
-            if (multiMachineAssistantForm == null)
+            if (multiMachineAssistantForm == null || multiMachineAssistantForm.IsDisposed)
             {
                 multiMachineAssistantForm = new MultiMachineAssistant(this);
                 multiMachineAssistantForm.Icon = this.Icon;
@@ -644,6 +643,7 @@ namespace RenderBoss
         /// </summary>
         internal void swapChart(int chartInd = -1)
         {
+            if (performanceChart.ChartAreas.Count == 0) return; // no chart areas (Mono's chart can't add them)
             this.Invoke(new MethodInvoker(() =>
             {
                 // An index out of range, including the default -1, keeps the current index. A

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using System.Drawing;
+using RenderBoss.Tables;
 
 namespace RenderBoss {
 	public partial class RenderBossUI : Form {

@@ -8,7 +8,6 @@ using JWT;
 using Newtonsoft.Json;
 using ICSharpCode.SharpZipLib.Zip;
 using System.IO.Compression;
-using System.Management.Automation;
 using DeviceId;
 using System.Web;
 using System.ComponentModel;
@@ -502,7 +501,8 @@ namespace RenderBoss {
 
             this.Size = new Size(1280, 800);
             swapChart(0);
-            reflowWindow(reflowChart: false);
+            reflowWindow(subpanels: false);
+
         }
 
         private void RenderBossForm_Shown(object sender, EventArgs e) {

@@ -1,8 +1,6 @@
-using RaldeDor;
 using QuaviBex;
 using System.Collections.Generic;
 using System.IO;
-using static LordeRia.CustomFormTools;
 
 namespace RenderBoss
 {

@@ -7,7 +7,6 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Management.Automation.Runspaces;
 using System.Threading;
 
 namespace RenderBoss
@@ -263,7 +262,8 @@ namespace RenderBoss
             return toReturn;
         }
 
-        internal Tables.TableForUI refreshWholeTableForUI(bool updateFromAllMachines)
+        internal Tables.TableForUI refreshWholeTableForUI(bool updateFromAllMachines = true)
+
         {
             setTableBusy(true);
 

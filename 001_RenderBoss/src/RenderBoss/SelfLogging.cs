@@ -1,4 +1,4 @@
-using RaldeDor;
+using QuaviBex;
 using System;
 
 namespace RenderBoss
@@ -29,7 +29,7 @@ namespace RenderBoss
                     return "Debug "+ GetType().Name;
                 return _logDebug;
             }
-            set => _logChannel = value;
+            set => _logDebug = value;
         }
         internal string Log(string txt, string channel = null)
         {

@@ -8,8 +8,10 @@
  */
 using System;
 using System.Windows.Forms;
+using static RenderBoss.RenderBoss;
 
 namespace RenderBoss
+
 {
     public partial class SendSettingsForm : Form
     {

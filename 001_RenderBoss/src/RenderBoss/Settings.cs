@@ -108,6 +108,7 @@ namespace RenderBoss {
         // Constructor
         public Settings(RenderBoss dad) {
             boss = dad;
+            log = dad?.log;
             setDefaults();
         }
 
@@ -339,6 +340,7 @@ namespace RenderBoss {
                     if (loaded != null) {
                         loaded.versionChanged = !RenderBoss.Info.Version.Equals(loaded.version);
                         loaded.log = log;
+                        loaded.boss = boss;
                         loaded.license_legacy = null;
                         refreshStartupRegistry();
                         allLoaded = true;
@@ -361,7 +363,38 @@ namespace RenderBoss {
         }
 
 
+        /// <summary>
+        /// Reads whether the app runs on startup (Run key or Startup shortcut) and, if it does,
+        /// rewrites the Run key with the current executable path.
+        /// </summary>
+        internal void refreshStartupRegistry() {
+            try {
+                bool onStartup = isAppOnStartup_Registry() || File.Exists(GetStartupFileName());
+                if (onStartup) SetAppOnRegistry(true); // also removes the Startup shortcut
+                runOnStartup = onStartup;
+
+            } catch (Exception e) {
+                log?.add(e, "Refreshing startup registry");
+            }
+        }
+
+        /// <summary>
+        /// All settings as saved, one "name: value" line each; FTP details and keys are hidden.
+        /// </summary>
+        internal List<string> PrintAll() {
+            List<string> lines = new List<string>();
+            foreach (var p in Newtonsoft.Json.Linq.JObject.FromObject(this).Properties()) {
+                string value = p.Value.ToString(Formatting.None);
+                if (p.Name.StartsWith("ftp") && p.Name != "ftpActive") value = " (hidden)";
+                else if (p.Name == "pushbulletToken") value = HideKey(value);
+                else if (p.Name == "license_legacy") value = HideKey(license_legacy?.key);
+                lines.Add(p.Name + ": " + value);
+            }
+            return lines;
+        }
+
         private static string GetStartupFileName() {
+
             return System.Environment.GetFolderPath(
             Environment.SpecialFolder.Startup) + @"\" + RenderBoss.Info.Name + ".lnk";
         }
@@ -491,10 +524,10 @@ namespace RenderBoss {
                 }
                 catch (Exception e) {
                     if (RenderBoss.Info.Version.Contains("BETA")) {
-                        log.add(e, "Splitting Settings Line " + sraw, showRb: false);
+                        log.add(e, "Splitting Settings Line " + sraw);
                     } else {
                         if (sraw.Length > 5)
-                        log.add(e, "Splitting Settings Line " + sraw.Substring(0, 5) + "...", showRb: false);
+                        log.add(e, "Splitting Settings Line " + sraw.Substring(0, 5) + "...");
                     }
                 }
 
@@ -572,9 +605,9 @@ namespace RenderBoss {
                         log.add(e, "Settings Line: " + sraw, true, true);
                     } else {
                         if (splits.Length > 0)
-                            log.add(e, "Loading Setting " + splits[0], showRb: false);
+                            log.add(e, "Loading Setting " + splits[0]);
                         else
-                            log.add(e, "Loading", showRb: false);
+                            log.add(e, "Loading");
                     }
                 }
             }

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Management;
 using System.Runtime.CompilerServices;
 using System.Threading;
-using CydeLix;
 
 namespace RenderBoss
 {

@@ -1,4 +1,3 @@
-using RaldeDor;
 using QuaviBex;
 using Newtonsoft.Json;
 using System;
@@ -8,7 +7,6 @@ using System.IO;
 using System.Threading;
 using System.Timers;
 using System.Windows.Forms;
-using static LordeRia.CustomFormTools;
 
 namespace RenderBoss
 {

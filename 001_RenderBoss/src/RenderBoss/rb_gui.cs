@@ -6,7 +6,6 @@ using System.Threading;
 using System.IO;
 using System.IO.Compression;
 using System.Management;
-using System.Management.Automation;
 using System.Net.NetworkInformation;
 using System.Security.Cryptography;
 using System.Security.Principal;
@@ -159,7 +158,8 @@ namespace RenderBoss
                     }
                     else if (!actionSentAlready)
                     {
-                        var folderPath = Settings.GetSetting("FOLDER");
+                        var folderPath = new Settings(new Logger()).load()?.workfolder;
+
                         if (folderPath != null)
                         {
                             var actionFolderPath = IO.NormalizeDir(IO.NormalizeDir(folderPath) + RenderBoss.SubfolderName_Actions);

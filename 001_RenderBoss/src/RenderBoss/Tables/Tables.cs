@@ -465,13 +465,9 @@ namespace RenderBoss.Tables
 
     }
 
-    public class UpdatedListViewItem
+    public class UpdatedListViewItem : ListViewItem
     {
-        public string Text = string.Empty;
-        public bool ValueChanged = false;
-
-        public Color BackColor = Color.White;
-        public Color ForeColor = Color.Black;
+        public string checksum;
     }
 
 
