@@ -306,6 +306,11 @@ namespace QuaviBex
             return null;
         }
 
+        public string add(string txt, bool alwaysLog)
+        {
+            return add(txt, logChannel, alwaysLog);
+        }
+
         public string add(string txt, object owner, bool alwaysLog = false)
         {
             return add(txt, owner is string channel ? channel : owner?.GetType().Name, alwaysLog);

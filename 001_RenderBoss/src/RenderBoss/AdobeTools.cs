@@ -846,7 +846,7 @@ namespace RenderBoss
         /// </summary>
         public static Tuple<string, bool> ExtractFilepathFromReadError(string line)
         {
-            Match m = Regex.Match(line ?? "", "[\"“']([^\"”']+)[\"”']");
+            Match m = Regex.Match(line ?? "", "[\"“]([^\"”]+)[\"”]");
             if (!m.Success) return null;
             string path = m.Groups[1].Value.Trim();
             return new Tuple<string, bool>(path, path.IndexOfAny(new[] { '/', '\\' }) == -1);
