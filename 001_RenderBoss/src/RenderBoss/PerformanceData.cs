@@ -100,11 +100,13 @@ namespace RenderBoss
 
         internal static string GetCPUNames() {
             var cpuNames = new List<string>();
-            var searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_Processor");
-            foreach (var o in searcher.Get()) {
-                var queryObj = (ManagementObject)o;
-                cpuNames.Add(queryObj["Name"].ToString());
-            }
+            try {
+                var searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_Processor");
+                foreach (var o in searcher.Get()) {
+                    var queryObj = (ManagementObject)o;
+                    cpuNames.Add(queryObj["Name"].ToString());
+                }
+            } catch (Exception) { } // no WMI (Mono): no names
             return string.Join(", ", cpuNames);
         }
 
