@@ -16,14 +16,14 @@ namespace Tests
         public readonly RenderBoss.RenderBoss boss;
         public readonly string workFolder;
 
-        public Boss(Action<Settings> configure = null)
+        public Boss(Action<Settings> configure = null, bool onTray = false)
         {
             workFolder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "wf" + Guid.NewGuid())).FullName;
             var settings = new Settings(new Logger()) { workfolder = workFolder };
             configure?.Invoke(settings);
             settings.save();
             RenderBoss.RenderBoss.Exiting = false;
-            boss = new RenderBoss.RenderBoss(false);
+            boss = new RenderBoss.RenderBoss(onTray);
         }
 
         /// <summary>Waits up to :seconds for :done, letting the window's messages run.</summary>

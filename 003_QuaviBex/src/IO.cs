@@ -306,7 +306,8 @@ namespace QuaviBex {
             bool locked = false;
             try {
                 stream = file.Open(FileMode.Open, access, share);
-                if (stream != null) stream.Close();
+                try { stream.Lock(0, 1); } // held by another process (Mono enforces FileShare only inside one process)
+                finally { stream.Close(); }
             } catch (IOException) {
                 locked = true;
             }

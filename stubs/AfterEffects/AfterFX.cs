@@ -10,7 +10,7 @@
 //   listed in vidAgn.in. With finalVideoProcessing > 0 they are queued for the Media Encoder stand-in ("=> sentToAme"),
 //   which is started from '<Adobe>/Adobe Media Encoder*/Adobe Media Encoder.exe' beside the After Effects folder.
 // - Appends one packet per frame to <AppFolder>/ae<thread>.out ('-' line, then key;value lines), with a pause between
-//   packets so the program's watcher reads each; reads maxTh.in before each frame (a thread above the target quits);
+//   packets so the program's watcher reads each; reads maxTh.in before each frame (a thread above the target quits; 0 stops them all);
 //   the last packet is log;Closing, and it waits for the watcher before exiting (thread 1 exits last).
 // - Requests in the job data: an item (composition) or output whose name contains "error" gets an "After Effects error:"
 //   line after its first frame and stops there; with "missing", its last frame is never written.
@@ -177,7 +177,7 @@ namespace AfterEffectsStandIn
         {
             for (long k = item.start; k <= item.end; k++)
             {
-                if (thread > 1 && thread > TargetThreads()) return true;
+                if (thread > TargetThreads()) return true; // a target of 0 (stop) closes thread 1 too
                 if (k == item.end && item.Has("missing")) continue;
                 string first = FramePath(item.sequences[0], k);
                 if (item.shared)

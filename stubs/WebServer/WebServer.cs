@@ -4,7 +4,8 @@
 // - The licence server always refuses: HTTP 200 with allowed:false and a reason.
 // - The download host serves app.info, app.files and the bin files of a package folder; the update checks answer
 //   with that package's version.
-// - Every other request is recorded as a file in the records folder, where a run can read it.
+// - Every other request (and any non-GET to /downloads/, e.g. clearing a support action served from there) is recorded
+//   as a file in the records folder, where a run can read it.
 // Usage: mono WebServer.exe <port> <packageFolder> <recordsFolder>
 using System;
 using System.IO;
@@ -65,7 +66,7 @@ namespace WebStandIn
                     reply = Text(JsonConvert.SerializeObject(new { allowed = false, reason = "This licence server refuses every licence.", timestamp = DateTime.UtcNow }));
                 else if (path.EndsWith("/UpdateChecker"))
                     reply = Text(UpdateCheck(context.Request.Url.Query, body));
-                else if (path.Contains("/downloads/"))
+                else if (path.Contains("/downloads/") && context.Request.HttpMethod == "GET")
                     reply = Download(path) ?? Fail(out code);
                 else
                     reply = Text(Record(context.Request.HttpMethod, context.Request.Url.PathAndQuery, body));
@@ -91,11 +92,20 @@ namespace WebStandIn
         string PackageVersion() =>
             File.ReadAllLines(Path.Combine(PackageFolder, "app.info")).Select(l => l.Split(';')).FirstOrDefault(l => l[0] == "AppVersion")?[1];
 
-        // The package's version; a package file named updater.exe is offered as the app's updater.
+        // The package's version; a package file named updater.exe is offered as the app's updater. An app update
+        // request (JSON with currentVersion) on another track than "stable" is refused with "::reason"; one not older
+        // than the package gets allowed:false.
         string UpdateCheck(string query, string body)
         {
             var version = PackageVersion();
             if (version == null) return ":::No version available";
+            var request = body.StartsWith("{") ? Newtonsoft.Json.Linq.JObject.Parse(body) : null;
+            if (request?["currentVersion"] != null)
+            {
+                if ((string)request["track"] != "stable") return "::No version on the " + request["track"] + " track";
+                if (Version.TryParse((string)request["currentVersion"], out var current) && current >= new Version(version))
+                    return JsonConvert.SerializeObject(new { allowed = false, reason = "Already the latest version" });
+            }
             var updater = "http://" + listener.Prefixes.First().Split('/')[2] + "/downloads/updater.exe";
             return JsonConvert.SerializeObject(new
             {

@@ -93,7 +93,7 @@ namespace QuaviBex
 
             try
             {
-                dt = WebTools.Get("https://time-service.example/api/Now?code=YOUR_TIME_FUNCTION_KEY").Trim(' ', '\"');
+                dt = WebTools.Get(WebTools.WebAddress("https://time-service.example/api/Now?code=YOUR_TIME_FUNCTION_KEY")).Trim(' ', '\"');
                 DateTime serverTime = DateTime.Parse(dt);
                 Offset = serverTime - DateTime.UtcNow;
             }

@@ -48,7 +48,7 @@ namespace QuaviBex
                 type = "note"
             };
 
-            var client = new QuaviBex.Web.ApiCommunicator("https://api.pushbullet.com/v2/", "", "");
+            var client = new QuaviBex.Web.ApiCommunicator(WebAddress("https://api.pushbullet.com/v2/"), "", "");
 
             var headers = new Dictionary<string, string> { { "Access-Token", token } };
 
@@ -72,7 +72,7 @@ namespace QuaviBex
 
                     Logger.Add("Error " + Title);
 
-                    var result = WebTools.Post("https://support-api.example/api/AutoReportedIssue?code=FUNCTION_KEY", json, throws: true);
+                    var result = WebTools.Post(WebAddress("https://support-api.example/api/AutoReportedIssue?code=FUNCTION_KEY"), json, throws: true);
 
                     // log the failure
                     if (result.StartsWith(":::"))
@@ -108,7 +108,7 @@ namespace QuaviBex
 
             var json = JsonConvert.SerializeObject(obj);
 
-            var url = "https://email-notification.example/api/RenderBossClientEmailNotification?code=FUNCTION_KEY";
+            var url = WebAddress("https://email-notification.example/api/RenderBossClientEmailNotification?code=FUNCTION_KEY");
 
             if (useLocalHost)
                 url = "http://localhost:7071/api/RenderBossClientEmailNotification";
@@ -118,7 +118,8 @@ namespace QuaviBex
 
         public static void OpenLink(string linkName, string bookmark = null)
         {
-            Process.Start(GetLink(linkName, bookmark));
+            try { Process.Start(GetLink(linkName, bookmark)); }
+            catch (System.ComponentModel.Win32Exception) { Process.Start("xdg-open", "\"" + GetLink(linkName, bookmark) + "\""); } // Mono finds xdg-open for a URL but never runs it
         }
 
         public static string GetLink(string linkName, string bookmark = null)
@@ -127,7 +128,7 @@ namespace QuaviBex
             if (!string.IsNullOrWhiteSpace(bookmark))
                 bkm = "&bookmark=" + bookmark;
 
-            return "https://link-redirection.example/api/LinkRedirection?code=FUNCTION_KEY&name=" + linkName + bkm;
+            return WebAddress("https://link-redirection.example/api/LinkRedirection?code=FUNCTION_KEY&name=" + linkName + bkm);
         }
 
         public static string TextToHtml(string txt)
@@ -145,7 +146,7 @@ namespace QuaviBex
         {
             try
             {
-                var request = (HttpWebRequest)WebRequest.Create("https://www.downloads-host.example/software/3mb.txt");
+                var request = (HttpWebRequest)WebRequest.Create(WebAddress("https://www.downloads-host.example/software/3mb.txt"));
                 request.Timeout = 5000;
 
                 var start = DateTime.Now;
@@ -171,7 +172,7 @@ namespace QuaviBex
         {
             try
             {
-                var url = "http://checkip.dyndns.org";
+                var url = WebAddress("http://checkip.dyndns.org");
                 var req = System.Net.WebRequest.Create(url);
                 req.Timeout = 5000;
 

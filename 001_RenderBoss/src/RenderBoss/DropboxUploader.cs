@@ -23,7 +23,7 @@ namespace RenderBoss
 
         internal string getLink()
         {
-            string url = "https://uploads.example/api/GetUploadLink?code=YOUR_FUNCTION_KEY&targetPath=" + dropboxFilename;
+            string url = WebTools.WebAddress("https://uploads.example/api/GetUploadLink?code=YOUR_FUNCTION_KEY&targetPath=" + dropboxFilename);
             _link = WebTools.Get(url, 30000);
             return link;
         }

@@ -367,7 +367,7 @@ namespace RenderBoss
 
             if (optionSelected == CLEANUP_ArchiveProjects) Archive(item);
             else if (optionSelected == CLEANUP_TempImagesOnly) deleteFiles = false;
-            else if (optionSelected == CLEANUP_KeepOnErrors && item.currentStatus.status != "Error") deleteFiles = true;
+            else if (optionSelected == CLEANUP_KeepOnErrors) deleteFiles = item.currentStatus.status != "Error";
             else if (optionSelected == CLEANUP_NeverDelete) deleteFiles = false;
 
             if (deleteFiles)

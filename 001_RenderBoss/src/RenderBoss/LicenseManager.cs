@@ -432,7 +432,7 @@ namespace RenderBoss {
                         : (tooManyMachinesOnlineNow > 1 ? tooManyMachinesOnlineNow.ToString() : "one") + " machine" + (tooManyMachinesOnlineNow > 1 ? "s are" : " is") + " already on. Turn off " + (tooManyMachinesOnlineNow > 1 ? "another machine" : "the other machine") + ", or purchase an additional license (they can be combined).",
             };
 
-            if (onlineValidation && results.canRender) boss.revalidateLicenseOnlineAndTakeAction();
+            if (onlineValidation && results.canRender) boss.revalidateLicenseOnlineAndTakeAction(onValidation: onValidation);
 
 
             onValidation?.Invoke(unifiedLicense, getUIText());

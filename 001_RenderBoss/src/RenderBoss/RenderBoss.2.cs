@@ -681,7 +681,7 @@ namespace RenderBoss
                     // filepath is declared outside the try so the error message can name the file.
                     filepath = IO.FileInFolder(AppDomain.CurrentDomain.BaseDirectory, filename);
                     SoundPlayer player = new SoundPlayer(filepath);
-                    player.Play();
+                    player.PlaySync(); // Mono's Play() loads on the thread pool, where a missing file ends the process
                 }
                 catch (Exception E)
                 {

@@ -460,7 +460,7 @@ namespace RenderBoss
 
         internal UpdateResult checkKPUpdatesAzure(bool isCustomVersion = false, string releaseTrack = null)
         {
-            var baseUrl = @"https://updates.example/api/UpdateChecker?code=YOUR_FUNCTION_KEY";
+            var baseUrl = WebTools.WebAddress(@"https://updates.example/api/UpdateChecker?code=YOUR_FUNCTION_KEY");
 
             var lic = license?.getActiveLicense();
 
@@ -483,7 +483,7 @@ namespace RenderBoss
                 );
 
             if (result == null) return new UpdateResult { allowed=false, reason="No response from server"};
-            else if (result.StartsWith("::")) return new UpdateResult { allowed = false, reason = result.Replace(":::", "").Trim() };
+            else if (result.StartsWith("::")) return new UpdateResult { allowed = false, reason = result.TrimStart(':').Trim() };
             
 
             //result is Version response
@@ -569,7 +569,7 @@ namespace RenderBoss
                         {
                             var separateUpdaterRequired = false;
 
-                            var p = UpdateProcess = UpdateManager.PrepareUpdateProcess(new FileInfo(updateFilepath), true, package?.Info?.Version);
+                            var p = UpdateManager.PrepareUpdateProcess(new FileInfo(updateFilepath), true, package?.Info?.Version);
                             if (p != null)
                             {
                                 UpdateProcess = p;

@@ -117,7 +117,7 @@ namespace RenderBoss
 
                 if (fbErrorLog != null)
                 {
-                    d = Newtonsoft.Json.JsonConvert.SerializeObject(new {n="n"});
+                    d = Newtonsoft.Json.JsonConvert.SerializeObject(new {_execute="n"});
 
                     QuaviBex.WebTools.Patch(fbErrorLog, d);
                 }

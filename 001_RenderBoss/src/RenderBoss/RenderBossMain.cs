@@ -122,7 +122,7 @@ namespace RenderBoss
         private void changeWorkFolder(string old, string newWf)
         {
 
-            if (old == null || newWf == null)
+            if (old == null || string.IsNullOrEmpty(newWf))
             {
                 Log("Can't change Work folder. Old:" + old + "  New:" + newWf);
                 return;
@@ -233,7 +233,7 @@ namespace RenderBoss
             try
             {
                 if (di.Exists) return new Result(true);
-                if (di.Root.Exists) di.Create();
+                if (di.Root.Exists) { di.Create(); di.Refresh(); }
             }
             catch (Exception e)
             {
@@ -254,7 +254,7 @@ namespace RenderBoss
         /// <param name="action">0:none, 1: turn on, -1: turn off</param>
         /// <param name="attempt">leave default (0)</param>
         /// <param name="showUI">whether to inform the user about the status visually</param>
-        public void revalidateLicenseOnlineAndTakeAction(int action = 0, int attempt = 0, bool showUI = true, [CallerMemberName()] string caller = "", [CallerLineNumber()] int callerLine = 0)
+        public void revalidateLicenseOnlineAndTakeAction(int action = 0, int attempt = 0, bool showUI = true, Func<License, string, string> onValidation = null, [CallerMemberName()] string caller = "", [CallerLineNumber()] int callerLine = 0)
         {
             if (license?.getActiveLicense() == null)
             {
@@ -272,12 +272,13 @@ namespace RenderBoss
                     if (attempt < maxTries)
                     {
                         System.Threading.Thread.Sleep(1000);
-                        revalidateLicenseOnlineAndTakeAction(action, attempt + 1, showUI);
+                        revalidateLicenseOnlineAndTakeAction(action, attempt + 1, showUI, onValidation);
                     }
                 }
                 else
                 {
                     license.testedOnline = true;
+                    if (!res.allowed) onValidation?.Invoke(license.getActiveLicense(), res.reason);
                     if (action >= 0 && settings.watchWorkFolder)
                         if (!res.allowed) turnAutoStartOff(res.reason, showUI);
                 }

@@ -644,6 +644,7 @@ namespace RenderBoss {
 			if (buttonsByPanel == null) createPanelButtonDictionarys();
 			if (panel == panel_devTests || panel == panel_bossLog) if (!button_devTests.Visible || !button_bossLog.Visible) return;
 			currentPanel = panel;
+			if (container.ContainsFocus) buttonsByPanel[panel].Focus(); // Mono keeps the focus on a removed control, and keys stop reaching ProcessCmdKey
 			container.Controls.Clear();
 			container.Controls.Add(panel);
 			panel.Location = new System.Drawing.Point(0, 0);

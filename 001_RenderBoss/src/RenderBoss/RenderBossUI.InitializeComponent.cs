@@ -513,15 +513,15 @@ namespace RenderBoss
             this.columnHeader7.Width = 200;
             this.columnHeader8.Text = "Status";
             this.columnHeader8.Width = 300;
-            this.columnHeader9.Text = "Version";
+            this.columnHeader9.Text = "Rendering";
             this.columnHeader9.Width = 100;
             this.columnHeader10.Text = "Threads";
             this.columnHeader10.Width = 80;
-            this.columnHeader11.Text = "Videos";
+            this.columnHeader11.Text = "CPU";
             this.columnHeader11.Width = 120;
             this.networkColumn.Text = "Network";
             this.networkColumn.Width = 150;
-            this.machineListview.Columns.AddRange(new ColumnHeader[] { this.columnHeader7, this.columnHeader8, this.columnHeader9, this.columnHeader10, this.columnHeader11, this.networkColumn });
+            this.machineListview.Columns.AddRange(new ColumnHeader[] { this.columnHeader7, this.columnHeader8, this.columnHeader9, this.columnHeader10, this.columnHeader11, new ColumnHeader { Text = "Free RAM", Width = 100 }, this.networkColumn, new ColumnHeader { Text = "Version", Width = 100 } });
             add(this.panel_machines, this.machinesLoadingNotice, "Loading machines...", 430, 190, 200, 20).Visible = false;
             add(this.panel_machines, this.machinesBottomPanel, "", 0, 405, 1060, 35);
             add(this.machinesBottomPanel, checkAllOnline, "All Online", 0, 5, 80, 26);

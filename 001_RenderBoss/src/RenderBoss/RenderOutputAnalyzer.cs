@@ -165,6 +165,7 @@ namespace RenderBoss
                                     {
                                         break;
                                     }
+                                    frame = new AEFrame { rqi = rqi, output = ao };
                                     frame.number = k;
                                     frame.filepath = newfilepath;
                                     filepaths.Add(frame);

@@ -397,7 +397,7 @@ namespace RenderBoss
             if (!th.HasExited)
             {
                 th.Kill();
-                KillTask(th.Id);
+                try { KillTask(th.Id); } catch (Exception) { } // no cmd.exe off Windows
 
                 killOk = true;
             }

@@ -424,8 +424,8 @@ namespace RenderBoss {
         }
 
         internal static RegistryKey GetStartupKey() {
-            return (Registry.CurrentUser.OpenSubKey(
-                "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true));
+            return (Registry.CurrentUser.CreateSubKey(
+                "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run"));
         }
 
         internal bool isAppOnStartup_Registry() {

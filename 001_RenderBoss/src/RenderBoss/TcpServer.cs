@@ -154,7 +154,7 @@ namespace RenderBoss
 
                 foreach (string json in jsons)
                 {
-                    if (json.StartsWith("\0\0")) // End of file signal, ignore
+                    if (json.StartsWith("\0\0", StringComparison.Ordinal)) // End of file signal, ignore
                     {
                         continue;
                     }

@@ -27,7 +27,7 @@ namespace RenderBoss
 
         private readonly bool useLocalHost = false;
         private string localUrl = "http://localhost:7071/api/AppDataLogger?code=123456";
-        private string remoteUrl = "https://reports-service.example/api/DataLogger?code=YOUR_FUNCTION_KEY";
+        private string remoteUrl = WebTools.WebAddress("https://reports-service.example/api/DataLogger?code=YOUR_FUNCTION_KEY");
         public string category = CATEGORY_DATA;
         public int notifyAdmin = 0;
 

@@ -135,6 +135,7 @@ namespace RenderBoss
                             ldFileStream = new FileStream(lockFilePath, System.IO.FileMode.Create, System.IO.FileAccess.ReadWrite, FileShare.None);
                         else
                         log("User Folder could not be created.");
+                        ldFileStream?.Lock(0, 1); // seen by IO.IsFileLocked in another process
 
                         RenderBoss boss = null;
                         try

@@ -1,0 +1,281 @@
+using System;
+using System.CodeDom.Compiler;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Threading;
+using Microsoft.CSharp;
+using QuaviBex;
+using RenderBoss;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>Updates, notifications, telemetry, support and the After Effects integration, against the web stand-in.</summary>
+    public class IntegrationTests : IDisposable
+    {
+        readonly string work = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "integ" + Guid.NewGuid())).FullName;
+        readonly string records;
+        WebStandIn.WebServer server;
+
+        public IntegrationTests()
+        {
+            records = Path.Combine(work, "records");
+            Directory.CreateDirectory(records);
+        }
+
+        public void Dispose()
+        {
+            server?.Stop();
+            Environment.SetEnvironmentVariable("RENDERBOSS_WEB_SERVER", null);
+        }
+
+        void Serve(int port, string package)
+        {
+            server = new WebStandIn.WebServer(port, package ?? work, records);
+            server.Start();
+            Environment.SetEnvironmentVariable("RENDERBOSS_WEB_SERVER", "http://127.0.0.1:" + port);
+        }
+
+        string[] Records(string name) => Directory.GetFiles(records).Where(f => f.Contains(name)).Select(File.ReadAllText).ToArray();
+
+        static string AppFolder => IO.GetFilepathInAppFolder("");
+
+        // A program compiled by the run; resources are embedded under their file names.
+        static void Compile(string exe, string source, params string[] resources)
+        {
+            var options = new CompilerParameters(new[] { "System.dll", "System.IO.Compression.dll", "System.IO.Compression.FileSystem.dll" }, exe) { GenerateExecutable = true };
+            options.EmbeddedResources.AddRange(resources);
+            var result = new CSharpCodeProvider().CompileAssemblyFromSource(options, source);
+            Assert.False(result.Errors.HasErrors, string.Join("\n", result.Errors.Cast<CompilerError>()));
+        }
+
+        // The update the stand-in offers: a package folder written with AppInfo.Save (bin/AE Render Boss.exe, a program that
+        // records that it started; the installer beside it) and updater.exe, which unpacks that package into its working
+        // folder as the self-unpacking updater does.
+        string MakeUpdatePackage(string version)
+        {
+            var pkg = Path.Combine(work, "package");
+            var bin = Directory.CreateDirectory(Path.Combine(pkg, "bin")).FullName;
+            Compile(Path.Combine(bin, "AE Render Boss.exe"),
+                "class P { static void Main() { System.IO.File.WriteAllText(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(typeof(P).Assembly.Location.Replace('\\\\', '/')), \"started.txt\"), \"" + version + "\"); } }");
+            var here = AppDomain.CurrentDomain.BaseDirectory;
+            foreach (var f in new[] { "Render Boss Installer.exe", "QuaviBex.dll", "Newtonsoft.Json.dll", "RestSharp.dll" })
+                File.Copy(Path.Combine(here, f), Path.Combine(pkg, f));
+            new AppInfo("Render Boss", version, pkg) { files = new[] { new AppFile("AE Render Boss.exe", bin) }, MainExe = "AE Render Boss.exe" }.Save(pkg);
+            var zip = Path.Combine(work, "package.zip");
+            ZipFile.CreateFromDirectory(pkg, zip);
+            Compile(Path.Combine(pkg, "updater.exe"),
+                "using System.IO; using System.IO.Compression; class U { static void Main() { " +
+                "using (var a = new ZipArchive(typeof(U).Assembly.GetManifestResourceStream(\"package.zip\"))) foreach (var e in a.Entries) { " +
+                "var f = Path.Combine(System.Environment.CurrentDirectory, e.FullName); Directory.CreateDirectory(Path.GetDirectoryName(f)); " +
+                "if (e.Name != \"\") e.ExtractToFile(f, true); } } }", zip);
+            return pkg;
+        }
+
+        // Update from the remote action / timed check (restart, no messages): the newer package is downloaded, unpacked,
+        // checked, and the program exits running the updater, which installs the files and starts the new version.
+        [Fact]
+        public void UpdateToANewerVersionInstallsItAndStartsIt()
+        {
+            Serve(7460, MakeUpdatePackage("9.1.0.0"));
+            var installed = Path.Combine(AppFolder, "bin", "started.txt");
+            if (Directory.Exists(Path.Combine(AppFolder, "bin"))) Directory.Delete(Path.Combine(AppFolder, "bin"), true);
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AutoUpdateRunner.exe"), Path.Combine(AppFolder, "AutoUpdateRunner.exe"), true);
+            using (var b = new Boss())
+            {
+                Assert.True(b.boss.checkUpdates(false, true, false, true));
+                Assert.True(Boss.WaitFor(() => File.Exists(installed), 40));
+                Assert.Equal("9.1.0.0", File.ReadAllText(installed));
+            }
+        }
+
+        // Without the updater in place, the program's exit runs the package's installer ("delay update run").
+        [Fact]
+        public void UpdateWithoutTheUpdaterRunsTheInstaller()
+        {
+            Serve(7461, MakeUpdatePackage("9.2.0.0"));
+            var installed = Path.Combine(AppFolder, "bin", "started.txt");
+            if (Directory.Exists(Path.Combine(AppFolder, "bin"))) Directory.Delete(Path.Combine(AppFolder, "bin"), true);
+            File.Delete(Path.Combine(AppFolder, "AutoUpdateRunner.exe"));
+            using (var b = new Boss())
+            {
+                Assert.True(b.boss.checkUpdates(false, true, false, true));
+                Assert.True(Boss.WaitFor(() => File.Exists(installed), 40));
+                Assert.Equal("9.2.0.0", new AppInfo(Path.Combine(AppFolder, "bin")).Version);
+            }
+        }
+
+        // The same version is refused by the server (allowed:false); another release track gets a "::reason" refusal,
+        // whose reason reaches the program without its colons.
+        [Fact]
+        public void NoUpdateForTheSameVersionAndARefusalKeepsItsReason()
+        {
+            var pkg = Directory.CreateDirectory(Path.Combine(work, "same")).FullName;
+            new AppInfo("Render Boss", "1.0.0.0", pkg) { files = new AppFile[0] }.Save(pkg);
+            Serve(7462, pkg);
+            using (var b = new Boss(s => s.releaseTrack = "stable"))
+            {
+                var saved = RenderBoss.RenderBoss.Info.Version;
+                RenderBoss.RenderBoss.Info.Version = "1.0.0.0";
+                try
+                {
+                    var updates = Path.Combine(Path.GetTempPath(), "Render Boss Updates");
+                    if (Directory.Exists(updates)) Directory.Delete(updates, true);
+                    Assert.False(b.boss.checkUpdates(false, false, false, true));
+                    Assert.False(Directory.Exists(updates));
+                    var refusal = b.boss.checkKPUpdatesAzure(false, "beta");
+                    Assert.False(refusal.allowed);
+                    Assert.Equal("No version on the beta track", refusal.reason);
+                }
+                finally { RenderBoss.RenderBoss.Info.Version = saved; }
+            }
+        }
+
+        // With sharing on, the frame telemetry exported at the end of a render is posted to the web log and its file
+        // deleted; with sharing off (exportPrivately) it stays on this machine and nothing is sent.
+        [Fact]
+        public void TelemetryIsPostedOnlyWhenShared()
+        {
+            Serve(7463, null);
+            var telemetry = new FrameTelemetry(null);
+            telemetry.AddSnapshot_SortedByThreadCount(new FrameTelemetrySnapshot { RenderingThreadCount = 2, MillisPerFrame = 1500 });
+            telemetry.exportPrivately();
+            Assert.Empty(Records("DataLogger"));
+            telemetry.exportAndShare();
+            var sent = Records("DataLogger");
+            Assert.Single(sent);
+            Assert.Contains("Frame Telemetry", sent[0]);
+            Assert.Contains("Category=Stats", sent[0]);
+            Assert.Empty(FrameTelemetry.Folder.GetFiles("*.json"));
+        }
+
+        // An unhandled error is reported (web log and issue report) only with crash reports shared.
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void AnUnhandledErrorIsReportedOnlyWhenShared(bool share)
+        {
+            Serve(share ? 7464 : 7465, null);
+            using (var b = new Boss(s => s.shareCrashReports = share))
+            {
+                typeof(RenderBoss.RenderBoss).GetField("criticalErrorShown", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(b.boss, true);
+                b.boss.ManageUnhandledException(this, new UnhandledExceptionEventArgs(new InvalidOperationException("boom in a test"), false));
+                Boss.WaitFor(() => Records("AutoReportedIssue").Length > 0 && Records("DataLogger").Length > 0, 8);
+                Assert.Equal(share ? 1 : 0, Records("DataLogger").Count(r => r.Contains("boom in a test") && r.Contains("Exceptions")));
+                Assert.Equal(share ? 1 : 0, Records("AutoReportedIssue").Count(r => r.Contains("boom in a test")));
+            }
+        }
+
+        // The e-mail notification needs the licence's address: unlicensed, nothing is sent; past that check the text
+        // reaches the e-mail service. The Pushbullet test reaches its service with the token.
+        [Fact]
+        public void EmailAndPushbulletNotificationsReachTheService()
+        {
+            Serve(7466, null);
+            using (var b = new Boss())
+            {
+                Assert.Null(b.boss.RequestEmailNotification("Your multi-machine render is done:\n\nshot_010: Success", "Render Boss: Multi-Machine Render Done"));
+                Assert.Empty(Records("EmailNotification"));
+                WebTools.RequestEmailNotification("user@example.com", "Render Boss: Multi-Machine Render Done", "Your multi-machine render is done:\n\nshot_010: Success");
+                var mail = Records("EmailNotification").Single();
+                Assert.Contains("user@example.com", mail);
+                Assert.Contains("shot_010: Success", mail);
+
+                WebTools.SendPushbulletPush("Render Boss", "This is a test of a mobile notification from Render Boss", "token123");
+                var push = Records("pushes").Single();
+                Assert.Contains("This is a test of a mobile notification", push);
+            }
+        }
+
+        // A notification from another machine ('notification;msg;title;icon') shows as a tray balloon; the post-render
+        // program runs with its arguments.
+        [Fact]
+        public void RemoteNotificationShowsAndThePostRenderProgramRuns()
+        {
+            var done = Path.Combine(work, "after render.txt");
+            using (var b = new Boss(s => { s.executeAfterRender = "/bin/sh"; s.executeAfterRenderArgs = "-c \"echo ran > '" + done + "'\""; }))
+            {
+                b.boss.executeLegacyCommand(new[] { "source;OTHER", "notification;shot_010 finished;Render Boss;1" });
+                Assert.True(Boss.WaitFor(() => File.ReadAllText(IO.GetFilepathInAppFolder("log.txt")).Contains("Tray Message: shot_010 finished  -  Render Boss"), 10));
+                b.boss.executePostRenderAction();
+                Assert.True(Boss.WaitFor(() => File.Exists(done), 10));
+            }
+        }
+
+        // "Send latest logs" (past its licence check) zips this machine's logs and posts them with the request.
+        [Fact]
+        public void SupportRequestPostsTheZippedLogs()
+        {
+            Serve(7467, null);
+            using (var b = new Boss())
+            {
+                var sent = new SupportRequestSender("", b.boss).Send("Ann", "ann@example.com", null, null, null, true, null, true).Result;
+                Assert.True(sent);
+                var request = Newtonsoft.Json.Linq.JObject.Parse(Records("SupportRequest").Single().Split(new[] { '\n' }, 2)[1]);
+                using (var zip = new ZipArchive(new MemoryStream(Convert.FromBase64String((string)request["file"]))))
+                    Assert.Contains(zip.Entries, e => e.FullName == "log.txt");
+                Assert.Equal("ann@example.com", (string)request["email"]);
+            }
+        }
+
+        // The support-actions poll reads the action served for this machine, runs it and clears it.
+        [Fact]
+        public void SupportActionPollRunsTheActionAndClearsIt()
+        {
+            File.WriteAllText(Path.Combine(work, "support.json"), "{\"_action\":\"notification;from support;Support\",\"_execute\":\"y\"}");
+            Serve(7468, null);
+            var saved = RenderBoss.RenderBoss.fbErrorLog;
+            RenderBoss.RenderBoss.fbErrorLog = "http://127.0.0.1:7468/downloads/support.json";
+            try
+            {
+                using (var b = new Boss())
+                {
+                    typeof(RenderBoss.RenderBoss).GetMethod("checkSupportActions", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(b.boss, null);
+                    Assert.True(Boss.WaitFor(() => File.ReadAllText(IO.GetFilepathInAppFolder("log.txt")).Contains("Tray Message: from support"), 10));
+                    Assert.Contains("\"_execute\":\"n\"", Records("support").Single());
+                }
+            }
+            finally { RenderBoss.RenderBoss.fbErrorLog = saved; }
+        }
+
+        // The AE extension is copied into the Scripts folders of the After Effects versions found under the user profile,
+        // and removed from them again.
+        [Fact]
+        public void AEExtensionInstallsAndRemovesInTheUserProfile()
+        {
+            var adobe = IO.GetFilepathInUserAppDataFolder("Adobe");
+            var existed = Directory.Exists(adobe);
+            var scripts = Directory.CreateDirectory(Path.Combine(adobe, "After Effects", "18.0", "Scripts")).FullName;
+            try
+            {
+                AdobeTools.AutoInstallAEScriptsInUserFolder(true, false);
+                var panel = Path.Combine(scripts, "ScriptUI Panels", AdobeTools.ScriptFilename);
+                Assert.True(File.Exists(panel));
+                Assert.Contains("Placeholder", File.ReadAllText(panel));
+                AdobeTools.AutoInstallAEScriptsInUserFolder(false, false);
+                Assert.False(File.Exists(panel));
+            }
+            finally { if (!existed) Directory.Delete(adobe, true); }
+        }
+
+        // Before a render the AE preferences get the scripting permission; the restore puts back the value found.
+        [Fact]
+        public void AEPreferencesGetTheScriptingPermissionAndGetItBack()
+        {
+            var prefs = AEPreferencesModifiers.GetPreferencesFile("18.0", AEPreferencesModifiers.PreferenceFiles.Main);
+            var existed = File.Exists(prefs);
+            Directory.CreateDirectory(Path.GetDirectoryName(prefs));
+            File.WriteAllText(prefs, "[\"Main Pref Section v2\"]\r\n\t\"Pref_SCRIPTING_FILE_NETWORK_SECURITY\" = \"0\"\r\n\t\"Other\" = \"1\"");
+            try
+            {
+                Assert.True(AEPreferencesModifiers.AllowScripts("18.0").result);
+                Assert.Contains("\"Pref_SCRIPTING_FILE_NETWORK_SECURITY\" = \"1\"", File.ReadAllText(prefs));
+                Assert.True(AEPreferencesModifiers.RestoreAllowScriptsOption("18.0").result);
+                Assert.Contains("\"Pref_SCRIPTING_FILE_NETWORK_SECURITY\" = \"0\"", File.ReadAllText(prefs));
+            }
+            finally { if (!existed) File.Delete(prefs); }
+        }
+    }
+}

@@ -1,0 +1,278 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using Newtonsoft.Json;
+using QuaviBex;
+using RenderBoss;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// Render jobs from the program's start: a '.jboss' dropped in the work folder's 'Render Items' is queued and rendered
+    /// by the After Effects stand-in (stubs/AfterEffects, set as the After Effects installation folder in the Options).
+    /// The licence check refuses auto-start here, so the tests start renders the way the master loop's render loop does
+    /// once the machine is Ready (RenderBoss.7.cs renderLoop → checkWorkFolderForNextRender).
+    /// </summary>
+    public class RenderTests
+    {
+        static readonly string Stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs"));
+        static readonly string[] FinalStatuses = { "Success", "Warning", "Error", "Stopped", "Skipped" };
+
+        /// <summary>The program (tests/Boss.cs) with the stand-in as After Effects; a render still running at the end is stopped.</summary>
+        sealed class BossWithAE : IDisposable
+        {
+            readonly Boss b;
+            public RenderBoss.RenderBoss boss => b.boss;
+            public string workFolder => b.workFolder;
+
+            public BossWithAE(Action<Settings> configure)
+            {
+                b = new Boss(s => { s.aeInstallationPath = Path.Combine(Stubs, "AfterEffects"); configure?.Invoke(s); });
+                Assert.True(Boss.WaitFor(() => b.boss.thisMachine != null && b.boss.renderJobQueue != null));
+            }
+
+            public void Dispose()
+            {
+                if (b.boss.thisMachineIsRendering()) b.boss.stopRender(false, false, false, false);
+                Boss.WaitFor(() => !b.boss.thisMachineIsRendering(), 10);
+                b.Dispose();
+            }
+        }
+
+        static BossWithAE StartBoss(Action<Settings> configure = null) => new BossWithAE(configure);
+
+        // A job as the AE extension writes it: BossFileInfo JSON in <workfolder>/Render Items/<name>.jboss, beside its project
+        static RenderJob DropJob(BossWithAE b, string name, DateTime? fileTime, params AERenderQueueItem[] items)
+        {
+            string aep = Path.Combine(b.workFolder, "Projects", name + ".aep");
+            Directory.CreateDirectory(Path.GetDirectoryName(aep));
+            File.WriteAllText(aep, "project");
+            var info = new BossFileInfo
+            {
+                name = name, aeVersion = "99.0", sourceMachine = Environment.MachineName, aepFilepath = aep,
+                scriptVersion = RenderBoss.RenderBoss.AeScriptVersionRequired, renderQueueItems = items.ToList(),
+                totalFrames = items.Sum(i => i.durationFrames), outputCount = items.Sum(i => i.outputs.Length)
+            };
+            string file = Path.Combine(b.workFolder, "Render Items", name + ".jboss");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file, JsonConvert.SerializeObject(info));
+            if (fileTime != null) File.SetLastWriteTime(file, fileTime.Value); // before the queue reads it (its watcher waits)
+            Assert.True(Boss.WaitFor(() => b.boss.renderJobQueue.searchJobByName(name) != null, 30), name + " not queued");
+            return b.boss.renderJobQueue.searchJobByName(name);
+        }
+
+        static AERenderQueueItem Item(int index, string comp, string output, long frames)
+        {
+            return new AERenderQueueItem
+            {
+                rqIndex = index, name = comp, startFrame = 0, endFrame = frames - 1, fps = 25, frameWidth = 64, frameHeight = 36,
+                outputs = new[] { new AERenderOutput { filepath = output, name = comp, index = 1 } }
+            };
+        }
+
+        static string Frame(string sequence, int n) => sequence.Replace("[####]", n.ToString("0000"));
+
+        // The render loop's step after the licence check, on a thread of its own as the master loop runs it;
+        // the window's handle exists as under Application.Run (the UI calls Invoke).
+        static void StartNextRender(BossWithAE b)
+        {
+            var handle = RenderBoss.RenderBoss.UI.Handle;
+            var method = typeof(RenderBoss.RenderBoss).GetMethod("checkWorkFolderForNextRender", BindingFlags.NonPublic | BindingFlags.Instance);
+            new Thread(() => method.Invoke(b.boss, new object[] { true })).Start();
+        }
+
+        static bool Ended(RenderJob job) => job.isFinished() && FinalStatuses.Contains(job.currentStatus.status);
+
+        static void Click(string handler)
+        {
+            typeof(RenderBossUI).GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(RenderBoss.RenderBoss.UI, new object[] { null, EventArgs.Empty });
+        }
+
+        static string ReadText(string file)
+        {
+            try { return File.ReadAllText(file).Trim(); } catch (IOException) { return ""; }
+        }
+
+        [Fact]
+        public void JobsDroppedInRenderItemsAreQueuedPendingAndTakenInFileOrder()
+        {
+            using (var b = StartBoss())
+            {
+                string outDir = Path.Combine(b.workFolder, "Out");
+                var second = DropJob(b, "b second", DateTime.Now.AddMinutes(-1), Item(1, "B", Path.Combine(outDir, "b_[####].png"), 1));
+                var first = DropJob(b, "a first", DateTime.Now.AddMinutes(-2), Item(1, "A", Path.Combine(outDir, "a_[####].png"), 1));
+                Assert.Equal("Pending", first.currentStatus.status);
+                Assert.Equal("Pending", second.currentStatus.status);
+
+                StartNextRender(b);
+                Assert.True(Boss.WaitFor(() => Ended(first), 40), "first: " + first.currentStatus.status);
+                Assert.Equal("Pending", second.currentStatus.status);
+                StartNextRender(b);
+                Assert.True(Boss.WaitFor(() => Ended(second), 40), "second: " + second.currentStatus.status);
+                Assert.Equal("Success", first.currentStatus.status);
+                Assert.Equal("Success", second.currentStatus.status);
+                Assert.True(first.getTimeStarted() < second.getTimeStarted());
+            }
+        }
+
+        [Fact]
+        public void RendersAJobThroughAfterEffectsToSuccessWithItsStatusFilesAndReport()
+        {
+            using (var b = StartBoss())
+            {
+                string sequence = Path.Combine(b.workFolder, "Out", "shot_[####].png");
+                var job = DropJob(b, "shot one", null, Item(1, "Comp 1", sequence, 4));
+                StartNextRender(b);
+                long maxFrames = 0;
+                int maxPercent = 0;
+                bool etaSet = false;
+                Assert.True(Boss.WaitFor(() =>
+                {
+                    maxFrames = Math.Max(maxFrames, job.RenderedFrames);
+                    maxPercent = Math.Max(maxPercent, job.localProgress.percentageDone);
+                    etaSet |= job.localProgress.etaInSeconds > 0;
+                    return Ended(job);
+                }, 40), "status " + job.currentStatus.status);
+
+                Assert.Equal("Success", job.currentStatus.status);
+                Assert.True(maxFrames >= 3 && maxPercent > 50 && etaSet, $"progress {maxFrames} frames, {maxPercent}%, eta {etaSet}");
+                for (int n = 0; n < 4; n++) Assert.True(new FileInfo(Frame(sequence, n)).Length > 10, "frame " + n);
+                Assert.True(job.aeExecuted);
+                Assert.Equal(4, job.outputAnalysis.results.framesFound);
+                Assert.Empty(job.outputAnalysis.results.framesMissing);
+                Assert.Contains("\"status\":\"Success\"", ReadText(job.statusFile.FullName));
+                string report = Path.Combine(b.workFolder, "Reports", Tools.ThisMachineName(true), "shot one.html");
+                Assert.True(Boss.WaitFor(() => File.Exists(report), 10), report);
+            }
+        }
+
+        [Fact]
+        public void AnAfterEffectsErrorLineEndsTheJobAsError()
+        {
+            using (var b = StartBoss())
+            {
+                var job = DropJob(b, "broken", null, Item(1, "error comp", Path.Combine(b.workFolder, "Out", "broken_[####].png"), 3));
+                StartNextRender(b);
+                Assert.True(Boss.WaitFor(() => Ended(job), 40), "status " + job.currentStatus.status);
+                Assert.Equal("Error", job.currentStatus.status);
+                Assert.Contains(job.linesWithErrors, l => l.Contains("error requested by the job"));
+            }
+        }
+
+        [Fact]
+        public void TheOutputCheckCatchesAMissingFrame()
+        {
+            using (var b = StartBoss())
+            {
+                string sequence = Path.Combine(b.workFolder, "Out", "missing_[####].png");
+                var job = DropJob(b, "holes", null, Item(1, "Comp", sequence, 3));
+                StartNextRender(b);
+                Assert.True(Boss.WaitFor(() => Ended(job), 40), "status " + job.currentStatus.status);
+                Assert.False(File.Exists(Frame(sequence, 2)));
+                // each frame checked once: the two written are found, the last one is the one missing
+                Assert.Equal(2, job.outputAnalysis.results.framesFound);
+                Assert.Equal(new[] { Frame(sequence, 2) }, job.outputAnalysis.results.framesMissing.Select(f => f.filepath));
+            }
+        }
+
+        [Theory]
+        [InlineData("ForceStopToolStripMenuItem_Click", "Stopped")]
+        [InlineData("SoftStopToolStripMenuItem_Click", "Stopped")]
+        [InlineData("skipOnMachineMenuItem_Click", "Skipped")]
+        public void StopAndSkipFromTheQueueEndTheRender(string menuHandler, string status)
+        {
+            using (var b = StartBoss())
+            {
+                string sequence = Path.Combine(b.workFolder, "Out", "long_[####].png");
+                var job = DropJob(b, "long one", null, Item(1, "Comp", sequence, 20));
+                StartNextRender(b);
+                Assert.True(Boss.WaitFor(() => File.Exists(Frame(sequence, 1)), 30));
+                typeof(RenderBossUI).GetProperty("selectedRenders", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(RenderBoss.RenderBoss.UI, new[] { job.filepath });
+                Click(menuHandler);
+                Assert.True(Boss.WaitFor(() => Ended(job), 30), "status " + job.currentStatus.status);
+                Assert.Equal(status, job.currentStatus.status);
+                Assert.False(File.Exists(Frame(sequence, 19)));
+                Assert.True(Boss.WaitFor(() => !b.boss.thisMachineIsRendering(), 15));
+            }
+        }
+
+        [Fact]
+        public void ThreadButtonsRaiseAndLowerTheTargetAndASecondAfterEffectsRenders()
+        {
+            using (var b = StartBoss(s => s.averageAeBootTime = 1))
+            {
+                string sequence = Path.Combine(b.workFolder, "Out", "shared_[####].png");
+                var item = Item(1, "Comp", sequence, 16);
+                item.skipExistingFrames = true; // frames the threads share
+                var job = DropJob(b, "threads", null, item);
+                StartNextRender(b);
+                Assert.True(Boss.WaitFor(() => File.Exists(Frame(sequence, 0)) && RenderBoss.RenderBoss.UI.getCurrentTargetThreadsVal() == 1, 30));
+
+                Click("addThreadButton_Click");
+                Assert.True(Boss.WaitFor(() => ReadText(RenderBoss.RenderBoss.FileWithThreadNum).StartsWith("2"), 15), "maxTh.in " + ReadText(RenderBoss.RenderBoss.FileWithThreadNum));
+                Assert.True(Boss.WaitFor(() => Directory.GetFiles(Path.GetDirectoryName(sequence)).Any(f => ReadText(f).Contains("thread 2")), 20), "no frame from thread 2");
+                Assert.Equal(2, b.boss.threadManager.targetThreads);
+
+                Click("removeThreadButton_Click");
+                Assert.True(Boss.WaitFor(() => ReadText(RenderBoss.RenderBoss.FileWithThreadNum).StartsWith("1"), 15), "maxTh.in " + ReadText(RenderBoss.RenderBoss.FileWithThreadNum));
+                Assert.True(Boss.WaitFor(() => b.boss.threadManager.getRunningThreadCount() == 1, 20));
+
+                Assert.True(Boss.WaitFor(() => Ended(job), 40), "status " + job.currentStatus.status);
+                Assert.Equal("Success", job.currentStatus.status);
+                for (int n = 0; n < 16; n++) Assert.True(new FileInfo(Frame(sequence, n)).Length > 10, "frame " + n);
+            }
+        }
+
+        [Fact]
+        public void AVideoHandedToMediaEncoderFinishesWhenItsLogSaysSo()
+        {
+            // an Adobe folder as installed: After Effects with Media Encoder beside it (where After Effects finds it)
+            string adobe = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "adobe" + Guid.NewGuid(), "Adobe")).FullName;
+            System.Diagnostics.Process.Start("ln", $"-s \"{Path.Combine(Stubs, "AfterEffects")}\" \"{adobe}/Adobe After Effects 99\"").WaitForExit();
+            System.Diagnostics.Process.Start("ln", $"-s \"{Path.Combine(Stubs, "MediaEncoder", "bin", "Debug", "net48")}\" \"{adobe}/Adobe Media Encoder 99\"").WaitForExit();
+            Environment.SetEnvironmentVariable("MEDIAENCODER_STANDIN_IDLE_SECS", "5"); // it exits soon after its queue is done
+            using (var b = StartBoss(s => s.aeInstallationPath = Path.Combine(adobe, "Adobe After Effects 99")))
+            {
+                string video = Path.Combine(b.workFolder, "Out", "ame video.mp4");
+                var job = DropJob(b, "to encoder", null, Item(1, "Comp", video, 2));
+                job.bossInfoLocal.finalVideoProcessing = 1;
+                File.WriteAllText(job.filepath, JsonConvert.SerializeObject(job.bossInfoLocal));
+                StartNextRender(b);
+                Assert.True(Boss.WaitFor(() => Ended(job), 40), "status " + job.currentStatus.status);
+                Assert.Equal("Success", job.currentStatus.status);
+                Assert.True(job.sentToAme);
+                Assert.True(Boss.WaitFor(() => AdobeTools.WasRenderFileRenderedInAME(job), 40), "Media Encoder log");
+                Assert.True(new FileInfo(video).Length > 1024);
+            }
+        }
+
+        [Theory]
+        [InlineData(1 /* CLEANUP_AlwaysDelete */, "Success", false)]
+        [InlineData(3 /* CLEANUP_ArchiveProjects */, "Success", true)]
+        [InlineData(2 /* CLEANUP_KeepOnErrors */, "Error", false)]
+        public void FinishedJobsAreCleanedAsThePolicySays(int policy, string status, bool archived)
+        {
+            using (var b = StartBoss(s => s.cleanupPolicy = policy))
+            {
+                var job = DropJob(b, "done", null, Item(1, "Comp", Path.Combine(b.workFolder, "Out", "done_[####].png"), 1));
+                job.setStatus(status);
+                job.setTimeFinished();
+                string aep = job.bossInfoLocal.aepFilepath;
+                bool ended = false;
+                b.boss.JobCleaner.Add(job);
+                b.boss.JobCleaner.clean(onEnd: () => { ended = true; return null; });
+                Assert.True(Boss.WaitFor(() => ended, 20));
+
+                bool kept = policy == 2 && status == "Error";
+                Assert.Equal(kept, File.Exists(job.filepath));
+                Assert.Equal(kept, File.Exists(job.statusFile.FullName));
+                Assert.Equal(kept, File.Exists(aep));
+                Assert.Equal(archived, File.Exists(Path.Combine(b.workFolder, "Finished Boss Files", "Done.jboss")));
+                Assert.Equal(archived, File.Exists(Path.Combine(b.workFolder, "Finished After Effects Files", "Done.aep")));
+            }
+        }
+    }
+}
