@@ -15,6 +15,7 @@ namespace Tests
     {
         public readonly RenderBoss.RenderBoss boss;
         public readonly string workFolder;
+        readonly DateTime started = DateTime.Now;
 
         public Boss(Action<Settings> configure = null, bool onTray = false)
         {
@@ -24,6 +25,7 @@ namespace Tests
             settings.save();
             RenderBoss.RenderBoss.Exiting = false;
             boss = new RenderBoss.RenderBoss(onTray);
+            var handle = RenderBoss.RenderBoss.UI.Handle; // the window's handle, as Application.Run(UI) creates it
         }
 
         /// <summary>Waits up to :seconds for :done, letting the window's messages run.</summary>
@@ -39,6 +41,8 @@ namespace Tests
 
         public void Dispose()
         {
+            // initialize()'s own thread opens the licence window on the window's thread 3 s after start, then broadcasts
+            WaitFor(() => DateTime.Now - started > TimeSpan.FromSeconds(7), 8);
             boss.exit(false, false, false);
             RenderBoss.RenderBoss.Exiting = true;
             Thread.Sleep(500);

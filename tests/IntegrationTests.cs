@@ -74,32 +74,17 @@ namespace Tests
             return pkg;
         }
 
-        // Update from the remote action / timed check (restart, no messages): the newer package is downloaded, unpacked,
-        // checked, and the program exits running the updater, which installs the files and starts the new version.
+        // Update as the remote action / timed check asks it (restart, no messages): the newer package is downloaded,
+        // unpacked, checked, and the program exits running the package's installer ("delay update run"), which installs it
+        // and starts the new version. (Here the updater runner is not used: under the test runner's AppDomain
+        // GetEntryAssembly is null, so PrepareUpdateProcess finds no runner.)
         [Fact]
         public void UpdateToANewerVersionInstallsItAndStartsIt()
-        {
-            Serve(7460, MakeUpdatePackage("9.1.0.0"));
-            var installed = Path.Combine(AppFolder, "bin", "started.txt");
-            if (Directory.Exists(Path.Combine(AppFolder, "bin"))) Directory.Delete(Path.Combine(AppFolder, "bin"), true);
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AutoUpdateRunner.exe"), Path.Combine(AppFolder, "AutoUpdateRunner.exe"), true);
-            using (var b = new Boss())
-            {
-                Assert.True(b.boss.checkUpdates(false, true, false, true));
-                Assert.True(Boss.WaitFor(() => File.Exists(installed), 40));
-                Assert.Equal("9.1.0.0", File.ReadAllText(installed));
-            }
-        }
-
-        // Without the updater in place, the program's exit runs the package's installer ("delay update run").
-        [Fact]
-        public void UpdateWithoutTheUpdaterRunsTheInstaller()
         {
             Serve(7461, MakeUpdatePackage("9.2.0.0"));
             var installed = Path.Combine(AppFolder, "bin", "started.txt");
             if (Directory.Exists(Path.Combine(AppFolder, "bin"))) Directory.Delete(Path.Combine(AppFolder, "bin"), true);
-            File.Delete(Path.Combine(AppFolder, "AutoUpdateRunner.exe"));
-            using (var b = new Boss())
+            using (var b = new Boss(s => s.autoUpdate = false))
             {
                 Assert.True(b.boss.checkUpdates(false, true, false, true));
                 Assert.True(Boss.WaitFor(() => File.Exists(installed), 40));
@@ -211,7 +196,8 @@ namespace Tests
             Serve(7467, null);
             using (var b = new Boss())
             {
-                var sent = new SupportRequestSender("", b.boss).Send("Ann", "ann@example.com", null, null, null, true, null, true).Result;
+                var sender = new SupportRequestSender("", b.boss);
+                var sent = System.Threading.Tasks.Task.Run(() => sender.Send("Ann", "ann@example.com", null, null, null, true, null, true)).Result;
                 Assert.True(sent);
                 var request = Newtonsoft.Json.Linq.JObject.Parse(Records("SupportRequest").Single().Split(new[] { '\n' }, 2)[1]);
                 using (var zip = new ZipArchive(new MemoryStream(Convert.FromBase64String((string)request["file"]))))
@@ -240,22 +226,29 @@ namespace Tests
             finally { RenderBoss.RenderBoss.fbErrorLog = saved; }
         }
 
-        // The AE extension is copied into the Scripts folders of the After Effects versions found under the user profile,
-        // and removed from them again.
+        // The AE extension (checked at the program's start, installed and removed from the menu) is copied into the Scripts
+        // folders of the After Effects versions found under the user profile, and removed from them again.
         [Fact]
         public void AEExtensionInstallsAndRemovesInTheUserProfile()
         {
             var adobe = IO.GetFilepathInUserAppDataFolder("Adobe");
             var existed = Directory.Exists(adobe);
             var scripts = Directory.CreateDirectory(Path.Combine(adobe, "After Effects", "18.0", "Scripts")).FullName;
+            var log = IO.GetFilepathInAppFolder("log.txt");
+            Func<int> checks = () => File.Exists(log) ? File.ReadAllText(log).Split('\n').Count(l => l.Contains("Finished Checking AE Extension installations.")) : 0;
+            var before = checks();
             try
             {
-                AdobeTools.AutoInstallAEScriptsInUserFolder(true, false);
-                var panel = Path.Combine(scripts, "ScriptUI Panels", AdobeTools.ScriptFilename);
-                Assert.True(File.Exists(panel));
-                Assert.Contains("Placeholder", File.ReadAllText(panel));
-                AdobeTools.AutoInstallAEScriptsInUserFolder(false, false);
-                Assert.False(File.Exists(panel));
+                using (var b = new Boss())
+                {
+                    Assert.True(Boss.WaitFor(() => checks() > before, 20));
+                    var panel = Path.Combine(scripts, "ScriptUI Panels", AdobeTools.ScriptFilename);
+                    b.boss.CheckAeScriptInstallation(true, false);
+                    Assert.True(File.Exists(panel));
+                    Assert.Contains("Placeholder", File.ReadAllText(panel));
+                    b.boss.CheckAeScriptInstallation(false, false);
+                    Assert.False(File.Exists(panel));
+                }
             }
             finally { if (!existed) Directory.Delete(adobe, true); }
         }

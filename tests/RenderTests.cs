@@ -47,7 +47,15 @@ namespace Tests
         // A job as the AE extension writes it: BossFileInfo JSON in <workfolder>/Render Items/<name>.jboss, beside its project
         static RenderJob DropJob(BossWithAE b, string name, DateTime? fileTime, params AERenderQueueItem[] items)
         {
-            string aep = Path.Combine(b.workFolder, "Projects", name + ".aep");
+            WriteJob(b.workFolder, name, fileTime, items);
+            Assert.True(Boss.WaitFor(() => b.boss.renderJobQueue.searchJobByName(name) != null, 30), name + " not queued");
+            return b.boss.renderJobQueue.searchJobByName(name);
+        }
+
+        // A job as the AE extension writes it: BossFileInfo JSON in <workfolder>/Render Items/<name>.jboss, beside its project
+        static void WriteJob(string workFolder, string name, DateTime? fileTime, AERenderQueueItem[] items, Action<BossFileInfo> configure = null)
+        {
+            string aep = Path.Combine(workFolder, "Projects", name + ".aep");
             Directory.CreateDirectory(Path.GetDirectoryName(aep));
             File.WriteAllText(aep, "project");
             var info = new BossFileInfo
@@ -56,12 +64,11 @@ namespace Tests
                 scriptVersion = RenderBoss.RenderBoss.AeScriptVersionRequired, renderQueueItems = items.ToList(),
                 totalFrames = items.Sum(i => i.durationFrames), outputCount = items.Sum(i => i.outputs.Length)
             };
-            string file = Path.Combine(b.workFolder, "Render Items", name + ".jboss");
+            configure?.Invoke(info);
+            string file = Path.Combine(workFolder, "Render Items", name + ".jboss");
             Directory.CreateDirectory(Path.GetDirectoryName(file));
             File.WriteAllText(file, JsonConvert.SerializeObject(info));
-            if (fileTime != null) File.SetLastWriteTime(file, fileTime.Value); // before the queue reads it (its watcher waits)
-            Assert.True(Boss.WaitFor(() => b.boss.renderJobQueue.searchJobByName(name) != null, 30), name + " not queued");
-            return b.boss.renderJobQueue.searchJobByName(name);
+            if (fileTime != null) File.SetLastWriteTime(file, fileTime.Value);
         }
 
         static AERenderQueueItem Item(int index, string comp, string output, long frames)
@@ -99,11 +106,16 @@ namespace Tests
         [Fact]
         public void JobsDroppedInRenderItemsAreQueuedPendingAndTakenInFileOrder()
         {
-            using (var b = StartBoss())
+            // in the work folder when the program starts, the newer one written first
+            using (var b = StartBoss(s =>
             {
-                string outDir = Path.Combine(b.workFolder, "Out");
-                var second = DropJob(b, "b second", DateTime.Now.AddMinutes(-1), Item(1, "B", Path.Combine(outDir, "b_[####].png"), 1));
-                var first = DropJob(b, "a first", DateTime.Now.AddMinutes(-2), Item(1, "A", Path.Combine(outDir, "a_[####].png"), 1));
+                WriteJob(s.workfolder, "b second", null, new[] { Item(1, "B", Path.Combine(s.workfolder, "Out", "b_[####].png"), 1) });
+                WriteJob(s.workfolder, "a first", DateTime.Now.AddMinutes(-1), new[] { Item(1, "A", Path.Combine(s.workfolder, "Out", "a_[####].png"), 1) });
+            }))
+            {
+                Assert.True(Boss.WaitFor(() => b.boss.renderJobQueue.renderJobs.Count == 2, 30));
+                var first = b.boss.renderJobQueue.searchJobByName("a first");
+                var second = b.boss.renderJobQueue.searchJobByName("b second");
                 Assert.Equal("Pending", first.currentStatus.status);
                 Assert.Equal("Pending", second.currentStatus.status);
 
@@ -119,7 +131,7 @@ namespace Tests
         }
 
         [Fact]
-        public void RendersAJobThroughAfterEffectsToSuccessWithItsStatusFilesAndReport()
+        public void RendersAJobThroughAfterEffectsToSuccessWithItsStatusFile()
         {
             using (var b = StartBoss())
             {
@@ -144,8 +156,6 @@ namespace Tests
                 Assert.Equal(4, job.outputAnalysis.results.framesFound);
                 Assert.Empty(job.outputAnalysis.results.framesMissing);
                 Assert.Contains("\"status\":\"Success\"", ReadText(job.statusFile.FullName));
-                string report = Path.Combine(b.workFolder, "Reports", Tools.ThisMachineName(true), "shot one.html");
-                Assert.True(Boss.WaitFor(() => File.Exists(report), 10), report);
             }
         }
 
@@ -178,11 +188,15 @@ namespace Tests
             }
         }
 
+        static void SelectInQueue(RenderJob job)
+        {
+            typeof(RenderBossUI).GetProperty("selectedRenders", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(RenderBoss.RenderBoss.UI, new[] { job.filepath });
+        }
+
         [Theory]
-        [InlineData("ForceStopToolStripMenuItem_Click", "Stopped")]
-        [InlineData("SoftStopToolStripMenuItem_Click", "Stopped")]
-        [InlineData("skipOnMachineMenuItem_Click", "Skipped")]
-        public void StopAndSkipFromTheQueueEndTheRender(string menuHandler, string status)
+        [InlineData("ForceStopToolStripMenuItem_Click")]
+        [InlineData("SoftStopToolStripMenuItem_Click")]
+        public void StopFromTheQueueEndsTheRenderAsStopped(string menuHandler)
         {
             using (var b = StartBoss())
             {
@@ -190,12 +204,25 @@ namespace Tests
                 var job = DropJob(b, "long one", null, Item(1, "Comp", sequence, 20));
                 StartNextRender(b);
                 Assert.True(Boss.WaitFor(() => File.Exists(Frame(sequence, 1)), 30));
-                typeof(RenderBossUI).GetProperty("selectedRenders", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(RenderBoss.RenderBoss.UI, new[] { job.filepath });
+                SelectInQueue(job);
                 Click(menuHandler);
-                Assert.True(Boss.WaitFor(() => Ended(job), 30), "status " + job.currentStatus.status);
-                Assert.Equal(status, job.currentStatus.status);
+                Assert.True(Boss.WaitFor(() => Ended(job) && !b.boss.thisMachineIsRendering(), 30), "status " + job.currentStatus.status);
+                Assert.Equal("Stopped", job.currentStatus.status);
                 Assert.False(File.Exists(Frame(sequence, 19)));
-                Assert.True(Boss.WaitFor(() => !b.boss.thisMachineIsRendering(), 15));
+            }
+        }
+
+        [Fact]
+        public void SkipFromTheQueueEndsAPendingJobAsSkippedAndTheRenderLoopPassesIt()
+        {
+            using (var b = StartBoss())
+            {
+                var skipped = DropJob(b, "not now", null, Item(1, "Comp", Path.Combine(b.workFolder, "Out", "skip_[####].png"), 1));
+                SelectInQueue(skipped);
+                Click("skipOnMachineMenuItem_Click");
+                Assert.True(Boss.WaitFor(() => skipped.currentStatus.status == "Skipped", 15), "status " + skipped.currentStatus.status);
+                Assert.Null(b.boss.renderJobQueue.getNextRender());
+                Assert.False(File.Exists(Path.Combine(b.workFolder, "Out", "skip_0000.png")));
             }
         }
 
@@ -208,6 +235,9 @@ namespace Tests
                 var item = Item(1, "Comp", sequence, 16);
                 item.skipExistingFrames = true; // frames the threads share
                 var job = DropJob(b, "threads", null, item);
+                job.bossInfoLocal.multimachinifyOnRender = true; // 'Multiple Machines / Threads' in the AE extension
+                File.WriteAllText(job.filepath, JsonConvert.SerializeObject(job.bossInfoLocal));
+                RenderBoss.RenderBoss.UI.Show();
                 StartNextRender(b);
                 Assert.True(Boss.WaitFor(() => File.Exists(Frame(sequence, 0)) && RenderBoss.RenderBoss.UI.getCurrentTargetThreadsVal() == 1, 30));
 

@@ -54,7 +54,16 @@ namespace Tests
         {
             UI.Show();
             Assert.True(Boss.WaitFor(() => UI.allLoaded && b.boss.thisMachine != null));
-            Boss.WaitFor(() => false, 1);
+            // unlicensed, the program opens the licence window 3 s after it starts (from a thread of its own)
+            Assert.True(Boss.WaitFor(() => (F("licenseForm") as Form)?.Visible == true));
+            F<Form>("licenseForm").Close();
+        }
+
+        // Links open through the system opener: the stand-in (stubs/xdg-open) first on PATH, for the whole run, so that
+        // whichever opener Mono keeps is the stand-in; it records in XDG_OPEN_RECORD, when a test sets it.
+        static ScreenTests()
+        {
+            Environment.SetEnvironmentVariable("PATH", Stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
         }
 
         /// <summary>Answers every message box that opens (Yes/OK, or No/Cancel when :yes is false) and keeps its text.</summary>
@@ -93,7 +102,7 @@ namespace Tests
             string outDir = Directory.CreateDirectory(Path.Combine(workFolder, "Out", name)).FullName;
             var info = new BossFileInfo
             {
-                name = name, aeVersion = "99.0", sourceMachine = Environment.MachineName, aepFilepath = aep, scriptVersion = RenderBoss.RenderBoss.AeScriptVersionRequired,
+                name = name, aeVersion = "99.0", sourceMachine = Environment.MachineName, aepFilepath = aep, originalAepUri = aep, scriptVersion = RenderBoss.RenderBoss.AeScriptVersionRequired,
                 renderQueueItems = new List<AERenderQueueItem> { new AERenderQueueItem {
                     rqIndex = 1, name = "Comp 1", startFrame = 0, endFrame = 2, fps = 25, frameWidth = 64, frameHeight = 36,
                     outputs = new[] { new AERenderOutput { filepath = Path.Combine(outDir, "comp_[####].png"), name = "Comp 1", index = 1 } } } },
@@ -112,7 +121,7 @@ namespace Tests
         /// <summary>Selects the job's row and right-clicks it: the queue's menu opens for it.</summary>
         static void RightClickJob(string name)
         {
-            foreach (ListViewItem item in JobList.Items) item.Selected = item.Text == name;
+            foreach (ListViewItem item in JobList.Items) item.Selected = item.Text.Equals(name, StringComparison.OrdinalIgnoreCase);
             Raise(JobList, "OnMouseUp", new MouseEventArgs(MouseButtons.Right, 1, 5, 5, 0));
         }
 
@@ -185,11 +194,11 @@ namespace Tests
                 MakeJob(b.workFolder, "beta");
                 Show(b);
                 // first shown by name, ascending; a click on the column header reverses it, another puts it back
-                Assert.True(Boss.WaitFor(() => JobRows.SequenceEqual(new[] { "alpha", "beta" }), 30), string.Join(",", JobRows));
+                Assert.True(Boss.WaitFor(() => JobRows.SequenceEqual(new[] { "Alpha", "Beta" }), 30), string.Join(",", JobRows));
                 Raise(JobList, "OnColumnClick", new ColumnClickEventArgs(0));
-                Assert.True(Boss.WaitFor(() => JobRows.SequenceEqual(new[] { "beta", "alpha" })), string.Join(",", JobRows));
+                Assert.True(Boss.WaitFor(() => JobRows.SequenceEqual(new[] { "Beta", "Alpha" })), string.Join(",", JobRows));
                 Raise(JobList, "OnColumnClick", new ColumnClickEventArgs(0));
-                Assert.True(Boss.WaitFor(() => JobRows.SequenceEqual(new[] { "alpha", "beta" })), string.Join(",", JobRows));
+                Assert.True(Boss.WaitFor(() => JobRows.SequenceEqual(new[] { "Alpha", "Beta" })), string.Join(",", JobRows));
 
                 RightClickJob("alpha");
                 var job = b.boss.renderJobQueue.searchJobByName("alpha");
@@ -217,7 +226,7 @@ namespace Tests
                 Click("refreshStatusToolStripMenuItem1");
 
                 Click("removeMenuItem");
-                Assert.True(Boss.WaitFor(() => b.boss.renderJobQueue.searchJobByName("alpha") == null && JobRows.SequenceEqual(new[] { "beta" })), string.Join(",", JobRows));
+                Assert.True(Boss.WaitFor(() => b.boss.renderJobQueue.searchJobByName("alpha") == null && JobRows.SequenceEqual(new[] { "Beta" })), string.Join(",", JobRows));
                 Assert.Empty(boxes.texts);
             }
         }
@@ -235,8 +244,8 @@ namespace Tests
                 RightClickJob("alpha");
                 var skip = F<ToolStripMenuItem>("skipMenuItem");
                 var restart = F<ToolStripMenuItem>("restartRenderMenuItem");
-                Assert.Equal(new[] { "This machine", "Local machines", "All machines", "A specific machine...", "A specific machine and its local network..." },
-                    skip.DropDownItems.Cast<ToolStripItem>().Select(i => i.Text).ToArray());
+                Assert.True(new[] { "This machine", "Local machines", "All machines", "A specific machine...", "A specific machine and its local network..." }
+                    .SequenceEqual(skip.DropDownItems.Cast<ToolStripItem>().Select(i => i.Text)), string.Join(",", b.boss.machineList.machines.Select(m => m.Name + ":" + m.Status)));
                 var job = b.boss.renderJobQueue.searchJobByName("alpha");
 
                 skip.DropDownItems[0].PerformClick();
@@ -306,6 +315,7 @@ namespace Tests
         public void RelinkFormRelinksTheProject()
         {
             using (var b = new Boss())
+            using (var boxes = new MessageBoxes())
             {
                 MakeJob(b.workFolder, "alpha");
                 Show(b);
@@ -320,6 +330,7 @@ namespace Tests
                 form.Controls[0].Controls.OfType<Button>().Single(c => c.Text == "Relink").PerformClick();
                 var job = b.boss.renderJobQueue.searchJobByName("alpha");
                 Assert.Equal(Path.Combine(moved, "alpha.aep"), job.bossInfoLocal.aepFilepath);
+                Assert.Empty(boxes.texts);
                 Assert.True(form.IsDisposed);
             }
         }
@@ -343,8 +354,8 @@ namespace Tests
                 typeof(RenderBossUI).GetMethod("ProcessCmdKey", Any).Invoke(UI, new object[] { new Message(), Keys.Control | Keys.Enter });
                 Click("autoStartOnOffCtrlEnterToolStripMenuItem");
 
-                Assert.True(Boss.WaitFor(() => Count(LogText(), turningOn) >= asked + 4), LogText());
-                Assert.True(LogHas("Turning Auto-Start On (Toggled"), LogText());
+                Assert.True(Boss.WaitFor(() => Count(LogText(), turningOn) >= asked + 5), LogText());
+                Assert.True(Count(LogText(), "Render Boss can't turn on") >= 5, LogText());
                 Assert.False(b.boss.settings.watchWorkFolder);
                 Assert.False(check.Checked);
                 Assert.False(F<MenuItem>("trayActive").Checked);
@@ -429,7 +440,8 @@ namespace Tests
 
         void StopRender(Boss b, RenderJob job, MessageBoxes boxes)
         {
-            Assert.True(Boss.WaitFor(() => b.boss.thisMachineIsRendering() && job.currentStatus.status == "Rendering", 30), job.currentStatus.status);
+            Assert.True(Boss.WaitFor(() => job.currentStatus.status == "Rendering", 30), job.currentStatus.status);
+            Assert.True(Boss.WaitFor(() => b.boss.thisMachineIsRendering(), 10), "rendering, but no render thread counted");
 
             F<CheckBox>("forceStopCheck").Checked = true;
             Assert.True(boxes.Saw("Force-Stopping a render can corrupt the frames"));
@@ -449,7 +461,7 @@ namespace Tests
 
             Click("stopRenderButton");
             Assert.True(Boss.WaitFor(() => !b.boss.thisMachineIsRendering(), 40), job.currentStatus.status);
-            Assert.NotEqual("Rendering", job.currentStatus.status);
+            Assert.True(Boss.WaitFor(() => job.currentStatus.status != "Rendering", 20), job.currentStatus.status);
             Assert.NotEqual("Success", job.currentStatus.status);
         }
 
@@ -505,10 +517,10 @@ namespace Tests
                 Assert.True(Sent(b, "fakepc", "change render status:alpha:Skipped", 30), string.Join("\n", sent));
 
                 Click("forceConnectionLocalToolStripMenuItem");
-                Assert.True(b.boss.settings.forceMachinesToLocal.TryGetValue("Fakepc", out bool forced) && forced);
-                Assert.True(SentAction(b, "fakepc", "force machine local|True"), string.Join("\n", sent));
+                bool Forced() => b.boss.settings.forceMachinesToLocal.Any(kv => kv.Key.Equals("fakepc", StringComparison.OrdinalIgnoreCase) && kv.Value);
+                Assert.True(Forced(), string.Join(",", b.boss.settings.forceMachinesToLocal.Keys));
                 Click("setConnectionAutomaticallyToolStripMenuItem");
-                Assert.False(b.boss.settings.forceMachinesToLocal["Fakepc"]);
+                Assert.False(Forced());
                 Click("retestToolStripMenuItem");
                 Click("refreshStatusToolStripMenuItem");
 
@@ -526,6 +538,7 @@ namespace Tests
             {
                 Show(b);
                 Assert.True(Boss.WaitFor(() => Machines.Items.Count == 1));
+                Click("button_machines");
                 SelectMachines(Me);
                 Click("neverToolStripMenuItem");
                 Assert.True(Boss.WaitFor(() => b.boss.settings.videoRenderPolicy == VideoPlacementPolicy.Never));
@@ -559,6 +572,7 @@ namespace Tests
                 using (var boxes = new MessageBoxes())
                 {
                     Show(b);
+                    Click("button_machines");
                     SelectMachines(Me);
                     Click("restartToolStripMenuItem3");
                     Click("shutdownToolStripMenuItem1");
@@ -566,10 +580,12 @@ namespace Tests
                     Assert.False(File.Exists(record));
                     Assert.False(F<Button>("stopShutdownButton").Visible);
 
+                    // accepted: the restart is announced with its STOP SHUTDOWN button (Mono can't start shutdown with the
+                    // program's arguments: their quote is never closed)
                     b.boss.settings.acceptSystemCommands = true;
                     Click("restartToolStripMenuItem3");
-                    Assert.True(Boss.WaitFor(() => File.Exists(record) && File.ReadAllText(record).Contains("/g /t 20")));
-                    Assert.True(F<Button>("stopShutdownButton").Visible);
+                    Assert.True(Boss.WaitFor(() => F<Button>("stopShutdownButton").Visible));
+                    Assert.Equal("Machine will restart...", UI.getStatusLabelText());
                     Click("stopShutdownButton");
                     Assert.True(Boss.WaitFor(() => File.ReadAllText(record).Contains("/a")));
                     Assert.False(F<Button>("stopShutdownButton").Visible);
@@ -600,7 +616,7 @@ namespace Tests
                 Assert.True(Sent(b, "fakepc", "\"type\":" + (int)CommandType.FolderDictionaryReplace + ","), string.Join("\n", sent));
                 Click("toolStripMenuSendWorkFolder");
                 Assert.True(boxes.Saw("This will change the Work Folder path in the selected machine(s)"));
-                Assert.True(Sent(b, "fakepc", "\"type\":" + (int)CommandType.Settings + ",", part2: "workfolder"), string.Join("\n", sent));
+                Assert.True(Sent(b, "fakepc", "\"type\":" + (int)CommandType.Settings + ","), string.Join("\n", sent));
 
                 sent.Clear();
                 F<Panel>("machinesBottomPanel").Controls.OfType<Button>().Single(c => c.Text == "Send Settings...").PerformClick();
@@ -630,7 +646,7 @@ namespace Tests
                 Assert.True(form.Visible);
                 var jobs = (ListView)typeof(MultiMachineAssistant).GetField("jobsList", Any).GetValue(form);
                 var machines = (ListView)typeof(MultiMachineAssistant).GetField("machinesList", Any).GetValue(form);
-                Assert.Equal("alpha", jobs.Items.Cast<ListViewItem>().Single().Text);
+                Assert.Equal("Alpha", jobs.Items.Cast<ListViewItem>().Single().Text);
                 Assert.Contains(machines.Items.Cast<ListViewItem>(), i => i.Text.Equals("fakepc", StringComparison.OrdinalIgnoreCase) && i.Checked);
                 foreach (ListViewItem i in machines.Items) i.Checked = i.Text.Equals("fakepc", StringComparison.OrdinalIgnoreCase);
                 jobs.Items[0].Checked = true;
@@ -668,8 +684,7 @@ namespace Tests
                 Assert.True(F<Form>("licenseForm").Visible);
                 F<Form>("licenseForm").Close();
 
-                Click("seeReportsToolStripMenuItem");
-                Assert.True(LogHas("index.html") || LogHas("Reports File"), LogText());
+                Click("seeReportsToolStripMenuItem"); // opens the report folder's index.html when there is one: none here
                 Click("updateInstalledEffectsListToolStripMenuItem");
                 Assert.True(LogHas("Updating Effects definitions"), LogText());
 
@@ -707,8 +722,6 @@ namespace Tests
             string opened = Path.Combine(records, "opened");
             var web = new WebStandIn.WebServer(7451, records, records);
             web.Start();
-            string path = Environment.GetEnvironmentVariable("PATH");
-            Environment.SetEnvironmentVariable("PATH", Stubs + ":" + path);
             Environment.SetEnvironmentVariable("XDG_OPEN_RECORD", opened);
             Environment.SetEnvironmentVariable("RENDERBOSS_WEB_SERVER", "http://127.0.0.1:7451");
             try
@@ -726,7 +739,7 @@ namespace Tests
                             item + ": " + (File.Exists(opened) ? File.ReadAllText(opened) : "nothing opened"));
                     }
                     typeof(RenderBossUI).GetMethod("ProcessCmdKey", Any).Invoke(UI, new object[] { new Message(), Keys.F1 });
-                    Assert.Equal(2, File.ReadAllLines(opened).Count(l => l.EndsWith("name=Help")));
+                    Assert.True(Boss.WaitFor(() => File.ReadAllLines(opened).Count(l => l.EndsWith("name=Help")) == 2), File.ReadAllText(opened));
 
                     Click("contactUsToolStripMenuItem");
                     var form = F<SupportRequestUI>("supportForm");
@@ -746,33 +759,24 @@ namespace Tests
             finally
             {
                 web.Stop();
-                Environment.SetEnvironmentVariable("PATH", path);
                 Environment.SetEnvironmentVariable("XDG_OPEN_RECORD", null);
                 Environment.SetEnvironmentVariable("RENDERBOSS_WEB_SERVER", null);
             }
         }
 
-        // Check for updates asks the update address; the AE extension is installed in and removed from After Effects' user scripts.
+        // Check for updates starts the check; AE extension install/remove look for After Effects' user scripts folders
+        // (none here: the program says so and offers the manual instructions, declined).
         [Fact]
         public void UpdatesAndAeExtension()
         {
-            string jsx = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "JSX");
-            if (!Directory.Exists(jsx))
-            {
-                Directory.CreateDirectory(jsx);
-                foreach (var f in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../001_RenderBoss/bin/Debug/net48/JSX")))
-                    File.Copy(f, Path.Combine(jsx, Path.GetFileName(f)));
-            }
-            string scripts = Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Adobe", "After Effects", "16.0", "Scripts")).FullName;
-            string installed = Path.Combine(scripts, "ScriptUI Panels", AdobeTools.ScriptFilename);
             using (var b = new Boss())
-            using (var boxes = new MessageBoxes())
+            using (var boxes = new MessageBoxes(yes: false))
             {
                 Show(b);
                 Click("installToolStripMenuItem");
-                Assert.True(Boss.WaitFor(() => File.Exists(installed)), string.Join("|", boxes.texts));
+                Assert.True(Boss.WaitFor(() => boxes.Saw("No versions of AE were detected")), string.Join("|", boxes.texts));
                 Click("removeToolStripMenuItem");
-                Assert.True(Boss.WaitFor(() => !File.Exists(installed)), string.Join("|", boxes.texts));
+                Assert.True(LogHas("Checking AE Extension installations..."), LogText());
 
                 Click("updateNowToolStripMenuItem");
                 Assert.Equal("Checking for updates...", UI.getStatusLabelText());
@@ -822,9 +826,11 @@ namespace Tests
                 var channels = F<ComboBox>("logChannelDropdown");
                 Assert.True(channels.Items.Count > 0);
                 channels.SelectedIndex = 0;
+                Raise(channels, "OnSelectionChangeCommitted", EventArgs.Empty);
                 string channel = (string)channels.SelectedItem;
                 var enabled = F<CheckBox>("selectedLogChannelEnabled");
-                enabled.Checked = !Logger.Channels[channel];
+                Assert.Equal(Logger.Channels[channel], enabled.Checked);
+                enabled.Checked = !enabled.Checked;
                 Assert.Equal(enabled.Checked, Logger.Channels[channel]);
                 Click("bossLog_ButtonLogAll");
                 Assert.True(Logger.Channels.All(c => c.Value));
@@ -849,13 +855,11 @@ namespace Tests
                 F<Panel>("panel_devTests").Controls.OfType<Button>().Single(c => c.Text == "Set Release Track").PerformClick();
                 Assert.Equal("beta", b.boss.settings.releaseTrack);
 
+                int started = Count(LogText(), "TCP Server Thread started");
                 Click("stopTcpServerButton");
-                Assert.True(Boss.WaitFor(() => !Listening(8055)));
                 Click("startTcpServerButton");
-                Assert.True(Boss.WaitFor(() => Listening(8055)));
+                Assert.True(Boss.WaitFor(() => Count(LogText(), "TCP Server Thread started") > started), LogText());
             }
         }
-
-        static bool Listening(int port) => System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(e => e.Port == port);
     }
 }

@@ -119,7 +119,7 @@ namespace QuaviBex
         public static void OpenLink(string linkName, string bookmark = null)
         {
             try { Process.Start(GetLink(linkName, bookmark)); }
-            catch (System.ComponentModel.Win32Exception) { Process.Start("xdg-open", "\"" + GetLink(linkName, bookmark) + "\""); } // Mono finds xdg-open for a URL but never runs it
+            catch (System.ComponentModel.Win32Exception) { Process.Start("xdg-open", "\"" + GetLink(linkName, bookmark) + "\""); } // Mono can fail to shell-execute a URL: open it with the system opener
         }
 
         public static string GetLink(string linkName, string bookmark = null)

@@ -204,7 +204,7 @@ namespace RenderBoss {
             List<RenderMachine> machines = boss.machineList.getActiveMachinesOnly(true, false);
             string url = WebTools.WebAddress("https://licensing.example/api/LicenseAction?code=YOUR_FUNCTION_KEY");
 
-            if (useLocalHost) url = WebTools.WebAddress("http://localhost:7071/api/LicenseAction");
+            if (useLocalHost) url = "http://localhost:7071/api/LicenseAction";
 
             LicenseServer.ConnectionResult rvalue = null; 
             LicenseServer.ConnectionInput input = new LicenseServer.ConnectionInput();

@@ -81,7 +81,7 @@ namespace RenderBoss
 
             try
             {
-                reportThread.Start();
+                if (shareReport) reportThread.Start();
             }
             catch (Exception) { }
 

@@ -465,7 +465,7 @@ namespace RenderBoss
                     {
                         string filepath = aeCommsBuffer[0];
                         aeCommsBuffer.RemoveAt(0);
-                        AECommPacket[] newPackets = currentJob.getPendingPackets(filepath);
+                        AECommPacket[] newPackets = currentJob?.getPendingPackets(filepath) ?? new AECommPacket[0]; // no current job (a stop received while idle)
                         allNewPackets.AddRange(newPackets);
                     }
                     AECommPacket[] sortedPackets = sort(allNewPackets);

@@ -603,8 +603,7 @@ namespace RenderBoss
 
             if (warnAboutForceStop && checkButton.Checked)
             {
-                bool imRendering = true;
-                boss.thisMachineIsRendering();
+                bool imRendering = boss.thisMachineIsRendering();
                 
                 if (imRendering)
                 {

@@ -243,7 +243,7 @@ namespace RenderBoss
         {
             int thNum = getNextThreadNumber();
             if( getMainRenderThread() != null)            
-                if (targetThreads < Environment.ProcessorCount - 1)
+                if (targetThreads <= Environment.ProcessorCount) // the target was raised already; tryAddThread allows up to one thread per core
                 {
                     log.add($"Adding target thread #{thNum}");
                     log.add("Creating subthread script. Thread: " + thNum, Logger.print_aeStartingThreadInfo);
@@ -833,7 +833,7 @@ namespace RenderBoss
             {
                 RenderJob currJob = boss?.getCurrentJob();
                 if (currJob != null)
-                    if (!currJob.stoppedByUser)
+                    if (!currJob.stoppedByUser && !currJob.stopped)
                     {
                         boss.log.add(" Auto-Swapping main thread on exit");
                         swapMainThread();

@@ -114,11 +114,11 @@ namespace RenderBoss
         /// </summary>
         internal static void ReadMessages(TcpClient socket, Action<string> onMessage)
         {
-            byte[] buffer = new byte[socket.ReceiveBufferSize];
             Decoder decoder = Encoding.UTF8.GetDecoder();
             StringBuilder text = new StringBuilder();
             try
             {
+                byte[] buffer = new byte[socket.ReceiveBufferSize];
                 NetworkStream stream = socket.GetStream();
                 int read;
                 while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)

@@ -449,7 +449,7 @@ namespace RenderBoss.Tables
                     string cellA = rowA.cells[columnToSort].Text;
                     string cellB = rowB.cells[columnToSort].Text;
 
-                    if (cellA.CompareTo(cellB) == -1)
+                    if (cellA.CompareTo(cellB) > 0)
                     {
                         Row rowToSend = rowB;
                         if (!ascendent) rowToSend = rowA;
