@@ -252,7 +252,7 @@ namespace Tests
 
         // Restart and exit, sent to the running program as another machine sends them (action files): restart ends the process
         // and starts the program again with its arguments; exit ends it with code 0.
-        [Fact(Skip = "Passes alone, fails after the other tests of its class on this machine: not settled yet (see the start issue)")]
+        [Fact]
         public void RestartAndExitEndTheProgramCleanly()
         {
             string root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "app" + Guid.NewGuid())).FullName;

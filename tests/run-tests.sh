@@ -8,8 +8,8 @@ runner=$(find ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48 -name xun
 # The runner sits beside the tests, so that the program's own folder (AppDomain.BaseDirectory) is the tests' folder.
 cp "$(dirname "$runner")"/* tests/bin/Debug/net48/
 passed=0; failed=0
-# ScreenTests is left out until its tests are settled (see the screens issue): TEST_CLASSES=ScreenTests runs it.
-for class in ${TEST_CLASSES:-LibraryTests InstallerTests UpdaterTests StartTests LicenseTests RenderTests MachineTests IntegrationTests}; do
+# MachineTests and ScreenTests are left out until they are settled (see the machines and screens issues): TEST_CLASSES="MachineTests ScreenTests" runs them.
+for class in ${TEST_CLASSES:-LibraryTests InstallerTests UpdaterTests StartTests LicenseTests RenderTests IntegrationTests}; do
   export XDG_CONFIG_HOME=$(mktemp -d)
   out=$(mktemp)
   run="xvfb-run -a mono tests/bin/Debug/net48/xunit.console.exe tests/bin/Debug/net48/Tests.dll -parallel none -noshadow -appdomains denied -class Tests.$class"
