@@ -60,7 +60,7 @@ namespace Tests
             File.WriteAllText(aep, "project");
             var info = new BossFileInfo
             {
-                name = name, aeVersion = "99.0", sourceMachine = Environment.MachineName, aepFilepath = aep,
+                name = name, aeVersion = "99.0", sourceMachine = Environment.MachineName, sourceOs = "win", aepFilepath = aep,
                 scriptVersion = RenderBoss.RenderBoss.AeScriptVersionRequired, renderQueueItems = items.ToList(),
                 totalFrames = items.Sum(i => i.durationFrames), outputCount = items.Sum(i => i.outputs.Length)
             };
@@ -156,6 +156,29 @@ namespace Tests
                 Assert.Equal(4, job.outputAnalysis.results.framesFound);
                 Assert.Empty(job.outputAnalysis.results.framesMissing);
                 Assert.Contains("\"status\":\"Success\"", ReadText(job.statusFile.FullName));
+            }
+        }
+
+        [Fact]
+        public void AfterARenderTheReportsAreWrittenAndTheirLinksResolve()
+        {
+            using (var b = StartBoss())
+            {
+                var job = DropJob(b, "reported", null, Item(1, "Comp", Path.Combine(b.workFolder, "Out", "rep_[####].png"), 2));
+                StartNextRender(b);
+                Assert.True(Boss.WaitFor(() => Ended(job), 40), "status " + job.currentStatus.status);
+                string reports = Path.Combine(b.workFolder, "Reports"), machine = Tools.ThisMachineName(true);
+                string page = Path.Combine(reports, machine, ReportManager.GetJobFilename(job) + ".html");
+                Assert.True(Boss.WaitFor(() => File.Exists(page) && ReadText(Path.Combine(reports, "finished.html")).Contains("Reported"), 20), page);
+                Assert.Contains("General Information", ReadText(page));
+                Assert.True(File.Exists(Path.Combine(reports, "index.html")));
+                // every link of the pages a render touched leads to a page that is there
+                foreach (var file in new[] { "index.html", "finished.html", "rendernode_" + machine + ".html", Path.Combine(machine, "finished.html") })
+                    foreach (System.Text.RegularExpressions.Match link in System.Text.RegularExpressions.Regex.Matches(ReadText(Path.Combine(reports, file)), "(?:href|src)=\"([^\":]+)\""))
+                        Assert.True(File.Exists(Path.Combine(reports, Path.GetDirectoryName(file), Uri.UnescapeDataString(link.Groups[1].Value.Replace("+", " ")))), file + " → " + link.Groups[1].Value);
+                // the end-of-render notification links the job's page
+                var notice = new EndOfRenderStatusCalculator(job).calculateAll().notification;
+                Assert.Equal(Path.GetFullPath(page), Path.GetFullPath(notice.link.Replace("~reports", b.boss.settings.getActiveReportFolder())));
             }
         }
 

@@ -372,7 +372,7 @@ namespace RenderBoss
             if (result.notification != null)
             {
                 result.notification.target = render.bossInfoLocal.sourceMachine;
-                var fileName = new FileInfo(render.filepath).Name.Replace(".jboss", ".html");
+                var fileName = ReportManager.GetJobFilename(render) + ".html";
                 result.notification.link = IO.NormalizeDirSeparators($"~reports\\{Tools.ThisMachineName(true)}\\{fileName}", '|');
                 bool isSource = render.bossInfoLocal.sourceMachine.Equals(Environment.MachineName, StringComparison.OrdinalIgnoreCase);
 
