@@ -1,11 +1,15 @@
 using System;
 using System.CodeDom.Compiler;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Threading;
 using Microsoft.CSharp;
+using Microsoft.Win32;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using QuaviBex;
 using RenderBoss;
 using Xunit;
@@ -29,6 +33,39 @@ namespace Tests
         {
             server?.Stop();
             Environment.SetEnvironmentVariable("RENDERBOSS_WEB_SERVER", null);
+            Directory.SetCurrentDirectory(cwd);
+            Registry.LocalMachine.DeleteSubKeyTree(AEKey, false);
+        }
+
+        static readonly string Stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs"));
+        const string AEKey = @"SOFTWARE\Adobe\After Effects\18.0";
+        readonly string cwd = Environment.CurrentDirectory;
+
+        // After Effects 2021 as its installer leaves it: '<Program Files>/Adobe/Adobe After Effects 2021/Support Files' with
+        // AfterFX (the stand-in), and the registry key with its InstallPath. Mono's Program Files folder is "" (relative
+        // paths), so the folder holding 'Adobe' is the current one during the test.
+        void InstallAE()
+        {
+            var support = Directory.CreateDirectory(Path.Combine(work, "Program Files", "Adobe", "Adobe After Effects 2021", "Support Files")).FullName;
+            foreach (var f in Directory.GetFiles(Path.Combine(Stubs, "AfterEffects", "bin", "Debug", "net48")))
+                File.Copy(f, Path.Combine(support, Path.GetFileName(f)));
+            using (var key = Registry.LocalMachine.CreateSubKey(AEKey)) key.SetValue("InstallPath", support + Path.DirectorySeparatorChar);
+            Directory.SetCurrentDirectory(Path.Combine(work, "Program Files"));
+        }
+
+        // A job as the AE extension describes it (BossFileInfo), using the given effects
+        static JObject Job(string workFolder, string name, params string[] effects)
+        {
+            var aep = Path.Combine(workFolder, "Projects", name + ".aep");
+            Directory.CreateDirectory(Path.GetDirectoryName(aep));
+            File.WriteAllText(aep, "project");
+            var output = new AERenderOutput { filepath = Path.Combine(workFolder, "Out", name + "_[####].png"), name = name, index = 1 };
+            return JObject.FromObject(new BossFileInfo
+            {
+                name = name, aeVersion = "99.0", sourceMachine = Environment.MachineName, sourceOs = "win", aepFilepath = aep,
+                scriptVersion = RenderBoss.RenderBoss.AeScriptVersionRequired, effectsUsed = effects.Select(e => new AEEffect(e, e)).ToArray(),
+                renderQueueItems = new List<AERenderQueueItem> { new AERenderQueueItem { rqIndex = 1, name = name, endFrame = 0, fps = 25, outputs = new[] { output } } }
+            });
         }
 
         void Serve(int port, string package)
@@ -251,6 +288,47 @@ namespace Tests
                 }
             }
             finally { if (!existed) Directory.Delete(adobe, true); }
+        }
+
+        // The effects list update (menu "Update Installed Effects List"): each After Effects the registry names runs the
+        // effects script, which writes its list; the queued jobs are then checked against it. (An older list present at the
+        // start keeps the start's own update away.)
+        [Fact]
+        public void EffectsListUpdateWritesTheListAndChecksTheJobs()
+        {
+            InstallAE();
+            File.WriteAllText(Path.Combine(AppFolder, "effects_98.0.aefx"), "ADBE Old;Old");
+            File.Delete(Path.Combine(AppFolder, "effects_99.0.aefx"));
+            using (var b = new Boss(s => File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(s.workfolder, "Render Items")).FullName, "fx.jboss"),
+                Job(s.workfolder, "fx", "ADBE Glo2", "TEST Missing Plugin").ToString())))
+            {
+                Assert.True(Boss.WaitFor(() => b.boss.renderJobQueue?.searchJobByName("fx") != null, 30));
+                var job = b.boss.renderJobQueue.searchJobByName("fx");
+                typeof(RenderBossUI).GetMethod("UpdateInstalledEffectsListToolStripMenuItem_Click", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                    .Invoke(RenderBoss.RenderBoss.UI, new object[] { null, EventArgs.Empty });
+                Assert.True(Boss.WaitFor(() => job.checkedMissingEffects, 30));
+                Assert.Contains("ADBE Glo2;Glow", AdobeTools.GetAEEffectsList("99.0"));
+                Assert.Equal(new[] { "TEST Missing Plugin" }, job.missingEffects.Select(e => e.matchName));
+            }
+        }
+
+        // A background render the AE extension leaves in 'BG Files' (a .bgboss file) is taken up by the master loop: the
+        // program fills its send script with the file and After Effects runs it, which writes the job to the work folder.
+        [Fact]
+        public void ABackgroundBgbossFileBecomesAJob()
+        {
+            InstallAE();
+            using (var b = new Boss())
+            {
+                var bg = Job(b.workFolder, "bg shot");
+                bg["aepFile"] = bg["aepFilepath"];
+                bg["AeVersion"] = "18.0";
+                foreach (var key in new[] { "name", "aepFilepath", "aeVersion" }) bg.Remove(key);
+                var file = Path.Combine(Directory.CreateDirectory(Path.Combine(AppFolder, "BG Files")).FullName, "bg shot.bgboss");
+                File.WriteAllText(file, bg.ToString());
+                Assert.True(Boss.WaitFor(() => b.boss.renderJobQueue?.searchJobByName("bg shot") != null, 40));
+                Assert.True(File.Exists(file + ".archive"));
+            }
         }
 
         // Before a render the AE preferences get the scripting permission; the restore puts back the value found.

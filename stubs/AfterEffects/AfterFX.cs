@@ -15,6 +15,13 @@
 // - Requests in the job data: an item (composition) or output whose name contains "error" gets an "After Effects error:"
 //   line after its first frame and stops there; with "missing", its last frame is never written.
 // - AFTERFX_STANDIN_FRAME_MS: time per frame (default 1200 ms, above the program's 1 s watcher interval).
+// Other scripts (AfterFX -m -noui -r "<script>", as AdobeTools runs them), played as the placeholders they stand for:
+// - JSX/AEUpdateEffects.jsx: writes this version's installed effects (match name;name per line) to
+//   <AppFolder>/effects_<version>.aefx, the list AdobeTools.GetAEEffectsList reads.
+// - a script with the line 'RenderBossLoader.bgBossFile = new File("<.bgboss>");' (ScriptBuilder/SendToRB.jsx as
+//   AdobeTools.CreateBossFileFromBGRender fills it): writes the job of that .bgboss file to the work folder's Render Items
+//   ('<name>.jboss', the .bgboss JSON with name, aepFilepath (its aepFile) and aeVersion (its AeVersion)); the work folder
+//   is read from <AppFolder>/wf.dat, where the program keeps it for After Effects.
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
@@ -43,10 +50,14 @@ namespace AfterEffectsStandIn
         static int thread = 1;
         static int frameMillis = 1200;
         static string outFile, jobName, aep;
+        const string Version = "99.0";
+        static readonly string[] Effects = { "ADBE Gaussian Blur 2;Gaussian Blur", "ADBE Fill;Fill", "ADBE Ramp;Gradient Ramp", "ADBE Glo2;Glow", "ADBE Tint;Tint", "ADBE Fractal Noise;Fractal Noise" };
 
         public static int Main(string[] args)
         {
             int r = Array.IndexOf(args, "-r");
+            string script = r >= 0 && r + 1 < args.Length ? args[r + 1] : "";
+            if (!script.EndsWith(".jsxbin", StringComparison.OrdinalIgnoreCase)) return RunScript(script);
             string[] rest = r >= 0 ? args.Skip(r + 2).ToArray() : new string[0];
             string jobFile = rest.FirstOrDefault(a => a.EndsWith(".jboss", StringComparison.OrdinalIgnoreCase));
             int.TryParse(rest.FirstOrDefault(a => Regex.IsMatch(a, @"^\d+$")) ?? "1", out thread);
@@ -92,6 +103,37 @@ namespace AfterEffectsStandIn
             }
             else Packet(("info", "Closing Thread " + thread));
             Close();
+            return 0;
+        }
+
+        // A script other than the render script: the effects list, or the job of a background .bgboss file
+        static int RunScript(string script)
+        {
+            Directory.CreateDirectory(AppFolder);
+            if (Path.GetFileName(script).Equals("AEUpdateEffects.jsx", StringComparison.OrdinalIgnoreCase))
+            {
+                File.WriteAllLines(Path.Combine(AppFolder, "effects_" + Version + ".aefx"), Effects);
+                Console.WriteLine("After Effects stand-in: effects list written");
+                return 0;
+            }
+            Match bg = Regex.Match(ReadText(script), @"(?m)^\s*RenderBossLoader\.bgBossFile = new File\(""(.*)""\);");
+            if (!bg.Success)
+            {
+                Console.WriteLine("After Effects stand-in: nothing to do for script " + script);
+                return 1;
+            }
+            string bgFile = bg.Groups[1].Value.Replace("\\\\", "\\");
+            JObject job = JObject.Parse(File.ReadAllText(bgFile));
+            string name = Path.GetFileNameWithoutExtension(bgFile);
+            job["name"] = name;
+            job["aepFilepath"] = job["aepFilepath"] ?? job["aepFile"];
+            job["aeVersion"] = job["aeVersion"] ?? job["AeVersion"] ?? Version;
+            string items = Path.Combine(LocalPath(ReadText(Path.Combine(AppFolder, "wf.dat")).Trim()), "Render Items");
+            Directory.CreateDirectory(items);
+            string jboss = Path.Combine(items, name + ".jboss");
+            File.WriteAllText(jboss + ".tmp", job.ToString());
+            File.Move(jboss + ".tmp", jboss);
+            Console.WriteLine("After Effects stand-in: job written " + jboss);
             return 0;
         }
 

@@ -181,23 +181,20 @@ namespace RenderBoss
                 var stopwatch = Stopwatch.StartNew();
                 for (int i = 0; i < scriptProcesses.Length; i++)
                 {
-                    string pathAe = IO.FileInFolder(aeInstallations[i].Item1, "afterfx");
+                    string pathAe = IO.FileInFolder(aeInstallations[i].Item1, "AfterFX");
                     if (!File.Exists(pathAe + ".exe"))
                     {
                         continue;
                     }
 
-                    string batFile = IO.GetFilepathInAppFolder("update_effects_ae" + aeInstallations[i].Item2 + ".cmd");
-                    string textToCmd = "\"" + pathAe + "\" -m -noui -r \"" + scriptFilepath + "\"";
-                    File.WriteAllText(batFile, textToCmd);
-
                     scriptProcesses[i] = new Process();
-                    scriptProcesses[i].StartInfo.FileName = batFile;
+                    scriptProcesses[i].StartInfo.FileName = pathAe + ".exe";
+                    scriptProcesses[i].StartInfo.Arguments = "-m -noui -r \"" + scriptFilepath + "\"";
                     scriptProcesses[i].StartInfo.CreateNoWindow = true;
                     scriptProcesses[i].StartInfo.UseShellExecute = false;
 
                     scriptProcesses[i].Start();
-                    Logger.Add("Started process for " + batFile, Logger.print_Adobe_EffectsUpdater);
+                    Logger.Add("Started process for " + pathAe, Logger.print_Adobe_EffectsUpdater);
                 }
 
                 // Wait until all processes are finished
@@ -804,7 +801,7 @@ namespace RenderBoss
 
                 for (int i = 0; i < possibilities.Length; i++)
                 {
-                    string normalizedDir = IO.NormalizeDir(possibilities[i], '|');
+                    string normalizedDir = Path.GetFullPath(IO.NormalizeDir(possibilities[i]));
                     if (Directory.Exists(normalizedDir))
                         return normalizedDir;
                 }
@@ -900,7 +897,7 @@ namespace RenderBoss
         {
             string typeName = typeof(AdobeTools).Name;
 
-            // Create a .cmd file that runs the script in AE and wait for it to finish.
+            // Run the script in AE (AfterFX -m -noui -r script) and wait for it to finish.
 
             Process process = new Process();
             string aeYear = AdobeTools.FindAeYearByVersion(aeVersion).ToString();
@@ -908,8 +905,8 @@ namespace RenderBoss
             var stopwatch = Stopwatch.StartNew();
             try
             {
-                // Prepare CMD for AE.
-                string pathAe = IO.GetProgramFilesFolder() + @"Adobe\Adobe After Effects CC YYYY\Support Files\AfterFX".Replace("YYYY", aeYear);
+                // Find AE (2020+ folders are named without "CC").
+                string pathAe = FindAEInstallFolder(int.Parse(aeYear), false) + "AfterFX";
 
                 if (!File.Exists(pathAe + ".exe"))
                 {
@@ -918,19 +915,16 @@ namespace RenderBoss
                     return null;
                 }
 
-                string scriptPath = scriptFile.FullName.Replace(scriptFile.Extension, ".cmd");
-                string textToCmd = "\"" + pathAe + "\" -m -noui -r \"" + scriptFile.FullName + "\"";
-                File.WriteAllText(scriptPath, textToCmd);
-
                 process = new Process();
-                process.StartInfo.FileName = scriptPath;
+                process.StartInfo.FileName = pathAe + ".exe";
+                process.StartInfo.Arguments = "-m -noui -r \"" + scriptFile.FullName + "\"";
                 process.StartInfo.CreateNoWindow = true;
                 process.StartInfo.UseShellExecute = false;
 
                 process.Start();
 
                 if (log != null)
-                    log("Started process for " + scriptPath, typeName);
+                    log("Started process for " + scriptFile.FullName, typeName);
 
                 // Wait until the process is finished
                 while (!process.HasExited)
@@ -939,7 +933,7 @@ namespace RenderBoss
                 }
 
                 if (deleteAfterRunning)
-                    QuaviBex.IO.TryDeleteFile(scriptPath, 3, 100);
+                    QuaviBex.IO.TryDeleteFile(scriptFile.FullName, 3, 100);
             }
             catch (Exception e)
             {

@@ -262,6 +262,8 @@ namespace RenderBoss {
 
                     checkpoint += .1f;
 
+                    if (minuteInterval && secondsInMinuteInterval % 5 == 0) BGFileChecker.Recheck(Log); // background .bgboss files (AE extension) become jobs
+
                     if (pendingDictionarySave) {
                         try {
                             log.add("Saving Dictionary", Logger.print_debug_masterLoop);
