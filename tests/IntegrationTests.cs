@@ -64,8 +64,15 @@ namespace Tests
             {
                 name = name, aeVersion = "99.0", sourceMachine = Environment.MachineName, sourceOs = "win", aepFilepath = aep,
                 scriptVersion = RenderBoss.RenderBoss.AeScriptVersionRequired, effectsUsed = effects.Select(e => new AEEffect(e, e)).ToArray(),
-                renderQueueItems = new List<AERenderQueueItem> { new AERenderQueueItem { rqIndex = 1, name = name, endFrame = 0, fps = 25, outputs = new[] { output } } }
+                renderQueueItems = new List<AERenderQueueItem> { new AERenderQueueItem { rqIndex = 1, name = name, endFrame = 0, fps = 25, outputs = new[] { output } } },
+                totalFrames = 1, outputCount = 1
             });
+        }
+
+        // The job in the work folder's Render Items, where the AE extension writes it
+        static void DropJob(string workFolder, string name, params string[] effects)
+        {
+            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(workFolder, "Render Items")).FullName, name + ".jboss"), Job(workFolder, name, effects).ToString());
         }
 
         void Serve(int port, string package)
@@ -299,8 +306,7 @@ namespace Tests
             InstallAE();
             File.WriteAllText(Path.Combine(AppFolder, "effects_98.0.aefx"), "ADBE Old;Old");
             File.Delete(Path.Combine(AppFolder, "effects_99.0.aefx"));
-            using (var b = new Boss(s => File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(s.workfolder, "Render Items")).FullName, "fx.jboss"),
-                Job(s.workfolder, "fx", "ADBE Glo2", "TEST Missing Plugin").ToString())))
+            using (var b = new Boss(s => DropJob(s.workfolder, "fx", "ADBE Glo2", "TEST Missing Plugin")))
             {
                 Assert.True(Boss.WaitFor(() => b.boss.renderJobQueue?.searchJobByName("fx") != null, 30));
                 var job = b.boss.renderJobQueue.searchJobByName("fx");
@@ -328,6 +334,21 @@ namespace Tests
                 File.WriteAllText(file, bg.ToString());
                 Assert.True(Boss.WaitFor(() => b.boss.renderJobQueue?.searchJobByName("bg shot") != null, 40));
                 Assert.True(File.Exists(file + ".archive"));
+            }
+        }
+
+        // At a render's end the job's source machine (this one here) shows the balloon: "Render Finished" and the job. The
+        // render starts as the render loop starts it past the licence check (see RenderTests).
+        [Fact]
+        public void ARendersEndShowsTheTrayBalloon()
+        {
+            using (var b = new Boss(s => { s.aeInstallationPath = Path.Combine(Stubs, "AfterEffects"); DropJob(s.workfolder, "balloon"); }))
+            {
+                Assert.True(Boss.WaitFor(() => b.boss.renderJobQueue?.searchJobByName("balloon") != null, 30));
+                var next = typeof(RenderBoss.RenderBoss).GetMethod("checkWorkFolderForNextRender", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+                new Thread(() => next.Invoke(b.boss, new object[] { true })).Start();
+                var balloon = "Tray Message: " + b.boss.renderJobQueue.searchJobByName("balloon").getPrettyName() + "  -  Render Finished";
+                Assert.True(Boss.WaitFor(() => File.ReadAllText(IO.GetFilepathInAppFolder("log.txt")).Contains(balloon), 60), balloon);
             }
         }
 
