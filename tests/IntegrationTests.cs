@@ -119,10 +119,10 @@ namespace Tests
         }
 
         // Update as the remote action / timed check asks it (restart, no messages): the newer package is downloaded,
-        // unpacked, checked, and the program exits running the package's installer ("delay update run"), which installs it
-        // and starts the new version. (Here the updater runner is not used: under the test runner's AppDomain
-        // GetEntryAssembly is null, so PrepareUpdateProcess finds no runner.)
-        [Fact(Skip = "Passes alone, failed once after its class-mates on this machine: not settled yet (see the updates issue)")]
+        // unpacked and checked; PrepareUpdateProcess readies AutoUpdateRunner (beside the entry program) in the app folder
+        // and the program exits running it; the runner runs the updater there, which lays the package over the app folder,
+        // and starts bin/AE Render Boss.exe: the new version, which records its version.
+        [Fact]
         public void UpdateToANewerVersionInstallsItAndStartsIt()
         {
             Serve(7461, MakeUpdatePackage("9.2.0.0"));
@@ -131,8 +131,9 @@ namespace Tests
             using (var b = new Boss(s => s.autoUpdate = false))
             {
                 Assert.True(b.boss.checkUpdates(false, true, false, true));
-                Assert.True(Boss.WaitFor(() => File.Exists(installed), 40));
-                Assert.Equal("9.2.0.0", new AppInfo(Path.Combine(AppFolder, "bin")).Version);
+                Assert.True(Boss.WaitFor(() => File.Exists(installed), 60));
+                Assert.Equal("9.2.0.0", File.ReadAllText(installed));
+                Assert.Equal("9.2.0.0", new AppInfo(AppFolder).Version); // laid there by the runner's updater
             }
         }
 

@@ -11,6 +11,8 @@ passed=0; failed=0
 # MachineTests and ScreenTests are left out until they are settled (see the machines and screens issues): TEST_CLASSES="MachineTests ScreenTests" runs them.
 for class in ${TEST_CLASSES:-LibraryTests InstallerTests UpdaterTests StartTests LicenseTests RenderTests IntegrationTests}; do
   export XDG_CONFIG_HOME=$(mktemp -d)
+  # and a temp folder of its own: the program's fixed temp paths (e.g. 'Render Boss Updates') are not shared with other runs
+  export TMPDIR=$(TMPDIR=/tmp mktemp -d)
   out=$(mktemp)
   run="xvfb-run -a mono tests/bin/Debug/net48/xunit.console.exe tests/bin/Debug/net48/Tests.dll -parallel none -noshadow -appdomains denied -class Tests.$class"
   # As root, in a network namespace of its own, so that the program's fixed ports (8055) meet nothing else on this machine.
