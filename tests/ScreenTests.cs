@@ -66,26 +66,38 @@ namespace Tests
             Environment.SetEnvironmentVariable("PATH", Stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
         }
 
-        /// <summary>Answers every message box that opens (Yes/OK, or No/Cancel when :yes is false) and keeps its text.</summary>
+        /// <summary>
+        /// Answers every message box that opens (Yes/OK, or No/Cancel/OK when :yes is false) and keeps its text. A box may
+        /// run its modal loop on the test's thread or on a thread of the program: each is answered on its own thread.
+        /// </summary>
         sealed class MessageBoxes : IDisposable
         {
             public readonly List<string> texts = new List<string>();
-            readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
+            readonly HashSet<Form> answered = new HashSet<Form>();
+            readonly System.Threading.Timer timer;
 
             public MessageBoxes(bool yes = true)
             {
-                string[] answers = yes ? new[] { "Yes", "OK" } : new[] { "No", "Cancel" };
-                timer.Tick += (s, e) =>
+                string[] answers = yes ? new[] { "Yes", "OK" } : new[] { "No", "Cancel", "OK" };
+                timer = new System.Threading.Timer(_ =>
                 {
-                    foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToArray())
+                    try
                     {
-                        var button = f.Controls.OfType<Button>().FirstOrDefault(c => answers.Contains(c.Text.Replace("&", "")));
-                        if (button == null) continue;
-                        lock (texts) texts.Add((string)f.GetType().GetField("msgbox_text", Any).GetValue(f));
-                        button.PerformClick();
+                        foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm" && f.IsHandleCreated).ToArray())
+                        {
+                            lock (answered) if (!answered.Add(f)) continue;
+                            f.BeginInvoke(new MethodInvoker(() =>
+                            {
+                                var buttons = f.Controls.OfType<Button>().ToArray();
+                                var button = answers.Select(a => buttons.FirstOrDefault(c => c.Text.Replace("&", "") == a)).FirstOrDefault(c => c != null);
+                                if (button == null) { lock (answered) answered.Remove(f); return; }
+                                lock (texts) texts.Add((string)f.GetType().GetField("msgbox_text", Any).GetValue(f));
+                                button.PerformClick();
+                            }));
+                        }
                     }
-                };
-                timer.Start();
+                    catch (Exception) { } // the forms list changed meanwhile: the next tick looks again
+                }, null, 100, 100);
             }
 
             public bool Saw(string part) { lock (texts) return texts.Any(t => t.Contains(part)); }
@@ -247,24 +259,25 @@ namespace Tests
                 Assert.True(new[] { "This machine", "Local machines", "All machines", "A specific machine...", "A specific machine and its local network..." }
                     .SequenceEqual(skip.DropDownItems.Cast<ToolStripItem>().Select(i => i.Text)), string.Join(",", b.boss.machineList.machines.Select(m => m.Name + ":" + m.Status)));
                 var job = b.boss.renderJobQueue.searchJobByName("alpha");
-
-                skip.DropDownItems[0].PerformClick();
-                Assert.True(Boss.WaitFor(() => job.currentStatus.status == "Skipped"), job.currentStatus.status);
-                restart.DropDownItems[0].PerformClick();
-                Assert.True(Boss.WaitFor(() => job.currentStatus.status == "Pending"), job.currentStatus.status);
                 var resume = F<ToolStripMenuItem>("resumeRenderMenuItem"); // a multi-machine job can be continued
                 Assert.True(resume.Available);
-                skip.DropDownItems[0].PerformClick();
-                Assert.True(Boss.WaitFor(() => job.currentStatus.status == "Skipped"), job.currentStatus.status);
-                resume.DropDownItems[0].PerformClick();
-                Assert.True(Boss.WaitFor(() => job.currentStatus.status == "Pending"), job.currentStatus.status);
 
+                // each item sets the job "Pending" here at once and sends the status to its machines (this one too, through
+                // the send queue): a "Pending" sent is awaited in the log before the next item, or the two race
+                bool Ran(string action) => LogHas(": change render status:alpha:" + action);
+                skip.DropDownItems[0].PerformClick(); // this machine
+                Assert.True(Boss.WaitFor(() => job.currentStatus.status == "Skipped"), job.currentStatus.status);
+                restart.DropDownItems[0].PerformClick();
+                Assert.True(Ran("Pending::False:True"), LogText());
                 skip.DropDownItems[2].PerformClick(); // all machines
                 Assert.True(Sent(b, "fakepc", "change render status:alpha:Skipped"), string.Join("\n", sent));
-                ((ToolStripMenuItem)restart.DropDownItems[3]).DropDownItems[0].PerformClick(); // fakepc, from start
-                Assert.True(Sent(b, "fakepc", "change render status:alpha:Pending:", 30, ":False:True"), string.Join("\n", sent));
+                Assert.True(Boss.WaitFor(() => job.currentStatus.status == "Skipped"), job.currentStatus.status);
+                resume.DropDownItems[0].PerformClick();
+                Assert.True(Ran("Pending::False:False"), LogText());
                 skip.DropDownItems[1].PerformClick(); // local machines
                 Assert.True(Boss.WaitFor(() => job.currentStatus.status == "Skipped"), job.currentStatus.status);
+                ((ToolStripMenuItem)restart.DropDownItems[3]).DropDownItems[0].PerformClick(); // fakepc, from start
+                Assert.True(Sent(b, "fakepc", "change render status:alpha:Pending:", 30, ":False:True"), string.Join("\n", sent));
 
                 // soft and force stop go to the machines that may be rendering the job
                 Click("softStopToolStripMenuItem");
@@ -708,9 +721,10 @@ namespace Tests
                 Click("trayShow");
                 Assert.True(UI.Visible);
 
+                // exit (with cleanup, unlike the fixture's) archives the log into Logs/ once it says it closes
                 Click("exitToolStripMenuItem");
                 Assert.True(RenderBoss.RenderBoss.Exiting);
-                Assert.True(LogHas("Closing app"), LogText());
+                Assert.Contains(Directory.GetFiles(IO.GetFilepathInAppFolder("Logs")), f => File.ReadAllText(f).Contains("Closing app...offline  waitForFrames:True  cleanup:True"));
             }
         }
 
@@ -778,8 +792,10 @@ namespace Tests
                 Click("removeToolStripMenuItem");
                 Assert.True(LogHas("Checking AE Extension installations..."), LogText());
 
+                // the check runs on a thread of its own and says what it found (no update server here)
                 Click("updateNowToolStripMenuItem");
                 Assert.Equal("Checking for updates...", UI.getStatusLabelText());
+                Assert.True(Boss.WaitFor(() => boxes.Saw("No update found.")), string.Join("|", boxes.texts));
             }
         }
 

@@ -824,7 +824,7 @@ namespace RenderBoss
 
                 try
                 {
-                    File.Delete(machine.Filepath);
+                    machine.deleteFiles();
                     machineList.machines.Remove(machine);
                 }
                 catch (Exception ex)
