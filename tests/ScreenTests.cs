@@ -114,7 +114,7 @@ namespace Tests
             string outDir = Directory.CreateDirectory(Path.Combine(workFolder, "Out", name)).FullName;
             var info = new BossFileInfo
             {
-                name = name, aeVersion = "99.0", sourceMachine = Environment.MachineName, aepFilepath = aep, originalAepUri = aep, scriptVersion = RenderBoss.RenderBoss.AeScriptVersionRequired,
+                name = name, aeVersion = "99.0", sourceMachine = Environment.MachineName, sourceOs = "win", aepFilepath = aep, originalAepUri = aep, scriptVersion = RenderBoss.RenderBoss.AeScriptVersionRequired,
                 renderQueueItems = new List<AERenderQueueItem> { new AERenderQueueItem {
                     rqIndex = 1, name = "Comp 1", startFrame = 0, endFrame = 2, fps = 25, frameWidth = 64, frameHeight = 36,
                     outputs = new[] { new AERenderOutput { filepath = Path.Combine(outDir, "comp_[####].png"), name = "Comp 1", index = 1 } } } },
@@ -350,35 +350,10 @@ namespace Tests
 
         // ---------------------------------------------------------------- Rendering controls
 
-        // Auto-start from the button, the check box, the tray and Ctrl+Enter: each asks, and each is refused while unlicensed.
+        // Thread panel, threads and starting threads, the policy, chart swap, auto-scroll; idle stop buttons and force-stop;
+        // auto-start.
         [Fact]
-        public void AutoStartControlsAreRefusedWhileUnlicensed()
-        {
-            using (var b = new Boss())
-            {
-                Show(b);
-                var check = F<CheckBox>("workFolderCheck");
-                string turningOn = "Turning Auto-Start On (User via UI)";
-                int asked = Count(LogText(), turningOn);
-
-                Click("startRenderButton");
-                check.Checked = true;
-                Click("trayActive");
-                typeof(RenderBossUI).GetMethod("ProcessCmdKey", Any).Invoke(UI, new object[] { new Message(), Keys.Control | Keys.Enter });
-                Click("autoStartOnOffCtrlEnterToolStripMenuItem");
-
-                Assert.True(Boss.WaitFor(() => Count(LogText(), turningOn) >= asked + 5), LogText());
-                Assert.True(Count(LogText(), "Render Boss can't turn on") >= 5, LogText());
-                Assert.False(b.boss.settings.watchWorkFolder);
-                Assert.False(check.Checked);
-                Assert.False(F<MenuItem>("trayActive").Checked);
-                Assert.Equal(RenderMachine.STATUS_UNLICENSED, b.boss.thisMachine.Status);
-            }
-        }
-
-        // Thread panel, threads and starting threads, the policy, chart swap, auto-scroll; idle stop buttons and force-stop.
-        [Fact]
-        public void ThreadPanelAndStopControls()
+        public void ThreadPanelStopAndAutoStartControls()
         {
             using (var b = new Boss(s => { s.showBottomPanel = false; s.startingThreads = 1; }))
             using (var boxes = new MessageBoxes())
@@ -422,6 +397,24 @@ namespace Tests
                 Assert.Empty(boxes.texts);
                 force.Checked = false;
                 Assert.False(b.boss.forceStop);
+
+                // auto-start from the button, the check box, the tray and Ctrl+Enter: each asks, each is refused while unlicensed
+                var check = F<CheckBox>("workFolderCheck");
+                string turningOn = "Turning Auto-Start On (User via UI)";
+                int asked = Count(LogText(), turningOn);
+
+                Click("startRenderButton");
+                check.Checked = true;
+                Click("trayActive");
+                typeof(RenderBossUI).GetMethod("ProcessCmdKey", Any).Invoke(UI, new object[] { new Message(), Keys.Control | Keys.Enter });
+                Click("autoStartOnOffCtrlEnterToolStripMenuItem");
+
+                Assert.True(Boss.WaitFor(() => Count(LogText(), turningOn) >= asked + 5), LogText());
+                Assert.True(Count(LogText(), "Render Boss can't turn on") >= 5, LogText());
+                Assert.False(b.boss.settings.watchWorkFolder);
+                Assert.False(check.Checked);
+                Assert.False(F<MenuItem>("trayActive").Checked);
+                Assert.Equal(RenderMachine.STATUS_UNLICENSED, b.boss.thisMachine.Status);
             }
         }
 
@@ -480,7 +473,7 @@ namespace Tests
 
         // ---------------------------------------------------------------- Machines screen
 
-        // Selection buttons; commands to the selected machines (this one runs them, another gets them by IO).
+        // Selection buttons; commands, the folder dictionary and settings to the selected machines (another gets them by IO).
         [Fact]
         public void MachinesScreenSelectsAndSendsCommands()
         {
@@ -537,41 +530,38 @@ namespace Tests
                 Click("retestToolStripMenuItem");
                 Click("refreshStatusToolStripMenuItem");
 
+                // folder dictionary merge/replace, the work folder, settings (their form)
+                SelectMachines();
+                Click("toolStripMenuMergeFolderDictionary");
+                Assert.True(boxes.Saw("You need to check at least one machine."));
+                SelectMachines("fakepc");
+                Click("toolStripMenuMergeFolderDictionary");
+                Assert.True(Sent(b, "fakepc", "\"type\":" + (int)CommandType.FolderDictionaryMerge + ","), string.Join("\n", sent));
+                Click("toolStripMenuReplaceFolderDictionary");
+                Assert.True(Sent(b, "fakepc", "\"type\":" + (int)CommandType.FolderDictionaryReplace + ","), string.Join("\n", sent));
+                string settingsSent = "\"type\":" + (int)CommandType.Settings + ",";
+                Click("toolStripMenuSendWorkFolder");
+                Assert.True(boxes.Saw("This will change the Work Folder path in the selected machine(s)"));
+                Assert.True(Sent(b, "fakepc", settingsSent), string.Join("\n", sent));
+                int settings = sent.Count(t => t.Contains(settingsSent));
+                Named("Send Settings...").PerformClick();
+                var form = F<SendSettingsForm>("sendSettingsForm");
+                Assert.True(form.Visible);
+                ((CheckBox)typeof(SendSettingsForm).GetField("optionsCheck", Any).GetValue(form)).Checked = true;
+                ((Button)typeof(SendSettingsForm).GetField("sendButton", Any).GetValue(form)).PerformClick();
+                Assert.True(form.IsDisposed);
+                Assert.Null(F("sendSettingsForm"));
+                Assert.True(Boss.WaitFor(() => Sent(b, "fakepc", settingsSent, 0) && sent.Count(t => t.Contains(settingsSent)) > settings), string.Join("\n", sent));
+
                 Click("removeMachineToolStripMenuItem");
                 Assert.True(Boss.WaitFor(() => b.boss.machineList.getMachineByName("fakepc") == null));
             }
         }
 
-        // The video policy, logs, licence and status commands run on this machine when it is the one selected.
+        // The video policy, logs, licence and status commands run on this machine when it is the one selected; system
+        // restart/shutdown only where the machine accepts system commands, and STOP SHUTDOWN stops it.
         [Fact]
         public void MachinesScreenCommandsRunOnThisMachine()
-        {
-            using (var b = new Boss(s => s.includeThisPc = true))
-            using (var boxes = new MessageBoxes())
-            {
-                Show(b);
-                Assert.True(Boss.WaitFor(() => Machines.Items.Count == 1));
-                Click("button_machines");
-                SelectMachines(Me);
-                Click("neverToolStripMenuItem");
-                Assert.True(Boss.WaitFor(() => b.boss.settings.videoRenderPolicy == VideoPlacementPolicy.Never));
-                Click("whenNeededOnlyIfNoOtherMachinesAvailableToolStripMenuItem");
-                Assert.True(Boss.WaitFor(() => b.boss.settings.videoRenderPolicy == VideoPlacementPolicy.When_Needed));
-                Click("copyToWorkFolderToolStripMenuItem");
-                Assert.True(Boss.WaitFor(() => Directory.GetFiles(b.workFolder, "Log *.txt").Length == 1));
-                Click("autoStartOnToolStripMenuItem");
-                Assert.True(LogHas("Turning Auto-Start On (Remote Action from"), LogText());
-                Assert.False(b.boss.settings.watchWorkFolder);
-                Click("clearToolStripMenuItem");
-                Assert.True(LogHas("Remote remove"), LogText());
-                Click("clearToolStripMenuItem1");
-                Assert.True(Boss.WaitFor(() => !File.Exists(Logger.GetLogFile()) || !LogText().Contains("Remote remove")));
-            }
-        }
-
-        // System restart/shutdown run only on a machine that accepts system commands; STOP SHUTDOWN stops it.
-        [Fact]
-        public void SystemCommandsOnlyWhereAccepted()
         {
             string bin = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "sd" + Guid.NewGuid())).FullName;
             string record = Path.Combine(bin, "record");
@@ -585,22 +575,36 @@ namespace Tests
                 using (var boxes = new MessageBoxes())
                 {
                     Show(b);
+                    Assert.True(Boss.WaitFor(() => Machines.Items.Count == 1));
                     Click("button_machines");
                     SelectMachines(Me);
+                    Click("neverToolStripMenuItem");
+                    Assert.True(Boss.WaitFor(() => b.boss.settings.videoRenderPolicy == VideoPlacementPolicy.Never));
+                    Click("whenNeededOnlyIfNoOtherMachinesAvailableToolStripMenuItem");
+                    Assert.True(Boss.WaitFor(() => b.boss.settings.videoRenderPolicy == VideoPlacementPolicy.When_Needed));
+                    Click("copyToWorkFolderToolStripMenuItem");
+                    Assert.True(Boss.WaitFor(() => Directory.GetFiles(b.workFolder, "Log *.txt").Length == 1));
+                    Click("autoStartOnToolStripMenuItem");
+                    Assert.True(LogHas("Turning Auto-Start On (Remote Action from"), LogText());
+                    Assert.False(b.boss.settings.watchWorkFolder);
+                    Click("clearToolStripMenuItem");
+                    Assert.True(LogHas("Remote remove"), LogText());
+                    Click("clearToolStripMenuItem1");
+                    Assert.True(Boss.WaitFor(() => !File.Exists(Logger.GetLogFile()) || !LogText().Contains("Remote remove")));
+
                     Click("restartToolStripMenuItem3");
                     Click("shutdownToolStripMenuItem1");
                     Boss.WaitFor(() => false, 3);
                     Assert.False(File.Exists(record));
                     Assert.False(F<Button>("stopShutdownButton").Visible);
-
                     // accepted: the restart is announced with its STOP SHUTDOWN button (Mono can't start shutdown with the
-                    // program's arguments: their quote is never closed)
+                    // program's Windows arguments: their quote is never closed)
                     b.boss.settings.acceptSystemCommands = true;
                     Click("restartToolStripMenuItem3");
                     Assert.True(Boss.WaitFor(() => F<Button>("stopShutdownButton").Visible));
                     Assert.Equal("Machine will restart...", UI.getStatusLabelText());
                     Click("stopShutdownButton");
-                    Assert.True(Boss.WaitFor(() => File.ReadAllText(record).Contains("/a")));
+                    Assert.True(Boss.WaitFor(() => File.Exists(record) && File.ReadAllText(record).Contains("/a")));
                     Assert.False(F<Button>("stopShutdownButton").Visible);
                 }
             }
@@ -608,40 +612,6 @@ namespace Tests
         }
 
         static void Process(string file, string args) => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(file, args) { UseShellExecute = false }).WaitForExit();
-
-        // Folder dictionary merge/replace, send settings and the work folder, to the selected machine.
-        [Fact]
-        public void MachinesScreenSendsSettingsAndDictionary()
-        {
-            using (var b = new Boss(s => s.useIOCommOnly = true))
-            using (var boxes = new MessageBoxes())
-            {
-                Show(b);
-                AddFakeMachine(b);
-                Click("button_machines");
-                SelectMachines();
-                Click("toolStripMenuMergeFolderDictionary");
-                Assert.True(boxes.Saw("You need to check at least one machine."));
-                SelectMachines("fakepc");
-                Click("toolStripMenuMergeFolderDictionary");
-                Assert.True(Sent(b, "fakepc", "\"type\":" + (int)CommandType.FolderDictionaryMerge + ","), string.Join("\n", sent));
-                Click("toolStripMenuReplaceFolderDictionary");
-                Assert.True(Sent(b, "fakepc", "\"type\":" + (int)CommandType.FolderDictionaryReplace + ","), string.Join("\n", sent));
-                Click("toolStripMenuSendWorkFolder");
-                Assert.True(boxes.Saw("This will change the Work Folder path in the selected machine(s)"));
-                Assert.True(Sent(b, "fakepc", "\"type\":" + (int)CommandType.Settings + ","), string.Join("\n", sent));
-
-                sent.Clear();
-                F<Panel>("machinesBottomPanel").Controls.OfType<Button>().Single(c => c.Text == "Send Settings...").PerformClick();
-                var form = F<SendSettingsForm>("sendSettingsForm");
-                Assert.True(form.Visible);
-                ((CheckBox)typeof(SendSettingsForm).GetField("optionsCheck", Any).GetValue(form)).Checked = true;
-                ((Button)typeof(SendSettingsForm).GetField("sendButton", Any).GetValue(form)).PerformClick();
-                Assert.True(form.IsDisposed);
-                Assert.Null(F("sendSettingsForm"));
-                Assert.True(Sent(b, "fakepc", "\"type\":" + (int)CommandType.Settings + ","), string.Join("\n", sent));
-            }
-        }
 
         // MultiMachineAssistant: opened from the menu; renders the checked jobs on the checked machines; opens again once closed.
         [Fact]
@@ -681,7 +651,7 @@ namespace Tests
 
         // ---------------------------------------------------------------- Main menu
 
-        // Options, licence window, reports, tray, effects list, diagnostic logging, about, exit.
+        // Options, licence window, reports, effects list, troubleshooting logs, AE extension, updates, about, tray, exit.
         [Fact]
         public void MainMenuOpensItsWindowsAndRunsItsItems()
         {
@@ -712,6 +682,17 @@ namespace Tests
                 Click("openLogsToolStripMenuItem1");
                 Click("clearLogsToolStripMenuItem");
                 Assert.True(Boss.WaitFor(() => !File.Exists(Logger.GetLogFile()) || !LogText().Contains("Detailed logging")), LogText());
+
+                // AE extension install/remove look for After Effects' user scripts folders (none here: the program says so
+                // and offers the manual instructions); the update check runs on a thread of its own and says what it found
+                Click("installToolStripMenuItem");
+                Assert.True(Boss.WaitFor(() => boxes.Saw("No versions of AE were detected")), string.Join("|", boxes.texts));
+                int checks = Count(LogText(), "Checking AE Extension installations...");
+                Click("removeToolStripMenuItem");
+                Assert.True(Boss.WaitFor(() => Count(LogText(), "Checking AE Extension installations...") > checks), LogText());
+                Click("updateNowToolStripMenuItem");
+                Assert.Equal("Checking for updates...", UI.getStatusLabelText());
+                Assert.True(Boss.WaitFor(() => boxes.Saw("No update found.")), string.Join("|", boxes.texts));
 
                 Click("aboutToolStripMenuItem");
                 Assert.True(boxes.Saw("Version " + RenderBoss.RenderBoss.Info.Version));
@@ -775,27 +756,6 @@ namespace Tests
                 web.Stop();
                 Environment.SetEnvironmentVariable("XDG_OPEN_RECORD", null);
                 Environment.SetEnvironmentVariable("RENDERBOSS_WEB_SERVER", null);
-            }
-        }
-
-        // Check for updates starts the check; AE extension install/remove look for After Effects' user scripts folders
-        // (none here: the program says so and offers the manual instructions, declined).
-        [Fact]
-        public void UpdatesAndAeExtension()
-        {
-            using (var b = new Boss())
-            using (var boxes = new MessageBoxes(yes: false))
-            {
-                Show(b);
-                Click("installToolStripMenuItem");
-                Assert.True(Boss.WaitFor(() => boxes.Saw("No versions of AE were detected")), string.Join("|", boxes.texts));
-                Click("removeToolStripMenuItem");
-                Assert.True(LogHas("Checking AE Extension installations..."), LogText());
-
-                // the check runs on a thread of its own and says what it found (no update server here)
-                Click("updateNowToolStripMenuItem");
-                Assert.Equal("Checking for updates...", UI.getStatusLabelText());
-                Assert.True(Boss.WaitFor(() => boxes.Saw("No update found.")), string.Join("|", boxes.texts));
             }
         }
 

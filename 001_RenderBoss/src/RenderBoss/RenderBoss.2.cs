@@ -883,6 +883,8 @@ namespace RenderBoss
         }
 
 
+        static readonly object actionFileLock = new object();
+
         /// <summary>
         /// Writes lines as a new action file in folder. The folder must exist and end in a
         /// separator, because names are built by concatenation. The first free name is used:
@@ -894,6 +896,8 @@ namespace RenderBoss
             if (!Directory.Exists(folder))
                 return false;
 
+            lock (actionFileLock) // two send-queue threads may write at once: each must take a name of its own
+            {
             string filename = folder + "action_.rba";
 
             for (int i = 0; i < 10000; i++)
@@ -916,6 +920,7 @@ namespace RenderBoss
             catch (Exception)
             {
                 return false;
+            }
             }
         }
 

@@ -621,8 +621,8 @@
                   return "There are no logs to copy.";
               try
               {
-                  File.Delete(settings.workfolder + "Log " + Environment.MachineName + ".txt");
-                  File.Copy(Logger.GetLogFile(), settings.workfolder + "Log " + Environment.MachineName + ".txt");
+                  File.Delete(Path.Combine(settings.workfolder, "Log " + Environment.MachineName + ".txt"));
+                  File.Copy(Logger.GetLogFile(), Path.Combine(settings.workfolder, "Log " + Environment.MachineName + ".txt"));
                   return "Logs Copied to the Work Folder.";
               }
               catch (Exception e)

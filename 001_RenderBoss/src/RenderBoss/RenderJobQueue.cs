@@ -536,6 +536,7 @@ namespace RenderBoss
             RenderJob[] splitsRenders = getAllJobsFromSplit(rf);
 
             renderJobs.Remove(rf);
+            renderJobsByName.Remove(rf.getName().ToLower()); renderJobsByFilepath.Remove(rf.file.FullName);
             bool forceUpdate;
             var rowToFind = table.findRowFor(0, rf.getPrettyName());
             table.removeRow(rowToFind);
