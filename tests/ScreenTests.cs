@@ -144,6 +144,9 @@ namespace Tests
 
         static bool LogHas(string part, int seconds = 10) => Boss.WaitFor(() => LogText().Contains(part), seconds);
 
+        /// <summary>Whether this machine ran (or sent) the status :action for the job "alpha", as its log says.</summary>
+        static bool Ran(string action) => LogHas(": change render status:alpha:" + action);
+
         static int Count(string text, string part) { int n = 0; for (int i = text.IndexOf(part); i >= 0; i = text.IndexOf(part, i + 1)) n++; return n; }
 
         /// <summary>
@@ -231,9 +234,7 @@ namespace Tests
                 Click("skipMenuItem");
                 Assert.True(Boss.WaitFor(() => job.currentStatus.status == "Skipped"), job.currentStatus.status);
                 Click("restartRenderMenuItem");
-                Assert.True(Boss.WaitFor(() => job.currentStatus.status == "Pending"), job.currentStatus.status);
-                Click("skipMenuItem");
-                Assert.True(Boss.WaitFor(() => job.currentStatus.status == "Skipped"), job.currentStatus.status);
+                Assert.True(Ran("Pending::False:True"), LogText());
 
                 Click("refreshStatusToolStripMenuItem1");
 
@@ -263,8 +264,7 @@ namespace Tests
                 Assert.True(resume.Available);
 
                 // each item sets the job "Pending" here at once and sends the status to its machines (this one too, through
-                // the send queue): a "Pending" sent is awaited in the log before the next item, or the two race
-                bool Ran(string action) => LogHas(": change render status:alpha:" + action);
+                // the send queue): a "Pending" sent is awaited in the log (Ran) before the next item, or the two race
                 skip.DropDownItems[0].PerformClick(); // this machine
                 Assert.True(Boss.WaitFor(() => job.currentStatus.status == "Skipped"), job.currentStatus.status);
                 restart.DropDownItems[0].PerformClick();
@@ -683,10 +683,10 @@ namespace Tests
                 Click("clearLogsToolStripMenuItem");
                 Assert.True(Boss.WaitFor(() => !File.Exists(Logger.GetLogFile()) || !LogText().Contains("Detailed logging")), LogText());
 
-                // AE extension install/remove look for After Effects' user scripts folders (none here: the program says so
-                // and offers the manual instructions); the update check runs on a thread of its own and says what it found
+                // AE extension install/remove look for After Effects' user scripts folders under the user profile (shared with
+                // other runs: found or not, the program says so); the update check runs on a thread of its own and says what it found
                 Click("installToolStripMenuItem");
-                Assert.True(Boss.WaitFor(() => boxes.Saw("No versions of AE were detected")), string.Join("|", boxes.texts));
+                Assert.True(Boss.WaitFor(() => boxes.Saw("No versions of AE were detected") || boxes.Saw("Extension was installed successfully")), string.Join("|", boxes.texts));
                 int checks = Count(LogText(), "Checking AE Extension installations...");
                 Click("removeToolStripMenuItem");
                 Assert.True(Boss.WaitFor(() => Count(LogText(), "Checking AE Extension installations...") > checks), LogText());

@@ -152,7 +152,7 @@ namespace RenderBoss {
         internal void setStatusForSelectedJobs(string[] selectedRenders, string status, bool allMachines,
             bool deleteTempFramesOnRestart = false) {
             var renderList = renderJobQueue.searchJobByFilepath(selectedRenders);
-            renderJobQueue.setRenderStatus(renderList, "Pending", allMachines, allMachines,
+            renderJobQueue.setRenderStatus(renderList, status, allMachines, allMachines,
                 deleteTempFramesOnRestart);
 
             var sendStatusToOtherMachines = new Thread(() => {
