@@ -883,21 +883,18 @@ namespace RenderBoss
         }
 
 
-        static readonly object actionFileLock = new object();
-
         /// <summary>
         /// Writes lines as a new action file in folder. The folder must exist and end in a
         /// separator, because names are built by concatenation. The first free name is used:
         /// 'action_.rba', then 'action_0.rba', 'action_1.rba' and so on. For example, with
         /// 'action_.rba' and 'action_0.rba' present, the file becomes 'action_1.rba'.
         /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)] // two send-queue threads may write at once: each takes a name of its own
         public static bool writeActionFile(string folder, string[] lines, bool ignoreFromDropbox = false)
         {
             if (!Directory.Exists(folder))
                 return false;
 
-            lock (actionFileLock) // two send-queue threads may write at once: each must take a name of its own
-            {
             string filename = folder + "action_.rba";
 
             for (int i = 0; i < 10000; i++)
@@ -920,7 +917,6 @@ namespace RenderBoss
             catch (Exception)
             {
                 return false;
-            }
             }
         }
 
