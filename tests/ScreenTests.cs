@@ -66,26 +66,38 @@ namespace Tests
             Environment.SetEnvironmentVariable("PATH", Stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
         }
 
-        /// <summary>Answers every message box that opens (Yes/OK, or No/Cancel when :yes is false) and keeps its text.</summary>
+        /// <summary>
+        /// Answers every message box that opens (Yes/OK, or No/Cancel/OK when :yes is false) and keeps its text. A box may
+        /// run its modal loop on the test's thread or on a thread of the program: each is answered on its own thread.
+        /// </summary>
         sealed class MessageBoxes : IDisposable
         {
             public readonly List<string> texts = new List<string>();
-            readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 };
+            readonly HashSet<Form> answered = new HashSet<Form>();
+            readonly System.Threading.Timer timer;
 
             public MessageBoxes(bool yes = true)
             {
-                string[] answers = yes ? new[] { "Yes", "OK" } : new[] { "No", "Cancel" };
-                timer.Tick += (s, e) =>
+                string[] answers = yes ? new[] { "Yes", "OK" } : new[] { "No", "Cancel", "OK" };
+                timer = new System.Threading.Timer(_ =>
                 {
-                    foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToArray())
+                    try
                     {
-                        var button = f.Controls.OfType<Button>().FirstOrDefault(c => answers.Contains(c.Text.Replace("&", "")));
-                        if (button == null) continue;
-                        lock (texts) texts.Add((string)f.GetType().GetField("msgbox_text", Any).GetValue(f));
-                        button.PerformClick();
+                        foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm" && f.IsHandleCreated).ToArray())
+                        {
+                            lock (answered) if (!answered.Add(f)) continue;
+                            f.BeginInvoke(new MethodInvoker(() =>
+                            {
+                                var buttons = f.Controls.OfType<Button>().ToArray();
+                                var button = answers.Select(a => buttons.FirstOrDefault(c => c.Text.Replace("&", "") == a)).FirstOrDefault(c => c != null);
+                                if (button == null) { lock (answered) answered.Remove(f); return; }
+                                lock (texts) texts.Add((string)f.GetType().GetField("msgbox_text", Any).GetValue(f));
+                                button.PerformClick();
+                            }));
+                        }
                     }
-                };
-                timer.Start();
+                    catch (Exception) { } // the forms list changed meanwhile: the next tick looks again
+                }, null, 100, 100);
             }
 
             public bool Saw(string part) { lock (texts) return texts.Any(t => t.Contains(part)); }
@@ -102,7 +114,7 @@ namespace Tests
             string outDir = Directory.CreateDirectory(Path.Combine(workFolder, "Out", name)).FullName;
             var info = new BossFileInfo
             {
-                name = name, aeVersion = "99.0", sourceMachine = Environment.MachineName, aepFilepath = aep, originalAepUri = aep, scriptVersion = RenderBoss.RenderBoss.AeScriptVersionRequired,
+                name = name, aeVersion = "99.0", sourceMachine = Environment.MachineName, sourceOs = "win", aepFilepath = aep, originalAepUri = aep, scriptVersion = RenderBoss.RenderBoss.AeScriptVersionRequired,
                 renderQueueItems = new List<AERenderQueueItem> { new AERenderQueueItem {
                     rqIndex = 1, name = "Comp 1", startFrame = 0, endFrame = 2, fps = 25, frameWidth = 64, frameHeight = 36,
                     outputs = new[] { new AERenderOutput { filepath = Path.Combine(outDir, "comp_[####].png"), name = "Comp 1", index = 1 } } } },
@@ -131,6 +143,9 @@ namespace Tests
         static string LogText() { try { return File.ReadAllText(Logger.GetLogFile()); } catch (Exception) { return string.Empty; } }
 
         static bool LogHas(string part, int seconds = 10) => Boss.WaitFor(() => LogText().Contains(part), seconds);
+
+        /// <summary>Whether this machine ran (or sent) the status :action for the job "alpha", as its log says.</summary>
+        static bool Ran(string action) => LogHas(": change render status:alpha:" + action);
 
         static int Count(string text, string part) { int n = 0; for (int i = text.IndexOf(part); i >= 0; i = text.IndexOf(part, i + 1)) n++; return n; }
 
@@ -219,9 +234,7 @@ namespace Tests
                 Click("skipMenuItem");
                 Assert.True(Boss.WaitFor(() => job.currentStatus.status == "Skipped"), job.currentStatus.status);
                 Click("restartRenderMenuItem");
-                Assert.True(Boss.WaitFor(() => job.currentStatus.status == "Pending"), job.currentStatus.status);
-                Click("skipMenuItem");
-                Assert.True(Boss.WaitFor(() => job.currentStatus.status == "Skipped"), job.currentStatus.status);
+                Assert.True(Ran("Pending::False:True"), LogText());
 
                 Click("refreshStatusToolStripMenuItem1");
 
@@ -247,24 +260,24 @@ namespace Tests
                 Assert.True(new[] { "This machine", "Local machines", "All machines", "A specific machine...", "A specific machine and its local network..." }
                     .SequenceEqual(skip.DropDownItems.Cast<ToolStripItem>().Select(i => i.Text)), string.Join(",", b.boss.machineList.machines.Select(m => m.Name + ":" + m.Status)));
                 var job = b.boss.renderJobQueue.searchJobByName("alpha");
-
-                skip.DropDownItems[0].PerformClick();
-                Assert.True(Boss.WaitFor(() => job.currentStatus.status == "Skipped"), job.currentStatus.status);
-                restart.DropDownItems[0].PerformClick();
-                Assert.True(Boss.WaitFor(() => job.currentStatus.status == "Pending"), job.currentStatus.status);
                 var resume = F<ToolStripMenuItem>("resumeRenderMenuItem"); // a multi-machine job can be continued
                 Assert.True(resume.Available);
-                skip.DropDownItems[0].PerformClick();
-                Assert.True(Boss.WaitFor(() => job.currentStatus.status == "Skipped"), job.currentStatus.status);
-                resume.DropDownItems[0].PerformClick();
-                Assert.True(Boss.WaitFor(() => job.currentStatus.status == "Pending"), job.currentStatus.status);
 
+                // each item sets the job "Pending" here at once and sends the status to its machines (this one too, through
+                // the send queue): a "Pending" sent is awaited in the log (Ran) before the next item, or the two race
+                skip.DropDownItems[0].PerformClick(); // this machine
+                Assert.True(Boss.WaitFor(() => job.currentStatus.status == "Skipped"), job.currentStatus.status);
+                restart.DropDownItems[0].PerformClick();
+                Assert.True(Ran("Pending::False:True"), LogText());
                 skip.DropDownItems[2].PerformClick(); // all machines
                 Assert.True(Sent(b, "fakepc", "change render status:alpha:Skipped"), string.Join("\n", sent));
-                ((ToolStripMenuItem)restart.DropDownItems[3]).DropDownItems[0].PerformClick(); // fakepc, from start
-                Assert.True(Sent(b, "fakepc", "change render status:alpha:Pending:", 30, ":False:True"), string.Join("\n", sent));
+                Assert.True(Boss.WaitFor(() => job.currentStatus.status == "Skipped"), job.currentStatus.status);
+                resume.DropDownItems[0].PerformClick();
+                Assert.True(Ran("Pending::False:False"), LogText());
                 skip.DropDownItems[1].PerformClick(); // local machines
                 Assert.True(Boss.WaitFor(() => job.currentStatus.status == "Skipped"), job.currentStatus.status);
+                ((ToolStripMenuItem)restart.DropDownItems[3]).DropDownItems[0].PerformClick(); // fakepc, from start
+                Assert.True(Sent(b, "fakepc", "change render status:alpha:Pending:", 30, ":False:True"), string.Join("\n", sent));
 
                 // soft and force stop go to the machines that may be rendering the job
                 Click("softStopToolStripMenuItem");
@@ -337,35 +350,10 @@ namespace Tests
 
         // ---------------------------------------------------------------- Rendering controls
 
-        // Auto-start from the button, the check box, the tray and Ctrl+Enter: each asks, and each is refused while unlicensed.
+        // Thread panel, threads and starting threads, the policy, chart swap, auto-scroll; idle stop buttons and force-stop;
+        // auto-start.
         [Fact]
-        public void AutoStartControlsAreRefusedWhileUnlicensed()
-        {
-            using (var b = new Boss())
-            {
-                Show(b);
-                var check = F<CheckBox>("workFolderCheck");
-                string turningOn = "Turning Auto-Start On (User via UI)";
-                int asked = Count(LogText(), turningOn);
-
-                Click("startRenderButton");
-                check.Checked = true;
-                Click("trayActive");
-                typeof(RenderBossUI).GetMethod("ProcessCmdKey", Any).Invoke(UI, new object[] { new Message(), Keys.Control | Keys.Enter });
-                Click("autoStartOnOffCtrlEnterToolStripMenuItem");
-
-                Assert.True(Boss.WaitFor(() => Count(LogText(), turningOn) >= asked + 5), LogText());
-                Assert.True(Count(LogText(), "Render Boss can't turn on") >= 5, LogText());
-                Assert.False(b.boss.settings.watchWorkFolder);
-                Assert.False(check.Checked);
-                Assert.False(F<MenuItem>("trayActive").Checked);
-                Assert.Equal(RenderMachine.STATUS_UNLICENSED, b.boss.thisMachine.Status);
-            }
-        }
-
-        // Thread panel, threads and starting threads, the policy, chart swap, auto-scroll; idle stop buttons and force-stop.
-        [Fact]
-        public void ThreadPanelAndStopControls()
+        public void ThreadPanelStopAndAutoStartControls()
         {
             using (var b = new Boss(s => { s.showBottomPanel = false; s.startingThreads = 1; }))
             using (var boxes = new MessageBoxes())
@@ -409,6 +397,24 @@ namespace Tests
                 Assert.Empty(boxes.texts);
                 force.Checked = false;
                 Assert.False(b.boss.forceStop);
+
+                // auto-start from the button, the check box, the tray and Ctrl+Enter: each asks, each is refused while unlicensed
+                var check = F<CheckBox>("workFolderCheck");
+                string turningOn = "Turning Auto-Start On (User via UI)";
+                int asked = Count(LogText(), turningOn);
+
+                Click("startRenderButton");
+                check.Checked = true;
+                Click("trayActive");
+                typeof(RenderBossUI).GetMethod("ProcessCmdKey", Any).Invoke(UI, new object[] { new Message(), Keys.Control | Keys.Enter });
+                Click("autoStartOnOffCtrlEnterToolStripMenuItem");
+
+                Assert.True(Boss.WaitFor(() => Count(LogText(), turningOn) >= asked + 5), LogText());
+                Assert.True(Count(LogText(), "Render Boss can't turn on") >= 5, LogText());
+                Assert.False(b.boss.settings.watchWorkFolder);
+                Assert.False(check.Checked);
+                Assert.False(F<MenuItem>("trayActive").Checked);
+                Assert.Equal(RenderMachine.STATUS_UNLICENSED, b.boss.thisMachine.Status);
             }
         }
 
@@ -467,7 +473,7 @@ namespace Tests
 
         // ---------------------------------------------------------------- Machines screen
 
-        // Selection buttons; commands to the selected machines (this one runs them, another gets them by IO).
+        // Selection buttons; commands, the folder dictionary and settings to the selected machines (another gets them by IO).
         [Fact]
         public void MachinesScreenSelectsAndSendsCommands()
         {
@@ -524,41 +530,38 @@ namespace Tests
                 Click("retestToolStripMenuItem");
                 Click("refreshStatusToolStripMenuItem");
 
+                // folder dictionary merge/replace, the work folder, settings (their form)
+                SelectMachines();
+                Click("toolStripMenuMergeFolderDictionary");
+                Assert.True(boxes.Saw("You need to check at least one machine."));
+                SelectMachines("fakepc");
+                Click("toolStripMenuMergeFolderDictionary");
+                Assert.True(Sent(b, "fakepc", "\"type\":" + (int)CommandType.FolderDictionaryMerge + ","), string.Join("\n", sent));
+                Click("toolStripMenuReplaceFolderDictionary");
+                Assert.True(Sent(b, "fakepc", "\"type\":" + (int)CommandType.FolderDictionaryReplace + ","), string.Join("\n", sent));
+                string settingsSent = "\"type\":" + (int)CommandType.Settings + ",";
+                Click("toolStripMenuSendWorkFolder");
+                Assert.True(boxes.Saw("This will change the Work Folder path in the selected machine(s)"));
+                Assert.True(Sent(b, "fakepc", settingsSent), string.Join("\n", sent));
+                int settings = sent.Count(t => t.Contains(settingsSent));
+                Named("Send Settings...").PerformClick();
+                var form = F<SendSettingsForm>("sendSettingsForm");
+                Assert.True(form.Visible);
+                ((CheckBox)typeof(SendSettingsForm).GetField("optionsCheck", Any).GetValue(form)).Checked = true;
+                ((Button)typeof(SendSettingsForm).GetField("sendButton", Any).GetValue(form)).PerformClick();
+                Assert.True(form.IsDisposed);
+                Assert.Null(F("sendSettingsForm"));
+                Assert.True(Boss.WaitFor(() => Sent(b, "fakepc", settingsSent, 0) && sent.Count(t => t.Contains(settingsSent)) > settings), string.Join("\n", sent));
+
                 Click("removeMachineToolStripMenuItem");
                 Assert.True(Boss.WaitFor(() => b.boss.machineList.getMachineByName("fakepc") == null));
             }
         }
 
-        // The video policy, logs, licence and status commands run on this machine when it is the one selected.
+        // The video policy, logs, licence and status commands run on this machine when it is the one selected; system
+        // restart/shutdown only where the machine accepts system commands, and STOP SHUTDOWN stops it.
         [Fact]
         public void MachinesScreenCommandsRunOnThisMachine()
-        {
-            using (var b = new Boss(s => s.includeThisPc = true))
-            using (var boxes = new MessageBoxes())
-            {
-                Show(b);
-                Assert.True(Boss.WaitFor(() => Machines.Items.Count == 1));
-                Click("button_machines");
-                SelectMachines(Me);
-                Click("neverToolStripMenuItem");
-                Assert.True(Boss.WaitFor(() => b.boss.settings.videoRenderPolicy == VideoPlacementPolicy.Never));
-                Click("whenNeededOnlyIfNoOtherMachinesAvailableToolStripMenuItem");
-                Assert.True(Boss.WaitFor(() => b.boss.settings.videoRenderPolicy == VideoPlacementPolicy.When_Needed));
-                Click("copyToWorkFolderToolStripMenuItem");
-                Assert.True(Boss.WaitFor(() => Directory.GetFiles(b.workFolder, "Log *.txt").Length == 1));
-                Click("autoStartOnToolStripMenuItem");
-                Assert.True(LogHas("Turning Auto-Start On (Remote Action from"), LogText());
-                Assert.False(b.boss.settings.watchWorkFolder);
-                Click("clearToolStripMenuItem");
-                Assert.True(LogHas("Remote remove"), LogText());
-                Click("clearToolStripMenuItem1");
-                Assert.True(Boss.WaitFor(() => !File.Exists(Logger.GetLogFile()) || !LogText().Contains("Remote remove")));
-            }
-        }
-
-        // System restart/shutdown run only on a machine that accepts system commands; STOP SHUTDOWN stops it.
-        [Fact]
-        public void SystemCommandsOnlyWhereAccepted()
         {
             string bin = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "sd" + Guid.NewGuid())).FullName;
             string record = Path.Combine(bin, "record");
@@ -572,22 +575,36 @@ namespace Tests
                 using (var boxes = new MessageBoxes())
                 {
                     Show(b);
+                    Assert.True(Boss.WaitFor(() => Machines.Items.Count == 1));
                     Click("button_machines");
                     SelectMachines(Me);
+                    Click("neverToolStripMenuItem");
+                    Assert.True(Boss.WaitFor(() => b.boss.settings.videoRenderPolicy == VideoPlacementPolicy.Never));
+                    Click("whenNeededOnlyIfNoOtherMachinesAvailableToolStripMenuItem");
+                    Assert.True(Boss.WaitFor(() => b.boss.settings.videoRenderPolicy == VideoPlacementPolicy.When_Needed));
+                    Click("copyToWorkFolderToolStripMenuItem");
+                    Assert.True(Boss.WaitFor(() => Directory.GetFiles(b.workFolder, "Log *.txt").Length == 1));
+                    Click("autoStartOnToolStripMenuItem");
+                    Assert.True(LogHas("Turning Auto-Start On (Remote Action from"), LogText());
+                    Assert.False(b.boss.settings.watchWorkFolder);
+                    Click("clearToolStripMenuItem");
+                    Assert.True(LogHas("Remote remove"), LogText());
+                    Click("clearToolStripMenuItem1");
+                    Assert.True(Boss.WaitFor(() => !File.Exists(Logger.GetLogFile()) || !LogText().Contains("Remote remove")));
+
                     Click("restartToolStripMenuItem3");
                     Click("shutdownToolStripMenuItem1");
                     Boss.WaitFor(() => false, 3);
                     Assert.False(File.Exists(record));
                     Assert.False(F<Button>("stopShutdownButton").Visible);
-
                     // accepted: the restart is announced with its STOP SHUTDOWN button (Mono can't start shutdown with the
-                    // program's arguments: their quote is never closed)
+                    // program's Windows arguments: their quote is never closed)
                     b.boss.settings.acceptSystemCommands = true;
                     Click("restartToolStripMenuItem3");
                     Assert.True(Boss.WaitFor(() => F<Button>("stopShutdownButton").Visible));
                     Assert.Equal("Machine will restart...", UI.getStatusLabelText());
                     Click("stopShutdownButton");
-                    Assert.True(Boss.WaitFor(() => File.ReadAllText(record).Contains("/a")));
+                    Assert.True(Boss.WaitFor(() => File.Exists(record) && File.ReadAllText(record).Contains("/a")));
                     Assert.False(F<Button>("stopShutdownButton").Visible);
                 }
             }
@@ -595,40 +612,6 @@ namespace Tests
         }
 
         static void Process(string file, string args) => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(file, args) { UseShellExecute = false }).WaitForExit();
-
-        // Folder dictionary merge/replace, send settings and the work folder, to the selected machine.
-        [Fact]
-        public void MachinesScreenSendsSettingsAndDictionary()
-        {
-            using (var b = new Boss(s => s.useIOCommOnly = true))
-            using (var boxes = new MessageBoxes())
-            {
-                Show(b);
-                AddFakeMachine(b);
-                Click("button_machines");
-                SelectMachines();
-                Click("toolStripMenuMergeFolderDictionary");
-                Assert.True(boxes.Saw("You need to check at least one machine."));
-                SelectMachines("fakepc");
-                Click("toolStripMenuMergeFolderDictionary");
-                Assert.True(Sent(b, "fakepc", "\"type\":" + (int)CommandType.FolderDictionaryMerge + ","), string.Join("\n", sent));
-                Click("toolStripMenuReplaceFolderDictionary");
-                Assert.True(Sent(b, "fakepc", "\"type\":" + (int)CommandType.FolderDictionaryReplace + ","), string.Join("\n", sent));
-                Click("toolStripMenuSendWorkFolder");
-                Assert.True(boxes.Saw("This will change the Work Folder path in the selected machine(s)"));
-                Assert.True(Sent(b, "fakepc", "\"type\":" + (int)CommandType.Settings + ","), string.Join("\n", sent));
-
-                sent.Clear();
-                F<Panel>("machinesBottomPanel").Controls.OfType<Button>().Single(c => c.Text == "Send Settings...").PerformClick();
-                var form = F<SendSettingsForm>("sendSettingsForm");
-                Assert.True(form.Visible);
-                ((CheckBox)typeof(SendSettingsForm).GetField("optionsCheck", Any).GetValue(form)).Checked = true;
-                ((Button)typeof(SendSettingsForm).GetField("sendButton", Any).GetValue(form)).PerformClick();
-                Assert.True(form.IsDisposed);
-                Assert.Null(F("sendSettingsForm"));
-                Assert.True(Sent(b, "fakepc", "\"type\":" + (int)CommandType.Settings + ","), string.Join("\n", sent));
-            }
-        }
 
         // MultiMachineAssistant: opened from the menu; renders the checked jobs on the checked machines; opens again once closed.
         [Fact]
@@ -668,7 +651,7 @@ namespace Tests
 
         // ---------------------------------------------------------------- Main menu
 
-        // Options, licence window, reports, tray, effects list, diagnostic logging, about, exit.
+        // Options, licence window, reports, effects list, troubleshooting logs, AE extension, updates, about, tray, exit.
         [Fact]
         public void MainMenuOpensItsWindowsAndRunsItsItems()
         {
@@ -700,6 +683,17 @@ namespace Tests
                 Click("clearLogsToolStripMenuItem");
                 Assert.True(Boss.WaitFor(() => !File.Exists(Logger.GetLogFile()) || !LogText().Contains("Detailed logging")), LogText());
 
+                // AE extension install/remove look for After Effects' user scripts folders under the user profile (shared with
+                // other runs: found or not, the program says so); the update check runs on a thread of its own and says what it found
+                Click("installToolStripMenuItem");
+                Assert.True(Boss.WaitFor(() => boxes.Saw("No versions of AE were detected") || boxes.Saw("Extension was installed successfully")), string.Join("|", boxes.texts));
+                int checks = Count(LogText(), "Checking AE Extension installations...");
+                Click("removeToolStripMenuItem");
+                Assert.True(Boss.WaitFor(() => Count(LogText(), "Checking AE Extension installations...") > checks), LogText());
+                Click("updateNowToolStripMenuItem");
+                Assert.Equal("Checking for updates...", UI.getStatusLabelText());
+                Assert.True(Boss.WaitFor(() => boxes.Saw("No update found.")), string.Join("|", boxes.texts));
+
                 Click("aboutToolStripMenuItem");
                 Assert.True(boxes.Saw("Version " + RenderBoss.RenderBoss.Info.Version));
 
@@ -708,9 +702,10 @@ namespace Tests
                 Click("trayShow");
                 Assert.True(UI.Visible);
 
+                // exit (with cleanup, unlike the fixture's) archives the log into Logs/ once it says it closes
                 Click("exitToolStripMenuItem");
                 Assert.True(RenderBoss.RenderBoss.Exiting);
-                Assert.True(LogHas("Closing app"), LogText());
+                Assert.Contains(Directory.GetFiles(IO.GetFilepathInAppFolder("Logs")), f => File.ReadAllText(f).Contains("Closing app...offline  waitForFrames:True  cleanup:True"));
             }
         }
 
@@ -761,25 +756,6 @@ namespace Tests
                 web.Stop();
                 Environment.SetEnvironmentVariable("XDG_OPEN_RECORD", null);
                 Environment.SetEnvironmentVariable("RENDERBOSS_WEB_SERVER", null);
-            }
-        }
-
-        // Check for updates starts the check; AE extension install/remove look for After Effects' user scripts folders
-        // (none here: the program says so and offers the manual instructions, declined).
-        [Fact]
-        public void UpdatesAndAeExtension()
-        {
-            using (var b = new Boss())
-            using (var boxes = new MessageBoxes(yes: false))
-            {
-                Show(b);
-                Click("installToolStripMenuItem");
-                Assert.True(Boss.WaitFor(() => boxes.Saw("No versions of AE were detected")), string.Join("|", boxes.texts));
-                Click("removeToolStripMenuItem");
-                Assert.True(LogHas("Checking AE Extension installations..."), LogText());
-
-                Click("updateNowToolStripMenuItem");
-                Assert.Equal("Checking for updates...", UI.getStatusLabelText());
             }
         }
 

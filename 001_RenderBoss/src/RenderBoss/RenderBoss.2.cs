@@ -889,6 +889,7 @@ namespace RenderBoss
         /// 'action_.rba', then 'action_0.rba', 'action_1.rba' and so on. For example, with
         /// 'action_.rba' and 'action_0.rba' present, the file becomes 'action_1.rba'.
         /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)] // two send-queue threads may write at once: each takes a name of its own
         public static bool writeActionFile(string folder, string[] lines, bool ignoreFromDropbox = false)
         {
             if (!Directory.Exists(folder))
