@@ -205,7 +205,7 @@ namespace Tests
         static string SideLog => Peer.TryRead(Logger.GetLogFile());
 
         // Commands by TCP (the peer is forced local, so ping by name is not needed): each arrives by the peer's TCP server and acts there.
-        [Fact(Skip = "Passes alone, fails after the other tests of its class on this machine: not settled yet (see the machines issue)")]
+        [Fact]
         public void CommandsByTcpArriveAndAct()
         {
             string workFolder = NewWorkFolder();

@@ -154,7 +154,7 @@ namespace RenderBoss {
 		internal void updateMachineListView(MachineListViewResults content) {
 			if (boss == null) return;
 			if (lastMachineListChecksum != string.Empty && lastMachineListChecksum.Equals(content.checksum)) return;
-			if (this.IsDisposed) return;
+			if (this.IsDisposed || !IsHandleCreated) return; // as Invoke throws (caught below) before the handle exists; Mono would run it inline on this thread
 			if (machineListview.IsDisposed) return;
 			try {
 				Invoke(new MethodInvoker(() => {
