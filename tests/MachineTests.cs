@@ -140,11 +140,40 @@ namespace Tests
             }
         }
 
-        static Boss NewBoss(string workFolder) => new Boss(s =>
+        static Boss NewBoss(string workFolder, Action<Settings> configure = null) => new Boss(s =>
         {
             s.workfolder = workFolder;
             s.forceMachinesToLocal[PeerName] = true;
+            configure?.Invoke(s);
         });
+
+        // A job of one composition in the shared work folder's Render Items, as the AE extension writes it (BossFileInfo JSON)
+        static void WriteJob(string workFolder, string name, int frames)
+        {
+            string aep = Path.Combine(workFolder, "Projects", name + ".aep");
+            Directory.CreateDirectory(Path.GetDirectoryName(aep));
+            File.WriteAllText(aep, "project");
+            var item = new AERenderQueueItem
+            {
+                rqIndex = 1, name = name, startFrame = 0, endFrame = frames - 1, fps = 25, frameWidth = 64, frameHeight = 36,
+                outputs = new[] { new AERenderOutput { filepath = Path.Combine(workFolder, "Out", name + "_[####].png"), name = name, index = 1 } }
+            };
+            var info = new BossFileInfo
+            {
+                name = name, aeVersion = "99.0", sourceMachine = Me, sourceOs = "win", aepFilepath = aep, totalFrames = frames, outputCount = 1,
+                scriptVersion = RenderBoss.RenderBoss.AeScriptVersionRequired, renderQueueItems = new List<AERenderQueueItem> { item }
+            };
+            Directory.CreateDirectory(Path.Combine(workFolder, "Render Items"));
+            File.WriteAllText(Path.Combine(workFolder, "Render Items", name + ".jboss"), JsonConvert.SerializeObject(info));
+        }
+
+        // the job is in both queues (the peer's has a row for it)
+        static RenderJob WaitForJob(Boss b, Peer peer, string name)
+        {
+            Assert.True(Boss.WaitFor(() => b.boss.renderJobQueue?.searchJobByName(name) != null
+                && Regex.IsMatch(peer.Log, $"Filled row for job '{name}'", RegexOptions.IgnoreCase), 30), peer.Log);
+            return b.boss.renderJobQueue.searchJobByName(name);
+        }
 
         static string NewWorkFolder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "wf" + Guid.NewGuid())).FullName;
 
@@ -245,6 +274,51 @@ namespace Tests
                     Assert.True(Boss.WaitFor(() => Peer.TryRead(dict).Contains("/srv/work/") && !Peer.TryRead(dict).Contains("/mnt/work/")), peer.Log);
                 }
                 finally { RenderBoss.RenderBoss.FolderDictionary.clear(); }
+            }
+        }
+
+        // A job's status set on the other copy by TCP (skip, then resume; restart is resume with the temporary frames deleted at
+        // its next render): it acts there, and the status it has then comes back by TCP and shows here.
+        [Fact]
+        public void JobStatusSetOnTheOtherCopyByTcpActsThereAndShowsHere()
+        {
+            string workFolder = NewWorkFolder();
+            WriteJob(workFolder, "shot", 1);
+            using (var peer = new Peer(workFolder))
+            using (var b = NewBoss(workFolder))
+            {
+                WaitForPeer(b, peer);
+                var job = WaitForJob(b, peer, "shot");
+                foreach (string status in new[] { "Skipped", "Pending" })
+                {
+                    b.boss.changeMultipleJobsStatusInMachine(new[] { "shot" }, PeerName, false, status);
+                    Assert.True(Boss.WaitFor(() => peer.Received("TcpServer", $"Action from {Me}: change render status:shot:{status}:"), 20), peer.Log);
+                    Assert.True(Boss.WaitFor(() => Regex.IsMatch(SideLog, $@"<== #\d+ \w+ JobInfo from {PeerName} - {status}:  shot", RegexOptions.IgnoreCase)
+                        && job.getAllMachinesUsingFile(false).Any(s => s.machineName == PeerName && s.status == status), 20), SideLog);
+                }
+            }
+        }
+
+        static readonly string Stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs"));
+
+        // A job rendering on this copy (started as the render loop does after its licence check): its status and progress go to
+        // the other copy by TCP, where the job is found and updated.
+        [Fact]
+        public void StatusAndProgressOfARenderHereShowOnTheOtherCopy()
+        {
+            string workFolder = NewWorkFolder();
+            WriteJob(workFolder, "film", 4);
+            using (var peer = new Peer(workFolder))
+            using (var b = NewBoss(workFolder, s => s.aeInstallationPath = Path.Combine(Stubs, "AfterEffects")))
+            {
+                WaitForPeer(b, peer);
+                var job = WaitForJob(b, peer, "film");
+                var method = typeof(RenderBoss.RenderBoss).GetMethod("checkWorkFolderForNextRender", BindingFlags.NonPublic | BindingFlags.Instance);
+                new Thread(() => method.Invoke(b.boss, new object[] { true })).Start();
+                Assert.True(Boss.WaitFor(() => peer.Received("TcpServer", $"JobInfo from {Me} - Rendering:  film"), 40), SideLog);
+                Assert.True(Boss.WaitFor(() => Regex.IsMatch(peer.Log, $@"<== #\d+ TcpServer RenderProgress from {Me} [1-9]\d*%", RegexOptions.IgnoreCase), 60), peer.Log);
+                Assert.True(Boss.WaitFor(() => job.currentStatus.status == "Success" && peer.Received("TcpServer", $"JobInfo from {Me} - Success:  film"), 60), SideLog);
+                Assert.DoesNotContain("Couldn't update job status", peer.Log);
             }
         }
 

@@ -328,7 +328,7 @@ namespace RenderBoss
                     srm.copyPropertiesFrom(sharedInfo);
 
                     machineList.addMachine(srm);
-                    srm.writeInfo();
+                    thisMachine.writeInfo(); // writeInfo writes this machine's file from the object's info (and sets its IP to this one's)
                     return;
                 }
                 srm.copyPropertiesFrom(sharedInfo);

@@ -241,7 +241,7 @@ namespace RenderBoss
             try
             {
                 if (boss.settings.pings.ContainsKey(Name)) pingMillis = boss.settings.pings[Name];
-                if (boss.settings.forceMachinesToLocal.ContainsKey(Name)) ForceConnectionLocal = boss.settings.forceMachinesToLocal[Name];
+                ForceConnectionLocal = boss.settings.forceMachinesToLocal.Any(f => f.Value && HasName(f.Key)); // read() capitalizes Name
             }
             catch (System.Exception) { }
         }

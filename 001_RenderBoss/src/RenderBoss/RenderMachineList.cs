@@ -142,7 +142,7 @@ namespace RenderBoss
         internal void updateAllForceLocals()
         {
             foreach (RenderMachine m in FilterMachines())
-                m.ForceConnectionLocal = boss.settings.forceMachinesToLocal.TryGetValue(m.Name, out bool forced) && forced;
+                m.ForceConnectionLocal = boss.settings.forceMachinesToLocal.Any(f => f.Value && m.HasName(f.Key)); // Name may come capitalized (copyPropertiesFrom)
         }
 
         /// <summary>
