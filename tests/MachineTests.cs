@@ -140,12 +140,17 @@ namespace Tests
             }
         }
 
-        static Boss NewBoss(string workFolder, Action<Settings> configure = null) => new Boss(s =>
+        static Boss NewBoss(string workFolder, Action<Settings> configure = null)
         {
-            s.workfolder = workFolder;
-            s.forceMachinesToLocal[PeerName] = true;
-            configure?.Invoke(s);
-        });
+            // the TCP server is static: the previous copy's exit stops it 3 s later (on a thread), which would stop this one's
+            Boss.WaitFor(() => !TcpServer.Active, 10);
+            return new Boss(s =>
+            {
+                s.workfolder = workFolder;
+                s.forceMachinesToLocal[PeerName] = true;
+                configure?.Invoke(s);
+            });
+        }
 
         // A job of one composition in the shared work folder's Render Items, as the AE extension writes it (BossFileInfo JSON)
         static void WriteJob(string workFolder, string name, int frames)
