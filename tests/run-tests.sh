@@ -8,8 +8,7 @@ runner=$(find ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48 -name xun
 # The runner sits beside the tests, so that the program's own folder (AppDomain.BaseDirectory) is the tests' folder.
 cp "$(dirname "$runner")"/* tests/bin/Debug/net48/
 passed=0; failed=0
-# MachineTests and ScreenTests are left out until they are settled (see the machines and screens issues): TEST_CLASSES="MachineTests ScreenTests" runs them.
-for class in ${TEST_CLASSES:-LibraryTests InstallerTests UpdaterTests StartTests LicenseTests RenderTests IntegrationTests}; do
+for class in ${TEST_CLASSES:-LibraryTests InstallerTests UpdaterTests StartTests LicenseTests RenderTests IntegrationTests MachineTests ScreenTests}; do
   export XDG_CONFIG_HOME=$(mktemp -d)
   # and a temp folder of its own: the program's fixed temp paths (e.g. 'Render Boss Updates') are not shared with other runs
   export TMPDIR=$(TMPDIR=/tmp mktemp -d)
