@@ -339,7 +339,12 @@ namespace QuaviBex {
             if (Tools.IsOSWindows())
                 Process.Start("explorer.exe", "/select,\"" + file.FullName + "\"");
             else
-                Process.Start(file.Directory.FullName);
+                OpenWithSystem(file.Directory.FullName);
+        }
+
+        public static void OpenWithSystem(string path) {
+            try { Process.Start(path); }
+            catch (System.ComponentModel.Win32Exception) { Process.Start("xdg-open", "\"" + path + "\""); } // Mono can fail to shell-execute a file, folder or URL: open it with the system opener
         }
 
         public static void CreateDesktopShortcut(string targetFile, string path, string shortcutName) {

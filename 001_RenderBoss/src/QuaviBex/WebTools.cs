@@ -118,8 +118,7 @@ namespace QuaviBex
 
         public static void OpenLink(string linkName, string bookmark = null)
         {
-            try { Process.Start(GetLink(linkName, bookmark)); }
-            catch (System.ComponentModel.Win32Exception) { Process.Start("xdg-open", "\"" + GetLink(linkName, bookmark) + "\""); } // Mono can fail to shell-execute a URL: open it with the system opener
+            IO.OpenWithSystem(GetLink(linkName, bookmark));
         }
 
         public static string GetLink(string linkName, string bookmark = null)

@@ -248,7 +248,7 @@ namespace RenderBoss
         {
             // The optional bookmark, such as "#telemetry", is appended to the page address to jump
             // to a section.
-            Process.Start(WebTools.WebAddress("https://helpdesk.example/604452-What-data-do-you-collect" + bookmark));
+            IO.OpenWithSystem(WebTools.WebAddress("https://helpdesk.example/604452-What-data-do-you-collect" + bookmark));
         }
         private void DataPolicyButton_Click(object sender, EventArgs e)
         {

@@ -646,7 +646,7 @@ namespace RenderBoss
                         folder = new FileInfo(IO.UriToLocalPath(rItem.bossInfoLocal.sourceAepFilepath));
 
                     if (folder.Exists) IO.RevealFileInFolder(folder);
-                    else if (folder.Directory.Exists) Process.Start(folder.Directory.FullName);
+                    else if (folder.Directory.Exists) IO.OpenWithSystem(folder.Directory.FullName);
                 } else
                 {
 
@@ -665,7 +665,7 @@ namespace RenderBoss
                                 }
                                 else if (folder.Directory.Exists)
                                 {
-                                    Process.Start(folder.Directory.FullName);
+                                    IO.OpenWithSystem(folder.Directory.FullName);
                                 }
                                 return;
 

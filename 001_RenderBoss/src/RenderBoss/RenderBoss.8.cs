@@ -157,7 +157,7 @@ namespace RenderBoss
             try
             {
                 string reportFile = QuaviBex.IO.FileInFolder(settings.getActiveReportFolder(), "index.html");
-                if (File.Exists(reportFile))  Process.Start(reportFile);
+                if (File.Exists(reportFile))  QuaviBex.IO.OpenWithSystem(reportFile);
                 else Log("Reports File doesn't exist: " + reportFile);
             }catch(Exception)
             {

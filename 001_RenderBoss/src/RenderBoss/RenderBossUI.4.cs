@@ -418,7 +418,7 @@ namespace RenderBoss
 
         private void openOutputsSubMenuItem_Click(object sender, EventArgs e)
         {
-            try { Process.Start((sender as ToolStripMenuItem).Text); }
+            try { IO.OpenWithSystem((sender as ToolStripMenuItem).Text); }
             catch (Exception) { }
         }
 
@@ -638,7 +638,7 @@ namespace RenderBoss
                 {
                     try
                     {
-                        Process.Start(report);
+                        IO.OpenWithSystem(report);
                     }
                     catch (Exception er)
                     {

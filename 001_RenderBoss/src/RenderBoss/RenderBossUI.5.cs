@@ -295,9 +295,9 @@ namespace RenderBoss
                     boss.toggleAutoStart("User via UI");
                     break;
                 case Keys.Control | Keys.Shift | Keys.F://Open Work Folder
-                    // Process.Start on a folder path opens it in the shell. Failures, including a
+                    // IO.OpenWithSystem on a folder path opens it in the shell. Failures, including a
                     // null or missing folder, are ignored.
-                    try { Process.Start(boss.settings.workfolder); } catch (Exception) { }
+                    try { IO.OpenWithSystem(boss.settings.workfolder); } catch (Exception) { }
                     break;
             }
             return base.ProcessCmdKey(ref msg, keyData);

@@ -111,7 +111,7 @@ namespace RenderBoss {
 			link = link.Trim();
 			if (isUrl) {
 				try {
-					if (link.ToLower().StartsWith("http") || link.ToLower().EndsWith(".html")) System.Diagnostics.Process.Start(link);
+					if (link.ToLower().StartsWith("http") || link.ToLower().EndsWith(".html")) QuaviBex.IO.OpenWithSystem(link);
 				} catch (Exception ex) {
 					Logger.LogError(ex, "Trying to open link " + link, true);
 				}
@@ -342,7 +342,7 @@ namespace RenderBoss {
 					var list = text.ToList();
 					list.RemoveAt(0);
 					var filepath = string.Join("-", list.ToArray()).Trim();
-					if (System.IO.File.Exists(filepath)) System.Diagnostics.Process.Start(filepath);
+					if (System.IO.File.Exists(filepath)) QuaviBex.IO.OpenWithSystem(filepath);
 				}
 			} catch (Exception) { }
 		}
@@ -561,7 +561,7 @@ namespace RenderBoss {
 		private void OpenLogsToolStripMenuItem_Click(object sender, EventArgs e) {
 			try {
 				var file = Logger.GetLogFile();
-				if (System.IO.File.Exists(file)) System.Diagnostics.Process.Start(file);
+				if (System.IO.File.Exists(file)) QuaviBex.IO.OpenWithSystem(file);
 				Logger.GetEventReportThread($"Clicked {((dynamic)sender).Text}", boss.getActiveLicense(), RenderBoss.Info.Version);
 			} catch (Exception ex) {
 				Logger.Add(ex, "Opening Logs");
