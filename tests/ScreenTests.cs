@@ -59,12 +59,18 @@ namespace Tests
             F<Form>("licenseForm").Close();
         }
 
-        // Links open through the system opener: the stand-in (stubs/xdg-open) first on PATH, for the whole run, so that
-        // whichever opener Mono keeps is the stand-in; it records in XDG_OPEN_RECORD, when a test sets it.
+        // Links, files and folders open through the system opener: the stand-in (stubs/xdg-open) first on PATH, for the
+        // whole run, so that whichever opener Mono keeps is the stand-in; it records what it opens in Opened.
+        static readonly string Opened = Path.Combine(Path.GetTempPath(), "opened" + Guid.NewGuid());
         static ScreenTests()
         {
             Environment.SetEnvironmentVariable("PATH", Stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
+            Environment.SetEnvironmentVariable("XDG_OPEN_RECORD", Opened);
         }
+
+        static bool WasOpened(string what) => Boss.WaitFor(() => File.Exists(Opened) && File.ReadAllLines(Opened).Contains(what));
+
+        static string OpenedText => File.Exists(Opened) ? File.ReadAllText(Opened) : "nothing opened";
 
         /// <summary>
         /// Answers every message box that opens (Yes/OK, or No/Cancel/OK when :yes is false) and keeps its text. A box may
@@ -215,10 +221,18 @@ namespace Tests
                 Raise(JobList, "OnColumnClick", new ColumnClickEventArgs(0));
                 Assert.True(Boss.WaitFor(() => JobRows.SequenceEqual(new[] { "Alpha", "Beta" })), string.Join(",", JobRows));
 
-                RightClickJob("alpha");
                 var job = b.boss.renderJobQueue.searchJobByName("alpha");
+                string report = Path.Combine(b.workFolder, "Reports", Tools.ThisMachineName(true), ReportManager.GetJobFilename(job) + ".html");
+                Directory.CreateDirectory(Path.GetDirectoryName(report));
+                File.WriteAllText(report, "the job's report");
+                RightClickJob("alpha");
                 Assert.Equal(new[] { job.file.FullName }, F<string[]>("selectedRenders"));
                 Assert.True(F<ContextMenuStrip>("fileQueueMenu").Visible);
+                // its report and output folder open with the system opener
+                Click("seeReportMenuItem");
+                Assert.True(WasOpened(report), OpenedText);
+                Click("openOutputFolderMenuItem");
+                Assert.True(WasOpened(Path.Combine(b.workFolder, "Out", "alpha")), OpenedText);
 
                 Click("moreInfoToolStripMenuItem");
                 var info = F<Form>("renderInfoWindow");
@@ -667,7 +681,10 @@ namespace Tests
                 Assert.True(F<Form>("licenseForm").Visible);
                 F<Form>("licenseForm").Close();
 
-                Click("seeReportsToolStripMenuItem"); // opens the report folder's index.html when there is one: none here
+                string index = IO.FileInFolder(b.boss.settings.getActiveReportFolder(), "index.html");
+                File.WriteAllText(index, "reports");
+                Click("seeReportsToolStripMenuItem"); // opens the report folder's index.html with the system opener
+                Assert.True(WasOpened(index), OpenedText);
                 Click("updateInstalledEffectsListToolStripMenuItem");
                 Assert.True(LogHas("Updating Effects definitions"), LogText());
 
@@ -680,6 +697,7 @@ namespace Tests
                 Click("sendLatestLogsForSupportToolStripMenuItem");
                 Assert.True(boxes.Saw("You need to enter license info to send your logs"));
                 Click("openLogsToolStripMenuItem1");
+                Assert.True(WasOpened(Logger.GetLogFile()), OpenedText);
                 Click("clearLogsToolStripMenuItem");
                 Assert.True(Boss.WaitFor(() => !File.Exists(Logger.GetLogFile()) || !LogText().Contains("Detailed logging")), LogText());
 
@@ -714,10 +732,8 @@ namespace Tests
         public void HelpLinksAndContactUs()
         {
             string records = Path.Combine(Path.GetTempPath(), "web" + Guid.NewGuid());
-            string opened = Path.Combine(records, "opened");
             var web = new WebStandIn.WebServer(7451, records, records);
             web.Start();
-            Environment.SetEnvironmentVariable("XDG_OPEN_RECORD", opened);
             Environment.SetEnvironmentVariable("RENDERBOSS_WEB_SERVER", "http://127.0.0.1:7451");
             try
             {
@@ -730,11 +746,10 @@ namespace Tests
                         ("whatsNewToolStripMenuItem", "UpdateHistory"), ("moreSofwareToolStripMenuItem", "MoreSoftware"), ("youTubeChannelToolStripMenuItem", "YouTube") })
                     {
                         Click(item);
-                        Assert.True(Boss.WaitFor(() => File.Exists(opened) && File.ReadAllLines(opened).Contains("http://127.0.0.1:7451/api/LinkRedirection?code=FUNCTION_KEY&name=" + link)),
-                            item + ": " + (File.Exists(opened) ? File.ReadAllText(opened) : "nothing opened"));
+                        Assert.True(WasOpened("http://127.0.0.1:7451/api/LinkRedirection?code=FUNCTION_KEY&name=" + link), item + ": " + OpenedText);
                     }
                     typeof(RenderBossUI).GetMethod("ProcessCmdKey", Any).Invoke(UI, new object[] { new Message(), Keys.F1 });
-                    Assert.True(Boss.WaitFor(() => File.ReadAllLines(opened).Count(l => l.EndsWith("name=Help")) == 2), File.ReadAllText(opened));
+                    Assert.True(Boss.WaitFor(() => File.ReadAllLines(Opened).Count(l => l.EndsWith("name=Help")) == 2), OpenedText);
 
                     Click("contactUsToolStripMenuItem");
                     var form = F<SupportRequestUI>("supportForm");
@@ -754,7 +769,6 @@ namespace Tests
             finally
             {
                 web.Stop();
-                Environment.SetEnvironmentVariable("XDG_OPEN_RECORD", null);
                 Environment.SetEnvironmentVariable("RENDERBOSS_WEB_SERVER", null);
             }
         }

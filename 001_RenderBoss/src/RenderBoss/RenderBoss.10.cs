@@ -926,6 +926,10 @@ namespace RenderBoss
                     output.canRestartRender = false;
                 }
 
+                string report = settings.getActiveReportFolder() == null ? null : IO.FileInFolder(settings.getActiveReportFolder(), Tools.ThisMachineName(true) + "\\" + ReportManager.GetJobFilename(job) + ".html");
+                if (File.Exists(report))
+                    output.reportFiles.Add(report);
+
                 if (!string.IsNullOrWhiteSpace(job?.bossInfoLocal?.aepFilepath)) {
                     try {
                         FileInfo aep = new FileInfo(job.bossInfoLocal.aepFilepath);
