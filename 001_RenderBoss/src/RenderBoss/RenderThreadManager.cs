@@ -840,13 +840,16 @@ namespace RenderBoss
                     }
             }else if (runningThreads == 0)
             {
+                // off the Exited handler: it holds the process' lock, which HasExited on the window's thread waits for while finishRender Invokes it
+                new Thread(delegate ()
+                {
                 boss.finishRender(false, nameof(MainThread_Exited));
                 try {
                    boss.processAeCommBuffer(false);
                 }
                 catch (Exception) { 
                 } 
-                
+                }).Start();
             }
             
             
