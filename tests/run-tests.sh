@@ -25,7 +25,7 @@ for class in ${TEST_CLASSES:-LibraryTests InstallerTests UpdaterTests StartTests
     sleep 1
   done
   kill -- -$pid 2>/dev/null; sleep 1
-  grep -vE "^(Error detecting GPU|Could not set X locale)" "$out"
+  grep -vE "^(Error detecting GPU|Could not set X locale|ALSA lib)" "$out"
   summary=$(grep -E "Total: [0-9]+" "$out" | tail -1)
   if [ -z "$summary" ]; then echo "$class: no summary (the run ended early)"; failed=$((failed + 1)); continue; fi
   total=$(sed -E 's/.*Total: ([0-9]+).*/\1/' <<<"$summary"); errors=$(sed -E 's/.*Errors: ([0-9]+).*/\1/' <<<"$summary")
