@@ -158,6 +158,7 @@ namespace RenderBoss {
 			if (machineListview.IsDisposed) return;
 			try {
 				Invoke(new MethodInvoker(() => {
+					if (!IsHandleCreated) return; // Mono runs it inline on the calling thread when the handle went away (closing) since the check above
 					machineListview.BeginUpdate();
 					var stopwatch = System.Diagnostics.Stopwatch.StartNew();
 					LogDebug($"Content size: {content.items.Count} rows");
