@@ -156,9 +156,9 @@ namespace RenderBoss {
 			if (lastMachineListChecksum != string.Empty && lastMachineListChecksum.Equals(content.checksum)) return;
 			if (this.IsDisposed || !IsHandleCreated) return; // as Invoke throws (caught below) before the handle exists; Mono would run it inline on this thread
 			if (machineListview.IsDisposed) return;
+			if (!InvokeRequired && System.Threading.Thread.CurrentThread != uiThread) return; // Mono runs Invoke inline on this thread while the handle is being made (its thread not yet known)
 			try {
 				Invoke(new MethodInvoker(() => {
-					if (!IsHandleCreated) return; // Mono runs it inline on the calling thread when the handle went away (closing) since the check above
 					machineListview.BeginUpdate();
 					var stopwatch = System.Diagnostics.Stopwatch.StartNew();
 					LogDebug($"Content size: {content.items.Count} rows");

@@ -88,6 +88,8 @@ namespace RenderBoss {
 
         private bool busyUpdatingMachineListView = false;
 
+        private readonly Thread uiThread = Thread.CurrentThread; // the thread that makes the window
+
         private bool busy { get; set; } = true;
 
         private string lastMachineListChecksum = "";
