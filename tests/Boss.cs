@@ -1,7 +1,9 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
+using Newtonsoft.Json;
 using QuaviBex;
 using RenderBoss;
 
@@ -37,6 +39,40 @@ namespace Tests
                 if (done()) return true;
             }
             return done();
+        }
+
+        /// <summary>The stand-ins' folder (stubs/), built beside the tests.</summary>
+        public static readonly string Stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs"));
+
+        /// <summary>A render queue item of :frames frames from 0, with one output.</summary>
+        public static AERenderQueueItem Item(int index, string comp, string output, long frames)
+        {
+            return new AERenderQueueItem
+            {
+                rqIndex = index, name = comp, startFrame = 0, endFrame = frames - 1, fps = 25, frameWidth = 64, frameHeight = 36,
+                outputs = new[] { new AERenderOutput { filepath = output, name = comp, index = 1 } }
+            };
+        }
+
+        /// <summary>A job as the AE extension describes it (BossFileInfo), its project written in &lt;workfolder&gt;/Projects.</summary>
+        public static BossFileInfo JobInfo(string workFolder, string name, params AERenderQueueItem[] items)
+        {
+            string aep = Path.Combine(Directory.CreateDirectory(Path.Combine(workFolder, "Projects")).FullName, name + ".aep");
+            File.WriteAllText(aep, "project");
+            return new BossFileInfo
+            {
+                name = name, aeVersion = "99.0", sourceMachine = Environment.MachineName, sourceOs = "win", aepFilepath = aep,
+                scriptVersion = RenderBoss.RenderBoss.AeScriptVersionRequired, renderQueueItems = items.ToList(),
+                totalFrames = items.Sum(i => i.durationFrames), outputCount = items.Sum(i => i.outputs.Length)
+            };
+        }
+
+        /// <summary>The job where the AE extension writes it: &lt;workfolder&gt;/Render Items/&lt;name&gt;.jboss; returns the file.</summary>
+        public static string WriteJob(string workFolder, BossFileInfo info)
+        {
+            string file = Path.Combine(Directory.CreateDirectory(Path.Combine(workFolder, "Render Items")).FullName, info.name + ".jboss");
+            File.WriteAllText(file, JsonConvert.SerializeObject(info));
+            return file;
         }
 
         public void Dispose()

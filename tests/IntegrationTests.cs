@@ -1,6 +1,5 @@
 using System;
 using System.CodeDom.Compiler;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
@@ -8,7 +7,6 @@ using System.Linq;
 using System.Threading;
 using Microsoft.CSharp;
 using Microsoft.Win32;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using QuaviBex;
 using RenderBoss;
@@ -37,7 +35,6 @@ namespace Tests
             Registry.LocalMachine.DeleteSubKeyTree(AEKey, false);
         }
 
-        static readonly string Stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs"));
         const string AEKey = @"SOFTWARE\Adobe\After Effects\18.0";
         readonly string cwd = Environment.CurrentDirectory;
 
@@ -47,33 +44,22 @@ namespace Tests
         void InstallAE()
         {
             var support = Directory.CreateDirectory(Path.Combine(work, "Program Files", "Adobe", "Adobe After Effects 2021", "Support Files")).FullName;
-            foreach (var f in Directory.GetFiles(Path.Combine(Stubs, "AfterEffects", "bin", "Debug", "net48")))
+            foreach (var f in Directory.GetFiles(Path.Combine(Boss.Stubs, "AfterEffects", "bin", "Debug", "net48")))
                 File.Copy(f, Path.Combine(support, Path.GetFileName(f)));
             using (var key = Registry.LocalMachine.CreateSubKey(AEKey)) key.SetValue("InstallPath", support + Path.DirectorySeparatorChar);
             Directory.SetCurrentDirectory(Path.Combine(work, "Program Files"));
         }
 
-        // A job as the AE extension describes it (BossFileInfo), using the given effects
-        static JObject Job(string workFolder, string name, params string[] effects)
+        // A job as the AE extension describes it (tests/Boss.cs), using the given effects
+        static BossFileInfo Job(string workFolder, string name, params string[] effects)
         {
-            var aep = Path.Combine(workFolder, "Projects", name + ".aep");
-            Directory.CreateDirectory(Path.GetDirectoryName(aep));
-            File.WriteAllText(aep, "project");
-            var output = new AERenderOutput { filepath = Path.Combine(workFolder, "Out", name + "_[####].png"), name = name, index = 1 };
-            return JObject.FromObject(new BossFileInfo
-            {
-                name = name, aeVersion = "99.0", sourceMachine = Environment.MachineName, sourceOs = "win", aepFilepath = aep,
-                scriptVersion = RenderBoss.RenderBoss.AeScriptVersionRequired, effectsUsed = effects.Select(e => new AEEffect(e, e)).ToArray(),
-                renderQueueItems = new List<AERenderQueueItem> { new AERenderQueueItem { rqIndex = 1, name = name, endFrame = 0, fps = 25, outputs = new[] { output } } },
-                totalFrames = 1, outputCount = 1
-            });
+            var info = Boss.JobInfo(workFolder, name, Boss.Item(1, name, Path.Combine(workFolder, "Out", name + "_[####].png"), 1));
+            info.effectsUsed = effects.Select(e => new AEEffect(e, e)).ToArray();
+            return info;
         }
 
         // The job in the work folder's Render Items, where the AE extension writes it
-        static void DropJob(string workFolder, string name, params string[] effects)
-        {
-            File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(workFolder, "Render Items")).FullName, name + ".jboss"), Job(workFolder, name, effects).ToString());
-        }
+        static void DropJob(string workFolder, string name, params string[] effects) => Boss.WriteJob(workFolder, Job(workFolder, name, effects));
 
         void Serve(int port, string package)
         {
@@ -327,7 +313,7 @@ namespace Tests
             InstallAE();
             using (var b = new Boss())
             {
-                var bg = Job(b.workFolder, "bg shot");
+                var bg = JObject.FromObject(Job(b.workFolder, "bg shot"));
                 bg["aepFile"] = bg["aepFilepath"];
                 bg["AeVersion"] = "18.0";
                 foreach (var key in new[] { "name", "aepFilepath", "aeVersion" }) bg.Remove(key);
@@ -343,7 +329,7 @@ namespace Tests
         [Fact]
         public void ARendersEndShowsTheTrayBalloon()
         {
-            using (var b = new Boss(s => { s.aeInstallationPath = Path.Combine(Stubs, "AfterEffects"); DropJob(s.workfolder, "balloon"); }))
+            using (var b = new Boss(s => { s.aeInstallationPath = Path.Combine(Boss.Stubs, "AfterEffects"); DropJob(s.workfolder, "balloon"); }))
             {
                 Assert.True(Boss.WaitFor(() => b.boss.renderJobQueue?.searchJobByName("balloon") != null, 30));
                 var next = typeof(RenderBoss.RenderBoss).GetMethod("checkWorkFolderForNextRender", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);

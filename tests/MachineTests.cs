@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using QuaviBex;
 using System.Reflection;
@@ -152,25 +151,9 @@ namespace Tests
             });
         }
 
-        // A job of one composition in the shared work folder's Render Items, as the AE extension writes it (BossFileInfo JSON)
-        static void WriteJob(string workFolder, string name, int frames)
-        {
-            string aep = Path.Combine(workFolder, "Projects", name + ".aep");
-            Directory.CreateDirectory(Path.GetDirectoryName(aep));
-            File.WriteAllText(aep, "project");
-            var item = new AERenderQueueItem
-            {
-                rqIndex = 1, name = name, startFrame = 0, endFrame = frames - 1, fps = 25, frameWidth = 64, frameHeight = 36,
-                outputs = new[] { new AERenderOutput { filepath = Path.Combine(workFolder, "Out", name + "_[####].png"), name = name, index = 1 } }
-            };
-            var info = new BossFileInfo
-            {
-                name = name, aeVersion = "99.0", sourceMachine = Me, sourceOs = "win", aepFilepath = aep, totalFrames = frames, outputCount = 1,
-                scriptVersion = RenderBoss.RenderBoss.AeScriptVersionRequired, renderQueueItems = new List<AERenderQueueItem> { item }
-            };
-            Directory.CreateDirectory(Path.Combine(workFolder, "Render Items"));
-            File.WriteAllText(Path.Combine(workFolder, "Render Items", name + ".jboss"), JsonConvert.SerializeObject(info));
-        }
+        // A job of one composition in the shared work folder's Render Items, as the AE extension writes it (tests/Boss.cs)
+        static void WriteJob(string workFolder, string name, int frames) =>
+            Boss.WriteJob(workFolder, Boss.JobInfo(workFolder, name, Boss.Item(1, name, Path.Combine(workFolder, "Out", name + "_[####].png"), frames)));
 
         // the job is in both queues (the peer's has a row for it)
         static RenderJob WaitForJob(Boss b, Peer peer, string name)
@@ -304,7 +287,6 @@ namespace Tests
             }
         }
 
-        static readonly string Stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs"));
 
         // A job rendering on this copy (started as the render loop does after its licence check): its status and progress go to
         // the other copy by TCP, where the job is found and updated.
@@ -314,7 +296,7 @@ namespace Tests
             string workFolder = NewWorkFolder();
             WriteJob(workFolder, "film", 4);
             using (var peer = new Peer(workFolder))
-            using (var b = NewBoss(workFolder, s => s.aeInstallationPath = Path.Combine(Stubs, "AfterEffects")))
+            using (var b = NewBoss(workFolder, s => s.aeInstallationPath = Path.Combine(Boss.Stubs, "AfterEffects")))
             {
                 WaitForPeer(b, peer);
                 var job = WaitForJob(b, peer, "film");

@@ -18,7 +18,6 @@ namespace Tests
     /// </summary>
     public class RenderTests
     {
-        static readonly string Stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs"));
         static readonly string[] FinalStatuses = { "Success", "Warning", "Error", "Stopped", "Skipped" };
 
         /// <summary>The program (tests/Boss.cs) with the stand-in as After Effects; a render still running at the end is stopped.</summary>
@@ -30,7 +29,7 @@ namespace Tests
 
             public BossWithAE(Action<Settings> configure)
             {
-                b = new Boss(s => { s.aeInstallationPath = Path.Combine(Stubs, "AfterEffects"); configure?.Invoke(s); });
+                b = new Boss(s => { s.aeInstallationPath = Path.Combine(Boss.Stubs, "AfterEffects"); configure?.Invoke(s); });
                 Assert.True(Boss.WaitFor(() => b.boss.thisMachine != null && b.boss.renderJobQueue != null));
             }
 
@@ -44,40 +43,12 @@ namespace Tests
 
         static BossWithAE StartBoss(Action<Settings> configure = null) => new BossWithAE(configure);
 
-        // A job as the AE extension writes it: BossFileInfo JSON in <workfolder>/Render Items/<name>.jboss, beside its project
-        static RenderJob DropJob(BossWithAE b, string name, DateTime? fileTime, params AERenderQueueItem[] items)
+        // A job as the AE extension writes it (tests/Boss.cs), once the queue has it
+        static RenderJob DropJob(BossWithAE b, string name, params AERenderQueueItem[] items)
         {
-            WriteJob(b.workFolder, name, fileTime, items);
+            Boss.WriteJob(b.workFolder, Boss.JobInfo(b.workFolder, name, items));
             Assert.True(Boss.WaitFor(() => b.boss.renderJobQueue.searchJobByName(name) != null, 30), name + " not queued");
             return b.boss.renderJobQueue.searchJobByName(name);
-        }
-
-        // A job as the AE extension writes it: BossFileInfo JSON in <workfolder>/Render Items/<name>.jboss, beside its project
-        static void WriteJob(string workFolder, string name, DateTime? fileTime, AERenderQueueItem[] items, Action<BossFileInfo> configure = null)
-        {
-            string aep = Path.Combine(workFolder, "Projects", name + ".aep");
-            Directory.CreateDirectory(Path.GetDirectoryName(aep));
-            File.WriteAllText(aep, "project");
-            var info = new BossFileInfo
-            {
-                name = name, aeVersion = "99.0", sourceMachine = Environment.MachineName, sourceOs = "win", aepFilepath = aep,
-                scriptVersion = RenderBoss.RenderBoss.AeScriptVersionRequired, renderQueueItems = items.ToList(),
-                totalFrames = items.Sum(i => i.durationFrames), outputCount = items.Sum(i => i.outputs.Length)
-            };
-            configure?.Invoke(info);
-            string file = Path.Combine(workFolder, "Render Items", name + ".jboss");
-            Directory.CreateDirectory(Path.GetDirectoryName(file));
-            File.WriteAllText(file, JsonConvert.SerializeObject(info));
-            if (fileTime != null) File.SetLastWriteTime(file, fileTime.Value);
-        }
-
-        static AERenderQueueItem Item(int index, string comp, string output, long frames)
-        {
-            return new AERenderQueueItem
-            {
-                rqIndex = index, name = comp, startFrame = 0, endFrame = frames - 1, fps = 25, frameWidth = 64, frameHeight = 36,
-                outputs = new[] { new AERenderOutput { filepath = output, name = comp, index = 1 } }
-            };
         }
 
         static string Frame(string sequence, int n) => sequence.Replace("[####]", n.ToString("0000"));
@@ -109,8 +80,9 @@ namespace Tests
             // in the work folder when the program starts, the newer one written first
             using (var b = StartBoss(s =>
             {
-                WriteJob(s.workfolder, "b second", null, new[] { Item(1, "B", Path.Combine(s.workfolder, "Out", "b_[####].png"), 1) });
-                WriteJob(s.workfolder, "a first", DateTime.Now.AddMinutes(-1), new[] { Item(1, "A", Path.Combine(s.workfolder, "Out", "a_[####].png"), 1) });
+                Boss.WriteJob(s.workfolder, Boss.JobInfo(s.workfolder, "b second", Boss.Item(1, "B", Path.Combine(s.workfolder, "Out", "b_[####].png"), 1)));
+                string first = Boss.WriteJob(s.workfolder, Boss.JobInfo(s.workfolder, "a first", Boss.Item(1, "A", Path.Combine(s.workfolder, "Out", "a_[####].png"), 1)));
+                File.SetLastWriteTime(first, DateTime.Now.AddMinutes(-1));
             }))
             {
                 Assert.True(Boss.WaitFor(() => b.boss.renderJobQueue.renderJobs.Count == 2, 30));
@@ -136,7 +108,7 @@ namespace Tests
             using (var b = StartBoss())
             {
                 string sequence = Path.Combine(b.workFolder, "Out", "shot_[####].png");
-                var job = DropJob(b, "shot one", null, Item(1, "Comp 1", sequence, 4));
+                var job = DropJob(b, "shot one", Boss.Item(1, "Comp 1", sequence, 4));
                 StartNextRender(b);
                 long maxFrames = 0;
                 int maxPercent = 0;
@@ -164,7 +136,7 @@ namespace Tests
         {
             using (var b = StartBoss())
             {
-                var job = DropJob(b, "reported", null, Item(1, "Comp", Path.Combine(b.workFolder, "Out", "rep_[####].png"), 2));
+                var job = DropJob(b, "reported", Boss.Item(1, "Comp", Path.Combine(b.workFolder, "Out", "rep_[####].png"), 2));
                 StartNextRender(b);
                 Assert.True(Boss.WaitFor(() => Ended(job), 40), "status " + job.currentStatus.status);
                 string reports = Path.Combine(b.workFolder, "Reports"), machine = Tools.ThisMachineName(true);
@@ -187,7 +159,7 @@ namespace Tests
         {
             using (var b = StartBoss())
             {
-                var job = DropJob(b, "broken", null, Item(1, "error comp", Path.Combine(b.workFolder, "Out", "broken_[####].png"), 3));
+                var job = DropJob(b, "broken", Boss.Item(1, "error comp", Path.Combine(b.workFolder, "Out", "broken_[####].png"), 3));
                 StartNextRender(b);
                 Assert.True(Boss.WaitFor(() => Ended(job), 40), "status " + job.currentStatus.status);
                 Assert.Equal("Error", job.currentStatus.status);
@@ -201,7 +173,7 @@ namespace Tests
             using (var b = StartBoss())
             {
                 string sequence = Path.Combine(b.workFolder, "Out", "missing_[####].png");
-                var job = DropJob(b, "holes", null, Item(1, "Comp", sequence, 3));
+                var job = DropJob(b, "holes", Boss.Item(1, "Comp", sequence, 3));
                 StartNextRender(b);
                 Assert.True(Boss.WaitFor(() => Ended(job), 40), "status " + job.currentStatus.status);
                 Assert.False(File.Exists(Frame(sequence, 2)));
@@ -224,7 +196,7 @@ namespace Tests
             using (var b = StartBoss())
             {
                 string sequence = Path.Combine(b.workFolder, "Out", "long_[####].png");
-                var job = DropJob(b, "long one", null, Item(1, "Comp", sequence, 20));
+                var job = DropJob(b, "long one", Boss.Item(1, "Comp", sequence, 20));
                 StartNextRender(b);
                 Assert.True(Boss.WaitFor(() => File.Exists(Frame(sequence, 1)), 30));
                 SelectInQueue(job);
@@ -240,7 +212,7 @@ namespace Tests
         {
             using (var b = StartBoss())
             {
-                var skipped = DropJob(b, "not now", null, Item(1, "Comp", Path.Combine(b.workFolder, "Out", "skip_[####].png"), 1));
+                var skipped = DropJob(b, "not now", Boss.Item(1, "Comp", Path.Combine(b.workFolder, "Out", "skip_[####].png"), 1));
                 SelectInQueue(skipped);
                 Click("skipOnMachineMenuItem_Click");
                 Assert.True(Boss.WaitFor(() => skipped.currentStatus.status == "Skipped", 15), "status " + skipped.currentStatus.status);
@@ -255,9 +227,9 @@ namespace Tests
             using (var b = StartBoss(s => s.averageAeBootTime = 1))
             {
                 string sequence = Path.Combine(b.workFolder, "Out", "shared_[####].png");
-                var item = Item(1, "Comp", sequence, 16);
+                var item = Boss.Item(1, "Comp", sequence, 16);
                 item.skipExistingFrames = true; // frames the threads share
-                var job = DropJob(b, "threads", null, item);
+                var job = DropJob(b, "threads", item);
                 job.bossInfoLocal.multimachinifyOnRender = true; // 'Multiple Machines / Threads' in the AE extension
                 File.WriteAllText(job.filepath, JsonConvert.SerializeObject(job.bossInfoLocal));
                 RenderBoss.RenderBoss.UI.Show();
@@ -284,13 +256,13 @@ namespace Tests
         {
             // an Adobe folder as installed: After Effects with Media Encoder beside it (where After Effects finds it)
             string adobe = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "adobe" + Guid.NewGuid(), "Adobe")).FullName;
-            System.Diagnostics.Process.Start("ln", $"-s \"{Path.Combine(Stubs, "AfterEffects")}\" \"{adobe}/Adobe After Effects 99\"").WaitForExit();
-            System.Diagnostics.Process.Start("ln", $"-s \"{Path.Combine(Stubs, "MediaEncoder", "bin", "Debug", "net48")}\" \"{adobe}/Adobe Media Encoder 99\"").WaitForExit();
+            System.Diagnostics.Process.Start("ln", $"-s \"{Path.Combine(Boss.Stubs, "AfterEffects")}\" \"{adobe}/Adobe After Effects 99\"").WaitForExit();
+            System.Diagnostics.Process.Start("ln", $"-s \"{Path.Combine(Boss.Stubs, "MediaEncoder", "bin", "Debug", "net48")}\" \"{adobe}/Adobe Media Encoder 99\"").WaitForExit();
             Environment.SetEnvironmentVariable("MEDIAENCODER_STANDIN_IDLE_SECS", "5"); // it exits soon after its queue is done
             using (var b = StartBoss(s => s.aeInstallationPath = Path.Combine(adobe, "Adobe After Effects 99")))
             {
                 string video = Path.Combine(b.workFolder, "Out", "ame video.mp4");
-                var job = DropJob(b, "to encoder", null, Item(1, "Comp", video, 2));
+                var job = DropJob(b, "to encoder", Boss.Item(1, "Comp", video, 2));
                 job.bossInfoLocal.finalVideoProcessing = 1;
                 File.WriteAllText(job.filepath, JsonConvert.SerializeObject(job.bossInfoLocal));
                 StartNextRender(b);
@@ -310,7 +282,7 @@ namespace Tests
         {
             using (var b = StartBoss(s => s.cleanupPolicy = policy))
             {
-                var job = DropJob(b, "done", null, Item(1, "Comp", Path.Combine(b.workFolder, "Out", "done_[####].png"), 1));
+                var job = DropJob(b, "done", Boss.Item(1, "Comp", Path.Combine(b.workFolder, "Out", "done_[####].png"), 1));
                 job.setStatus(status);
                 job.setTimeFinished();
                 string aep = job.bossInfoLocal.aepFilepath;

@@ -64,7 +64,7 @@ namespace Tests
         static readonly string Opened = Path.Combine(Path.GetTempPath(), "opened" + Guid.NewGuid());
         static ScreenTests()
         {
-            Environment.SetEnvironmentVariable("PATH", Stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
+            Environment.SetEnvironmentVariable("PATH", Boss.Stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
             Environment.SetEnvironmentVariable("XDG_OPEN_RECORD", Opened);
         }
 
@@ -111,25 +111,14 @@ namespace Tests
             public void Dispose() => timer.Dispose();
         }
 
-        /// <summary>A job as the AE extension writes it: &lt;workfolder&gt;/Render Items/&lt;name&gt;.jboss with its project and output folder.</summary>
+        /// <summary>A job as the AE extension writes it (tests/Boss.cs), its output in a folder of its own.</summary>
         static string MakeJob(string workFolder, string name, bool multiMachine = false)
         {
-            string aep = Path.Combine(workFolder, "Projects", name + ".aep");
-            Directory.CreateDirectory(Path.GetDirectoryName(aep));
-            File.WriteAllText(aep, "project");
             string outDir = Directory.CreateDirectory(Path.Combine(workFolder, "Out", name)).FullName;
-            var info = new BossFileInfo
-            {
-                name = name, aeVersion = "99.0", sourceMachine = Environment.MachineName, sourceOs = "win", aepFilepath = aep, originalAepUri = aep, scriptVersion = RenderBoss.RenderBoss.AeScriptVersionRequired,
-                renderQueueItems = new List<AERenderQueueItem> { new AERenderQueueItem {
-                    rqIndex = 1, name = "Comp 1", startFrame = 0, endFrame = 2, fps = 25, frameWidth = 64, frameHeight = 36,
-                    outputs = new[] { new AERenderOutput { filepath = Path.Combine(outDir, "comp_[####].png"), name = "Comp 1", index = 1 } } } },
-                totalFrames = 3, outputCount = 1, multimachinifyOnRender = multiMachine
-            };
-            string file = Path.Combine(workFolder, "Render Items", name + ".jboss");
-            Directory.CreateDirectory(Path.GetDirectoryName(file));
-            File.WriteAllText(file, JsonConvert.SerializeObject(info));
-            return file;
+            var info = Boss.JobInfo(workFolder, name, Boss.Item(1, "Comp 1", Path.Combine(outDir, "comp_[####].png"), 3));
+            info.originalAepUri = info.aepFilepath;
+            info.multimachinifyOnRender = multiMachine;
+            return Boss.WriteJob(workFolder, info);
         }
 
         static ListView JobList => F<ListView>("jobQueueListView");
@@ -143,7 +132,6 @@ namespace Tests
             Raise(JobList, "OnMouseUp", new MouseEventArgs(MouseButtons.Right, 1, 5, 5, 0));
         }
 
-        static readonly string Stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs"));
 
         /// <summary>This run's log file (written in the background).</summary>
         static string LogText() { try { return File.ReadAllText(Logger.GetLogFile()); } catch (Exception) { return string.Empty; } }
@@ -436,7 +424,7 @@ namespace Tests
         [Fact]
         public void StopRenderWhileRendering()
         {
-            using (var b = new Boss(s => s.aeInstallationPath = Path.Combine(Stubs, "AfterEffects")))
+            using (var b = new Boss(s => s.aeInstallationPath = Path.Combine(Boss.Stubs, "AfterEffects")))
             using (var boxes = new MessageBoxes())
             {
                 string file = MakeJob(b.workFolder, "long");
