@@ -926,7 +926,8 @@ namespace RenderBoss
                     output.canRestartRender = false;
                 }
 
-                string report = settings.getActiveReportFolder() == null ? null : IO.FileInFolder(settings.getActiveReportFolder(), Tools.ThisMachineName(true) + "\\" + ReportManager.GetJobFilename(job) + ".html");
+                string reports = settings.getActiveReportFolder();
+                string report = reports == null ? null : IO.FileInFolder(reports, Tools.ThisMachineName(true) + "\\" + ReportManager.GetJobFilename(job) + ".html");
                 if (File.Exists(report))
                     output.reportFiles.Add(report);
 
