@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Newtonsoft.Json;
@@ -39,6 +40,16 @@ namespace Tests
                 if (done()) return true;
             }
             return done();
+        }
+
+        /// <summary>
+        /// The render loop's step after the licence check (RenderBoss.7.cs renderLoop → checkWorkFolderForNextRender), on a
+        /// thread of its own as the master loop runs it: the licence check refuses auto-start here.
+        /// </summary>
+        public void StartNextRender()
+        {
+            var method = typeof(RenderBoss.RenderBoss).GetMethod("checkWorkFolderForNextRender", BindingFlags.NonPublic | BindingFlags.Instance);
+            new Thread(() => method.Invoke(boss, new object[] { true })).Start();
         }
 
         /// <summary>The stand-ins' folder (stubs/), built beside the tests.</summary>

@@ -332,8 +332,7 @@ namespace Tests
             using (var b = new Boss(s => { s.aeInstallationPath = Path.Combine(Boss.Stubs, "AfterEffects"); DropJob(s.workfolder, "balloon"); }))
             {
                 Assert.True(Boss.WaitFor(() => b.boss.renderJobQueue?.searchJobByName("balloon") != null, 30));
-                var next = typeof(RenderBoss.RenderBoss).GetMethod("checkWorkFolderForNextRender", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-                new Thread(() => next.Invoke(b.boss, new object[] { true })).Start();
+                b.StartNextRender();
                 var balloon = "Tray Message: " + b.boss.renderJobQueue.searchJobByName("balloon").getPrettyName() + "  -  Render Finished";
                 Assert.True(Boss.WaitFor(() => File.ReadAllText(IO.GetFilepathInAppFolder("log.txt")).Contains(balloon), 60), balloon);
             }

@@ -287,7 +287,6 @@ namespace Tests
             }
         }
 
-
         // A job rendering on this copy (started as the render loop does after its licence check): its status and progress go to
         // the other copy by TCP, where the job is found and updated.
         [Fact]
@@ -300,8 +299,7 @@ namespace Tests
             {
                 WaitForPeer(b, peer);
                 var job = WaitForJob(b, peer, "film");
-                var method = typeof(RenderBoss.RenderBoss).GetMethod("checkWorkFolderForNextRender", BindingFlags.NonPublic | BindingFlags.Instance);
-                new Thread(() => method.Invoke(b.boss, new object[] { true })).Start();
+                b.StartNextRender();
                 Assert.True(Boss.WaitFor(() => peer.Received("TcpServer", $"JobInfo from {Me} - Rendering:  film"), 40), SideLog);
                 Assert.True(Boss.WaitFor(() => Regex.IsMatch(peer.Log, $@"<== #\d+ TcpServer RenderProgress from {Me} [1-9]\d*%", RegexOptions.IgnoreCase), 60), peer.Log);
                 Assert.True(Boss.WaitFor(() => job.currentStatus.status == "Success" && peer.Received("TcpServer", $"JobInfo from {Me} - Success:  film"), 60), SideLog);

@@ -26,6 +26,7 @@ namespace Tests
             readonly Boss b;
             public RenderBoss.RenderBoss boss => b.boss;
             public string workFolder => b.workFolder;
+            public void StartNextRender() => b.StartNextRender();
 
             public BossWithAE(Action<Settings> configure)
             {
@@ -52,15 +53,6 @@ namespace Tests
         }
 
         static string Frame(string sequence, int n) => sequence.Replace("[####]", n.ToString("0000"));
-
-        // The render loop's step after the licence check, on a thread of its own as the master loop runs it;
-        // the window's handle exists as under Application.Run (the UI calls Invoke).
-        static void StartNextRender(BossWithAE b)
-        {
-            var handle = RenderBoss.RenderBoss.UI.Handle;
-            var method = typeof(RenderBoss.RenderBoss).GetMethod("checkWorkFolderForNextRender", BindingFlags.NonPublic | BindingFlags.Instance);
-            new Thread(() => method.Invoke(b.boss, new object[] { true })).Start();
-        }
 
         static bool Ended(RenderJob job) => job.isFinished() && FinalStatuses.Contains(job.currentStatus.status);
 
@@ -91,10 +83,10 @@ namespace Tests
                 Assert.Equal("Pending", first.currentStatus.status);
                 Assert.Equal("Pending", second.currentStatus.status);
 
-                StartNextRender(b);
+                b.StartNextRender();
                 Assert.True(Boss.WaitFor(() => Ended(first), 40), "first: " + first.currentStatus.status);
                 Assert.Equal("Pending", second.currentStatus.status);
-                StartNextRender(b);
+                b.StartNextRender();
                 Assert.True(Boss.WaitFor(() => Ended(second), 40), "second: " + second.currentStatus.status);
                 Assert.Equal("Success", first.currentStatus.status);
                 Assert.Equal("Success", second.currentStatus.status);
@@ -109,7 +101,7 @@ namespace Tests
             {
                 string sequence = Path.Combine(b.workFolder, "Out", "shot_[####].png");
                 var job = DropJob(b, "shot one", Boss.Item(1, "Comp 1", sequence, 4));
-                StartNextRender(b);
+                b.StartNextRender();
                 long maxFrames = 0;
                 int maxPercent = 0;
                 bool etaSet = false;
@@ -137,7 +129,7 @@ namespace Tests
             using (var b = StartBoss())
             {
                 var job = DropJob(b, "reported", Boss.Item(1, "Comp", Path.Combine(b.workFolder, "Out", "rep_[####].png"), 2));
-                StartNextRender(b);
+                b.StartNextRender();
                 Assert.True(Boss.WaitFor(() => Ended(job), 40), "status " + job.currentStatus.status);
                 string reports = Path.Combine(b.workFolder, "Reports"), machine = Tools.ThisMachineName(true);
                 string page = Path.Combine(reports, machine, ReportManager.GetJobFilename(job) + ".html");
@@ -160,7 +152,7 @@ namespace Tests
             using (var b = StartBoss())
             {
                 var job = DropJob(b, "broken", Boss.Item(1, "error comp", Path.Combine(b.workFolder, "Out", "broken_[####].png"), 3));
-                StartNextRender(b);
+                b.StartNextRender();
                 Assert.True(Boss.WaitFor(() => Ended(job), 40), "status " + job.currentStatus.status);
                 Assert.Equal("Error", job.currentStatus.status);
                 Assert.Contains(job.linesWithErrors, l => l.Contains("error requested by the job"));
@@ -174,7 +166,7 @@ namespace Tests
             {
                 string sequence = Path.Combine(b.workFolder, "Out", "missing_[####].png");
                 var job = DropJob(b, "holes", Boss.Item(1, "Comp", sequence, 3));
-                StartNextRender(b);
+                b.StartNextRender();
                 Assert.True(Boss.WaitFor(() => Ended(job), 40), "status " + job.currentStatus.status);
                 Assert.False(File.Exists(Frame(sequence, 2)));
                 // each frame checked once: the two written are found, the last one is the one missing
@@ -197,7 +189,7 @@ namespace Tests
             {
                 string sequence = Path.Combine(b.workFolder, "Out", "long_[####].png");
                 var job = DropJob(b, "long one", Boss.Item(1, "Comp", sequence, 20));
-                StartNextRender(b);
+                b.StartNextRender();
                 Assert.True(Boss.WaitFor(() => File.Exists(Frame(sequence, 1)), 30));
                 SelectInQueue(job);
                 Click(menuHandler);
@@ -233,7 +225,7 @@ namespace Tests
                 job.bossInfoLocal.multimachinifyOnRender = true; // 'Multiple Machines / Threads' in the AE extension
                 File.WriteAllText(job.filepath, JsonConvert.SerializeObject(job.bossInfoLocal));
                 RenderBoss.RenderBoss.UI.Show();
-                StartNextRender(b);
+                b.StartNextRender();
                 Assert.True(Boss.WaitFor(() => File.Exists(Frame(sequence, 0)) && RenderBoss.RenderBoss.UI.getCurrentTargetThreadsVal() == 1, 30));
 
                 Click("addThreadButton_Click");
@@ -265,7 +257,7 @@ namespace Tests
                 var job = DropJob(b, "to encoder", Boss.Item(1, "Comp", video, 2));
                 job.bossInfoLocal.finalVideoProcessing = 1;
                 File.WriteAllText(job.filepath, JsonConvert.SerializeObject(job.bossInfoLocal));
-                StartNextRender(b);
+                b.StartNextRender();
                 Assert.True(Boss.WaitFor(() => Ended(job), 40), "status " + job.currentStatus.status);
                 Assert.Equal("Success", job.currentStatus.status);
                 Assert.True(job.sentToAme);

@@ -132,7 +132,6 @@ namespace Tests
             Raise(JobList, "OnMouseUp", new MouseEventArgs(MouseButtons.Right, 1, 5, 5, 0));
         }
 
-
         /// <summary>This run's log file (written in the background).</summary>
         static string LogText() { try { return File.ReadAllText(Logger.GetLogFile()); } catch (Exception) { return string.Empty; } }
 
@@ -435,8 +434,7 @@ namespace Tests
                 Show(b);
                 Assert.True(Boss.WaitFor(() => b.boss.renderJobQueue.searchJobByName("long") != null, 30));
                 var job = b.boss.renderJobQueue.searchJobByName("long");
-                var next = typeof(RenderBoss.RenderBoss).GetMethod("checkWorkFolderForNextRender", Any);
-                new Thread(() => next.Invoke(b.boss, new object[] { true })).Start();
+                b.StartNextRender();
                 try { StopRender(b, job, boxes); }
                 finally
                 {
