@@ -140,6 +140,14 @@ namespace Tests
         /// <summary>Whether this machine ran (or sent) the status :action for the job "alpha", as its log says.</summary>
         static bool Ran(string action) => LogHas(": change render status:alpha:" + action);
 
+        /// <summary>
+        /// Waits till this machine's send queue is empty and its thread done: what it sends to itself (a status, then the
+        /// job's info with it) is handled on that thread, so a status still on its way could land after the next one set.
+        /// </summary>
+        static bool SendsDone(Boss b) => Boss.WaitFor(() =>
+            ((System.Collections.ICollection)typeof(RenderBoss.RenderBoss).GetField("commandQueue", Any).GetValue(b.boss)).Count == 0
+            && !Tools.ThreadIsWorking((Thread)typeof(RenderBoss.RenderBoss).GetField("commandQueueProcessingThread", Any).GetValue(b.boss)));
+
         static int Count(string text, string part) { int n = 0; for (int i = text.IndexOf(part); i >= 0; i = text.IndexOf(part, i + 1)) n++; return n; }
 
         /// <summary>
@@ -265,16 +273,16 @@ namespace Tests
                 Assert.True(resume.Available);
 
                 // each item sets the job "Pending" here at once and sends the status to its machines (this one too, through
-                // the send queue): a "Pending" sent is awaited in the log (Ran) before the next item, or the two race
+                // the send queue): a "Pending" sent is awaited in the log (Ran) and the queue's end before the next item, or the two race
                 skip.DropDownItems[0].PerformClick(); // this machine
                 Assert.True(Boss.WaitFor(() => job.currentStatus.status == "Skipped"), job.currentStatus.status);
                 restart.DropDownItems[0].PerformClick();
-                Assert.True(Ran("Pending::False:True"), LogText());
+                Assert.True(Ran("Pending::False:True") && SendsDone(b), LogText());
                 skip.DropDownItems[2].PerformClick(); // all machines
                 Assert.True(Sent(b, "fakepc", "change render status:alpha:Skipped"), string.Join("\n", sent));
                 Assert.True(Boss.WaitFor(() => job.currentStatus.status == "Skipped"), job.currentStatus.status);
                 resume.DropDownItems[0].PerformClick();
-                Assert.True(Ran("Pending::False:False"), LogText());
+                Assert.True(Ran("Pending::False:False") && SendsDone(b), LogText());
                 skip.DropDownItems[1].PerformClick(); // local machines
                 Assert.True(Boss.WaitFor(() => job.currentStatus.status == "Skipped"), job.currentStatus.status);
                 ((ToolStripMenuItem)restart.DropDownItems[3]).DropDownItems[0].PerformClick(); // fakepc, from start
