@@ -97,7 +97,7 @@ namespace Tests
         }
             // A licence saved by an earlier run (local.lic, written on exit) is read back and checked at start: the server
         // refuses it, so the auto-start left on by that run is turned off. The timed check (master loop: every 5 minutes
-        // offline, every 30 online too) reads the same licence and asks the server again.
+        // offline, every 30 online too) reads the same licence, not valid since refused, and asks the server again.
         [Fact]
         public void SavedLicenceIsCheckedAtStartAndByTheTimedCheck()
         {
@@ -113,7 +113,7 @@ namespace Tests
 
                 ValidationResult timed = null;
                 Assert.True(Boss.WaitFor(() => (timed = Licence(b).revalidateAll(null, null, false)) != null));
-                Assert.True(timed.validLicense);
+                Assert.False(timed.validLicense);
                 var checkedOnline = b.boss.getSavedLicense().lastCheckedOnline;
                 System.Threading.Thread.Sleep(50);
                 Assert.True(Boss.WaitFor(() => Licence(b).revalidateAll(null, null, true) != null));
@@ -135,6 +135,30 @@ namespace Tests
                 Assert.Equal("No valid license found", r.reason);
                 Assert.False(b.boss.settings.watchWorkFolder);
                 Assert.True(Boss.WaitFor(() => b.boss.thisMachine.Status == RenderMachine.STATUS_UNLICENSED));
+            }
+        }
+
+        // A licence the server refused is not valid, with the server unreachable too (the offline grace serves only a
+        // licence the server accepted): auto-start is refused right after the refusal and after a restart, never Ready.
+        [Fact]
+        public void RefusedLicenceRefusesAutoStartWithTheServerUnreachable()
+        {
+            using (var b = Start())
+            {
+                b.boss.replaceSavedLicense("Ann", "ann@studio.test", "KEY-1234", false, null);
+                Assert.True(Boss.WaitFor(() => Licence(b).testedOnline));
+                web.Stop();
+                Assert.False(b.boss.toggleAutoStart(true).result);
+                Assert.NotEqual(RenderMachine.STATUS_READY, b.boss.thisMachine.Status);
+            }
+            Assert.True(Boss.WaitFor(() => File.Exists(LocalLic)));
+
+            using (var b = Start())
+            {
+                Assert.Equal("KEY-1234", b.boss.getSavedLicense()?.key);
+                Assert.False(b.boss.toggleAutoStart(true).result);
+                Assert.False(b.boss.settings.watchWorkFolder);
+                Assert.NotEqual(RenderMachine.STATUS_READY, b.boss.thisMachine.Status);
             }
         }
 

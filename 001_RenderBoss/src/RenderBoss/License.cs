@@ -1,7 +1,8 @@
 /*
  * A license as entered by the user, saved in local.lic / <MACHINE>.lic (Newtonsoft) and sent to the license
  * server: the members sent are properties, since Tools.CopyPropertiesT copies properties into LicenseServer.LicenseInfo.
- * validateKey is only the offline check (name, e-mail and key present, not expired); acceptance is the license server's.
+ * validateKey is only the offline check (name, e-mail and key present, not expired, not refused at the license server's
+ * last answer); acceptance is the license server's.
  */
 using System;
 using System.Collections.Generic;
@@ -20,6 +21,8 @@ namespace RenderBoss {
         public bool isNetworkLicense { get; set; }
         public bool testedOffline { get; set; }
         public bool internetConnection { get; set; }
+        /// <summary>The license server's last answer: null = none yet</summary>
+        public bool? allowed { get; set; }
         /// <summary>-1 = unlimited</summary>
         public int machinesAllowed { get; set; }
         /// <summary>-1 = unlimited</summary>
@@ -60,11 +63,12 @@ namespace RenderBoss {
             return expiration != DateTime.MinValue && Now() > expiration;
         }
 
-        /// <summary>Offline check only: name, e-mail and key present and not expired. The license server accepts or refuses the key.</summary>
+        /// <summary>Offline check only: name, e-mail and key present, not expired, not refused at the server's last answer. The license server accepts or refuses the key.</summary>
         public bool validateKey(Func<License, string, string> onValidation = null) {
             string problem = null;
             if (string.IsNullOrWhiteSpace(name) || string.IsNullOrWhiteSpace(email) || string.IsNullOrWhiteSpace(key)) problem = "Name, e-mail and license key are required.";
             else if (isExpired()) problem = "License is expired.";
+            else if (allowed == false) problem = "The license server refused this license.";
             valid = problem == null;
             testedOffline = true;
             onValidation?.Invoke(this, problem ?? "Checking license with the license server...");

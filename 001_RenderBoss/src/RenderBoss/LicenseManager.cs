@@ -231,6 +231,8 @@ namespace RenderBoss {
                     Log($"Response: {(rvalue.allowed ? "Allowed" : "Not allowed (" + rvalue.reason +")")} | Machines Connected: {rvalue.machinesConnected}");
                     if (savedLicense != null) {
                         savedLicense.deactivated = rvalue.deactivated;
+                        savedLicense.allowed = rvalue.allowed;
+                        if (!rvalue.allowed) savedLicense.valid = false;
                         savedLicense.updateLastCheckedOnline();
                         savedLicense.updateTimeOffset(rvalue.timestamp.ToUniversalTime());
                     }
@@ -249,9 +251,9 @@ namespace RenderBoss {
                 rvalue = new LicenseServer.ConnectionResult();
                 var timeElapsed = savedLicense.Now() - savedLicense.lastCheckedOnline;
                 var daysElapsed = timeElapsed.TotalDays;
-                if (daysElapsed > maxOfflineDays || savedLicense.deactivated) {
+                if (daysElapsed > maxOfflineDays || savedLicense.deactivated || savedLicense.allowed != true) {
                     rvalue.allowed = false;
-                    rvalue.reason = $"Render Boss needs to have access to the internet at least once every {maxOfflineDays} days.";
+                    rvalue.reason = savedLicense.allowed == false ? "The license server refused this license." : $"Render Boss needs to have access to the internet at least once every {maxOfflineDays} days.";
                 } else {
                     rvalue.allowed = true;
                     Log("No internet connection detected for " + QuaviBex.DateTimeTools.SecondsToHumanReadable((long)(DateTime.Now - savedLicense.lastCheckedOnline).TotalSeconds) +" (since "+ savedLicense.lastCheckedOnline.ToString()+")");
@@ -399,6 +401,7 @@ namespace RenderBoss {
             if (savedLicense != null) saveSharedLicense(true);
             if (unifiedLicense == null || (savedLicense != null && !savedLicenseHasValidKey)) {
                 isValidating = false;
+                if (onlineValidation && savedLicense?.allowed == false) boss.revalidateLicenseOnlineAndTakeAction(onValidation: onValidation);
                 return new ValidationResult() {
                     validLicense = false,
                     reason = "No valid license found",
