@@ -307,7 +307,7 @@ namespace RenderBoss {
 
                
                 if (net.isExpired()) continue;
-                if (net.deactivated) continue;
+                if (net.deactivated || net.allowed == false) continue;
                 if (!validMachineNames.Contains(net.owner)) continue;
 
                 if (subsituteActiveLicense == null) subsituteActiveLicense = net;
