@@ -146,8 +146,10 @@ namespace Tests
             }
         }
 
+        // An After Effects error line ends the job as Error; so does a project file that is gone, also after a render has run
+        // (its exited After Effects process is no render that is running).
         [Fact]
-        public void AnAfterEffectsErrorLineEndsTheJobAsError()
+        public void AnAfterEffectsErrorLineOrAMissingProjectEndsTheJobAsError()
         {
             using (var b = StartBoss())
             {
@@ -156,6 +158,14 @@ namespace Tests
                 Assert.True(Boss.WaitFor(() => Ended(job), 40), "status " + job.currentStatus.status);
                 Assert.Equal("Error", job.currentStatus.status);
                 Assert.Contains(job.linesWithErrors, l => l.Contains("error requested by the job"));
+
+                var lost = DropJob(b, "lost project", Boss.Item(1, "Comp", Path.Combine(b.workFolder, "Out", "lost_[####].png"), 1));
+                File.Delete(lost.bossInfoLocal.aepFilepath);
+                b.StartNextRender();
+                Assert.True(Boss.WaitFor(() => Ended(lost), 40), "status " + lost.currentStatus.status);
+                Assert.Equal("Error", lost.currentStatus.status);
+                Assert.Equal("No AE Project file found", lost.currentStatus.reason);
+                Assert.False(File.Exists(Path.Combine(b.workFolder, "Out", "lost_0000.png")));
             }
         }
 

@@ -129,7 +129,7 @@ namespace RenderBoss
 		#region Render validation methods
 		bool isAeProjectValid()
 		{
-			if (File.Exists(currentJob.bossInfoLocal.aepFilepath) == false && threadManager.getMainRenderThread() == null) {
+			if (File.Exists(currentJob.bossInfoLocal.aepFilepath) == false && !RenderThreadManager.IsProcessActive(threadManager.getMainRenderThread())) {
 				log.add("AEP File doesn't exist  " + currentJob.bossInfoLocal.aepFilepath);
 				setAeLogTo("Project File " + currentJob.bossInfoLocal.aepFilepath + " was not found.");
 				currentJob.setStatus("Error", "No AE Project file found");
