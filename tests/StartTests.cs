@@ -251,7 +251,7 @@ namespace Tests
         }
 
         // Restart and exit, sent to the running program as another machine sends them (action files): restart ends the process
-        // and starts the program again with its arguments; exit ends it with code 0.
+        // and starts the program again with its arguments, which listens on 8055 again; exit ends it with code 0.
         [Fact]
         public void RestartAndExitEndTheProgramCleanly()
         {
@@ -276,6 +276,7 @@ namespace Tests
                 int again = ProgramsIn(root)[0];
                 Assert.EndsWith("AE Render Boss.exe\0onTray\0", File.ReadAllText("/proc/" + again + "/cmdline"));
                 Assert.True(Boss.WaitFor(() => started() == 2, 40), log());
+                using (var client = new System.Net.Sockets.TcpClient()) client.Connect("127.0.0.1", TcpServer.Port);
                 Assert.True(send("exit app"), log());
                 Assert.True(Boss.WaitFor(() => ProgramsIn(root).Length == 0, 30), log());
             }

@@ -277,6 +277,7 @@ namespace RenderBoss
                 
                 try
                 {
+                    stopTCPServer(); // now, not 3 s later: the new copy listens on the same port as it starts
                     Application.Restart();
                 }
                 catch (Exception) { }
