@@ -18,7 +18,6 @@ namespace Tests
     {
         public readonly RenderBoss.RenderBoss boss;
         public readonly string workFolder;
-        readonly DateTime started = DateTime.Now;
 
         public Boss(Action<Settings> configure = null, bool onTray = false)
         {
@@ -88,8 +87,6 @@ namespace Tests
 
         public void Dispose()
         {
-            // initialize()'s own thread opens the licence window on the window's thread 3 s after start, then broadcasts
-            WaitFor(() => DateTime.Now - started > TimeSpan.FromSeconds(7), 8);
             boss.exit(false, false, false);
             RenderBoss.RenderBoss.Exiting = true;
             Thread.Sleep(500);

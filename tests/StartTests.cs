@@ -251,14 +251,16 @@ namespace Tests
         }
 
         // Restart and exit, sent to the running program as another machine sends them (action files): restart ends the process
-        // and starts the program again with its arguments, which listens on 8055 again; exit ends it with code 0.
+        // and starts the program again with its arguments, which listens on 8055 again; exit ends it, and with code 0 even
+        // when it comes within the first seconds of a start (before initialize()'s thread opens the licence window).
         [Fact]
         public void RestartAndExitEndTheProgramCleanly()
         {
             string root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "app" + Guid.NewGuid())).FullName;
             string app = Path.Combine(root, "Render Boss");
             string actions = IO.NormalizeDir(IO.NormalizeDir(Path.Combine(app, "Work Folder")) + RenderBoss.RenderBoss.SubfolderName_Actions);
-            Func<int> started = () => { try { return File.ReadAllLines(Path.Combine(app, "log.txt")).Count(l => l.EndsWith("Initialized. Broadcasting info")); } catch (Exception) { return 0; } };
+            Func<string, int> logged = text => { try { return File.ReadAllLines(Path.Combine(app, "log.txt")).Count(l => l.Contains(text)); } catch (Exception) { return 0; } };
+            Func<int> started = () => logged("Initialized. Broadcasting info");
             Func<string, bool> send = action => RenderBoss.RenderBoss.writeActionFile(actions, new[] { "target;" + Environment.MachineName, "action;" + action });
             Directory.CreateDirectory(Path.Combine(app, "Work Folder")); // a work folder in place, as after a first start
             var web = new WebStandIn.WebServer(7442, root, root);
@@ -279,6 +281,13 @@ namespace Tests
                 using (var client = new System.Net.Sockets.TcpClient()) client.Connect("127.0.0.1", TcpServer.Port);
                 Assert.True(send("exit app"), log());
                 Assert.True(Boss.WaitFor(() => ProgramsIn(root).Length == 0, 30), log());
+
+                int watching = logged("Initialized File Watchers"); // the log is archived on exit
+                program = Run(root, 7442, "onTray");
+                Assert.True(Boss.WaitFor(() => logged("Initialized File Watchers") > watching, 40), log());
+                Assert.True(send("exit app"), log());
+                Assert.True(program.WaitForExit(30000), log());
+                Assert.Equal(0, program.ExitCode);
             }
             finally
             {

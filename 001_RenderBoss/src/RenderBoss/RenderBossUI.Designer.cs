@@ -63,6 +63,20 @@ namespace RenderBoss {
 			}));
 		}
 
+		/// <summary>
+		/// The window's Invoke. While exiting, a thread's call is dropped once the window's message loop has ended: Invoke would
+		/// throw (handle gone: the exception ends the process) or wait for ever (handle left: the process never ends).
+		/// </summary>
+		public new object Invoke(Delegate method) {
+			if (!RenderBoss.Exiting || !InvokeRequired) return base.Invoke(method);
+			try {
+				IAsyncResult call = BeginInvoke(method);
+				return call.AsyncWaitHandle.WaitOne(1000) ? EndInvoke(call) : null;
+			} catch (InvalidOperationException) when (!IsHandleCreated) {
+				return null;
+			}
+		}
+
 		internal void showCurrentOrInitialThreadButtonPanel(bool isRendering) {
 			Invoke(new MethodInvoker(() => {
 				if (isRendering) setTargetThreadsText("Target Threads");
