@@ -11,8 +11,9 @@ using RenderBoss;
 namespace Tests
 {
     /// <summary>
-    /// The program as rb_gui's Main joins it: a RenderBoss (its window created, not shown) with its work folder
-    /// saved in info.jat beforehand. One at a time: RenderBoss.UI is static.
+    /// The program as rb_gui's Main joins it: a RenderBoss (its window created, not shown) with the program's default
+    /// settings and its work folder saved in info.jat beforehand, as a new user's Options leave them. One at a time:
+    /// RenderBoss.UI is static.
     /// </summary>
     sealed class Boss : IDisposable
     {
@@ -23,7 +24,7 @@ namespace Tests
         public Boss(Action<Settings> configure = null, bool onTray = false)
         {
             workFolder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "wf" + Guid.NewGuid())).FullName;
-            var settings = new Settings(new Logger()) { workfolder = workFolder };
+            var settings = new Settings((RenderBoss.RenderBoss)null) { workfolder = workFolder };
             configure?.Invoke(settings);
             settings.save();
             RenderBoss.RenderBoss.Exiting = false;

@@ -93,8 +93,8 @@ namespace WebStandIn
             File.ReadAllLines(Path.Combine(PackageFolder, "app.info")).Select(l => l.Split(';')).FirstOrDefault(l => l[0] == "AppVersion")?[1];
 
         // The package's version; a package file named updater.exe is offered as the app's updater. An app update
-        // request (JSON with currentVersion) on another track than "stable" is refused with "::reason"; one not older
-        // than the package gets allowed:false.
+        // request (JSON with currentVersion) on another track than "stable" (in any case: the program sends "Stable") is
+        // refused with "::reason"; one not older than the package gets allowed:false.
         string UpdateCheck(string query, string body)
         {
             var version = PackageVersion();
@@ -102,7 +102,7 @@ namespace WebStandIn
             var request = body.StartsWith("{") ? Newtonsoft.Json.Linq.JObject.Parse(body) : null;
             if (request?["currentVersion"] != null)
             {
-                if ((string)request["track"] != "stable") return "::No version on the " + request["track"] + " track";
+                if (!"stable".Equals((string)request["track"], StringComparison.OrdinalIgnoreCase)) return "::No version on the " + request["track"] + " track";
                 if (Version.TryParse((string)request["currentVersion"], out var current) && current >= new Version(version))
                     return JsonConvert.SerializeObject(new { allowed = false, reason = "Already the latest version" });
             }
