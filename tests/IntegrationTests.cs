@@ -123,19 +123,20 @@ namespace Tests
             }
         }
 
-        // The same version is refused by the server (allowed:false); another release track gets a "::reason" refusal,
-        // whose reason reaches the program without its colons.
+        // The program takes its version from the app.info installed beside it: the same version as the server's is refused
+        // (allowed:false); another release track gets a "::reason" refusal, whose reason reaches the program without its colons.
         [Fact]
-        public void NoUpdateForTheSameVersionAndARefusalKeepsItsReason()
+        public void NoUpdateForTheInstalledVersionAndARefusalKeepsItsReason()
         {
             var pkg = Directory.CreateDirectory(Path.Combine(work, "same")).FullName;
-            new AppInfo("Render Boss", "1.0.0.0", pkg) { files = new AppFile[0] }.Save(pkg);
+            var info = new AppInfo("Render Boss", "1.0.0.0", pkg) { files = new AppFile[0] };
+            info.Save(pkg);
+            string installed = System.Windows.Forms.Application.StartupPath; // the program's folder, where the installer leaves app.info
+            info.Save(installed);
             Serve(7462, pkg);
-            using (var b = new Boss(s => s.releaseTrack = "stable"))
+            try
             {
-                var saved = RenderBoss.RenderBoss.Info.Version;
-                RenderBoss.RenderBoss.Info.Version = "1.0.0.0";
-                try
+                using (var b = new Boss(s => s.autoUpdate = false))
                 {
                     var updates = Path.Combine(Path.GetTempPath(), "Render Boss Updates");
                     if (Directory.Exists(updates)) Directory.Delete(updates, true);
@@ -145,7 +146,11 @@ namespace Tests
                     Assert.False(refusal.allowed);
                     Assert.Equal("No version on the beta track", refusal.reason);
                 }
-                finally { RenderBoss.RenderBoss.Info.Version = saved; }
+            }
+            finally
+            {
+                File.Delete(Path.Combine(installed, "app.info"));
+                File.Delete(Path.Combine(installed, "app.files"));
             }
         }
 

@@ -144,6 +144,7 @@ namespace RenderBoss
             Log($"Initialized {init}");
 
             PerformanceData.Start();
+            runDeploymentChecks();
 
             new Thread( backgroundActions ).Start();
             new Thread(() => FolderDictionary.load()).Start();
