@@ -221,11 +221,15 @@ namespace Tests
         }
 
         // removeProgFilesScripts: Main removes the old AE extension from After Effects' program folders and exits before the
-        // program starts (no lock file, no work folder). The removal it runs, on a scripts folder that holds the extension:
+        // program starts (no lock file, no work folder). Mono's Program Files folder is "" (relative paths), so an old
+        // extension's folder is under the program's current folder.
         [Fact]
-        public void RemoveProgFilesScriptsRunsItsBranchAndExits()
+        public void RemoveProgFilesScriptsRemovesTheOldExtensionAndExits()
         {
             string root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "app" + Guid.NewGuid())).FullName;
+            string adobe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Adobe");
+            string old = Path.Combine(Directory.CreateDirectory(Path.Combine(adobe, "Adobe After Effects CC 2024", "Support Files", "Scripts", "ScriptUI Panels")).FullName, AdobeTools.ScriptFilename);
+            File.WriteAllText(old, "");
             var web = new WebStandIn.WebServer(7443, root, root);
             web.Start();
             try
@@ -237,16 +241,13 @@ namespace Tests
                 Assert.Contains("arg 0: removeProgFilesScripts", File.ReadAllText(Path.Combine(app, "log.txt")));
                 Assert.False(File.Exists(Path.Combine(app, "lock.lock.lock")));
                 Assert.False(Directory.Exists(Path.Combine(app, "Work Folder")));
-
-                string panels = Directory.CreateDirectory(Path.Combine(root, "ScriptUI Panels")).FullName;
-                File.WriteAllText(Path.Combine(panels, AdobeTools.ScriptFilename), "");
-                Assert.Equal("uninstalled", AdobeTools.SetAEScriptInProgramFiles(panels, false));
-                Assert.False(File.Exists(Path.Combine(panels, AdobeTools.ScriptFilename)));
+                Assert.False(File.Exists(old));
             }
             finally
             {
                 Kill(root);
                 web.Stop();
+                Directory.Delete(adobe, true);
             }
         }
 

@@ -80,7 +80,7 @@ namespace RenderBoss
             if (!Directory.Exists(aeInstallFilepath))
             {
                 // Try to find for x86 Program Files too
-                aeInstallFilepath = IO.GetProgramFilesFolder() + "Adobe\\Adobe After Effects CC " + year.ToString() + "\\Support Files\\Scripts\\ScriptUI Panels\\";
+                aeInstallFilepath = IO.NormalizeDir(IO.GetProgramFilesFolder() + "Adobe\\Adobe After Effects CC " + year.ToString() + "\\Support Files\\Scripts\\ScriptUI Panels\\");
             }
 
             if (Directory.Exists(aeInstallFilepath))
@@ -130,7 +130,7 @@ namespace RenderBoss
                 // Find Folder
                 if (!Directory.Exists(aeInstallFolder))
                 {
-                    aeInstallFolder = IO.GetProgramFilesFolder() + "Adobe\\Adobe After Effects CC " + year.ToString() + "\\Support Files\\Scripts\\ScriptUI Panels\\";
+                    aeInstallFolder = IO.NormalizeDir(IO.GetProgramFilesFolder() + "Adobe\\Adobe After Effects CC " + year.ToString() + "\\Support Files\\Scripts\\ScriptUI Panels\\");
                 }
 
                 if (Directory.Exists(aeInstallFolder))
