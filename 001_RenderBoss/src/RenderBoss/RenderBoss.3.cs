@@ -361,7 +361,7 @@ namespace RenderBoss
 
             AppInfo newInfo = new AppInfo(Application.StartupPath, true);
             if(newInfo.parsed)
-                Info = newInfo;
+                Info = WebTools.Info = newInfo;
             
             new Thread(() =>
             {
