@@ -1,8 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using QuaviBex;
-using Render_Boss_Installer;
 using Xunit;
 
 namespace Tests
@@ -31,25 +31,24 @@ namespace Tests
             return dir;
         }
 
-        static Installer Run(string localDir)
+        // Started as its users start it: "Render Boss Installer.exe update" in the package folder.
+        static void Run(string localDir)
         {
-            var installer = new Installer((p, s) => null, localDir);
-            installer.Load();
-            installer.InstallNewest();
-            InstallationPackage.SaveLog(Installer.HtmlLog);
-            return installer;
+            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Render Boss Installer.exe") + "\" update") { UseShellExecute = false, WorkingDirectory = localDir };
+            Assert.True(Process.Start(start).WaitForExit(60000));
         }
 
         [Fact]
         public void InstallsFromALocalPackageFolder()
         {
-            Run(MakePackage("2.0.0.1", "AE Render Boss.exe", "QuaviBex.dll"));
+            var dir = MakePackage("2.0.0.1", "AE Render Boss.exe", "QuaviBex.dll");
+            Run(dir);
 
             Assert.Equal("AE Render Boss.exe of 2.0.0.1", File.ReadAllText(Path.Combine(BinDir, "AE Render Boss.exe")));
             Assert.True(File.Exists(Path.Combine(BinDir, "QuaviBex.dll")));
             Assert.Equal("2.0.0.1", new AppInfo(BinDir).Version);
             Assert.Equal(2, File.ReadAllLines(Path.Combine(BinDir, "app.files")).Length);
-            Assert.True(File.Exists(Path.Combine(work, "log.html")));
+            Assert.True(File.Exists(Path.Combine(dir, "log.html")));
         }
 
         [Fact]
@@ -74,13 +73,16 @@ namespace Tests
             finally { server.Stop(); }
         }
 
+        // A refused package leaves the installed version as it was.
         [Fact]
         public void AFileWithAWrongChecksumStopsTheInstall()
         {
+            Run(MakePackage("2.1.0.0", "AE Render Boss.exe"));
             var dir = MakePackage("3.0.0.0", "AE Render Boss.exe", "bad.dll");
             File.WriteAllText(Path.Combine(dir, "bin", "bad.dll"), "changed after packing");
             Run(dir);
-            Assert.False(File.Exists(Path.Combine(BinDir, "AE Render Boss.exe")));
+            Assert.Equal("AE Render Boss.exe of 2.1.0.0", File.ReadAllText(Path.Combine(BinDir, "AE Render Boss.exe")));
+            Assert.Equal("2.1.0.0", new AppInfo(BinDir).Version);
             Assert.False(File.Exists(Path.Combine(BinDir, "bad.dll")));
         }
 
@@ -96,6 +98,7 @@ namespace Tests
             Run(dir);
             Assert.False(File.Exists(Path.Combine(BinDir, "AE Render Boss.exe")));
             Assert.False(File.Exists(Path.Combine(BinDir, "..", "evil.txt")));
+            Assert.Null(new AppInfo(BinDir).Version); // app.info names no version that was rolled back
         }
     }
 }

@@ -270,7 +270,6 @@ namespace Render_Boss_Installer
                 return "Empty File List";
             }
             
-            Uninstall(null, false);
             List<AppFile> failedCopy;
 
             if (Info.isLocationWeb())
@@ -366,6 +365,7 @@ namespace Render_Boss_Installer
                 return cancelMessage;
             }
 
+            Uninstall(null, false);
             failedCopy = new List<AppFile>();
 
             for (int i = 0; i < Info.files.Length; i++)
@@ -455,7 +455,7 @@ namespace Render_Boss_Installer
             try
             {
                 Log?.Invoke("Adding app.info...");
-                new AppInfo(Info.Name, Info.Version, getFileInAppFolder("bin\\"))
+                if (failedCopy.Count == 0) new AppInfo(Info.Name, Info.Version, getFileInAppFolder("bin\\"))
                 {
                     files = Info.files,
                     InstallDate = DateTime.Now,
