@@ -199,7 +199,7 @@ namespace Tests
         static string ExePath => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AE Render Boss.exe");
 
         /// <summary>The program started as the README starts it, with :root as its XDG_CONFIG_HOME and the web stand-in.</summary>
-        static Process Run(string root, int port, string args)
+        internal static Process Run(string root, int port, string args)
         {
             var start = new ProcessStartInfo("mono", "\"" + ExePath + "\" " + args) { UseShellExecute = false, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory };
             start.EnvironmentVariables["XDG_CONFIG_HOME"] = root;
@@ -215,7 +215,7 @@ namespace Tests
             catch (Exception) { return false; }
         }).Select(int.Parse).ToArray();
 
-        static void Kill(string root)
+        internal static void Kill(string root)
         {
             foreach (int id in ProgramsIn(root)) try { Process.GetProcessById(id).Kill(); } catch (Exception) { }
         }

@@ -14,21 +14,55 @@ namespace Tests
             Process.Start("chmod", "+x \"" + path + "\"").WaitForExit();
         }
 
-        // Started as UpdateManager.PrepareUpdateProcess starts it: runs the update exe beside it, then the run: program.
-        [Fact]
-        public void RunsTheUpdateThenStartsTheProgram()
+        readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "upd" + Guid.NewGuid())).FullName;
+
+        // The runner beside an update exe that records that it ran and a run: program that records what it found.
+        public UpdaterTests()
         {
-            var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "upd" + Guid.NewGuid())).FullName;
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AutoUpdateRunner.exe"), Path.Combine(dir, "AutoUpdateRunner.exe"));
             Directory.CreateDirectory(Path.Combine(dir, "bin"));
             Script(Path.Combine(dir, "update.sh"), $"echo updated > \"{dir}/updated.txt\"");
             Script(Path.Combine(dir, "bin", "AE Render Boss.exe"), $"cat \"{dir}/updated.txt\" > \"{dir}/started.txt\"");
+        }
 
-            var runner = Process.Start(new ProcessStartInfo("mono", $"\"{dir}/AutoUpdateRunner.exe\" exe:update.sh delay:0 kill rundelay:0 run:\"bin\\AE Render Boss.exe\" version:2.0") { UseShellExecute = false });
+        // Started as UpdateManager.PrepareUpdateProcess starts it.
+        Process Runner(string kill) => Process.Start(new ProcessStartInfo("mono", $"\"{dir}/AutoUpdateRunner.exe\" exe:update.sh delay:0 {kill} rundelay:0 run:\"bin\\AE Render Boss.exe\" version:2.0") { UseShellExecute = false });
+
+        // Runs the update exe beside it, then the run: program.
+        [Fact]
+        public void RunsTheUpdateThenStartsTheProgram()
+        {
+            var runner = Runner("kill");
             Assert.True(runner.WaitForExit(30000));
             for (int i = 0; i < 50 && !File.Exists(Path.Combine(dir, "started.txt")); i++) Thread.Sleep(100);
 
             Assert.Equal("updated", File.ReadAllText(Path.Combine(dir, "started.txt")).Trim());
+        }
+
+        // With the program running (started as the README starts it), the update waits for it to end; with kill, it ends it.
+        [Fact]
+        public void WaitsForTheRunningProgramAndWithKillEndsIt()
+        {
+            var web = new WebStandIn.WebServer(7471, dir, dir);
+            web.Start();
+            try
+            {
+                var program = StartTests.Run(dir, 7471, "onTray");
+                Assert.True(Boss.WaitFor(() => File.Exists(Path.Combine(dir, "Render Boss", "log.txt"))));
+                var waiting = Runner("");
+                Assert.False(waiting.WaitForExit(5000));
+                Assert.False(File.Exists(Path.Combine(dir, "updated.txt")));
+                waiting.Kill();
+
+                Assert.True(Runner("kill").WaitForExit(30000));
+                Assert.True(program.WaitForExit(5000));
+                Assert.True(File.Exists(Path.Combine(dir, "updated.txt")));
+            }
+            finally
+            {
+                StartTests.Kill(dir);
+                web.Stop();
+            }
         }
     }
 }

@@ -14,8 +14,10 @@ for class in ${TEST_CLASSES:-LibraryTests InstallerTests UpdaterTests StartTests
   export TMPDIR=$(TMPDIR=/tmp mktemp -d)
   out=$(mktemp)
   run="xvfb-run -a mono tests/bin/Debug/net48/xunit.console.exe tests/bin/Debug/net48/Tests.dll -parallel none -noshadow -appdomains denied -class Tests.$class"
-  # As root, in a network namespace of its own, so that the program's fixed ports (8055) meet nothing else on this machine.
-  if [ "$(id -u)" = 0 ] && unshare -n true 2>/dev/null; then run="unshare -n bash -c \"ip link set lo up; $run\""; fi
+  # As root, in a network namespace of its own, so that the program's fixed ports (8055) meet nothing else on this machine,
+  # and a process namespace, so that the updater's search for the running program (by name) meets no other run's program
+  # (bash stays the namespace's first process: xvfb-run as the first one never sees its Xvfb ready).
+  if [ "$(id -u)" = 0 ] && unshare -n -p -f --mount-proc true 2>/dev/null; then run="unshare -n -p -f --mount-proc bash -c \"ip link set lo up; $run; exit \\\$?\""; fi
   # The program's own threads may keep the runner's process alive after the summary: end it once the summary is out.
   setsid bash -c "$run" > "$out" 2>&1 &
   pid=$!

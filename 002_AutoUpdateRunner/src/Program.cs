@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 
@@ -20,7 +21,15 @@ namespace AutoUpdateRunner
                 CreateNoWindow = true
             };
 
-            new Process { StartInfo = processStartInfo }.Start();
+            try { new Process { StartInfo = processStartInfo }.Start(); }
+            catch (System.ComponentModel.Win32Exception) { Process.GetProcessById(id).Kill(); } // no cmd.exe (Mono): ended directly
+        }
+
+        // Under Mono the program is a process of mono's, known by the first .exe on its command line.
+        internal static bool RunsRenderBoss(Process p)
+        {
+            try { return p.ProcessName.StartsWith("mono") && File.ReadAllText("/proc/" + p.Id + "/cmdline").Split('\0').FirstOrDefault(a => a.EndsWith(".exe"))?.EndsWith("AE Render Boss.exe") == true; }
+            catch (Exception) { return false; }
         }
 
         /// <summary>
@@ -161,6 +170,7 @@ namespace AutoUpdateRunner
             for (int i = 1; i <= maximumTries; i++)
             {
                 var aeRb = Process.GetProcessesByName("AE Render Boss");
+                if (aeRb.Length == 0) aeRb = Process.GetProcesses().Where(RunsRenderBoss).ToArray();
                 if (aeRb.Length == 0)
                 {
                     break;
