@@ -332,7 +332,8 @@ namespace Tests
             }
         }
 
-        // RelinkAepForm: the jobs' project moved to another folder; the form relinks them there (and adds it to the dictionary).
+        // RelinkAepForm: the jobs' project moved to another folder; the form relinks them there and adds it to the folder
+        // dictionary, through which the job not relinked ("beta", same old folder) finds its project there too.
         [Fact]
         public void RelinkFormRelinksTheProject()
         {
@@ -340,10 +341,11 @@ namespace Tests
             using (var boxes = new MessageBoxes())
             {
                 MakeJob(b.workFolder, "alpha");
+                MakeJob(b.workFolder, "beta");
                 Show(b);
-                Assert.True(Boss.WaitFor(() => JobRows.Length == 1, 30));
-                string moved = Directory.CreateDirectory(Path.Combine(b.workFolder, "Moved")).FullName;
-                File.Move(Path.Combine(b.workFolder, "Projects", "alpha.aep"), Path.Combine(moved, "alpha.aep"));
+                Assert.True(Boss.WaitFor(() => JobRows.Length == 2, 30));
+                string moved = Directory.CreateDirectory(Path.Combine(b.workFolder, "Moved Disk", "Projects")).FullName; // longer than the old path's rest
+                foreach (string aep in new[] { "alpha.aep", "beta.aep" }) File.Move(Path.Combine(b.workFolder, "Projects", aep), Path.Combine(moved, aep));
                 RightClickJob("alpha");
                 Click("toolStripMenuItem12");
                 var form = Application.OpenForms.OfType<RelinkAepForm>().Single();
@@ -352,6 +354,8 @@ namespace Tests
                 form.Controls[0].Controls.OfType<Button>().Single(c => c.Text == "Relink").PerformClick();
                 var job = b.boss.renderJobQueue.searchJobByName("alpha");
                 Assert.Equal(Path.Combine(moved, "alpha.aep"), job.bossInfoLocal.aepFilepath);
+                var beta = b.boss.renderJobQueue.searchJobByName("beta");
+                Assert.True(Boss.WaitFor(() => beta.bossInfoLocal.aepFilepath == Path.Combine(moved, "beta.aep")), beta.bossInfoLocal.aepFilepath);
                 Assert.Empty(boxes.texts);
                 Assert.True(form.IsDisposed);
             }

@@ -81,7 +81,7 @@ namespace QuaviBex
         internal static string ReplaceStart(string original, string textToReplace, string replacement)
         {
             if (original == null || textToReplace == null || replacement == null) return original;
-            if (replacement.Length > original.Length || textToReplace.Length > original.Length) return replacement;
+            if (textToReplace.Length > original.Length) return replacement;
 
             string newText = original.Substring(textToReplace.Length);
             string combined = replacement + newText;
