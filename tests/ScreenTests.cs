@@ -537,8 +537,12 @@ namespace Tests
                 Click("forceConnectionLocalToolStripMenuItem");
                 bool Forced() => b.boss.settings.forceMachinesToLocal.Any(kv => kv.Key.Equals("fakepc", StringComparison.OrdinalIgnoreCase) && kv.Value);
                 Assert.True(Forced(), string.Join(",", b.boss.settings.forceMachinesToLocal.Keys));
+                // its row, filled before, shows it in the Network cell at the list's next refresh (and no longer once set back)
+                string Network() => Machines.Items.Cast<ListViewItem>().Single(i => i.Text.Equals("fakepc", StringComparison.OrdinalIgnoreCase)).SubItems[6].Text;
+                Assert.True(Boss.WaitFor(() => Network().EndsWith("(forced)"), 30), Network());
                 Click("setConnectionAutomaticallyToolStripMenuItem");
                 Assert.False(Forced());
+                Assert.True(Boss.WaitFor(() => !Network().EndsWith("(forced)"), 30), Network());
                 Click("retestToolStripMenuItem");
                 Click("refreshStatusToolStripMenuItem");
 

@@ -131,7 +131,7 @@ namespace RenderBoss {
 
 		public static string CalculateChecksumOfRow(ListViewItem item) {
 			var checksum = string.Empty;
-			foreach (var subItem in item.SubItems) checksum += subItem.ToString();
+			foreach (ListViewItem.ListViewSubItem subItem in item.SubItems) checksum += subItem.Text;
 			return checksum;
 		}
 
