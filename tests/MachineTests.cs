@@ -182,17 +182,17 @@ namespace Tests
                 Assert.True(Boss.WaitFor(() => Cell(MachineRow(PeerName), "Status")?.StartsWith("Unlicensed") == true), Cell(MachineRow(PeerName), "Status"));
                 Assert.Equal(RenderBoss.RenderBoss.Info.Version, Cell(MachineRow(PeerName), "Version"));
 
-                // the peer stops (and so stops writing its machine file): once its file is 5 minutes old it reads as offline
-                peer.Stop();
-                Boss.WaitFor(() => Directory.GetFiles(Path.Combine(workFolder, "Actions")).Length == 0, 10); // what it sent before is read
+                // asked for its info, the peer answers by TCP alone (its machine file, a second older at least, stays), then stops
+                // (SIGSTOP): 5 minutes after the last it sent (the program's own rule, no shorter) it is offline here
                 string file = Directory.GetFiles(Path.Combine(workFolder, "Nodes"), PeerName + ".rbn.json").Single();
-                var json = JObject.Parse(File.ReadAllText(file));
-                DateTime sixMinutesAgo = DateTime.Now.AddMinutes(-6); // as if 6 minutes had passed since it was last read
-                json["lastWriteTime"] = sixMinutesAgo.ToString("o");
-                File.WriteAllText(file, json.ToString());
-                b.boss.machineList.getMachineByName(PeerName).LastUpdated = sixMinutesAgo;
-                b.boss.machineList.refreshMachineFiles = true;
-                Assert.True(Boss.WaitFor(() => b.boss.machineList.getMachineByName(PeerName).Status == RenderMachine.STATUS_OFFLINE, 20), SideLog);
+                Assert.True(Boss.WaitFor(() => DateTime.Now - File.GetLastWriteTime(file) > TimeSpan.FromSeconds(2), 60), peer.Log);
+                int Answers() => Regex.Matches(SideLog, $@"<== #\d+ \w+ MachineInfo from {PeerName}", RegexOptions.IgnoreCase).Count;
+                int answers = Answers();
+                b.boss.machineList.getMachineByName(PeerName).requestInfoUpdate();
+                Assert.True(Boss.WaitFor(() => Answers() > answers, 20), SideLog);
+                peer.Stop();
+                Assert.True(Boss.WaitFor(() => b.boss.machineList.getMachineByName(PeerName).Status == RenderMachine.STATUS_OFFLINE
+                    && Cell(MachineRow(PeerName), "Status")?.StartsWith("Offline") == true, 8 * 60), SideLog);
             }
         }
     

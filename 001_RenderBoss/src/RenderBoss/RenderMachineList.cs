@@ -112,7 +112,7 @@ namespace RenderBoss
                     if (string.IsNullOrWhiteSpace(fromFile.Name)) continue;
                     RenderMachine machine = getMachineByName(fromFile.Name);
                     if (machine == null) addMachine(fromFile);
-                    else if (fromFile.LastUpdated >= machine.LastUpdated)
+                    else if (fromFile.LastUpdated >= machine.LastUpdated || (DateTime.Now - machine.LastUpdated).TotalMinutes > 5) // or the list's own info is too old: the file's offline rule applies
                     {
                         Tools.CopyPropertiesT(fromFile, machine);
                         machine.Filepath = path;
