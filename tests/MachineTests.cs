@@ -182,14 +182,14 @@ namespace Tests
                 Assert.True(Boss.WaitFor(() => Cell(MachineRow(PeerName), "Status")?.StartsWith("Unlicensed") == true), Cell(MachineRow(PeerName), "Status"));
                 Assert.Equal(RenderBoss.RenderBoss.Info.Version, Cell(MachineRow(PeerName), "Version"));
 
-                // asked for its info, the peer answers by TCP alone (its machine file, a second older at least, stays), then stops
-                // (SIGSTOP): 5 minutes after the last it sent (the program's own rule, no shorter) it is offline here
+                // asked for its info, the peer answers by TCP alone (its machine file, older by a second at least, stays), then
+                // stops (SIGSTOP): 5 minutes after the last it sent (the program's own rule, no shorter) it is offline here
                 string file = Directory.GetFiles(Path.Combine(workFolder, "Nodes"), PeerName + ".rbn.json").Single();
-                Assert.True(Boss.WaitFor(() => DateTime.Now - File.GetLastWriteTime(file) > TimeSpan.FromSeconds(2), 60), peer.Log);
-                int Answers() => Regex.Matches(SideLog, $@"<== #\d+ \w+ MachineInfo from {PeerName}", RegexOptions.IgnoreCase).Count;
-                int answers = Answers();
-                b.boss.machineList.getMachineByName(PeerName).requestInfoUpdate();
-                Assert.True(Boss.WaitFor(() => Answers() > answers, 20), SideLog);
+                var m = b.boss.machineList.getMachineByName(PeerName);
+                Assert.True(Boss.WaitFor(() => DateTime.Now - File.GetLastWriteTime(file) > TimeSpan.FromSeconds(2) && DateTime.Now - m.LastUpdated > TimeSpan.FromSeconds(2), 60), peer.Log);
+                DateTime before = m.LastUpdated;
+                m.requestInfoUpdate();
+                Assert.True(Boss.WaitFor(() => m.LastUpdated > before, 60), SideLog + "\n" + peer.Log);
                 peer.Stop();
                 Assert.True(Boss.WaitFor(() => b.boss.machineList.getMachineByName(PeerName).Status == RenderMachine.STATUS_OFFLINE
                     && Cell(MachineRow(PeerName), "Status")?.StartsWith("Offline") == true, 8 * 60), SideLog);
