@@ -351,13 +351,21 @@ namespace Tests
                 var form = Application.OpenForms.OfType<RelinkAepForm>().Single();
                 var folder = (TextBox)typeof(RelinkAepForm).GetField("folderText", Any).GetValue(form);
                 folder.Text = moved;
-                form.Controls[0].Controls.OfType<Button>().Single(c => c.Text == "Relink").PerformClick();
-                var job = b.boss.renderJobQueue.searchJobByName("alpha");
-                Assert.Equal(Path.Combine(moved, "alpha.aep"), job.bossInfoLocal.aepFilepath);
-                var beta = b.boss.renderJobQueue.searchJobByName("beta");
-                Assert.True(Boss.WaitFor(() => beta.bossInfoLocal.aepFilepath == Path.Combine(moved, "beta.aep")), beta.bossInfoLocal.aepFilepath);
-                Assert.Empty(boxes.texts);
-                Assert.True(form.IsDisposed);
+                try
+                {
+                    form.Controls[0].Controls.OfType<Button>().Single(c => c.Text == "Relink").PerformClick();
+                    var job = b.boss.renderJobQueue.searchJobByName("alpha");
+                    Assert.Equal(Path.Combine(moved, "alpha.aep"), job.bossInfoLocal.aepFilepath);
+                    var beta = b.boss.renderJobQueue.searchJobByName("beta");
+                    Assert.True(Boss.WaitFor(() => beta.bossInfoLocal.aepFilepath == Path.Combine(moved, "beta.aep")), beta.bossInfoLocal.aepFilepath);
+                    Assert.Empty(boxes.texts);
+                    Assert.True(form.IsDisposed);
+                }
+                finally // the dictionary entries it added (and saved) are not for the tests after it
+                {
+                    RenderBoss.RenderBoss.FolderDictionary.clear();
+                    RenderBoss.RenderBoss.FolderDictionary.save();
+                }
             }
         }
 
