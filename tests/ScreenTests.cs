@@ -332,7 +332,8 @@ namespace Tests
             }
         }
 
-        // RelinkAepForm: the jobs' project moved to another folder; the form relinks them there (and adds it to the dictionary).
+        // RelinkAepForm: the jobs' project moved to another folder; the form relinks them there and adds it to the folder
+        // dictionary, through which the job not relinked ("beta", same old folder) finds its project there too.
         [Fact]
         public void RelinkFormRelinksTheProject()
         {
@@ -340,20 +341,31 @@ namespace Tests
             using (var boxes = new MessageBoxes())
             {
                 MakeJob(b.workFolder, "alpha");
+                MakeJob(b.workFolder, "beta");
                 Show(b);
-                Assert.True(Boss.WaitFor(() => JobRows.Length == 1, 30));
-                string moved = Directory.CreateDirectory(Path.Combine(b.workFolder, "Moved")).FullName;
-                File.Move(Path.Combine(b.workFolder, "Projects", "alpha.aep"), Path.Combine(moved, "alpha.aep"));
+                Assert.True(Boss.WaitFor(() => JobRows.Length == 2, 30));
+                string moved = Directory.CreateDirectory(Path.Combine(b.workFolder, "Moved Disk", "Projects")).FullName; // longer than the old path's rest
+                foreach (string aep in new[] { "alpha.aep", "beta.aep" }) File.Move(Path.Combine(b.workFolder, "Projects", aep), Path.Combine(moved, aep));
                 RightClickJob("alpha");
                 Click("toolStripMenuItem12");
                 var form = Application.OpenForms.OfType<RelinkAepForm>().Single();
                 var folder = (TextBox)typeof(RelinkAepForm).GetField("folderText", Any).GetValue(form);
                 folder.Text = moved;
-                form.Controls[0].Controls.OfType<Button>().Single(c => c.Text == "Relink").PerformClick();
-                var job = b.boss.renderJobQueue.searchJobByName("alpha");
-                Assert.Equal(Path.Combine(moved, "alpha.aep"), job.bossInfoLocal.aepFilepath);
-                Assert.Empty(boxes.texts);
-                Assert.True(form.IsDisposed);
+                try
+                {
+                    form.Controls[0].Controls.OfType<Button>().Single(c => c.Text == "Relink").PerformClick();
+                    var job = b.boss.renderJobQueue.searchJobByName("alpha");
+                    Assert.Equal(Path.Combine(moved, "alpha.aep"), job.bossInfoLocal.aepFilepath);
+                    var beta = b.boss.renderJobQueue.searchJobByName("beta");
+                    Assert.True(Boss.WaitFor(() => beta.bossInfoLocal.aepFilepath == Path.Combine(moved, "beta.aep")), beta.bossInfoLocal.aepFilepath);
+                    Assert.Empty(boxes.texts);
+                    Assert.True(form.IsDisposed);
+                }
+                finally // the dictionary entries it added (and saved) are not for the tests after it
+                {
+                    RenderBoss.RenderBoss.FolderDictionary.clear();
+                    RenderBoss.RenderBoss.FolderDictionary.save();
+                }
             }
         }
 
@@ -533,8 +545,12 @@ namespace Tests
                 Click("forceConnectionLocalToolStripMenuItem");
                 bool Forced() => b.boss.settings.forceMachinesToLocal.Any(kv => kv.Key.Equals("fakepc", StringComparison.OrdinalIgnoreCase) && kv.Value);
                 Assert.True(Forced(), string.Join(",", b.boss.settings.forceMachinesToLocal.Keys));
+                // its row, filled before, shows it in the Network cell at the list's next refresh (and no longer once set back)
+                string Network() => Machines.Items.Cast<ListViewItem>().Single(i => i.Text.Equals("fakepc", StringComparison.OrdinalIgnoreCase)).SubItems[6].Text;
+                Assert.True(Boss.WaitFor(() => Network().EndsWith("(forced)"), 30), Network());
                 Click("setConnectionAutomaticallyToolStripMenuItem");
                 Assert.False(Forced());
+                Assert.True(Boss.WaitFor(() => !Network().EndsWith("(forced)"), 30), Network());
                 Click("retestToolStripMenuItem");
                 Click("refreshStatusToolStripMenuItem");
 
