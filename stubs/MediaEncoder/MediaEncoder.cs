@@ -22,7 +22,8 @@ namespace MediaEncoderStandIn
             string queue = Path.Combine(AmeFolder, "Stand-in Queue"), pidFile = Path.Combine(AmeFolder, "Stand-in.pid");
             Directory.CreateDirectory(queue);
             if (File.Exists(pidFile) && int.TryParse(File.ReadAllText(pidFile), out int pid) && pid != Process.GetCurrentProcess().Id)
-                try { if (!Process.GetProcessById(pid).HasExited) return 0; } catch (ArgumentException) { } // one instance at a time
+                try { var p = Process.GetProcessById(pid); if (!p.HasExited && p.StartTime <= File.GetLastWriteTime(pidFile)) return 0; } // one instance at a time
+                catch (ArgumentException) { } // (a process started after the file was written took a stale id: another run's, in another pid namespace)
             File.WriteAllText(pidFile, Process.GetCurrentProcess().Id.ToString());
             int.TryParse(Environment.GetEnvironmentVariable("MEDIAENCODER_STANDIN_IDLE_SECS") ?? "600", out int idleSecs);
             DateTime lastWork = DateTime.Now;
