@@ -45,7 +45,7 @@ public class FolderCache
 
     public void clear()
     {
-        this.entries.Clear();
+        if (this.entries != null) this.entries.Clear();
         this.entries = null;
     }
 
