@@ -82,9 +82,16 @@ namespace QuaviBex
         public static double SecsProcessHasBeenRunning(string name)
         {
             Process[] RemoteDesktop = Process.GetProcessesByName(name);
-            if (RemoteDesktop.Length == 0) return 0;
-            Process process = RemoteDesktop[0];
-            return (DateTime.Now - process.StartTime).TotalSeconds;
+            try
+            {
+                if (RemoteDesktop.Length == 0) return 0;
+                Process process = RemoteDesktop[0];
+                return (DateTime.Now - process.StartTime).TotalSeconds;
+            }
+            finally
+            {
+                foreach (Process p in RemoteDesktop) p.Dispose();
+            }
         }
 
         internal static TimeSpan FindOffset()
