@@ -28,7 +28,7 @@ namespace QuaviBex
 
         public static string GetHash(string strData)
         {
-            byte[] defaultBytes = Encoding.ASCII.GetBytes(strData);
+            byte[] defaultBytes = Encoding.UTF8.GetBytes(strData);
             SHA256Managed sha = new SHA256Managed();
             String hash = "";
             Byte[] strHash = sha.ComputeHash(defaultBytes);
