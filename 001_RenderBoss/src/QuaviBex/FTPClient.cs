@@ -49,12 +49,13 @@ namespace QuaviBex
 
             this.log("Starting uploads...", false);
 
-            int totalFilesToUpload = uploadQueue.Count;
-            while (uploadQueue.Count > 0 && !exiting)
+            int totalFilesToUpload = QueueCount();
+            while (QueueCount() > 0 && !exiting)
             {
                 try
                 {
-                    FtpQueueItem currentUpload = uploadQueue[0];
+                    FtpQueueItem currentUpload;
+                    lock (uploadQueue) currentUpload = uploadQueue[0];
 
                     for (int i = 0; i < maxAttempts; i++)
                     {
@@ -70,11 +71,13 @@ namespace QuaviBex
                         {
                             try
                             {
-                                if (i < maxAttempts - 1) uploadFileToFtp(currentUpload.localFile, currentUpload.remoteFile);
-                                else uploadFileToFtp(currentUpload.localFile, currentUpload.remoteFile, true);
+                                bool uploaded;
+                                if (i < maxAttempts - 1) uploaded = uploadFileToFtp(currentUpload.localFile, currentUpload.remoteFile);
+                                else uploaded = uploadFileToFtp(currentUpload.localFile, currentUpload.remoteFile, true);
+                                if (!uploaded) throw new WebException("Upload failed");
 
                                 if (i > 0) log("Uploading to FTP attempt " + (i + 1) + "  Server:" + ftp.server);
-                                uploadQueue.Remove(currentUpload);
+                                lock (uploadQueue) uploadQueue.Remove(currentUpload);
                                 lastUpload = DateTime.Now;
                                 break;
                             }
@@ -84,24 +87,33 @@ namespace QuaviBex
                                 if (exiting) return;
 
                                 if (i < maxAttempts - 1) Thread.Sleep(1000);
-                                else uploadQueue.Remove(currentUpload);
+                                else lock (uploadQueue) uploadQueue.Remove(currentUpload);
                             }
 
-                            updateStatus?.Invoke(100 * uploadQueue.Count / totalFilesToUpload, "Uploaded " + currentUpload.remoteFile);
+                            updateStatus?.Invoke(100 * QueueCount() / totalFilesToUpload, "Uploaded " + currentUpload.remoteFile);
                         }
                         else
                         {
-                            uploadQueue.Remove(currentUpload);
+                            lock (uploadQueue) uploadQueue.Remove(currentUpload);
                             break;
                         }
                     }
                 }
                 catch (Exception e)
                 {
-                    log("Error uploading " + uploadQueue[0].localFile + " to " + uploadQueue[0].remoteFile + " on FTP " + e.Message);
+                    FtpQueueItem failed = null;
+                    lock (uploadQueue)
+                    {
+                        if (uploadQueue.Count > 0)
+                        {
+                            failed = uploadQueue[0];
+                            uploadQueue.RemoveAt(0);
+                        }
+                    }
+                    if (failed != null) log("Error uploading " + failed.localFile + " to " + failed.remoteFile + " on FTP " + e.Message);
                 }
             }
-            uploadQueue.Clear();
+            lock (uploadQueue) uploadQueue.Clear();
             ftpUploadThread = null;
             log("Finished uploading. (" + prettyTime((DateTime.Now - start).TotalSeconds) + " minutes)");
         }
@@ -111,13 +123,17 @@ namespace QuaviBex
             int s = (int)(seconds - m * 60);
             return string.Format("{0}:{1}", m, s.ToString().PadLeft(2, '0'));
         }
+        private int QueueCount()
+        {
+            lock (uploadQueue) return uploadQueue.Count;
+        }
         public void clearFtpQueue()
         {
-            uploadQueue.Clear();
+            lock (uploadQueue) uploadQueue.Clear();
         }
         public void AddFtpUpload(string file, string remote)
         {
-            uploadQueue.Add(new FtpQueueItem(file, remote));
+            lock (uploadQueue) uploadQueue.Add(new FtpQueueItem(file, remote));
         }
         public void ProcessFtpQueue(bool forceUpload)
         {
@@ -141,7 +157,12 @@ namespace QuaviBex
         {
             string testfile = "test.txt";
             File.WriteAllText(testfile, "");
-            this.log("Creating dir..." + this.ftp.folder + "...." + this.createFtpDir(this.ftp.folder));
+            string folder = this.ftp.folder;
+            bool created;
+            this.ftp.folder = "";
+            try { created = this.createFtpDir(folder); }
+            finally { this.ftp.folder = folder; }
+            this.log("Creating dir..." + folder + "...." + created);
             bool result = uploadFileToFtp(testfile, testfile);
             this.log("Testing upload..." + result);
             this.log("Deleting..." + this.deleteFtpFile(testfile));
