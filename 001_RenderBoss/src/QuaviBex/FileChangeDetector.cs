@@ -19,7 +19,7 @@ namespace QuaviBex
         {
             try
             {
-                return threadIsStopping[th];
+                lock (threadIsStopping) return threadIsStopping[th];
             }
             catch (Exception e)
             {
@@ -31,13 +31,13 @@ namespace QuaviBex
         {
             try
             {
-                threadIsStopping.Add(th, value);
+                lock (threadIsStopping) threadIsStopping.Add(th, value);
             }
             catch (Exception e)
             {
                 try
                 {
-                    threadIsStopping[th] = value;
+                    lock (threadIsStopping) threadIsStopping[th] = value;
                 }
                 catch (Exception e2)
                 {
@@ -80,6 +80,7 @@ namespace QuaviBex
 
         public FileChangeDetector(string name, Func<bool> exitingCheckFunction = null)
         {
+            this.name = name;
             exitingCheck = exitingCheckFunction;
         }
 
@@ -118,10 +119,8 @@ namespace QuaviBex
             checkerThread = new Thread(
                 new ThreadStart(() =>
                 {
-                    stopping = false;
-
                     //Create and get the thread that called this function.
-                    Thread th = checkerThread;
+                    Thread th = Thread.CurrentThread;
 
                     //Check if the thread is stopping.
                     while (!isThreadStopping(th) && !stopping && !exiting)
@@ -168,10 +167,11 @@ namespace QuaviBex
                     }
 
                     //Forget this thread
-                    checkerThread = null;
+                    Interlocked.CompareExchange(ref checkerThread, null, th);
                 }
                 ));
 
+            stopping = false;
             checkerThread.Start();
         }
 
@@ -229,7 +229,7 @@ namespace QuaviBex
                 }
                 catch (Exception e)
                 {
-                    
+                    return null;
                 }
             }
 
@@ -275,7 +275,7 @@ namespace QuaviBex
         private Dictionary<string, long> makeFileLengthDictionary(List<FileInfo> files)
         {
             Dictionary<string, long> dictionary = new Dictionary<string, long>();
-            foreach (FileInfo file in files) dictionary.Add(file.FullName, file.Length);
+            foreach (FileInfo file in files) dictionary[file.FullName] = file.Length;
 
             return dictionary;
         }
@@ -283,7 +283,7 @@ namespace QuaviBex
         private Dictionary<string, bool> makePathDictionary(List<FileInfo> files)
         {
             Dictionary<string, bool> dictionary = new Dictionary<string, bool>();
-            foreach (FileInfo file in files) dictionary.Add(file.FullName, true);
+            foreach (FileInfo file in files) dictionary[file.FullName] = true;
 
             return dictionary;
         }
