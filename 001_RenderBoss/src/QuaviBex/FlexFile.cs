@@ -186,12 +186,13 @@ namespace QuaviBex
             List<FileInfo> files = new List<FileInfo>();
             files.AddRange(getCandidateFiles());
 
-            for (int i = 0; i < files.Count; i++)
+            while (files.Count > 0)
             {
                 FileInfo latest = getLatestFileToRead(files.ToArray());
                 try
                 {
                     string[] text = IO.ReadFileLines(latest.FullName);
+                    lastRead = latest;
                     return text;
                 }
                 catch (Exception e)
@@ -209,12 +210,13 @@ namespace QuaviBex
             List<FileInfo> files = new List<FileInfo>();
             files.AddRange(getCandidateFiles());
 
-            for (int i = 0; i < files.Count; i++)
+            while (files.Count > 0)
             {
                 FileInfo latest = getLatestFileToRead(files.ToArray());
                 try
                 {
                     string text = IO.ReadFileText(latest.FullName);
+                    lastRead = latest;
                     return text;
                 }
                 catch (Exception e)
