@@ -85,14 +85,17 @@ namespace QuaviBex.Web
                     var postData = Encoding.UTF8.GetBytes(json);
 
                     request.ContentLength = postData.Length;
-                    request.GetRequestStream().Write(postData, 0, postData.Length);
+                    using (var requestStream = request.GetRequestStream()) requestStream.Write(postData, 0, postData.Length);
                 }
 
 
-                WebResponse response = request.GetResponse();
-                dynamic output = new System.IO.StreamReader(response.GetResponseStream()).ReadToEnd();
+                using (WebResponse response = request.GetResponse())
+                using (var reader = new System.IO.StreamReader(response.GetResponseStream()))
+                {
+                    dynamic output = reader.ReadToEnd();
 
-                return output;
+                    return output;
+                }
             }
             catch (WebException ex)
             {
