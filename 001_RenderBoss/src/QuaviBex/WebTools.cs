@@ -153,7 +153,11 @@ namespace QuaviBex
                 if (Exiting)
                     return 0;
 
-                await request.GetResponseAsync();
+                using (var response = await request.GetResponseAsync())
+                using (var stream = response.GetResponseStream())
+                {
+                    await stream.CopyToAsync(Stream.Null);
+                }
 
                 if (Exiting)
                     return 0;
@@ -175,16 +179,17 @@ namespace QuaviBex
                 var req = System.Net.WebRequest.Create(url);
                 req.Timeout = 5000;
 
-                var resp = req.GetResponse();
+                using (var resp = req.GetResponse())
+                using (System.IO.StreamReader sr = new System.IO.StreamReader(resp.GetResponseStream()))
+                {
+                    var response = sr.ReadToEnd().Trim();
+                    var a = response.Split(new[] { ':' });
+                    var a2 = a[1].Substring(1);
+                    var a3 = a2.Split(new char[] { '<' });
+                    var a4 = a3[0];
 
-                System.IO.StreamReader sr = new System.IO.StreamReader(resp.GetResponseStream());
-                var response = sr.ReadToEnd().Trim();
-                var a = response.Split(new[] { ':' });
-                var a2 = a[1].Substring(1);
-                var a3 = a2.Split(new char[] { '<' });
-                var a4 = a3[0];
-
-                return a4 ?? "";
+                    return a4 ?? "";
+                }
             }
             catch (Exception)
             {
@@ -277,12 +282,14 @@ namespace QuaviBex
                 req.Method = "GET";
 
                 //perform the request
-                WebResponse resp = req.GetResponse();
+                using (WebResponse resp = req.GetResponse())
+                using (var sr = new StreamReader(resp.GetResponseStream()))
+                {
+                    // read the response
+                    var responseString = sr.ReadToEnd();
 
-                // read the response
-                var responseString = new StreamReader(resp.GetResponseStream()).ReadToEnd();
-
-                return responseString;
+                    return responseString;
+                }
             }
             catch (WebException ex)
             {
@@ -308,15 +315,18 @@ namespace QuaviBex
                 req.ContentLength = byteArray.Length;
 
                 // write the payload
-                req.GetRequestStream().Write(byteArray, 0, byteArray.Length);
+                using (var reqStream = req.GetRequestStream())
+                    reqStream.Write(byteArray, 0, byteArray.Length);
 
                 //perform and get the response
-                WebResponse resp = req.GetResponse();
+                using (WebResponse resp = req.GetResponse())
+                using (var sr = new StreamReader(resp.GetResponseStream()))
+                {
+                    // read the response
+                    var responseString = sr.ReadToEnd();
 
-                // read the response
-                var responseString = new StreamReader(resp.GetResponseStream()).ReadToEnd();
-
-                return responseString;
+                    return responseString;
+                }
             }
             catch (WebException ex)
             {
@@ -349,13 +359,16 @@ namespace QuaviBex
                 req.Timeout = 5000;
 
                 // write the payload
-                req.GetRequestStream().Write(byteArray, 0, byteArray.Length);
+                using (var reqStream = req.GetRequestStream())
+                    reqStream.Write(byteArray, 0, byteArray.Length);
 
                 //perform and get the response
-                WebResponse resp = req.GetResponse();
-
-                // read the response
-                json = new StreamReader(resp.GetResponseStream()).ReadToEnd();
+                using (WebResponse resp = req.GetResponse())
+                using (var sr = new StreamReader(resp.GetResponseStream()))
+                {
+                    // read the response
+                    json = sr.ReadToEnd();
+                }
 
                 return true;
             }
