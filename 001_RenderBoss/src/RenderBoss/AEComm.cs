@@ -74,6 +74,8 @@ namespace RenderBoss
 				string[] vals = line.Split(new char[] { ';' });
 				if (line.Trim().Equals("-") || cpack == null)
 				{
+					assignFrame(cpack, cframe);
+					cframe = -1;
 					cpack = new AECommPacket();
 					buffer.Add(cpack);
 				}
@@ -81,9 +83,9 @@ namespace RenderBoss
 				{
 					continue;
 				}
-				if (vals[0].Equals("info")) cpack.info = string.Join("", vals, 1, vals.Length - 1);
+				if (vals[0].Equals("info")) cpack.info = string.Join(";", vals, 1, vals.Length - 1);
 				else
-				if (vals[0].Equals("out")) cpack.outputFile = string.Join("", vals, 1, vals.Length - 1);
+				if (vals[0].Equals("out")) cpack.outputFile = string.Join(";", vals, 1, vals.Length - 1);
 				if (vals[0].Equals("log")) cpack.log = string.Join(";", vals, 1, vals.Length - 1);
 				else
 				if (vals[0].Equals("ind")) int.TryParse(vals[1], out cpack.outputIndex);
@@ -111,6 +113,13 @@ namespace RenderBoss
 			{
 				Console.WriteLine(E.GetType().Name + ": " + E.Message);
 			}
+		}
+		private static void assignFrame(AECommPacket pack, int frame)
+		{
+			if (pack == null) return;
+			if (frame == -1) pack.frameNumber = extractFrameNumber(pack.info);
+			else
+				pack.frameNumber = frame;
 		}
 	}
 	public class AECommPacket
