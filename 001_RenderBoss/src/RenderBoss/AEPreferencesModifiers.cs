@@ -26,7 +26,7 @@ namespace RenderBoss
 
         public static int GetPreference(string aeVersion, PreferenceFiles PrefFile, string tag, PreferenceState newState = PreferenceState.Saved, bool savePreviousState = false)
         {
-            ChangePreference(aeVersion, PrefFile, tag, PreferenceState.NoChange, true, true);
+            ChangePreference(aeVersion, PrefFile, tag, PreferenceState.NoChange, true, false);
             return previousStates[tag];
         }
 
