@@ -311,7 +311,7 @@ namespace RenderBoss
                             progressIndex = warningEnd;
 
                         if (progressIndex == -1)
-                            progressIndex = render.aeConsoleLog.LastIndexOf('\u0001', index);
+                            progressIndex = render.aeConsoleLog.IndexOf('\u0001', index);
 
                         if (progressIndex == -1)
                             progressIndex = render.aeConsoleLog.IndexOf(Environment.NewLine, index);
