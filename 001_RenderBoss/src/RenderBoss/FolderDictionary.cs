@@ -37,7 +37,8 @@ namespace RenderBoss
                 {
                     return x.getEntries();
                 }
-                entries = x.getEntries();                
+                Dictionary<string, string> own = x.getEntries();
+                entries = own == null ? null : new Dictionary<string, string>(own, own.Comparer);
             }
             if (includeEntriesNotAssignedToAMachine) {
                 FolderDictionary_SingleMachine result;
