@@ -71,7 +71,7 @@ namespace RenderBoss
         internal void addEntriesFromFile(System.IO.FileInfo fi)
         {
             FolderDictionary_SingleMachine temp = new FolderDictionary_SingleMachine(machineName,fi.FullName, loadNow:false);
-            temp?.load();
+            temp?.load(fi);
             var entries = temp?.getEntries();
             addEntries(entries);
         }
