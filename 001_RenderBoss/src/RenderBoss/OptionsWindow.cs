@@ -522,11 +522,13 @@ namespace RenderBoss
             {
                 try
                 {
-                    Process p = new Process();
-                    p.StartInfo.FileName = EXEpath;
-                    if (!string.IsNullOrWhiteSpace(args))
-                        p.StartInfo.Arguments = args;
-                    p.Start();
+                    using (Process p = new Process())
+                    {
+                        p.StartInfo.FileName = EXEpath;
+                        if (!string.IsNullOrWhiteSpace(args))
+                            p.StartInfo.Arguments = args;
+                        p.Start();
+                    }
                 }
                 catch (Exception err)
                 {
