@@ -11,6 +11,7 @@ namespace RenderBoss {
             stopShutdown.StartInfo.CreateNoWindow = true;
             stopShutdown.StartInfo.UseShellExecute = false;
             stopShutdown.Start();
+            stopShutdown.Dispose();
         }
     }
 }
