@@ -53,6 +53,9 @@ namespace RenderBoss
         public void Add(OutputFileCountResult toAdd)
         {
             totalFrames += toAdd.totalFrames;
+            totalVideos += toAdd.totalVideos;
+            framesTotalSize += toAdd.framesTotalSize;
+            finalRendersTotalSize += toAdd.finalRendersTotalSize;
             framesFound += toAdd.framesFound;
             videosFound += toAdd.videosFound;
             framesUnfinished = AddLists(framesUnfinished, toAdd.framesUnfinished);
