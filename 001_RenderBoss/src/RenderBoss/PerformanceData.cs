@@ -156,14 +156,14 @@ namespace RenderBoss
         private static void UpdateAvailableRam() {
             //========== Updating Available RAM ==========
             try {
-                var pc = new PerformanceCounter("Memory", "Available MBytes");
-                freeRam = pc.NextValue();
+                using (var pc = new PerformanceCounter("Memory", "Available MBytes"))
+                    freeRam = pc.NextValue();
             } catch (Exception e) { Logger.Add(e, "Updating RAM counter.", true, false); }
         }
         //============================================================
         public static float UpdateCpuUsage() {
             try {
-                var cpuCounter = new PerformanceCounter();
+                using (var cpuCounter = new PerformanceCounter()) {
                 cpuCounter.CategoryName = "Processor";
                 cpuCounter.CounterName = "% Processor Time";
                 cpuCounter.InstanceName = "_Total";
@@ -171,6 +171,7 @@ namespace RenderBoss
                 Thread.Sleep(1000);
                 dynamic firstValue = cpuCounter.NextValue();
                 return firstValue;
+                }
             } catch (Exception e) {
                 Logger.Add(e, "Updating CPU Usage Data", true, false);
                 return -1;
