@@ -111,7 +111,7 @@ namespace RenderBoss
                 FrameTelemetrySnapshot fsAvgEnd = frameSamples[fsAvgEnd0];
                 long millisGap = snap.millisElapsedTotal - fsAvgEnd.millisElapsedTotal;
                 int framesGap = snap.FrameNumber - fsAvgEnd.FrameNumber;
-                if (millisGap > 0)
+                if (millisGap > 0 && framesGap != 0)
                 {
                     long avgMillis = millisGap / framesGap;
                     average2 = avgMillis; // not dividing bc millisGap isn't individual threads
@@ -754,12 +754,16 @@ namespace RenderBoss
                 }
 
                 for (int i = 0; i < 300; i++)
+                {
                     if (Exiting || ameRenders.Count == 0)
                         //if Boss is Exiting, or there are no more items in AME list, stop asking for AME activity.
                     {
                         log.add("Stopping Asleep AME Checker");
+                        ameThread = null;
                         return;
                     }
+                    Thread.Sleep(1000);
+                }
 
                 ameThread = null;
             });
