@@ -712,24 +712,36 @@ namespace RenderBoss
         /// </summary>
         private void checkForNewActionFiles()
         { //Looks for remote action files so that the renders can be controlled remotely
-            pendingActions = true;
+            lock (actionFileLock)
+            {
+                pendingActions = true;
 
-            if (actionFileThread != null)
-                if (actionFileThread.IsAlive)
-                    return;
+                if (actionFileThread != null)
+                    if (actionFileThread.IsAlive && !actionFileThreadEnding)
+                        return;
+                actionFileThreadEnding = false;
+            }
 
             string folder = getActionsSubdir();
             if (folder == null)
                 return;
             actionFileThread = new Thread(() =>
             {
-                while (pendingActions)
+                while (true)
                 {
-                    try
+                    lock (actionFileLock)
                     {
+                        if (!pendingActions)
+                        {
+                            actionFileThreadEnding = true;
+                            break;
+                        }
                         // Cleared at the start of each pass; a call during this pass sets it
                         // again, and the while loop repeats.
                         pendingActions = false;
+                    }
+                    try
+                    {
 
                         // If the folder is gone, the worker ends; the next call starts a new
                         // thread.
@@ -998,23 +1010,26 @@ namespace RenderBoss
         /// </summary>
         internal void processSendCommandQueue()
         {
-            while ((commandQueue.Count > 0)&&(!Exiting))
+            while (commandQueueHasWork())
             {
                 CommandToSend c = null;
-                try
+                lock (commandQueueLock)
                 {
-                    c = commandQueue[0];
-                }
-                catch (Exception E)
-                {
-                    string m = E.Message;
+                    try
+                    {
+                        c = commandQueue[0];
+                    }
+                    catch (Exception E)
+                    {
+                        string m = E.Message;
+                    }
+                    try
+                    {
+                        commandQueue.Remove(c);
+                    }
+                    catch (Exception){}
                 }
                 string strout = c?.stringout();
-                try
-                {
-                    commandQueue.Remove(c);
-                }
-                catch (Exception){}
 
                 if((lastStrOut!=null)&&(strout!=null)&& (strout.Equals(lastStrOut)) && ((DateTime.Now-lastStrDate).TotalSeconds < 5))
                 {
@@ -1041,12 +1056,27 @@ namespace RenderBoss
 
                 Thread.Sleep(SECS_BEFORE_DELETING);
             }
-            commandQueueProcessingThread = null;
         }
 
         /// <summary>
-        /// Appends comm and starts a queue thread when the queue was empty or the existing thread
-        /// is not working; the single | evaluates both checks. A null command is ignored; any other
+        /// Reports whether the queue thread should take another command; when it should not, the
+        /// thread clears its own field under the same lock that adding uses.
+        /// </summary>
+        private bool commandQueueHasWork()
+        {
+            lock (commandQueueLock)
+            {
+                if ((commandQueue.Count > 0) && (!Exiting))
+                    return true;
+                if (commandQueueProcessingThread == Thread.CurrentThread)
+                    commandQueueProcessingThread = null;
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Appends comm and starts a queue thread when no live queue thread is registered. A null
+        /// command is ignored; any other
         /// failure is logged and rethrown.
         /// </summary>
         internal void addCommandToQueueAndSend(CommandToSend comm)
@@ -1055,23 +1085,25 @@ namespace RenderBoss
             {
                 if (comm == null)
                     return;
-                bool newThreadNecessary = commandQueue.Count < 1;
-                commandQueue.Add(comm);
-
-                if (!Tools.ThreadIsWorking(commandQueueProcessingThread) | newThreadNecessary)
+                lock (commandQueueLock)
                 {
-                    try
+                    commandQueue.Add(comm);
+
+                    if ((commandQueueProcessingThread == null) || !commandQueueProcessingThread.IsAlive)
                     {
-                        commandQueueProcessingThread = new Thread(processSendCommandQueue);
-                        commandQueueProcessingThread.Start();
-                    }
-                    catch (ThreadStartException E)
-                    {//Already running, doesn't matter
-                        LogError(E, "Launching Thread for command queue processing (thread was already active)");
-                    }
-                    catch (Exception E)
-                    {
-                        LogError(E, "Launching Thread for command queue processing");
+                        try
+                        {
+                            commandQueueProcessingThread = new Thread(processSendCommandQueue);
+                            commandQueueProcessingThread.Start();
+                        }
+                        catch (ThreadStartException E)
+                        {//Already running, doesn't matter
+                            LogError(E, "Launching Thread for command queue processing (thread was already active)");
+                        }
+                        catch (Exception E)
+                        {
+                            LogError(E, "Launching Thread for command queue processing");
+                        }
                     }
                 }
             }
@@ -1135,6 +1167,9 @@ namespace RenderBoss
         internal RenderJobQueue renderJobQueue { get; set; }
 
         private DateTime lastActionTime { get; set; }
+        private readonly object actionFileLock = new object();
+        private bool actionFileThreadEnding;
+        private readonly object commandQueueLock = new object();
         private DateTime lastCheckedMachineFiles { get; set; }
         private DateTime lastTimeSampleRender { get; set; }
         private DateTime lastCheckedFiles { get; set; }
