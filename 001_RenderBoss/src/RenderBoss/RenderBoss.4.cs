@@ -374,6 +374,7 @@ namespace RenderBoss
 						bool isAuthResponse = false;
 						bool processPacketFromResponse = true;
 						CommandPacket command = null;
+						response = null;
 
 						try {
 							response = JsonConvert.DeserializeObject<RemoteResponse>(req);
@@ -600,7 +601,7 @@ namespace RenderBoss
 					{
 						targetMachine = tm,
 						targetMachines = new RenderMachine[] { tm },
-						packet = cmd.packet,
+						packet = JsonConvert.DeserializeObject<CommandPacket>(JsonConvert.SerializeObject(cmd.packet)),
 						method = cmd.method,
 						processed = cmd.processed,
 						handlingError = cmd.handlingError,
@@ -779,6 +780,8 @@ namespace RenderBoss
 				else if (cmd?.fallbackMethods != null)
 					if (lastFailedCommunication < 5) reason = $"TCP failed {lastFailedCommunication} seconds ago";
 				if (reason != null) {
+					while (cmd.fallbackMethods.Count > 0 && cmd.fallbackMethods[0] == SendMethods.TcpClient)
+						cmd.fallbackMethods.RemoveAt(0);
 					if (cmd.fallbackMethods.Count > 0) {
 						cmd.method = cmd.fallbackMethods[0];
 						cmd.fallbackMethods.RemoveAt(0);
@@ -822,7 +825,7 @@ namespace RenderBoss
 				writeActionFile(actions.ToArray());
 			}
 			else {
-				if (cmd.targetMachines != null) {
+				if (cmd.targetMachine != null) {
 					if (!cmd.targetMachine.isRemote)
 						isOnline = true;
 				}
