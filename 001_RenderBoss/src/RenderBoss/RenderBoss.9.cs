@@ -295,6 +295,7 @@ namespace RenderBoss {
                         return;
                     }
                 } catch (Exception e) {
+                    runs--;
                     log.add(e, t + ". Error updating web after finishRender() ");
                     Thread.Sleep(2000);
                 }
@@ -398,6 +399,7 @@ namespace RenderBoss {
                                         threadManager.swapMainThread(MAX_TCP_FAILS);
                                     }
                             }));
+                            thread.Start();
                         }
                     }
             } else if (newLine.Contains("Render Boss Finished on this Machine")) {
@@ -664,7 +666,7 @@ namespace RenderBoss {
                 } else {
                     var lastRqis = currentJob.getRQIsUpToFrame(lastFrameForMultiThreads);
                     threadManager.maxRqiToWrite = 0;
-                    threadManager.maxRqiToWrite = 0;
+                    threadManager.maxFrameToWrite = 0;
                     if (lastRqis != null)
                         if (lastRqis.Count > 0) {
                             AERenderQueueItem lastRqi = lastRqis[lastRqis.Count - 1];
