@@ -275,7 +275,7 @@ namespace RenderBoss
         public void sendMachineInfo(RenderMachine target, bool requestInfoBack = false, int? sourcePacketId = null)
         {
             if (target != null)
-                sendMachineInfoToMachines(new List<RenderMachine>() { target }, sourcePacketId: sourcePacketId);
+                sendMachineInfoToMachines(new List<RenderMachine>() { target }, requestInfoBack, sourcePacketId: sourcePacketId);
         }
 
         public void sendMachineInfoToMachines(List<RenderMachine> targets, bool requestInfoBack = false, bool removeOffline = true, int? sourcePacketId = null)
@@ -815,7 +815,7 @@ namespace RenderBoss
                 {
 
                     Log(" -- Resetting client connection to " + m.Name);
-                    if (resetClients ?? m.commClient.isConnected())
+                    if (resetClients ?? !m.commClient.isConnected())
                         m.commClient.reconnect(true, 0, 5000);
                 }
             if (resetServerConnections ?? TcpServer.Active)
