@@ -464,6 +464,32 @@ namespace Tests
             }
         }
 
+        // Closing the window while rendering, with close to tray off, asks first; Yes stops the render and ends the program
+        // with this machine offline.
+        [Fact]
+        public void ClosingTheWindowWhileRenderingAsksAndYesExits()
+        {
+            using (var b = new Boss(s => { s.aeInstallationPath = Path.Combine(Boss.Stubs, "AfterEffects"); s.closeToTray = false; }))
+            using (var boxes = new MessageBoxes())
+            {
+                string file = MakeJob(b.workFolder, "long");
+                var info = JsonConvert.DeserializeObject<BossFileInfo>(File.ReadAllText(file));
+                info.renderQueueItems[0].endFrame = 99;
+                info.totalFrames = 100;
+                File.WriteAllText(file, JsonConvert.SerializeObject(info));
+                Show(b);
+                Assert.True(Boss.WaitFor(() => b.boss.renderJobQueue.searchJobByName("long") != null, 30));
+                b.StartNextRender();
+                Assert.True(Boss.WaitFor(() => b.boss.thisMachineIsRendering(), 30));
+
+                UI.Close();
+                Assert.True(boxes.Saw("This will stop the current render."));
+                Assert.True(RenderBoss.RenderBoss.Exiting);
+                Assert.True(Boss.WaitFor(() => !b.boss.thisMachineIsRendering(), 40));
+                Assert.True(Boss.WaitFor(() => b.boss.thisMachine.Status == RenderMachine.STATUS_OFFLINE), b.boss.thisMachine.Status);
+            }
+        }
+
         void StopRender(Boss b, RenderJob job, MessageBoxes boxes)
         {
             Assert.True(Boss.WaitFor(() => job.currentStatus.status == "Rendering", 30), job.currentStatus.status);

@@ -512,6 +512,8 @@ namespace RenderBoss
 					{
 						if (MsgBox("Are you sure you want to exit? This will stop the current render.", "Render Boss", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) == DialogResult.No)
 							e.Cancel = true;
+						else
+							exit();
 						
 					}
 					else {
