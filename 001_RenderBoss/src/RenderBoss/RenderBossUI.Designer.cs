@@ -222,12 +222,15 @@ namespace RenderBoss {
 			} catch (Exception) { }
 		}
 
+		private Font highlightedMachineFont;
+
 		internal void highlightThisMachine() {
 			for (int i = 0; i < machineListview.Items.Count; i++) {
 				var itemName = machineListview.Items[i].SubItems[0].Text;
 				var originalFont = machineListview.Font;
 				if (itemName.Equals(Environment.MachineName, StringComparison.OrdinalIgnoreCase)) {
-					machineListview.Items[i].SubItems[0].Font = new Font(originalFont.FontFamily, originalFont.Size + 0.3f, FontStyle.Bold);
+					if (highlightedMachineFont == null) highlightedMachineFont = new Font(originalFont.FontFamily, originalFont.Size + 0.3f, FontStyle.Bold);
+					machineListview.Items[i].SubItems[0].Font = highlightedMachineFont;
 				} else {
 					machineListview.Items[i].Font = originalFont;
 				}
@@ -294,6 +297,8 @@ namespace RenderBoss {
 			updateMachineListView();
 		}
 
+		private int infoWindowRequestId;
+
 		private void populateInfoWindow(string renderName, bool alwaysShow, bool requestInfoFromAllMachines = false) {
 			if (!alwaysShow) {
 				if (renderInfoWindow == null) return;
@@ -308,12 +313,15 @@ namespace RenderBoss {
 			renderInfoWindow.Icon = this.Icon;
 			renderInfoWindow.Visible = true;
 			if (bringToFront) renderInfoWindow.BringToFront();
+			int requestId = System.Threading.Interlocked.Increment(ref infoWindowRequestId);
 			new System.Threading.Thread(() => {
-				jobInInfoWindow = boss.renderJobQueue.searchJobByName(renderName);
-				string infoHtml = boss.getInfoHtml(jobInInfoWindow);
+				var job = boss.renderJobQueue.searchJobByName(renderName);
+				string infoHtml = boss.getInfoHtml(job);
 				if (string.IsNullOrWhiteSpace(infoHtml) && !alwaysShow) infoHtml = RenderHtmlInfo.GetHtml($@"<h3>Error</h3>");
+				if (requestId != System.Threading.Volatile.Read(ref infoWindowRequestId)) return;
+				jobInInfoWindow = job;
 				renderInfoWindow.setText(infoHtml);
-				if (requestInfoFromAllMachines) jobInInfoWindow.requestInfoFromAllMachines("Populating Job Info Window", 10);
+				if (requestInfoFromAllMachines) job.requestInfoFromAllMachines("Populating Job Info Window", 10);
 			}).Start();
 		}
 
@@ -655,6 +663,9 @@ namespace RenderBoss {
 			foreach (var pair in buttonsByPanel) panelsByButton.Add(pair.Value, pair.Key);
 		}
 
+		private Font panelButtonFont;
+		private Font panelButtonFontActive;
+
 		internal void showPanel(Control panel) {
 			if (buttonsByPanel == null) createPanelButtonDictionarys();
 			if (panel == panel_devTests || panel == panel_bossLog) if (!button_devTests.Visible || !button_bossLog.Visible) return;
@@ -668,8 +679,10 @@ namespace RenderBoss {
 			var activeColor = Color.FromArgb(90, 140, 185);
 			var activeFontColor = Color.White;
 
-			Font font = new Font(FontFamily.GenericSansSerif, 8f);
-			Font fontActive = new Font(font, FontStyle.Underline);
+			if (panelButtonFont == null) panelButtonFont = new Font(FontFamily.GenericSansSerif, 8f);
+			if (panelButtonFontActive == null) panelButtonFontActive = new Font(panelButtonFont, FontStyle.Underline);
+			Font font = panelButtonFont;
+			Font fontActive = panelButtonFontActive;
 
 			try {
 				foreach (var prop in buttonsByPanel) { prop.Value.BackColor = bgColor; prop.Value.ForeColor = defaultColor; prop.Value.Font = font; }
