@@ -89,6 +89,11 @@ namespace RenderBoss
             framesIncomplete = 0;
             videosRendered = 0;
             videosMissing = 0;
+            filesWithErrors.Clear();
+            filesMissing.Clear();
+            filesCorrupt.Clear();
+            filesOfAbnormalSize.Clear();
+            filesWithWrongDate.Clear();
         }
     }
 }
