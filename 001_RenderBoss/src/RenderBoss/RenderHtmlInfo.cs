@@ -85,7 +85,7 @@ namespace RenderBoss
             if (String.IsNullOrWhiteSpace(fontColor)) fontColor = fontColor_darkMode;
 
             string html = $"<html style=\"background-color:{backgroundColor};\">" +
-                $"<style>h1, h2, h3, h4, h5, p, a, ul, {{color:{fontColor}; font-family: 'Trebuchet MS', 'Lucida Sans Unicode', 'Lucida Grande', 'Lucida Sans', Arial, sans-serif;}}" +
+                $"<style>h1, h2, h3, h4, h5, p, a, ul {{color:{fontColor}; font-family: 'Trebuchet MS', 'Lucida Sans Unicode', 'Lucida Grande', 'Lucida Sans', Arial, sans-serif;}}" +
                 $"a {{color:eeeeee}}" +
                 $"th, td {{color:{fontColor}; font-family: 'Trebuchet MS', 'Lucida Sans Unicode', 'Lucida Grande', 'Lucida Sans', Arial, sans-serif; font-size: 16px; text-align: center; padding: 15px; padding-top: 5px; padding-bottom: 5px; }}" +
                 $"tr:nth-child(even) {{ background-color: {backgroundColor} }}" +
