@@ -78,7 +78,10 @@ namespace RenderBoss {
                 else if (activityList.Count == 0) return new string[0];
                 else return activityList.ToArray();
             }
-            set => activityList.AddRange(value);
+            set {
+                activityList.Clear();
+                activityList.AddRange(value);
+            }
         }
 
         private int _videoRenderPolicy = -1;
@@ -161,6 +164,7 @@ namespace RenderBoss {
             }
             catch (Exception e) {
                 Logger.Add(e, "Writing RenderJobStatus to " + filepath, true, true);
+                return false;
             }
 
             LogDebug($"Status written in {sw.ElapsedMilliseconds} millis");
@@ -211,6 +215,7 @@ namespace RenderBoss {
             }
 
             var fileInfo = file;
+            fileInfo.Refresh();
             if (!fileInfo.Exists) {
                 return;
             }
@@ -258,6 +263,10 @@ namespace RenderBoss {
             if (status != null) {
 
                 Tools.CopyPropertiesT(status, this);
+                warningLines = status.warningLines;
+                errorLines = status.errorLines;
+                missingEffects = status.missingEffects;
+                missingEffectWarnings = status.missingEffectWarnings;
             } else {
                 if(hostName != null) {
                     parent?.boss?.sendActionToMachine("refresh render status;" + parent?.getName(), hostName);
@@ -273,6 +282,7 @@ namespace RenderBoss {
 
         public RenderJobStatus(FileInfo file, RenderJob parent, RenderMachine machine) {
             this.parent = parent;
+            this.machine = machine;
             initialize(file);
 
 
