@@ -618,9 +618,7 @@ namespace RenderBoss
 
         internal void setStatus(string newStatus, string newStatusUI = null, string reason = "", bool forceWrite = false)
         {
-            bool statusChanged = lastStatusSum != getStatusSum();
             string oldStatus = this.Status;
-            lastStatusSum = getStatusSum();
 
             var timeSinceLastUpdate = (DateTime.Now - LastUpdated).TotalSeconds;
 
@@ -636,10 +634,12 @@ namespace RenderBoss
             Status = newStatus;
             if (reason != null) StatusDetails = reason;
             if (newStatusUI != null) this.StatusUI = newStatusUI;
+            bool statusChanged = lastStatusSum != getStatusSum();
+            lastStatusSum = getStatusSum();
 
             if (statusChanged || forceWrite || timeSinceLastUpdate > 45)
             { //Statuses will be updated every 30 seconds out of reliability (Actually every 45 (see where we don't update LastUpdated))
-                log?.add(String.Format("Writing Status {0} -> {1} (UI: {2})  ForceWr: {3} Time Since Last Update: {4}", Status, newStatus, newStatusUI, forceWrite, timeSinceLastUpdate), debug);
+                log?.add(String.Format("Writing Status {0} -> {1} (UI: {2})  ForceWr: {3} Time Since Last Update: {4}", oldStatus, newStatus, newStatusUI, forceWrite, timeSinceLastUpdate), debug);
                 int attempt = 0;
                 while (attempt < 3)
                 {
