@@ -266,7 +266,7 @@ namespace RenderBoss
                     double pixelsPerMillis = (double) rqiFrameTotal / combinedMillisPerFrame;
                     long pixelsLeft = currentRender.totalPixels - currentRender.calculatePixelsRendered(-1);
 
-                    etaForVideo = (long)(pixelsLeft / pixelsPerMillis) * (totalNonVideoFrames - currentRender.RenderedFrames);
+                    etaForVideo = (long)(pixelsLeft / pixelsPerMillis);
 
                     Logger.Add($"{frameCount} - ETA in millis (using px): {etaForVideo} | Pixels Left: {pixelsLeft} | Pixels Per Millis: {pixelsPerMillis}", logChannel, false);
                 }
