@@ -128,6 +128,7 @@ namespace RenderBoss
         /// <returns></returns>
         public bool isSafeToAddThread(double safetyFactor)
         {
+            string previousBottleneck = bottleneck;
             bottleneck = "";
 
             if (currentRender == null)
@@ -165,9 +166,9 @@ namespace RenderBoss
             }
          
 
-            if (newBottleneck != bottleneck)
+            bottleneck = newBottleneck;
+            if (newBottleneck != previousBottleneck)
             {
-                bottleneck = newBottleneck;
                 boss.log.add("Bottleneck changed to: " + newBottleneck, this);
             }
 
@@ -235,12 +236,11 @@ namespace RenderBoss
             {
                 if (criticalRamHits > maxCriticalRamHits || (freeRam < (criticalRam/10)  && criticalRamHits > maxCriticalRamHits/5) ) //if ram is dangerously low, led's not wait the five iterations
                 {
-                    criticalRamHits = 0;
-
                     lastAddedRemovedThread = DateTime.Now;
                     suggestion.reason = ("RAM is too low");
                     suggestion.additionalInfo = freeRam + "(" + criticalRamHits + " hits)  Frame " + currentRender.RenderedFrames +
                                                 "  Time:" + secondsSinceLastChange;
+                    criticalRamHits = 0;
                     suggestion.threadCount = -2;
 
                     bottleneck = BOTTLENECK_RAM;
