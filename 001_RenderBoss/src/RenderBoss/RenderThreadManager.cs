@@ -59,7 +59,7 @@ namespace RenderBoss
                 long totalRam = 0;
                 int ramStats=0;
 
-                foreach(RenderProcess th in renderThreads)
+                foreach(RenderProcess th in renderThreads.ToArray())
                 {
                     try
                     {
@@ -343,7 +343,7 @@ namespace RenderBoss
                 {
                     log.add("Could not start video thread. Trying again in one second.");
                     Thread.Sleep(1000);
-                    launchVideoThread(attemptsLeft - 1, killOldThread);
+                    launchVideoThread(attemptsLeft - 1, killOldThread, force);
                 }).Start();
             }
             else
@@ -368,7 +368,8 @@ namespace RenderBoss
             RenderProcess consoleTh = generateNewMainThread(true);
             consoleTh.swapNumber = oldMainTh.swapNumber + 1;
             
-            if (!consoleTh.Start() && attemptsLeft > 0)
+            bool newMainStarted = consoleTh.Start();
+            if (!newMainStarted && attemptsLeft > 0)
             {
                 new Thread(delegate ()
                 {
@@ -377,7 +378,7 @@ namespace RenderBoss
                     swapMainThread(attemptsLeft - 1);
                 }).Start();
             }
-            else
+            else if (newMainStarted)
             {
                 if (renderThreads.Count > 0) renderThreads.Insert(0, consoleTh);
                 else renderThreadsAdd(consoleTh);
@@ -433,6 +434,7 @@ namespace RenderBoss
             killtask.StartInfo.UseShellExecute = false;
             killtask.StartInfo.CreateNoWindow = true;
             killtask.Start();
+            killtask.Dispose();
         }
 
 
@@ -888,7 +890,7 @@ namespace RenderBoss
         internal List<RenderProcess> getActiveThreads(bool? executedMustBe = null)
         {
             var activeTh = new List<RenderProcess>();
-            foreach (RenderProcess th in renderThreads)
+            foreach (RenderProcess th in renderThreads.ToArray())
             {
                 if (!th.HasExited)
                 {
