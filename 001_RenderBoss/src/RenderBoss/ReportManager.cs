@@ -279,7 +279,7 @@ namespace RenderBoss
 
             html.Add("<br/><br><br><hr />");
 
-            if (renderQueue.Count > 0)
+            if (renderQueue.Count > 0 && machine.Name.ToLower().Equals(Environment.MachineName.ToLower()))
             {
                 html.Add("<br /><a href=\"" + Tools.ThisMachineName(true) + "/" + CURRENT_HTML + "\">Current Render Log</a>");
                 html.Add("<h3>Render Queue</h3><ul>");
