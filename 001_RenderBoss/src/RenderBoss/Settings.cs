@@ -342,8 +342,8 @@ namespace RenderBoss {
                         loaded.log = log;
                         loaded.boss = boss;
                         loaded.license_legacy = null;
-                        refreshStartupRegistry();
-                        allLoaded = true;
+                        loaded.refreshStartupRegistry();
+                        loaded.allLoaded = true;
                         Logger.Add("Loaded Settings:\n\n" + string.Join("\n", loaded.PrintAll()));
                         onSuccessfulLoad?.Invoke(loaded);
                         return loaded;
@@ -444,10 +444,12 @@ namespace RenderBoss {
             if (RenderBoss.Info.isClickOnce)
                 installPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Programs) + @"\Sample Publisher\Render Boss.appref-ms ";
 
-            if (newSetting)
-                GetStartupKey().SetValue(RenderBoss.Info.Name, installPath);
-            else
-                GetStartupKey().DeleteValue(RenderBoss.Info.Name, false);
+            using (RegistryKey startupKey = GetStartupKey()) {
+                if (newSetting)
+                    startupKey.SetValue(RenderBoss.Info.Name, installPath);
+                else
+                    startupKey.DeleteValue(RenderBoss.Info.Name, false);
+            }
 
             try {
                 SetAppOnStartupFile(false);
