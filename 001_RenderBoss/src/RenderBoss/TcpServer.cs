@@ -95,7 +95,7 @@ namespace RenderBoss
                 packet = new CommandPacket()
                 {
                     source = new RemoteMachine(sourceName, string.Empty),
-                    body = dataReceived.Substring(splitIndex),
+                    body = splitIndex >= 0 ? dataReceived.Substring(splitIndex) : dataReceived,
                     type = CommandType.Other,
                 };
                 if (splitIndex == -1)
@@ -129,16 +129,26 @@ namespace RenderBoss
             while (!RenderBoss.Exiting && Active)
             {
                 string dataReceived = null;
+                TcpClient accepted = null;
                 try
                 {
                     clientSocket = serverSocket.AcceptTcpClient();
+                    accepted = clientSocket;
                     NetworkStream networkStream = clientSocket.GetStream();
                     byte[] bytesFrom = new byte[clientSocket.ReceiveBufferSize];
-                    networkStream.Read(bytesFrom, 0, (int)clientSocket.ReceiveBufferSize);
-                    dataReceived = Encoding.ASCII.GetString(bytesFrom);
+                    var received = new StringBuilder();
+                    do
+                    {
+                        int bytesRead = networkStream.Read(bytesFrom, 0, bytesFrom.Length);
+                        if (bytesRead <= 0)
+                            break;
+                        received.Append(Encoding.ASCII.GetString(bytesFrom, 0, bytesRead));
+                    } while (networkStream.DataAvailable);
+                    dataReceived = received.ToString();
                 }
                 catch (Exception ex)
                 {
+                    accepted?.Close();
                     if (Active)
                         LogError(ex, "Listening for TCP connections");
                     else
@@ -151,6 +161,7 @@ namespace RenderBoss
                     continue;
 
                 var jsons = RenderBoss.SplitMultipleJSONs(dataReceived, true);
+                bool socketHandedOff = false;
 
                 foreach (string json in jsons)
                 {
@@ -192,6 +203,7 @@ namespace RenderBoss
                         
                         // Create new client handler
                         var newClient = new TcpClientHandler(clientSocket, packet.source.name, packet.source.id, OnMessageFromClient);
+                        socketHandedOff = true;
                         {
                         if (client != null)
                             clientsByHash[hash] = newClient;
@@ -232,6 +244,9 @@ namespace RenderBoss
                             LogError(ex, "Processing incoming TCP connection " + json, true, true);
                     }
                 }
+
+                if (!socketHandedOff)
+                    clientSocket.Close();
             }
 
             try
