@@ -80,7 +80,7 @@ namespace RenderBoss
             if (medianIndex < 0) medianIndex = 0;
             medianMillisPerFrame = orderedMillis[medianIndex];
 
-            standardDeviation = StandardDeviation(orderedMillis, stdDevSamples);
+            standardDeviation = StandardDeviation(_millis.ToArray(), stdDevSamples);
         }
 
         public static double StandardDeviation(long[] values, int maxValues = -1)
@@ -109,7 +109,11 @@ namespace RenderBoss
             if (samples == null) return;
             if (samples.Count == 0) return;
             foreach (var sample in samples)
+            {
                 processSample(sample);
+                _millis.Add(sample.AverageMillisPerFramePerLocalThread);
+            }
+            recalculate(Math.Max(samples[samples.Count - 1].RenderingThreadCount * 2, MIN_SAMPLE_SIZE));
 
         }
     }
