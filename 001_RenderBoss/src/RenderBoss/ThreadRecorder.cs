@@ -91,6 +91,10 @@ namespace RenderBoss
                          return null;
                      };
 
+                    if ((object)process is RenderProcess renderProc)
+                        renderProc.onStart = waitForProc;
+                    else
+                        Logger.LogError(E, "Trying to Record Thread");
             }
         }
 
