@@ -86,6 +86,7 @@ namespace RenderBoss {
 						parent.noMachinesForVideoConversion = true;
 						return null;
 					}
+				if (machines.Count == 0 && vidoutsraw.Length > 0) return null;
 				//sort Machines by Speed from Fastest to Slowest
 				for (int i = 0; i < machines.Count; i++) {
 					for (int j = 0; j < machines.Count - 1; j++) {
@@ -322,12 +323,12 @@ namespace RenderBoss {
 			if (result)
 			{
 				try {
-					fileStream = new FileStream(videoDistributionFile, FileMode.Create, FileAccess.ReadWrite, FileShare.Read); //only one machine can write at a time.
+					replaceStreams(new FileStream(videoDistributionFile, FileMode.Create, FileAccess.ReadWrite, FileShare.Read)); //only one machine can write at a time.
 					log("Opened file as a master.");
 				}
 				catch (Exception E) {
 					try {
-						fileStream = new FileStream(videoDistributionFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);//able to read gimme
+						replaceStreams(new FileStream(videoDistributionFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));//able to read gimme
 						log("Opened file as a slave.");
 					}
 					catch (Exception F) {
@@ -340,6 +341,11 @@ namespace RenderBoss {
 			}
 			headMachineChanged = lastCheck != isHeadMachine;
 			return fileStream;
+		}
+		private void replaceStreams(FileStream fs) {
+			foreach (var item in _fs) { try { item.Close(); } catch (Exception) { } }
+			_fs.Clear();
+			fileStream = fs;
 		}
 		internal void releaseVideoStream() {
 			if (fileStream != null) {
