@@ -201,6 +201,7 @@ namespace RenderBoss
                             {
                                 twoClosestPixelCounts[i] = keyAndVal.Key;
                                 twoClosestMillisTimes[i] = keyAndVal.Value.millis;
+                                break;
                             }
                             else
                             {
@@ -208,16 +209,15 @@ namespace RenderBoss
                                 var oldDiff = Math.Abs(Px - twoClosestPixelCounts[i]);
                                 var newDiff = Math.Abs(Px - keyAndVal.Key);
 
-                                if (twoClosestPixelCounts[adjacent] != keyAndVal.Key) //if value is different from adjacent, compare
+                                if (twoClosestPixelCounts[adjacent] != keyAndVal.Key && twoClosestPixelCounts[adjacent] != 0
+                                    && oldDiff >= Math.Abs(Px - twoClosestPixelCounts[adjacent])) //if value is different from adjacent, compare against the farther slot
                                 {
                                     if (newDiff < oldDiff)
                                     {
-                                        twoClosestPixelCounts[i] = twoClosestPixelCounts[adjacent];
-                                        twoClosestMillisTimes[i] = twoClosestMillisTimes[adjacent];
-
-                                        twoClosestPixelCounts[adjacent] = keyAndVal.Key;
-                                        twoClosestMillisTimes[adjacent] = keyAndVal.Value.millis;
+                                        twoClosestPixelCounts[i] = keyAndVal.Key;
+                                        twoClosestMillisTimes[i] = keyAndVal.Value.millis;
                                     }
+                                    break;
                                 }
                             }
                         }
