@@ -174,7 +174,7 @@ namespace RenderBoss
                 if (!actionSentAlready)
                     RenderBossUI.MsgBox(RenderBoss.Info.Name + " is already running.", RenderBoss.Info.Name, MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
-            catch (AbandonedMutexException e)
+            catch (Exception e)
             {
                 RenderBossUI.MsgBox("It looks like you discovered a new error. Sorry about that.\n\nIf the problem persists, please email support@vendor.example with the text below (you may take a screenshot). We'll try to fix it as soon as possible.\n\nIf you include more info like what you were doing when the crash occured, etc, it would be extra helpful. Thanks.\n\n\n" + e.GetType() + "\n" + e.Message + "\n" + e.StackTrace, RenderBoss.Info.Name, MessageBoxButtons.OK, MessageBoxIcon.None);
                 List<string> lines;
