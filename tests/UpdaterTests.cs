@@ -39,6 +39,18 @@ namespace Tests
             Assert.Equal("updated", File.ReadAllText(Path.Combine(dir, "started.txt")).Trim());
         }
 
+        // An update exe that runs longer than a minute is waited for before the program starts.
+        [Fact]
+        public void StartsTheProgramOnlyAfterALongUpdateEnds()
+        {
+            Script(Path.Combine(dir, "update.sh"), $"sleep 70; echo updated > \"{dir}/updated.txt\"");
+            var runner = Runner("kill");
+            Assert.True(runner.WaitForExit(100000));
+            for (int i = 0; i < 50 && !File.Exists(Path.Combine(dir, "started.txt")); i++) Thread.Sleep(100);
+
+            Assert.Equal("updated", File.ReadAllText(Path.Combine(dir, "started.txt")).Trim());
+        }
+
         // With the program running (started as the README starts it), the update waits for it to end; with kill, it ends it.
         [Fact]
         public void WaitsForTheRunningProgramAndWithKillEndsIt()

@@ -221,6 +221,13 @@ namespace AutoUpdateRunner
                 Thread.Sleep(1000);
             }
 
+            if (Process.GetProcessesByName("AE Render Boss").Length > 0 || Process.GetProcesses().Any(RunsRenderBoss))
+            {
+                Console.WriteLine("Couldn't update because the app is still open. Close Render Boss and try again.");
+                Thread.Sleep(5000);
+                return;
+            }
+
             Console.WriteLine("Installing update" + version + "...");
 
             var process = new Process();
@@ -239,6 +246,8 @@ namespace AutoUpdateRunner
 
                 Thread.Sleep(2 * 1000);
             }
+
+            process.WaitForExit();
 
             Console.WriteLine("Installation Finished.");
 
