@@ -80,10 +80,10 @@ namespace QuaviBex {
             File.Delete(newFilePath);
             var writtenToTemp = TryWriteLinesToFile(newFilePath, lines, FileMode.Create, FileAccess.Write, FileShare.ReadWrite, 5, 100, true, true);
             var movingTime = System.Diagnostics.Stopwatch.StartNew();
-            TryMoveFile(newFilePath, filepath, true, 50, 20, true, false);
+            var moved = TryMoveFile(newFilePath, filepath, true, 50, 20, true, false);
             if (reportTime)
                 Console.WriteLine(string.Format("Updated {0} in {1} millis ({2} since operation started)", filepath, movingTime.ElapsedMilliseconds, allTime.ElapsedMilliseconds));
-            return writtenToTemp;
+            return writtenToTemp && moved;
         }
 
         public static bool AppendLinesUsingTempFile(string filepath, string[] lines, string tempSuffix) {
@@ -180,11 +180,12 @@ namespace QuaviBex {
             if (!File.Exists(file))
                 return null;
             var content = "";
-            FileStream fs = new FileStream(file, mode, access, share);
-            StreamReader sr = new StreamReader(fs);
-            content = sr.ReadToEnd();
-            sr.Close();
-            fs.Close();
+            using (FileStream fs = new FileStream(file, mode, access, share))
+            using (StreamReader sr = new StreamReader(fs)) {
+                content = sr.ReadToEnd();
+                sr.Close();
+                fs.Close();
+            }
             return content;
         }
 
@@ -287,11 +288,12 @@ namespace QuaviBex {
         }
 
         public static void WriteLinesToFile(string file, string[] content, FileMode mode, FileAccess access, FileShare share) {
-            FileStream fs = new FileStream(file, mode, access, share);
-            var data = System.Text.Encoding.UTF8.GetBytes(string.Join(Environment.NewLine, content));
-            fs.Write(data.ToArray(), 0, data.Length);
-            fs.Flush();
-            fs.Close();
+            using (FileStream fs = new FileStream(file, mode, access, share)) {
+                var data = System.Text.Encoding.UTF8.GetBytes(string.Join(Environment.NewLine, content));
+                fs.Write(data.ToArray(), 0, data.Length);
+                fs.Flush();
+                fs.Close();
+            }
         }
 
 
