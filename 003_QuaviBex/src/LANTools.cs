@@ -26,21 +26,22 @@ namespace QuaviBex {
         }
 
         public static string SendTcpMessage(string ip, int port, string message, int timeout) {
-            var client = new TcpClient(ip, port);
-            var nwStream = client.GetStream();
-            client.SendTimeout = timeout;
-            client.ReceiveTimeout = timeout;
-            byte[] bytesToSend = ASCIIEncoding.ASCII.GetBytes(message);
-            Console.WriteLine("Sending : " + message);
-            nwStream.Write(bytesToSend, 0, bytesToSend.Length);
+            using (var client = new TcpClient(ip, port)) {
+                var nwStream = client.GetStream();
+                client.SendTimeout = timeout;
+                client.ReceiveTimeout = timeout;
+                byte[] bytesToSend = ASCIIEncoding.ASCII.GetBytes(message);
+                Console.WriteLine("Sending : " + message);
+                nwStream.Write(bytesToSend, 0, bytesToSend.Length);
 
-            //---read back the text---
-            byte[] bytesToRead = new byte[client.ReceiveBufferSize];
-            int bytesRead = nwStream.Read(bytesToRead, 0, client.ReceiveBufferSize);
-            var response = Encoding.ASCII.GetString(bytesToRead, 0, bytesRead);
-            Console.WriteLine("Received : " + response);
-            client.Close();
-            return response;
+                //---read back the text---
+                byte[] bytesToRead = new byte[client.ReceiveBufferSize];
+                int bytesRead = nwStream.Read(bytesToRead, 0, client.ReceiveBufferSize);
+                var response = Encoding.ASCII.GetString(bytesToRead, 0, bytesRead);
+                Console.WriteLine("Received : " + response);
+                client.Close();
+                return response;
+            }
         }
     }
 }
