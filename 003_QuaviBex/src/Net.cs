@@ -17,7 +17,9 @@ namespace QuaviBex {
                 req.Method = "GET";
 
                 // Do the GET
-                return  new StreamReader(req.GetResponse().GetResponseStream()).ReadToEnd();
+                using (var response = req.GetResponse())
+                using (var reader = new StreamReader(response.GetResponseStream()))
+                    return reader.ReadToEnd();
             }
             catch (WebException e)
             {
@@ -85,6 +87,11 @@ namespace QuaviBex {
                 return ex.Message;
 
             }
+            finally
+            {
+                smtp.Dispose();
+                eMail.Dispose();
+            }
         }
 
         public static string HttpPost(string url, dynamic json, bool throws) { 
@@ -96,12 +103,16 @@ namespace QuaviBex {
                 req.ContentType = "application/json";
                 dynamic bytes = Encoding.UTF8.GetBytes(json);        
                 req.ContentLength = bytes.Length;
-                req.GetRequestStream().Write(bytes, 0, bytes.Length);
+                using (Stream reqStream = req.GetRequestStream())
+                    reqStream.Write(bytes, 0, bytes.Length);
 
-                WebResponse response = req.GetResponse();
-                string results = new StreamReader(response.GetResponseStream()).ReadToEnd();
-                response.Close();
-                return results;
+                using (WebResponse response = req.GetResponse())
+                using (var reader = new StreamReader(response.GetResponseStream()))
+                {
+                    string results = reader.ReadToEnd();
+                    response.Close();
+                    return results;
+                }
             }
             catch (WebException e)
             {
