@@ -69,12 +69,17 @@ namespace QuaviBex.Web
                     json = json.ToString();
                     byte[] bytes = Encoding.UTF8.GetBytes(json as string);
                     this.request.ContentLength = bytes.Length;
-                    Stream requestStream = this.request.GetRequestStream();
-                    requestStream.Write(bytes, 0, bytes.Length);
+                    using (Stream requestStream = this.request.GetRequestStream())
+                    {
+                        requestStream.Write(bytes, 0, bytes.Length);
+                    }
                 }
-                StreamReader reader2 = new StreamReader(this.request.GetResponse().GetResponseStream());
-                json = reader2.ReadToEnd();
-                return json;
+                using (WebResponse response = this.request.GetResponse())
+                using (StreamReader reader2 = new StreamReader(response.GetResponseStream()))
+                {
+                    json = reader2.ReadToEnd();
+                    return json;
+                }
             }
             catch (WebException exception)
             {
