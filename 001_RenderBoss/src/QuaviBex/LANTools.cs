@@ -170,25 +170,27 @@ namespace QuaviBex
     
         public static string SendTcpMessage(string ip, string message, int port = 8055, int timeout = 5000)
         {
-            TcpClient client = new TcpClient(ip, port);
-            NetworkStream nwStream = client.GetStream();
-            client.SendTimeout = timeout;
-            client.ReceiveTimeout = timeout;
-            byte[] bytesToSend = System.Text.Encoding.ASCII.GetBytes(message);
+            using (TcpClient client = new TcpClient(ip, port))
+            {
+                NetworkStream nwStream = client.GetStream();
+                client.SendTimeout = timeout;
+                client.ReceiveTimeout = timeout;
+                byte[] bytesToSend = System.Text.Encoding.ASCII.GetBytes(message);
 
-            // Send the message to the connected TcpServer. 
-            nwStream.Write(bytesToSend, 0, bytesToSend.Length);
+                // Send the message to the connected TcpServer. 
+                nwStream.Write(bytesToSend, 0, bytesToSend.Length);
 
-            // Buffer to store the response bytes.
-            byte[] bytes = new byte[client.ReceiveBufferSize];
+                // Buffer to store the response bytes.
+                byte[] bytes = new byte[client.ReceiveBufferSize];
 
-            // Read the first batch of the TcpServer response bytes.
-            int bytesRead = nwStream.Read(bytes, 0, client.ReceiveBufferSize);
-            string data = Encoding.ASCII.GetString(bytes, 0, bytesRead);
+                // Read the first batch of the TcpServer response bytes.
+                int bytesRead = nwStream.Read(bytes, 0, client.ReceiveBufferSize);
+                string data = Encoding.ASCII.GetString(bytes, 0, bytesRead);
 
-            client.Close();
+                client.Close();
 
-            return data;
+                return data;
+            }
         }
     }
 }
