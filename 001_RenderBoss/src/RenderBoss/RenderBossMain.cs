@@ -483,9 +483,9 @@ namespace RenderBoss
             if (!currentJob.isRenderingVideos || !currentJob.bossInfoLocal.multimachinifyOnRender)
             {
                 double avgSecsPerThread = statGroup.averageSecsPerThread;
-                bool isOneTimeBeyondingCount = avgSecsPerThread > 0.1;
-                bool mathworks = avgSecsPerThread > 0;
-                UI.addPerformanceChartPoint(statGroup, currentJob.telemetry, mathworks, isOneTimeBeyondingCount);
+                bool addToMachinePerformanceChart = avgSecsPerThread > 0.1;
+                bool addToThreadPerformanceChart = avgSecsPerThread > 0;
+                UI.addPerformanceChartPoint(statGroup, currentJob.telemetry, addToThreadPerformanceChart, addToMachinePerformanceChart);
             }
 
             try
