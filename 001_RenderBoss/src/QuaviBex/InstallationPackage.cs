@@ -196,17 +196,17 @@ namespace QuaviBex
             int invalid = 0;
             foreach (AppFile f in Info.files)
             {
-                var letra = IO.GetFileChecksum(f.FullName(), 2);
-                if (letra != null)
+                var checksum = IO.GetFileChecksum(f.FullName(), IO.HASH_SHA256);
+                if (checksum != null)
                 {
-                    if (letra.Equals(f?.Hash))
+                    if (checksum.Equals(f?.Hash))
                 {
                         Log?.Invoke(" Passed - " + f.Name);
                     }
                     else
                     {
                         Log?.Invoke("*h3 Checksum didn't match for " + f.Name);
-                        Log?.Invoke("   Processed:  " + letra);
+                        Log?.Invoke("   Processed:  " + checksum);
                         Log?.Invoke("   In package: " + f.Hash);
                         invalid++;
                     }
