@@ -61,26 +61,26 @@ namespace QuaviBex {
 
         public static string GetHash(string strData)
         {
-            return GetHash(strData, 2);
+            return GetHash(strData, IO.HASH_SHA256);
         }
 
         public static string GetHash(string strData, int type)
         {
             byte[] data = System.Text.Encoding.ASCII.GetBytes(strData);
 
-            if (type == 1)
+            if (type == IO.HASH_MD5)
             {
                 var md5CSP = MD5.Create();
 
                 byte[] rv = md5CSP.ComputeHash(data);
                 return BitConverter.ToString(rv).Replace("-", string.Empty);
             }
-            else if (type == 3)
+            else if (type == IO.HASH_SHA512)
             {
 
-                var sha256CSP = new System.Security.Cryptography.SHA512Managed();
+                var sha512 = new System.Security.Cryptography.SHA512Managed();
                 StringBuilder sb = new StringBuilder();
-                foreach (byte b in sha256CSP.ComputeHash(data))
+                foreach (byte b in sha512.ComputeHash(data))
                     sb.Append(string.Format("{0:x2}", b));
                 return sb.ToString();
             }

@@ -146,13 +146,13 @@ namespace QuaviBex
         }
         public static string GetHash(string strData)
         {
-            return GetHash(strData, 2);
+            return GetHash(strData, IO.HASH_SHA256);
         }
         public static string GetHash(string strData, int type)
         {
             var message = Encoding.ASCII.GetBytes(strData);
 
-            if (type == 1)
+            if (type == IO.HASH_MD5)
             {
                 MD5 md5 = MD5.Create();
 
@@ -160,30 +160,30 @@ namespace QuaviBex
                 string checksum = BitConverter.ToString(md5Bytes).Replace("-", String.Empty);
                 return checksum;
             }
-            else if(type == 3)
+            else if(type == IO.HASH_SHA512)
             {
-                SHA512Managed hashString = new SHA512Managed();
-                string hashPass = "";
-                var hashBytes = hashString.ComputeHash(message);
+                SHA512Managed hasher = new SHA512Managed();
+                string hex = "";
+                var hashBytes = hasher.ComputeHash(message);
                 foreach (byte x in hashBytes)
                 {
-                    hashPass += string.Format("{0:x2}", x);
+                    hex += string.Format("{0:x2}", x);
                 }
-                return hashPass;
+                return hex;
             }
             else
             {
-                SHA256Managed hashString = new SHA256Managed();
-                string hashPass = "";
+                SHA256Managed hasher = new SHA256Managed();
+                string hex = "";
 
 
-                var hashBytes = hashString.ComputeHash(message);
+                var hashBytes = hasher.ComputeHash(message);
                 foreach (byte x in hashBytes)
                 {
-                    hashPass += string.Format("{0:x2}", x);
+                    hex += string.Format("{0:x2}", x);
                 }
 
-                return hashPass;
+                return hex;
             }
         }
     }

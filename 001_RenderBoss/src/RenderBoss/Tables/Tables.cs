@@ -276,7 +276,7 @@ namespace RenderBoss.Tables
                 }
 
                 if (allStringsForHash == string.Empty) return allStringsForHash;
-                else return QuaviBex.Tools.GetHash(allStringsForHash, 1);
+                else return QuaviBex.Tools.GetHash(allStringsForHash, QuaviBex.IO.HASH_MD5);
             }
         }
 
