@@ -183,12 +183,12 @@ namespace QuaviBex
                 using (System.IO.StreamReader sr = new System.IO.StreamReader(resp.GetResponseStream()))
                 {
                     var response = sr.ReadToEnd().Trim();
-                    var a = response.Split(new[] { ':' });
-                    var a2 = a[1].Substring(1);
-                    var a3 = a2.Split(new char[] { '<' });
-                    var a4 = a3[0];
+                    var parts = response.Split(new[] { ':' });
+                    var afterColon = parts[1].Substring(1);
+                    var ipAndRest = afterColon.Split(new char[] { '<' });
+                    var ip = ipAndRest[0];
 
-                    return a4 ?? "";
+                    return ip ?? "";
                 }
             }
             catch (Exception)
