@@ -30,9 +30,8 @@ namespace RenderBoss
 
         internal string info()
         {
-            var foo = (method.ToString()) ?? "";
             string target = targetNames(true);
-            var value = $"#{packet?.id.num} {foo} -> {target} {packet?.info(false)}";
+            var value = $"#{packet?.id.num} {method} -> {target} {packet?.info(false)}";
             return value;
         }
 
