@@ -148,9 +148,9 @@ namespace RenderBoss
     /// <summary>
     /// A single key/value pair, serialised as {"key": value}
     /// </summary>
-    public class j<K, V> : Dictionary<K, V>
+    public class SingleEntryDictionary<K, V> : Dictionary<K, V>
     {
-        public j(K key, V value) { Add(key, value); }
+        public SingleEntryDictionary(K key, V value) { Add(key, value); }
     }
 
     public enum ResponseCode

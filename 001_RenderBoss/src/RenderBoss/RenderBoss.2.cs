@@ -274,7 +274,7 @@ namespace RenderBoss
                         {
                             try
                             {
-                                string patch = JsonConvert.SerializeObject(new j<string, string>("n", "Support Code Removed"));
+                                string patch = JsonConvert.SerializeObject(new SingleEntryDictionary<string, string>("n", "Support Code Removed"));
                                 WebTools.Patch(fbErrorLog, patch);
                             }
                             catch (Exception) {}
