@@ -441,10 +441,10 @@ namespace RenderBoss
             string[] sp = version.Split('.');
             if (sp.Length > 0)
             {
-                int.TryParse(sp[0], out int version2013);
+                int.TryParse(sp[0], out int majorVersion);
                 try
                 {
-                    return AEYearPerVersionInt[version2013];
+                    return AEYearPerVersionInt[majorVersion];
                 }
                 catch (Exception)
                 {

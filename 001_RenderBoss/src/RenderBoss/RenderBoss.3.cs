@@ -85,14 +85,14 @@ namespace RenderBoss
             }
             catch (Exception) { }
 
-            ExitException EE = null;
+            ExitException exitException = null;
             try
             {
                 ShowUserCriticalError(E);
             }
-            catch (ExitException eeee)
+            catch (ExitException thrown)
             {
-                EE = eeee;
+                exitException = thrown;
             }
             
             try
@@ -128,7 +128,7 @@ namespace RenderBoss
                 exit("Exiting due to unhandled error.", false);
 
 
-                if ( EE != null && !criticalErrorShown) throw EE;
+                if ( exitException != null && !criticalErrorShown) throw exitException;
 
             }).Start();
             
