@@ -78,7 +78,7 @@ namespace RenderBoss
             }
         }
 
-        internal List<RenderJob> getSortedJobs(List<RenderJob> originalList, int valueToSortFor, bool ascendent)
+        internal List<RenderJob> getSortedJobs(List<RenderJob> originalList, int valueToSortFor, bool descending)
         {
             List<RenderJob> sortedList = new List<RenderJob>();
             sortedList.AddRange(originalList);
@@ -89,7 +89,7 @@ namespace RenderBoss
                 {
                     RenderJob A = sortedList[j];
                     RenderJob B = sortedList[j + 1];
-                    if (!ascendent)
+                    if (!descending)
                     {
                         A = sortedList[j + 1];
                         B = sortedList[j];
@@ -126,7 +126,7 @@ namespace RenderBoss
                     if (subA.CompareTo(subB) == -1)
                     {
                         RenderJob swap = B;
-                        if (!ascendent) swap = A;
+                        if (!descending) swap = A;
                         sortedList.Remove(swap);
                         sortedList.Insert(j, swap);
                     }
