@@ -46,22 +46,22 @@ namespace QuaviBex.Web
         {
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             operation = operation.ToUpper();
-            string str = "";
-            string str2 = this.rootUrl + subUrl;
+            string error = "";
+            string url = this.rootUrl + subUrl;
             try
             {
-                this.request = WebRequest.Create(str2 as string) as HttpWebRequest;
+                this.request = WebRequest.Create(url) as HttpWebRequest;
                 if (this.user.Trim().Length > 0 || this.key.Trim().Length > 0)
                 {
-                    string str3 = "Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes(this.user + ":" + this.key));
-                    Console.WriteLine("User: " + this.user + " url: " + str2);
-                    this.request.Credentials = new NetworkCredential(this.user as string, this.key as string);
-                    this.request.Headers.Add("Authorization", str3);
+                    string authorization = "Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes(this.user + ":" + this.key));
+                    Console.WriteLine("User: " + this.user + " url: " + url);
+                    this.request.Credentials = new NetworkCredential(this.user, this.key);
+                    this.request.Headers.Add("Authorization", authorization);
                 }
                 this.request.KeepAlive = true;
-                this.request.Method = operation as string;
+                this.request.Method = operation;
                 this.request.Timeout = timeout;
-                this.request.ContentType = contentType as string;
+                this.request.ContentType = contentType;
                 this.request.ProtocolVersion = HttpVersion.Version11;
                 this.request.UserAgent = "runscope/0.1";
                 if (json != null)
@@ -75,9 +75,9 @@ namespace QuaviBex.Web
                     }
                 }
                 using (WebResponse response = this.request.GetResponse())
-                using (StreamReader reader2 = new StreamReader(response.GetResponseStream()))
+                using (StreamReader reader = new StreamReader(response.GetResponseStream()))
                 {
-                    json = reader2.ReadToEnd();
+                    json = reader.ReadToEnd();
                     return json;
                 }
             }
@@ -87,25 +87,25 @@ namespace QuaviBex.Web
                 {
                     throw exception;
                 }
-                str = "WebException in sendRequest " + operation + ": (" + str2 + "): " + exception.Message + "\nStack Trace:\n" + exception.StackTrace;
+                error = "WebException in sendRequest " + operation + ": (" + url + "): " + exception.Message + "\nStack Trace:\n" + exception.StackTrace;
             }
-            catch (JsonReaderException exception2)
+            catch (JsonReaderException jsonException)
             {
                 if (throwErrors)
                 {
-                    throw exception2;
+                    throw jsonException;
                 }
-                str = string.Format("JSON Reader Error in SendRequest {0}: ({1}): {2}\nLine:{3} Position:{4} Data:{5}\nStack Trace:\n{6}", new object[] { operation, subUrl, exception2.Message, exception2.LineNumber, exception2.LinePosition, exception2.Data, exception2.StackTrace });
+                error = string.Format("JSON Reader Error in SendRequest {0}: ({1}): {2}\nLine:{3} Position:{4} Data:{5}\nStack Trace:\n{6}", new object[] { operation, subUrl, jsonException.Message, jsonException.LineNumber, jsonException.LinePosition, jsonException.Data, jsonException.StackTrace });
             }
-            catch (Exception exception3)
+            catch (Exception otherException)
             {
                 if (throwErrors)
                 {
-                    throw exception3;
+                    throw otherException;
                 }
-                str = "Exception in sendRequest " + operation + " : (" + subUrl + "): " + exception3.Message + "\n" + exception3.StackTrace;
+                error = "Exception in sendRequest " + operation + " : (" + subUrl + "): " + otherException.Message + "\n" + otherException.StackTrace;
             }
-            return str;
+            return error;
         }
     }
 }
