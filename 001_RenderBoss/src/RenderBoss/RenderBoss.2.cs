@@ -632,14 +632,14 @@ namespace RenderBoss
                 machine.setPingMillis(0);//0 is normal for our machine
                 return null;
             }
-            int ping = LANTools.PingRoundtripWithIPValidation(machine.Name, machine.IP, 8055);
+            int ping = LANTools.PingRoundtripWithIPValidation(machine.Name, machine.IP, TcpServer.Port);
             // lastPingSent is stamped after the first attempt, whether or not that attempt
             // succeeded.
             machine.lastPingSent = DateTime.Now;
             // A negative result means the first address failed, so LocalIP is tried. If that fails
             // too, the negative value is what gets stored.
             if (ping < 0)
-                ping = LANTools.PingRoundtripWithIPValidation(machine.Name, machine.LocalIP, 8055);
+                ping = LANTools.PingRoundtripWithIPValidation(machine.Name, machine.LocalIP, TcpServer.Port);
             machine.setPingMillis(ping);
             settings.savePing(machine.Name, ping);
             return null;
