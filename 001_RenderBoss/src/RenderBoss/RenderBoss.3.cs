@@ -882,7 +882,7 @@ namespace RenderBoss
             
             foreach(var j in machinesRendering)
             {
-                if (j.videoRenderPolicy < 2) haveMachineWithGoodMMCapacity = true;
+                if (j.videoRenderPolicy < VideoPlacementPolicy.Never) haveMachineWithGoodMMCapacity = true;
 
                 if (j.mmEta == -1) continue;
                 if (minAdvisedEta == -1 || j.mmEta < minAdvisedEta)

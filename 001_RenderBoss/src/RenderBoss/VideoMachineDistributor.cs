@@ -57,12 +57,12 @@ namespace RenderBoss {
 			if (isHeadMachine) {
 				log(string.Format("Calculating Video Distribution ({0} Machines rendering same file)", machines.Count));
 				foreach (RenderJobStatus mac in machines) { log("     -" + mac.machineName); };
-				int requiredVideoRenderPolicy = 1;
+				int requiredVideoRenderPolicy = VideoPlacementPolicy.When_Needed;
 				for (int i = 0; i < machines.Count; i++) {
 					if (machines[i].videoRenderPolicy < requiredVideoRenderPolicy) {
 						requiredVideoRenderPolicy = machines[i].videoRenderPolicy;
 					}
-					if (requiredVideoRenderPolicy == 0) {
+					if (requiredVideoRenderPolicy == VideoPlacementPolicy.Always) {
 						break;
 					}
 				}
