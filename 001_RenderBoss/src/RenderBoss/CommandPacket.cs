@@ -63,7 +63,7 @@ namespace RenderBoss
                 {
                     RenderProgressTracker p = Newtonsoft.Json.JsonConvert.DeserializeObject<RenderProgressTracker>(this.body);
 
-                    reply += string.Format(" {0}% ETA:{1}", p.percentageDone, QuaviBex.DateTimeTools.SecondsToHumanReadable((long)p.etaInSeconds));
+                    reply += string.Format(" {0}% ETA:{1}", p.percentageDone, QuaviBex.DateTimeTools.SecondsToHumanReadable(p.etaInSeconds));
                 }
                 catch (Exception e)
                 {

@@ -16,7 +16,7 @@ namespace RenderBoss
         }
 
         private const long BytesPerMB = 1024 * 1024;
-        internal static float TotalRam = (float)(new ComputerInfo().TotalPhysicalMemory / BytesPerMB);
+        internal static float TotalRam = new ComputerInfo().TotalPhysicalMemory / BytesPerMB;
         internal static float GpuTotalRam = -1;
         internal static int CpuCoreCount = 1;
         internal static int GpuCount = 1;

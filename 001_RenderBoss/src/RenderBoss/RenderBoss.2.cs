@@ -1324,7 +1324,7 @@ namespace RenderBoss
             Logger.ResetChannels();
             Thread.Sleep(2000);
             sendActionToAllMachines("update app", true);
-            UI.setThreadPolicyCombo((int)ThreadManagementPolicy.Current_Jobs_Proportional);
+            UI.setThreadPolicyCombo(ThreadManagementPolicy.Current_Jobs_Proportional);
             settings.versionChanged = false;
         }
     }

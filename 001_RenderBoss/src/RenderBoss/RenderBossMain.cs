@@ -99,7 +99,7 @@ namespace RenderBoss
                 updateReports();
             }).Start();
             setBusy(false);
-            return new Result(true, (string)null);
+            return new Result(true, null);
         }
 
         public void updateAeWorkFolderFile()

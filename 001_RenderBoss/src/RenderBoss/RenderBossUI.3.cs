@@ -22,7 +22,7 @@ namespace RenderBoss
     {
         public void flash(dynamic obj, Color flashColor, int frames, int fps, int times, int waitTime)
         {
-            if (!(bool)(flashing != null))
+            if (!(flashing != null))
             {
                 new Thread(() =>
                 {

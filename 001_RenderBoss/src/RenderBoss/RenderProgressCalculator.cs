@@ -202,7 +202,7 @@ namespace RenderBoss
             info.OverallSecsPerFrame = Secs(snap.AverageMillisPerFrameGlobal);
             info.frameNumber = snap.FrameNumber;
             info.threadCount = snap.RenderingThreadCount;
-            info.averageSecsPerThread = ((double)snap.AverageMillisPerFramePerLocalThread) / 1000.0;
+            info.averageSecsPerThread = snap.AverageMillisPerFramePerLocalThread / 1000.0;
             info.isRenderingVideo = snap.Rqi.renderingVideo;
 
 
