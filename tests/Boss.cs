@@ -43,7 +43,7 @@ namespace Tests
         }
 
         /// <summary>
-        /// The render loop's step after the licence check (RenderBoss.7.cs renderLoop → checkWorkFolderForNextRender), on a
+        /// The render loop's step after the licence check (RenderBoss.JobStatusAndLoops.cs renderLoop → checkWorkFolderForNextRender), on a
         /// thread of its own as the master loop runs it: the licence check refuses auto-start here.
         /// </summary>
         public void StartNextRender()

@@ -14,7 +14,7 @@ namespace Tests
     /// Render jobs from the program's start: a '.jboss' dropped in the work folder's 'Render Items' is queued and rendered
     /// by the After Effects stand-in (stubs/AfterEffects, set as the After Effects installation folder in the Options).
     /// The licence check refuses auto-start here, so the tests start renders the way the master loop's render loop does
-    /// once the machine is Ready (RenderBoss.7.cs renderLoop → checkWorkFolderForNextRender).
+    /// once the machine is Ready (RenderBoss.JobStatusAndLoops.cs renderLoop → checkWorkFolderForNextRender).
     /// </summary>
     public class RenderTests
     {
