@@ -59,7 +59,7 @@ namespace Tests
                     link = sameMachine.link;
                     appFolder = sameMachine.appFolder;
                 }
-                string bin = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../001_RenderBoss/bin/Debug/net48"));
+                string bin = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../RenderBoss/bin/Debug/net48"));
                 string script = Path.Combine(appFolder, "start" + n + ".sh");
                 File.WriteAllText(script, $"exec ip netns exec {ns} unshare --uts sh -c 'hostname {name} && exec xvfb-run -a -s \"-screen 0 1280x900x24\" mono \"AE Render Boss.exe\" {args}'\n");
                 var psi = new ProcessStartInfo("sh", "\"" + script + "\"")
