@@ -121,6 +121,16 @@ namespace Tests
             return Boss.WriteJob(workFolder, info);
         }
 
+        /// <summary>A job "long" of 100 frames, rendering long enough to act on it meanwhile.</summary>
+        static void MakeLongJob(string workFolder)
+        {
+            string file = MakeJob(workFolder, "long");
+            var info = JsonConvert.DeserializeObject<BossFileInfo>(File.ReadAllText(file));
+            info.renderQueueItems[0].endFrame = 99;
+            info.totalFrames = 100;
+            File.WriteAllText(file, JsonConvert.SerializeObject(info));
+        }
+
         static ListView JobList => F<ListView>("jobQueueListView");
 
         static string[] JobRows => JobList.Items.Cast<ListViewItem>().Select(i => i.Text).ToArray();
@@ -446,11 +456,7 @@ namespace Tests
             using (var b = new Boss(s => s.aeInstallationPath = Path.Combine(Boss.Stubs, "AfterEffects")))
             using (var boxes = new MessageBoxes())
             {
-                string file = MakeJob(b.workFolder, "long");
-                var info = JsonConvert.DeserializeObject<BossFileInfo>(File.ReadAllText(file));
-                info.renderQueueItems[0].endFrame = 99;
-                info.totalFrames = 100;
-                File.WriteAllText(file, JsonConvert.SerializeObject(info));
+                MakeLongJob(b.workFolder);
                 Show(b);
                 Assert.True(Boss.WaitFor(() => b.boss.renderJobQueue.searchJobByName("long") != null, 30));
                 var job = b.boss.renderJobQueue.searchJobByName("long");
@@ -472,11 +478,7 @@ namespace Tests
             using (var b = new Boss(s => { s.aeInstallationPath = Path.Combine(Boss.Stubs, "AfterEffects"); s.closeToTray = false; }))
             using (var boxes = new MessageBoxes())
             {
-                string file = MakeJob(b.workFolder, "long");
-                var info = JsonConvert.DeserializeObject<BossFileInfo>(File.ReadAllText(file));
-                info.renderQueueItems[0].endFrame = 99;
-                info.totalFrames = 100;
-                File.WriteAllText(file, JsonConvert.SerializeObject(info));
+                MakeLongJob(b.workFolder);
                 Show(b);
                 Assert.True(Boss.WaitFor(() => b.boss.renderJobQueue.searchJobByName("long") != null, 30));
                 b.StartNextRender();
