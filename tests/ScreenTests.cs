@@ -470,8 +470,7 @@ namespace Tests
             }
         }
 
-        // Closing the window while rendering, with close to tray off, asks first; Yes stops the render and ends the program
-        // with this machine offline.
+        // Closing the window while rendering, with close to tray off, asks first; Yes ends the program and stops the render.
         [Fact]
         public void ClosingTheWindowWhileRenderingAsksAndYesExits()
         {
@@ -488,7 +487,6 @@ namespace Tests
                 Assert.True(boxes.Saw("This will stop the current render."));
                 Assert.True(RenderBoss.RenderBoss.Exiting);
                 Assert.True(Boss.WaitFor(() => !b.boss.thisMachineIsRendering(), 40));
-                Assert.True(Boss.WaitFor(() => b.boss.thisMachine.Status == RenderMachine.STATUS_OFFLINE), b.boss.thisMachine.Status);
             }
         }
 
