@@ -32,6 +32,13 @@ namespace AutoUpdateRunner
             catch (Exception) { return false; }
         }
 
+        // The running program's processes: by its name, or under Mono by its command line.
+        static Process[] RunningRenderBoss()
+        {
+            var aeRb = Process.GetProcessesByName("AE Render Boss");
+            return aeRb.Length > 0 ? aeRb : Process.GetProcesses().Where(RunsRenderBoss).ToArray();
+        }
+
         /// <summary>
         /// The main entry point for the application.
         /// </summary>
@@ -169,8 +176,7 @@ namespace AutoUpdateRunner
 
             for (int i = 1; i <= maximumTries; i++)
             {
-                var aeRb = Process.GetProcessesByName("AE Render Boss");
-                if (aeRb.Length == 0) aeRb = Process.GetProcesses().Where(RunsRenderBoss).ToArray();
+                var aeRb = RunningRenderBoss();
                 if (aeRb.Length == 0)
                 {
                     break;
@@ -221,7 +227,7 @@ namespace AutoUpdateRunner
                 Thread.Sleep(1000);
             }
 
-            if (Process.GetProcessesByName("AE Render Boss").Length > 0 || Process.GetProcesses().Any(RunsRenderBoss))
+            if (RunningRenderBoss().Length > 0)
             {
                 Console.WriteLine("Couldn't update because the app is still open. Close Render Boss and try again.");
                 Thread.Sleep(5000);
@@ -236,17 +242,6 @@ namespace AutoUpdateRunner
             process.StartInfo.CreateNoWindow = true;
             process.StartInfo.UseShellExecute = false;
             process.Start();
-
-            for (int i = 1; i <= maximumTries; i++)
-            {
-                if (process.HasExited)
-                {
-                    break;
-                }
-
-                Thread.Sleep(2 * 1000);
-            }
-
             process.WaitForExit();
 
             Console.WriteLine("Installation Finished.");
