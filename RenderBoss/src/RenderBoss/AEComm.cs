@@ -105,9 +105,7 @@ namespace RenderBoss
 			}
 			try
 			{
-				if (cframe == -1) cpack.frameNumber = extractFrameNumber(cpack.info);
-				else
-					cpack.frameNumber = cframe;
+				assignFrame(cpack, cframe);
 			}
 			catch (Exception E)
 			{
