@@ -759,8 +759,7 @@ namespace RenderBoss
                         //if Boss is Exiting, or there are no more items in AME list, stop asking for AME activity.
                     {
                         log.add("Stopping Asleep AME Checker");
-                        ameThread = null;
-                        return;
+                        break;
                     }
                     Thread.Sleep(1000);
                 }
