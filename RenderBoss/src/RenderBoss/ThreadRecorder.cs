@@ -91,7 +91,7 @@ namespace RenderBoss
                          return null;
                      };
 
-                    if ((object)process is RenderProcess renderProc)
+                    if (process is RenderProcess renderProc)
                         renderProc.onStart = waitForProc;
                     else
                         Logger.LogError(E, "Trying to Record Thread");
