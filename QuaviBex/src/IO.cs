@@ -183,8 +183,6 @@ namespace QuaviBex {
             using (FileStream fs = new FileStream(file, mode, access, share))
             using (StreamReader sr = new StreamReader(fs)) {
                 content = sr.ReadToEnd();
-                sr.Close();
-                fs.Close();
             }
             return content;
         }
@@ -292,7 +290,6 @@ namespace QuaviBex {
                 var data = System.Text.Encoding.UTF8.GetBytes(string.Join(Environment.NewLine, content));
                 fs.Write(data.ToArray(), 0, data.Length);
                 fs.Flush();
-                fs.Close();
             }
         }
 

@@ -39,7 +39,6 @@ namespace QuaviBex {
                 int bytesRead = nwStream.Read(bytesToRead, 0, client.ReceiveBufferSize);
                 var response = Encoding.ASCII.GetString(bytesToRead, 0, bytesRead);
                 Console.WriteLine("Received : " + response);
-                client.Close();
                 return response;
             }
         }

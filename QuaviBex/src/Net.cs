@@ -110,7 +110,6 @@ namespace QuaviBex {
                 using (var reader = new StreamReader(response.GetResponseStream()))
                 {
                     string results = reader.ReadToEnd();
-                    response.Close();
                     return results;
                 }
             }

@@ -187,8 +187,6 @@ namespace QuaviBex
                 int bytesRead = nwStream.Read(bytes, 0, client.ReceiveBufferSize);
                 string data = Encoding.ASCII.GetString(bytes, 0, bytesRead);
 
-                client.Close();
-
                 return data;
             }
         }
