@@ -394,7 +394,7 @@ namespace RenderBoss
             {
                 Log("updateThreadNumFile() : 0" + "  Soft Stop");
                 threadManager.targetThreads = 0;
-                threadManager.writeThFile();
+                threadManager.writeThreadNum(0);
                 if (currentJob != null)
                 {
                     currentJob.softStopped = true;
