@@ -100,5 +100,22 @@ namespace Tests
             Assert.False(File.Exists(Path.Combine(BinDir, "..", "evil.txt")));
             Assert.Null(new AppInfo(BinDir).Version); // app.info names no version that was rolled back
         }
+
+        // Installing the After Effects script starts the package's main program with "installscriptonly" and says
+        // whether it started (the main program here: a script that notes its arguments).
+        [Fact]
+        public void InstallingTheScriptSaysWhetherTheProgramStarted()
+        {
+            var dir = MakePackage("2.0.0.2", "AE Render Boss.exe");
+            string exe = Path.Combine(dir, "bin", "AE Render Boss.exe"), started = Path.Combine(work, "started");
+            File.WriteAllText(exe, "#!/bin/sh\necho \"$@\" >> '" + started + "'\n");
+            Process.Start("chmod", "-x \"" + exe + "\"").WaitForExit();
+            Assert.False(new Render_Boss_Installer.InstallationPackage(dir).InstallAEScript());
+
+            Process.Start("chmod", "+x \"" + exe + "\"").WaitForExit();
+            Assert.True(new Render_Boss_Installer.InstallationPackage(dir).InstallAEScript());
+            Assert.True(Boss.WaitFor(() => File.Exists(started) && File.ReadAllLines(started).Length == 1, 10));
+            Assert.Equal("installscriptonly", File.ReadAllText(started).Trim());
+        }
     }
 }

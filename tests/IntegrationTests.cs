@@ -35,7 +35,7 @@ namespace Tests
             Registry.LocalMachine.DeleteSubKeyTree(AEKey, false);
         }
 
-        const string AEKey = @"SOFTWARE\Adobe\After Effects\18.0";
+        string AEKey = @"SOFTWARE\Adobe\After Effects\18.0";
         readonly string cwd = Environment.CurrentDirectory;
 
         // After Effects 2021 as its installer leaves it: '<Program Files>/Adobe/Adobe After Effects 2021/Support Files' with
@@ -295,6 +295,7 @@ namespace Tests
         [Fact]
         public void EffectsListUpdateWritesTheListAndChecksTheJobs()
         {
+            AEKey = $@"SOFTWARE\Adobe\After Effects\{DateTime.Now.Year - 2000}.0"; // this year's: since 2022, the year less 2000
             InstallAE();
             File.WriteAllText(Path.Combine(AppFolder, "effects_98.0.aefx"), "ADBE Old;Old");
             File.Delete(Path.Combine(AppFolder, "effects_99.0.aefx"));

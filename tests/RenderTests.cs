@@ -273,6 +273,13 @@ namespace Tests
                 Assert.True(job.sentToAme);
                 Assert.True(Boss.WaitFor(() => AdobeTools.WasRenderFileRenderedInAME(job), 40), "Media Encoder log");
                 Assert.True(new FileInfo(video).Length > 1024);
+
+                // a job whose encoding failed, logged before another job's success, isn't counted as encoded
+                var failed = DropJob(b, "failed encode", Boss.Item(1, "Comp", Path.Combine(b.workFolder, "Out", "failed.mp4"), 2));
+                File.AppendAllLines(AdobeTools.GetAMELogFile(failed.bossInfoLocal.aeVersion), new[] {
+                    " - Source File: failed encode_AME.mov", "01/01/2026 00:00:00 : Encoding Failed",
+                    " - Source File: other_AME.mov", "01/01/2026 00:00:00 : File Successfully Encoded" });
+                Assert.False(AdobeTools.WasRenderFileRenderedInAME(failed));
             }
         }
 
@@ -288,6 +295,7 @@ namespace Tests
                 job.setStatus(status);
                 job.setTimeFinished();
                 string aep = job.bossInfoLocal.aepFilepath;
+                Directory.CreateDirectory(AdobeTools.GetLogsFolderPath(aep));
                 bool ended = false;
                 b.boss.JobCleaner.Add(job);
                 b.boss.JobCleaner.clean(onEnd: () => { ended = true; return null; });
@@ -299,6 +307,7 @@ namespace Tests
                 Assert.Equal(kept, File.Exists(aep));
                 Assert.Equal(archived, File.Exists(Path.Combine(b.workFolder, "Finished Boss Files", "Done.jboss")));
                 Assert.Equal(archived, File.Exists(Path.Combine(b.workFolder, "Finished After Effects Files", "Done.aep")));
+                Assert.Equal(archived, Directory.Exists(Path.Combine(b.workFolder, "Finished After Effects Files", "Done.aep Logs")));
             }
         }
     }

@@ -61,12 +61,12 @@ namespace Render_Boss_Installer
             {
                 Process.Start(script);
                 Log?.Invoke($"Executed {insScriptHelpFile}");
-                return false;
+                return true;
             }
             catch (Exception e)
             {
                 Log?.Invoke($"Error running {insScriptHelpFile}: {e.Message}");
-                return true;
+                return false;
             }
         }
 
@@ -144,7 +144,14 @@ namespace Render_Boss_Installer
                 }
 
             foreach (var dir in deleteTheseFolders)
-                dir.Delete(true);
+                try
+                {
+                    dir.Delete(true);
+                }
+                catch (Exception e)
+                {
+                    continue; // as with the files: a locked file leaves its folder
+                }
 
             update?.Invoke(100, "Finished Uninstalling.");
         }

@@ -47,12 +47,12 @@ namespace QuaviBex
             {
                 Process.Start(startInfo);
                 Log?.Invoke(string.Format("Executed {0}", script));
-                return false;
+                return true;
             }
             catch (Exception e)
             {
                 Log?.Invoke(string.Format("Error running {0}: {1}", script, e.Message));
-                return true;
+                return false;
             }
         }
 

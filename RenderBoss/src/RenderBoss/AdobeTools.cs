@@ -1079,6 +1079,7 @@ namespace RenderBoss
                 for (int year = 2014; year < thisYear; year++)
                 {
                     int version1 = year - 2003;
+                    if (year >= 2022) version1 = year - 2000;
 
                     string installPath = AdobeTools.GetAEInstallPathFromOS(version1 + ".0");
                     if (installPath != null)
@@ -1113,7 +1114,8 @@ namespace RenderBoss
                 {
                     string[] lines = File.ReadAllLines(logFile);
 
-                    // Iterate from the bottom: a "Source File:" line counts only if a "Successfully Encoded" line was found after it.
+                    // Iterate from the bottom: a "Source File:" line counts only if a "Successfully Encoded" line was found after it,
+                    // before the next file's "Source File:" line.
                     bool wasAmeSuccessfullyRenderedPreviously = false;
                     for (int i = (lines.Length - 1); i >= 0; i--)
                     {
@@ -1130,6 +1132,8 @@ namespace RenderBoss
                             if (line.Contains(rf.getName() + "_AME"))
                                 return true;
                         }
+                        if (line.Contains("Source File:"))
+                            wasAmeSuccessfullyRenderedPreviously = false;
                     }
                 }
             }

@@ -472,7 +472,7 @@ namespace RenderBoss
             string bossLogArchived = bossArchiveFolder + renderToArchive.getFilename(true, true);
             string aeLogArchived = aeArchiveFolder + renderToArchive.getFilename(true, true).Replace(".jboss", ".aep");
 
-            string aelogsFolderArchived = AdobeTools.GetLogsFolderPath(renderToArchive);
+            string aelogsFolderArchived = AdobeTools.GetLogsFolderPath(aeLogArchived);
 
             try
             {

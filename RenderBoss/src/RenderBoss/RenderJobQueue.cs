@@ -157,7 +157,7 @@ namespace RenderBoss
         private void setTableBusy(bool isBusy = true)
         {
             tableIsBusy = isBusy;
-            if (!isBusy && onTableEndsBeingBusy != null) onTableEndsBeingBusy?.Invoke();
+            if (!isBusy && onTableEndsBeingBusy != null) { Func<string> toRun = onTableEndsBeingBusy; onTableEndsBeingBusy = null; toRun.Invoke(); }
         }
 
         internal void updateTableRowForJob(Tables.TableForUI workTable, Tables.Row row, RenderJob job, bool updateFromAllMachines)
